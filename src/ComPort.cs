@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Runtime.CompilerServices;
-using Server.Body;
 using Server.Events;
 using System.Diagnostics;
 using System.IO.Ports;
@@ -439,7 +438,7 @@ namespace Server
                 case GlobalVariables.DeviceType.main_controller:
                 case GlobalVariables.DeviceType.dual_robot:
                     return Update_port_parameters(port_name, 57600);
-                case GlobalVariables.DeviceType.robot:
+                case GlobalVariables.DeviceType.Robot:
                    switch(robot_type)
                     {
                         case GlobalVariables.RobotType.RS_robot:

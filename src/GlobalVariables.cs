@@ -673,7 +673,7 @@ namespace Server
     }
 
     public enum ConnectionType { No_connection, Serial_port, Ble, Http_client }
-    public enum DeviceType { Robot, Ate, Docking_station, Mulitimeter, Gsm }
+    public enum DeviceType { Robot, Ate, Docking_station, Mulitimeter, Gsm, main_controller, dual_robot }
 
     public enum AllDevices { None, RS_robot, RC_robot, RX_robot, Rk_Robot, Ate, Docking_station, Mulitimeter, Gsm }
 
@@ -1780,6 +1780,14 @@ namespace Server
       /// mutex that the methods below use.
       /// </summary>
       public List<OutgoingPacketsQueueItem> m_items = new List<OutgoingPacketsQueueItem>();
+      /// <summary>
+      /// How long, in milliseconds, a sender waits for the queue.
+      /// </summary>
+      public enum RetryTimeType { Default = 100 }
+      /// <summary>
+      /// Seconds a robot packet may wait in the queue before it is dropped unsent.
+      /// </summary>
+      public enum PriotityType { Robot = 5 }
       public AutoResetEvent m_outgoing_communication_auto_reset_event = new AutoResetEvent(false);
       private Mutex mutex = new Mutex();
 
@@ -2285,9 +2293,48 @@ namespace Server
 
     public enum RobotCpuMemorySize { M384KB, M512KB, NONE }
 
+    /// <summary>
+    /// Default wait, in milliseconds, for a robot's acknowledge or answer.
+    /// </summary>
+    public const int MaxWaitingTime500 = 500;
+
+    public enum RobotA2dActionType { Get_all_channels }
+
+    public enum RobotMiscellaneousParameterType { External_communication_alive }
+
+    public enum TranslationRequestType { All_languges }
+
+    /// <summary>
+    /// The application's id in the Translations table.
+    /// </summary>
+    public static int Application_id;
+
+    /// <summary>
+    /// A table of the local database that is kept as its own xlsx file.
+    /// </summary>
+    public class XlsxTablesType
+    {
+      public string Db_name;
+      public string Table_name;
+
+      public XlsxTablesType(string db_name, string table_name)
+      {
+        Db_name = db_name;
+        Table_name = table_name;
+      }
+    }
+
+    /// <summary>
+    /// The default tables that Sync_software_version_default_tables refreshes.
+    /// </summary>
+    public static List<XlsxTablesType> Xlsx_default_tables_file = new List<XlsxTablesType>
+    {
+      new XlsxTablesType(SQL_SERVER_ROBOTOOLS, SQL_SERVER_TABLE_NAME_SOFTWARE_VERSIONS)
+    };
+
     public enum RobotMessageType { User_message, System_failure, Stop_reason }
 
-    public enum RobotType { None, RS_robot, RC_robot, RX_robot, RK_robot }
+    public enum RobotType { None, RS_robot, RC_robot, RX_robot, RK_robot, RMP_robot, Handling_2_0_robot }
 
     public enum SearchRobotComPortMode { none, singel_port, all_ports }
 

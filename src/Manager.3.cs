@@ -12,7 +12,6 @@ using System.Reflection;
 using Server;
 using Server.Events;
 using Server.API;
-using Server.Support_classes;
 
 namespace Server
 {
@@ -427,7 +426,7 @@ namespace Server
                                 Database_api.CS_Database_api_Sql_server_insert_new_language_translation_key(
                                         GlobalVariables.TranslationRequestType.All_languges,
                                         GlobalVariables.Application_id.ToString(),
-                                        DataBaseAPI.languages_translation_max_indexes["TranslationRequestType.All_languges"] + 1);
+                                        DatabaseAPI.languages_translation_max_indexes["TranslationRequestType.All_languges"] + 1);
 
                                 // 3) Inset new translation and get max translation index
                                 Database_api.CS_Database_api_Sql_server_get_all_traslation();
@@ -1067,10 +1066,9 @@ namespace Server
                 // On a table-load failure the state is still published before the exception is
                 // rethrown to the caller.
                 Publish(new ServerPropertiesEvent(
-                            tests_type_table:GlobalVariables.Tests_type_table,
-                            software_version_table:GlobalVariables.Software_version_table,
-                            connection_bundle_version:Connection_bundle_version,
-                            network_connection:Network_connection,
+                            tests_type:GlobalVariables.Tests_type_table,
+                            software_verions_table:GlobalVariables.Software_version_table,
+                            remote_server_connection:Network_connection,
                             work_offline:Work_offline)
                             );
                 throw;
@@ -1081,10 +1079,9 @@ namespace Server
             Add_line_to_log_file("Test Connection", message); 
 
             Publish(new ServerPropertiesEvent(
-                            tests_type_table:GlobalVariables.Tests_type_table,
-                            software_version_table:GlobalVariables.Software_version_table,
-                            connection_bundle_version:Connection_bundle_version,
-                            network_connection:Network_connection,
+                            tests_type:GlobalVariables.Tests_type_table,
+                            software_verions_table:GlobalVariables.Software_version_table,
+                            remote_server_connection:Network_connection,
                             work_offline:Work_offline,
                             message:message)
                             ); 

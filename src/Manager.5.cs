@@ -23,15 +23,9 @@ using System.Net.Mail;
 using System.Net;
 using System.IO;
 using Server.Events;
-using Server.Classes;
-using Server.Classes.FieldTrip;
 using System.Data;
 using Newtonsoft.Json;
-using Server.Classes.ShareFilesServer;
-using STM_Communication;
-using Server.Classes.DockingStation;
 using System.Timers;
-using Server.Classes.HttpRoles;
 using Server.API;
 using System.IO.Compression;
 

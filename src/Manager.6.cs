@@ -22,12 +22,10 @@ using System.Net.Mail;
 using static Server.GlobalVariables;
 using System.Runtime.ConstrainedExecution;
 using System.Configuration;
-using static Server.DeviceAPI;
 using System.Runtime.InteropServices;
 using SW_Version_Programmer;
 using STM_Software_Programmer;
 using System.Data;
-using Managment;
 
 namespace Server
 {

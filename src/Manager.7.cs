@@ -6,20 +6,14 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Xml;
 using System.Xml.Serialization;
-using Software_Programmer_Entities_NameSpace;
-using STM_Flasher_NameSpace;
 using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
-using Server.Controller;
 using Server.API;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using static GlobalVariables;
+using static Server.GlobalVariables;
 using System.Data;
 using Server.Events;
-using Server.Measurments;
-using Server.Ftp;
-using Server.Connection;
 
 
 namespace Server

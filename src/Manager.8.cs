@@ -1,5 +1,3 @@
-using Common;
-using DatabaseModel.DatabaseApi;
 using Server.Events;
 using System;
 using System.Collections.Concurrent;

@@ -19,6 +19,9 @@ namespace Server
         /// <summary>
         /// This "short" timeout is longer than TIME_FOR_ROBOT_RESPONSE (500 ms against 200 ms),
         /// despite its name.
+        /// Delays and timeouts in milliseconds. The short one is the pause after a remote session
+        /// opens. The long one is the wait before a remote session is opened and the per-write
+        /// timeout in Load_robot_settings.
         /// </summary>
         public const int SHORT_TIME_FOR_ROBOT_RESPONSE = 500;
         public const int LONG_TIME_FOR_ROBOT_RESPONSE = 1000;
@@ -35,13 +38,22 @@ namespace Server
         private const int ROBOT_TELEMETRY_DEFAULT_TIME = 200;
         private const int ROBOT_ANALOG_DATA_DEFAULT_TIME = 200;
         private const int ROBOT_GET_MESSAGES_DEFAULT_TIME = 5000;
+        /// <summary>
+        /// Set by Set_project_type; it picks which server lists, tables and local folder are
+        /// configured.
+        /// </summary>
         public static GlobalVariables.ProjectType Project_type;
 
         /* Background Thread - parameters */
         private static GlobalVariables.BackgroundThreadState Background_thread_state; // Flag the shows that Database thread are run. Not connected when start
+        private static GlobalVariables.BackgroundThreadState Async_backgrownd_thread_state; // The next state a step asks for, taken over at the end of the pass
         private static List<GlobalVariables.BackgroundThreadState> Un_handeled_background_thread_state;
         private static int Backgrownd_thread_state_max_retry;
         private static string Start_application_date_time; // Saving the time when the application start;
+        /// <summary>
+        /// De-duplication list for general notifications. Clear_notification creates it anew, and
+        /// the send methods skip any text it already holds.
+        /// </summary>
         private static List<string> Notification_messages; // Notification messages for the user
         private static List<string> Log_file_messages; // Display logfile in monitor
         private static string App_name; // The App_name From Db
@@ -53,6 +65,11 @@ namespace Server
                                                        GlobalVariables.RobotType,
                                                        List<GlobalVariables.ApiMessageCommandType>> Api_messages;
         public static RobotAPI              Robot_api; // Script that hold robot api
+        /// <summary>
+        /// Shared description of the connected robot. The update check reads it and, when it finds
+        /// a matching version row, also writes the CRC, memory size, download path and
+        /// configuration into it.
+        /// </summary>
         public static GlobalVariables.RobotConfigurationInfo Robot_info; // Robot information
         public static AteAPI                Ate_api;
         public static DockingStationAPI     Docking_station_api;
@@ -97,11 +114,20 @@ namespace Server
 
         /* Location Address */
         public static string Application_local_folder_path;
+        /// <summary>
+        /// Base prefix that Get_Software_Update_Event puts in front of each version row's relative
+        /// path to build the download location.
+        /// </summary>
         public static string Http_server_folder_path;
         public static string Ftp_server_folder_path;
 
         /* Database Param */
+        // DB parameters
         private static List<GlobalVariables.DbTablesType> Db_tables;
+        /// <summary>
+        /// Ordered server lists: the first entry is the main line and later entries are backups,
+        /// each carrying the status text reported when that line is used.
+        /// </summary>
         private static List<GlobalVariables.HttpParamType> Http_server_dns_list;
         private static List<GlobalVariables.FtpParamType> Ftp_server_dns_list;
         private static List<GlobalVariables.SqlParamType> Sql_server_dns_list;
@@ -115,7 +141,10 @@ namespace Server
 
         private const int RENEW_COMMUNICATION_RETRY_MAX = 3;
         private const int RENEW_COMMUNICATION_TIME_INTERVAL = 30000; // in miliseconds
-        public static bool Network_connection;           // Holding the status of the network connection. This can be aquire by calling Manager.Check_network_connection() which should be done before any communication operation
+        /// <summary>
+        /// Get_Software_Update_Event queries the mainboard version service only while this is true.
+        /// </summary>
+        public static bool Network_connection = false;           // Holding the status of the network connection. This can be aquire by calling Manager.Check_network_connection() which should be done before any communication operation
         public static bool Work_offline;                 // Determines whether the application should attempt to communicate over the network - this is set during application start-up and determined by the Configuration/Settings.json file
                                                          // If not Network_connection  it will poll every RENEW_COMMUNICATION_TIME_INTERVAL (30 seconds) and test the network connection - during which will also attempt to get any updates. 
         public static int Renew_communication_retry;
@@ -142,12 +171,20 @@ namespace Server
 
         /* Text File Variebles */
         public static string Debug_file_name; // Debug file name
+        /// <summary>
+        /// Both writers are opened in append mode by Set_project_type, so runs add to the same
+        /// files rather than replacing them.
+        /// </summary>
         private static StreamWriter Debug_file; // This must be a stream writter because we update only raw data - also in the debug window
         private static StreamWriter Unfiltered_debug_file;
         private static string software_version_local_full_path;
         public static string last_mainboard_serial;
 
         /* Messages list */
+        /// <summary>
+        /// Per-category de-duplication lists for robot user messages, system failures and stop
+        /// reasons, reset together by Clear_notification.
+        /// </summary>
         private static List<string> Robot_messages;
         private static List<string> Robot_system_failures;
         private static List<string> Robot_stop_resons;
@@ -155,7 +192,11 @@ namespace Server
         #region Member Variables
 
         /* Control Threads */
-        public static bool Search_robot_enable;                  // true - mark that we start search robot com port
+        /// <summary>
+        /// Remote_access sets this false while it swaps the connection type and sets it back to
+        /// true afterwards.
+        /// </summary>
+        public static bool Search_robot_enable = true;                  // true - mark that we start search robot com port
         public static bool Robot_connector_keep_alive_enable;    // true - will be able to keep robot alive
         public static bool Robot_reset_sleep_counter_enable;     // true - will be able to reset robot sleep protection
         public static bool Robot_connection_enable;              // true - This will enable continue check connection with robot
@@ -571,7 +612,7 @@ namespace Server
                                          : "";
                     Publish(new Events.EepromParameterResponseEvent(param_index,
                                                                     RobotAPI.Requested_eeprom_param_value,
-                                                                    name: temp_string));
+                                                                    param_name: temp_string));
 
                     recived_success = true;
                     break;
@@ -600,7 +641,7 @@ namespace Server
             if (last_param_index == -1)
             {
                 Robot_api.Api_params_returned.Reset();
-                Robot_miscellaneous("eeprom_param_id_number");
+                Robot_miscellaneous("eeprom_param_id_number", new List<byte>());
                 if (Robot_api.Api_params_returned.WaitOne(Manager.SHORT_TIME_FOR_ROBOT_RESPONSE))
                 {
                     param_string_countet = (short)Robot_api.Response_info[Get_api_message_id("Miscellaneous")].
@@ -645,7 +686,7 @@ namespace Server
                     {
                         string api_string = "Get EEprom " + (get_default_params ? "Default Param: " : "Param: ");
                         Publish(new Events.RemoteAccessEvent(Robot_api.Communication_device.Is_open(), "", 0, "", true, api_string + $"{tmp_last_param_index}\\{param_string_countet}",
-                                                             total:param_string_countet, current_value:tmp_last_param_index));
+                                                             eeprom_count:param_string_countet, recived_eeprom_index:tmp_last_param_index));
                     }
 
                     // A short packet still counts as progress but also uses up one retry, so

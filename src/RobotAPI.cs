@@ -980,6 +980,15 @@ namespace Server
             return Wait_for_acknowledge(max_waiting_time);
         }
         public virtual void Robot_get_special_information(int type) { }
+        public virtual bool Robot_get_rom_crc(bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
+        {
+            Get_rom_crc_reset_event.Reset();
+            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("rom_memory_test", GlobalVariables.DeviceType.Robot), 0, 0));
+            if (wait_for_ack)
+                return Get_rom_crc_reset_event.WaitOne(max_waiting_time);
+            else
+                return true;
+        }
 
         public virtual bool Robot_get_eeprom_string(int string_id, bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {

@@ -12,87 +12,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Windows;
 using System.Threading.Tasks;
 using System.Net.Sockets;
 using Server.Events;
-using Sw.Lib;
 
-using FR.SoftwareVersion.Programmer;
 
 namespace Server
 {
     public static partial class Manager
     {
-        /// <summary>
-        /// Delays and timeouts in milliseconds. The short one is the pause after a remote session
-        /// opens. The long one is the wait before a remote session is opened and the per-write
-        /// timeout in Load_robot_settings.
-        /// </summary>
-        public const int SHORT_TIME_FOR_ROBOT_RESPONSE = 500;
-        public const int LONG_TIME_FOR_ROBOT_RESPONSE = 1000;
-        /// <summary>
-        /// Set by Set_project_type; it picks which server lists, tables and local folder are
-        /// configured.
-        /// </summary>
-        public static GlobalVariables.ProjectType Project_type;
-        /// <summary>
-        /// De-duplication list for general notifications. Clear_notification creates it anew, and
-        /// the send methods skip any text it already holds.
-        /// </summary>
-        private static List<string> Notification_messages;
-        public static GlobalVariables.DealerInfoType Dealer_info;
-        public static DeviceTypeAPI[] Devices;
-        public static RobotAPI Robot_api;
-        /// <summary>
-        /// Shared description of the connected robot. The update check reads it and, when it finds
-        /// a matching version row, also writes the CRC, memory size, download path and
-        /// configuration into it.
-        /// </summary>
-        public static GlobalVariables.RobotConfigurationInfo Robot_info;      
-        public static string Application_local_folder_path;
-        /// <summary>
-        /// Base prefix that Get_Software_Update_Event puts in front of each version row's relative
-        /// path to build the download location.
-        /// </summary>
-        public static string Http_server_folder_path;
-        // DB parameters
-        private static List<GlobalVariables.DbTablesType> Db_tables;
-        /// <summary>
-        /// Ordered server lists: the first entry is the main line and later entries are backups,
-        /// each carrying the status text reported when that line is used.
-        /// </summary>
-        private static List<GlobalVariables.HttpParamType> Http_server_dns_list;
-        private static List<GlobalVariables.FtpParamType> Ftp_server_dns_list;
-        private static List<GlobalVariables.SqlParamType> Sql_server_dns_list;
-        private static GlobalVariables.SqlParamType Local_sql_server_path;
-        private static List<string> Folders_to_download_from_remote_server;
-        /// <summary>
-        /// Get_Software_Update_Event queries the mainboard version service only while this is true.
-        /// </summary>
-        public static bool Network_connection = false; // false = Local DB, true = Remote DB
-
-        // -----------------------------------------------------------------------------
-        public static string Debug_file_name;
-        /// <summary>
-        /// Both writers are opened in append mode by Set_project_type, so runs add to the same
-        /// files rather than replacing them.
-        /// </summary>
-        private static System.IO.StreamWriter Debug_file;
-        private static System.IO.StreamWriter Unfiltered_debug_file;       
-        /// <summary>
-        /// Per-category de-duplication lists for robot user messages, system failures and stop
-        /// reasons, reset together by Clear_notification.
-        /// </summary>
-        private static List<string> Robot_messages;
-        private static List<string> Robot_system_failures;
-        private static List<string> Robot_stop_resons;
-        /// <summary>
-        /// Remote_access sets this false while it swaps the connection type and sets it back to
-        /// true afterwards.
-        /// </summary>
-        public static bool Search_robot_enable = true;        
-
         #region Setting Variables
         /// <summary>
         /// Rebuilds every server list and table list from scratch, so a second call replaces the
@@ -653,7 +581,7 @@ namespace Server
         {
             switch (dealer_detail)
             {
-                case GlobalVariables.DealerDetails.Dealer_Logo_Image_Path:
+                case GlobalVariables.DealerDetails.logo_path:
                     // This part is to ensure that always the same one will be updated in the DB
                     string file_name = System.IO.Path.GetFileName(dealer_logo_path);
                     // The logo is copied into Company Settings only when no file of that name is

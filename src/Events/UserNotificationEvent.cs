@@ -8,7 +8,8 @@ namespace Server.Events
         public string Robot_stop_reson;
         public string Notification_command_message;
         public bool Clear;
-        public UserNotificationEvent(string notification_message = "", string robot_message = "", string robot_system_failure = "", string robot_stop_reson = "", bool clear = false, string notification_command_message = "")
+        public bool Disable_buttons;
+        public UserNotificationEvent(string notification_message = "", string robot_message = "", string robot_system_failure = "", string robot_stop_reson = "", bool clear = false, string notification_command_message = "", bool disable_buttons = false)
         {
             Notification_message = notification_message;
             Robot_message = robot_message;
@@ -16,6 +17,7 @@ namespace Server.Events
             Robot_stop_reson = robot_stop_reson;
             Clear = clear;
             Notification_command_message = notification_command_message;
+            Disable_buttons = disable_buttons;
         }
     }
 }

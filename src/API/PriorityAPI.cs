@@ -1,0 +1,27 @@
+using System;
+
+namespace Server.API
+{
+    /// <summary>
+    /// Calls to the Priority ERP service.
+    /// </summary>
+    public static class PriorityAPI
+    {
+        public enum PriorityUpadateParamsProcedure { Mainboard_replacement }
+
+        public static string[] Check_stolen_robot_flag(string robot_serial_number)
+        {
+            throw new NotImplementedException("#13");
+        }
+
+        public static string Update_priority_mainboard_version(string robot_serial_number, int robot_type, string mainboard_serial_number, int mainboard_version)
+        {
+            throw new NotImplementedException("#13");
+        }
+
+        public static string Update_priority_parameters(string robot_serial_number, int robot_type, int mainboard_version, string mainboard_serial_number, PriorityUpadateParamsProcedure procedure)
+        {
+            throw new NotImplementedException("#13");
+        }
+    }
+}

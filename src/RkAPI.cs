@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+
+namespace Server
+{
+    public class RkAPI : RobotAPI
+    {
+        public RkAPI(GlobalVariables.ConnectionType connection_type, string com_port)
+            : base(connection_type, GlobalVariables.DeviceType.Robot, GlobalVariables.RobotType.None, com_port)
+        {
+        }
+
+        public enum BitNormalType { }
+
+        public static RkAPI Instance(GlobalVariables.ConnectionType connection_type, string com_port)
+        {
+            throw new NotImplementedException("#3");
+        }
+
+        public override List<GlobalVariables.ApiMessageCommandType> Build_api_messages()
+        {
+            throw new NotImplementedException("#3");
+        }
+    }
+}

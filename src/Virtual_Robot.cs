@@ -1,0 +1,7 @@
+namespace Server
+{
+    public class Virtual_Robot
+    {
+        public enum ApiMessageId { Telemetry }
+    }
+}

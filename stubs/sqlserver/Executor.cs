@@ -1,0 +1,274 @@
+// Stand-in for Microsoft SQL Server used in tests: runs a parsed T-SQL batch on SQLite and writes its results as TDS tokens.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
+
+namespace SqlServerStandIn
+{
+    public sealed class Variable
+    {
+        public string Type;   // as declared, e.g. "int", "NVARCHAR(4000)"
+        public object Value;  // long, double, string or null (what SQLite binds)
+    }
+
+    public sealed class Executor
+    {
+        readonly Session s;
+        readonly TokenWriter w;
+        readonly Dictionary<string, Variable> vars = new(StringComparer.OrdinalIgnoreCase);
+
+        public Executor(Session session, TokenWriter writer) { s = session; w = writer; }
+
+        /// <summary>Runs a whole batch; every outcome, errors included, ends up as tokens in the writer.</summary>
+        public void RunBatch(string sql)
+        {
+            lock (Session.Gate)
+            {
+                bool failed = false;
+                List<Node> nodes;
+                try
+                {
+                    nodes = Parser.Parse(sql);
+                    foreach (var d in Parser.AllDeclares(nodes))
+                        foreach (var v in d.Vars) vars[v.Name] = new Variable { Type = v.Type };
+                    foreach (var db in Rewriter.OtherDatabases(Parser.AllTokens(nodes).ToList()).Distinct(StringComparer.OrdinalIgnoreCase))
+                        if (s.SchemaOf(db) != null) s.Attach(db);
+                    CompileCheck(nodes);
+                }
+                catch (SqlError e) { w.Error(e.Number, e.Message); w.Done(TokenWriter.DoneError, 0, 0); return; }
+                catch (SqliteException e) { var m = Map(e); w.Error(m.Number, m.Message); w.Done(TokenWriter.DoneError, 0, 0); return; }
+
+                foreach (var node in nodes)
+                {
+                    try { Run(node); }
+                    catch (Exception ex) when (ex is SqlError || ex is SqliteException)
+                    {
+                        var e = ex as SqlError ?? Map((SqliteException)ex);
+                        failed = true;
+                        w.Error(e.Number, e.Message);
+                        w.Done(TokenWriter.DoneMore | TokenWriter.DoneError, 0, 0);
+                        if (e.AbortsBatch) break;
+                    }
+                }
+                // SQL Server would leave a transaction open after an aborted batch; the stand-in rolls it
+                // back so that one failed test cannot lock the SQLite file for the others.
+                if (failed && s.TranCount > 0) { s.Exec("ROLLBACK"); s.TranCount = 0; }
+                w.Done(failed ? TokenWriter.DoneError : TokenWriter.DoneFinal, 0, 0);
+            }
+        }
+
+        /// <summary>SQL Server compiles the whole batch first: a syntax error runs nothing. Missing tables are resolved later.</summary>
+        void CompileCheck(List<Node> nodes)
+        {
+            foreach (var node in nodes)
+            {
+                if (node is Block b) { CompileCheck(b.Items); continue; }
+                if (node is TryCatch tc) { CompileCheck(tc.Body); CompileCheck(tc.Catch); continue; }
+                if (node is IfNode f) { CompileCheck(new List<Node> { f.Then }); if (f.Else != null) CompileCheck(new List<Node> { f.Else }); continue; }
+                if (node is not Simple sm || sm.T[0].Is("RAISERROR") || sm.T[0].Is("THROW")) continue;
+                var sql = new Rewriter(s, vars).Statement(sm.T);
+                if (sql == null) continue;
+                try { using var cmd = s.Conn.CreateCommand(); cmd.CommandText = sql; cmd.Prepare(); }
+                catch (SqliteException e) when (e.Message.Contains("syntax error") || e.Message.Contains("incomplete input")) { throw Map(e); }
+                catch (SqliteException) { }
+            }
+        }
+
+        void Run(Node node)
+        {
+            switch (node)
+            {
+                case Block b: foreach (var n in b.Items) Run(n); break;
+                case TryCatch tc:
+                    try { foreach (var n in tc.Body) Run(n); }
+                    catch (Exception ex) when ((ex as SqlError ?? (ex is SqliteException se ? Map(se) : null))?.CatchableByTry == true)
+                    {
+                        var previous = s.CurrentError;
+                        s.CurrentError = ex as SqlError ?? Map((SqliteException)ex);
+                        try { foreach (var n in tc.Catch) Run(n); }
+                        finally { s.CurrentError = previous; }
+                    }
+                    break;
+                case Tran t: Transaction(t.Op); break;
+                case IfNode f:
+                    if (Convert.ToInt64(Scalar("CASE WHEN ", f.Cond, " THEN 1 ELSE 0 END")) == 1) Run(f.Then);
+                    else if (f.Else != null) Run(f.Else);
+                    break;
+                case Declare d:
+                    foreach (var v in d.Vars.Where(v => v.Init != null)) vars[v.Name].Value = Coerce(Scalar("", v.Init, ""), v.Type);
+                    break;
+                case SetVar sv:
+                    if (!vars.TryGetValue(sv.Name, out var variable)) throw new SqlError(137, $"Must declare the scalar variable \"{sv.Name}\".");
+                    variable.Value = Coerce(Scalar("", sv.Expr, ""), variable.Type);
+                    break;
+                case Use u:
+                    if (s.TranCount > 0) throw new SqlError(3902, "The stand-in cannot change database inside a transaction.");
+                    var old = s.Db;
+                    s.Open(u.Db);
+                    w.EnvChange(1, s.Db, old);
+                    break;
+                case Simple sm: RunSimple(sm.T); break;
+            }
+        }
+
+        void Transaction(string op)
+        {
+            if (op == "BEGIN") { if (s.TranCount++ == 0) s.Exec("BEGIN"); return; }
+            if (s.TranCount == 0)
+                throw new SqlError(op == "COMMIT" ? 3902 : 3903, $"The {op} TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+            if (op == "COMMIT") { if (--s.TranCount == 0) s.Exec("COMMIT"); }
+            else { s.Exec("ROLLBACK"); s.TranCount = 0; }
+        }
+
+        SqliteCommand Command(Rewriter rw, string sql)
+        {
+            foreach (var c in rw.Catalogs) s.RefreshCatalog(c);
+            var cmd = s.Conn.CreateCommand();
+            cmd.CommandText = sql;
+            foreach (var p in rw.Params) cmd.Parameters.AddWithValue(p, vars["@" + p.Substring(1)].Value ?? DBNull.Value);
+            return cmd;
+        }
+
+        object Scalar(string before, List<Tok> expr, string after)
+        {
+            var rw = new Rewriter(s, vars);
+            using var cmd = Command(rw, "SELECT " + before + rw.Emit(expr, 0, expr.Count) + after);
+            var v = cmd.ExecuteScalar();
+            return v is DBNull ? null : v;
+        }
+
+        /// <summary>A value set into a variable takes the variable's type, as in SQL Server.</summary>
+        static object Coerce(object v, string type)
+        {
+            if (v == null) return null;
+            var t = SqlTypes.FromDecl(type);
+            try
+            {
+                switch (t)
+                {
+                    case SqlType.TinyInt: case SqlType.SmallInt: case SqlType.Int: case SqlType.BigInt:
+                        return v is string str ? long.Parse(str.Trim(), CultureInfo.InvariantCulture) : (long)Math.Truncate(Convert.ToDouble(v, CultureInfo.InvariantCulture));
+                    case SqlType.Bit: return SqlTypes.ToBool(v) ? 1L : 0L;
+                    case SqlType.Float: return Convert.ToDouble(v, CultureInfo.InvariantCulture);
+                    default: return v is double d ? d.ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture);
+                }
+            }
+            catch (FormatException) { throw new SqlError(245, $"Conversion failed when converting the value '{v}' to data type {type}."); }
+        }
+
+        static readonly HashSet<string> Writes = new(StringComparer.OrdinalIgnoreCase) { "INSERT", "UPDATE", "DELETE", "MERGE", "TRUNCATE" };
+
+        void RunSimple(List<Tok> t)
+        {
+            var rw = new Rewriter(s, vars);
+            string sql = rw.Statement(t);
+            if (sql == null) return; // an ignored form (EXEC, ADD CONSTRAINT, ...)
+            string head = t[0].Text.ToUpperInvariant();
+            using (var cmd = Command(rw, sql))
+            using (var r = cmd.ExecuteReader())
+            {
+                if (r.FieldCount > 0) s.RowCount = SendResult(r, t);
+                else
+                {
+                    long n = Math.Max(0, r.RecordsAffected);
+                    s.RowCount = n;
+                    if (Writes.Contains(head)) w.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, head switch { "INSERT" => 0xC3, "DELETE" => 0xC4, _ => 0xC5 }, n);
+                    else w.Done(TokenWriter.DoneMore, 0, 0);
+                }
+                while (r.NextResult()) { }
+            }
+            if (head == "INSERT" && s.RowCount > 0)
+            {
+                using var id = s.Conn.CreateCommand();
+                id.CommandText = "SELECT last_insert_rowid()";
+                s.Identity = (long)id.ExecuteScalar();
+            }
+            if (Writes.Contains(head) || head is "CREATE" or "ALTER")
+            {
+                int i = 1;
+                while (i < t.Count && (t[i].Is("INTO") || t[i].Is("FROM") || t[i].Is("TABLE"))) i++;
+                if (i < t.Count && t[i].IsName)
+                {
+                    var parts = Rewriter.ReadChain(t, ref i, t.Count);
+                    Session.Touch(parts.Count >= 3 ? parts[0] : s.Db, parts[^1]);
+                }
+            }
+        }
+
+        /// <summary>Sends one result set: COLMETADATA, ROWs, DONE. Column types come from the declared SQLite column types.</summary>
+        long SendResult(SqliteDataReader r, List<Tok> t)
+        {
+            int n = r.FieldCount;
+            var decl = Enumerable.Range(0, n).Select(r.GetDataTypeName).ToArray();
+            var rows = new List<object[]>();
+            while (r.Read())
+            {
+                var row = new object[n];
+                r.GetValues(row);
+                rows.Add(row);
+            }
+            var varTypes = SelectedVariableTypes(t);
+            var cols = new Column[n];
+            for (int i = 0; i < n; i++)
+            {
+                SqlType? type = SqlTypes.FromDecl(decl[i], unknownIfBlob: true);
+                if (type == null && varTypes.TryGetValue(i, out var vt)) type = SqlTypes.FromDecl(vt);
+                if (type == null)
+                {
+                    var first = rows.Select(x => x[i]).FirstOrDefault(x => x is not DBNull);
+                    type = first is long ? SqlType.Int : first is double ? SqlType.Float : SqlType.NVarChar;
+                }
+                if (type == SqlType.Int && rows.Any(x => x[i] is long l && (l > int.MaxValue || l < int.MinValue))) type = SqlType.BigInt;
+                cols[i] = new Column(r.GetName(i), type.Value);
+            }
+            var typed = rows.Select(row => Enumerable.Range(0, n).Select(i => SqlTypes.ToClr(row[i], cols[i].Type)).ToArray()).ToList();
+            w.ColMetadata(cols);
+            foreach (var row in typed) w.Row(cols, row);
+            w.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, 0xC1, rows.Count);
+            return rows.Count;
+        }
+
+        /// <summary>For SELECT @a AS x, @b ...: the declared types of the items that are just a variable.</summary>
+        Dictionary<int, string> SelectedVariableTypes(List<Tok> t)
+        {
+            var result = new Dictionary<int, string>();
+            if (!t[0].Is("SELECT")) return result;
+            int end = 1, depth = 0;
+            for (; end < t.Count; end++)
+            {
+                if (t[end].IsOp("(")) depth++;
+                if (t[end].IsOp(")")) depth--;
+                if (depth == 0 && (t[end].Is("FROM") || t[end].Is("WHERE") || t[end].Is("ORDER") || t[end].Is("UNION"))) break;
+            }
+            var items = Parser.SplitTopLevel(t, 1, end);
+            for (int i = 0; i < items.Count; i++)
+            {
+                var it = items[i];
+                if (it.Count > 0 && it[0].Kind == K.Var && vars.TryGetValue(it[0].Text, out var v) &&
+                    (it.Count == 1 || (it.Count == 2 && it[1].IsName) || (it.Count == 3 && it[1].Is("AS"))))
+                    result[i] = v.Type;
+            }
+            return result;
+        }
+
+        /// <summary>SQLite's error, told the way SQL Server tells it (number and message).</summary>
+        public static SqlError Map(SqliteException e)
+        {
+            var m = Regex.Match(e.Message, "'(.*)'\\.?$", RegexOptions.Singleline) is { Success: true } g ? g.Groups[1].Value : e.Message;
+            string After(string prefix) => m.Substring(m.IndexOf(prefix, StringComparison.Ordinal) + prefix.Length).Trim();
+            if (m.StartsWith("no such table:")) return new SqlError(208, $"Invalid object name '{After(":")}'.");
+            if (m.StartsWith("no such column:")) return new SqlError(207, $"Invalid column name '{After(":")}'.");
+            if (m.StartsWith("CHECK constraint failed: Conversion failed")) return new SqlError(245, After("failed: "));
+            if (m.StartsWith("NOT NULL constraint failed:"))
+                return new SqlError(515, $"Cannot insert the value NULL into column '{After(":")}'; column does not allow nulls. INSERT fails.");
+            if (m.StartsWith("UNIQUE constraint failed:")) return new SqlError(2627, $"Violation of PRIMARY KEY or UNIQUE KEY constraint. Cannot insert duplicate key ({After(":")}).");
+            if (m.Contains("constraint failed")) return new SqlError(547, "The statement conflicted with a constraint: " + m);
+            if (m.Contains("syntax error") || m.Contains("incomplete input")) return new SqlError(102, "Incorrect syntax: " + m);
+            if (m.Contains("already exists")) return new SqlError(2714, "There is already an object with that name in the database: " + m);
+            return new SqlError(50000, m);
+        }
+    }
+}
