@@ -353,6 +353,9 @@ namespace Server
                     switch(Background_thread_state)
                     {
                         case GlobalVariables.BackgroundThreadState.Start:
+                            // Idle until a caller sets the state it needs and wakes the thread
+                            Robot_background_thread_pause_event.WaitOne();
+                            Robot_background_thread_pause_event.Reset();
                             break;
 
                         // =====================================================================
