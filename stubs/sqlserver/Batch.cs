@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server used in tests: splits a T-SQL batch into tokens and a small statement tree.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace SqlServerStandIn
@@ -254,46 +255,26 @@ namespace SqlServerStandIn
             return parts;
         }
 
-        /// <summary>Every DECLARE in the batch, wherever it sits: T-SQL variables exist for the whole batch.</summary>
-        public static IEnumerable<Declare> AllDeclares(IEnumerable<Node> nodes)
+        static IEnumerable<Node> Children(Node n) => n switch
         {
-            foreach (var n in nodes)
-            {
-                if (n is Declare d) yield return d;
-                IEnumerable<Node> inner = n switch
-                {
-                    Block b => b.Items,
-                    TryCatch tc => new List<Node>(tc.Body) { new Block { Items = tc.Catch } },
-                    IfNode f => new[] { f.Then, f.Else ?? new Block { Items = new() } },
-                    _ => Array.Empty<Node>()
-                };
-                foreach (var x in AllDeclares(inner)) yield return x;
-            }
-        }
+            Block b => b.Items,
+            TryCatch tc => tc.Body.Concat(tc.Catch),
+            IfNode f => f.Else == null ? new[] { f.Then } : new[] { f.Then, f.Else },
+            _ => Array.Empty<Node>()
+        };
 
-        /// <summary>Every token of the batch's plain statements and conditions (used to find three-part names).</summary>
-        public static IEnumerable<Tok> AllTokens(IEnumerable<Node> nodes)
+        /// <summary>Every node of the tree, depth first.</summary>
+        public static IEnumerable<Node> All(IEnumerable<Node> nodes) => nodes.SelectMany(n => new[] { n }.Concat(All(Children(n))));
+
+        /// <summary>Every token of the batch's plain statements, conditions and expressions (to find three-part names).</summary>
+        public static IEnumerable<Tok> AllTokens(IEnumerable<Node> nodes) => All(nodes).SelectMany(n => n switch
         {
-            foreach (var n in nodes)
-            {
-                IEnumerable<Tok> toks = n switch
-                {
-                    Simple s => s.T,
-                    SetVar v => v.Expr,
-                    IfNode f => f.Cond,
-                    _ => Array.Empty<Tok>()
-                };
-                foreach (var x in toks) yield return x;
-                IEnumerable<Node> inner = n switch
-                {
-                    Block b => b.Items,
-                    TryCatch tc => new List<Node>(tc.Body) { new Block { Items = tc.Catch } },
-                    IfNode f => new[] { f.Then, f.Else ?? new Block { Items = new() } },
-                    _ => Array.Empty<Node>()
-                };
-                foreach (var x in AllTokens(inner)) yield return x;
-            }
-        }
+            Simple s => s.T,
+            SetVar v => v.Expr,
+            IfNode f => f.Cond,
+            Declare d => d.Vars.SelectMany(v => v.Init ?? new List<Tok>()),
+            _ => Enumerable.Empty<Tok>()
+        });
     }
 
     /// <summary>An error raised to the client as a TDS ERROR token; Number follows SQL Server's numbers.</summary>

@@ -32,8 +32,7 @@ namespace SqlServerStandIn
                 try
                 {
                     nodes = Parser.Parse(sql);
-                    foreach (var d in Parser.AllDeclares(nodes))
-                        foreach (var v in d.Vars) vars[v.Name] = new Variable { Type = v.Type };
+                    foreach (var v in Parser.All(nodes).OfType<Declare>().SelectMany(d => d.Vars)) vars[v.Name] = new Variable { Type = v.Type };
                     foreach (var db in Rewriter.OtherDatabases(Parser.AllTokens(nodes).ToList()).Distinct(StringComparer.OrdinalIgnoreCase))
                         if (s.SchemaOf(db) != null) s.Attach(db);
                     CompileCheck(nodes);
@@ -44,9 +43,9 @@ namespace SqlServerStandIn
                 foreach (var node in nodes)
                 {
                     try { Run(node); }
-                    catch (Exception ex) when (ex is SqlError || ex is SqliteException)
+                    catch (Exception ex)
                     {
-                        var e = ex as SqlError ?? Map((SqliteException)ex);
+                        var e = ex as SqlError ?? (ex is SqliteException se ? Map(se) : new SqlError(50000, "Stand-in failure: " + ex.Message));
                         failed = true;
                         w.Error(e.Number, e.Message);
                         w.Done(TokenWriter.DoneMore | TokenWriter.DoneError, 0, 0);
@@ -63,12 +62,8 @@ namespace SqlServerStandIn
         /// <summary>SQL Server compiles the whole batch first: a syntax error runs nothing. Missing tables are resolved later.</summary>
         void CompileCheck(List<Node> nodes)
         {
-            foreach (var node in nodes)
+            foreach (var sm in Parser.All(nodes).OfType<Simple>().Where(x => !x.T[0].Is("RAISERROR") && !x.T[0].Is("THROW")))
             {
-                if (node is Block b) { CompileCheck(b.Items); continue; }
-                if (node is TryCatch tc) { CompileCheck(tc.Body); CompileCheck(tc.Catch); continue; }
-                if (node is IfNode f) { CompileCheck(new List<Node> { f.Then }); if (f.Else != null) CompileCheck(new List<Node> { f.Else }); continue; }
-                if (node is not Simple sm || sm.T[0].Is("RAISERROR") || sm.T[0].Is("THROW")) continue;
                 var sql = new Rewriter(s, vars).Statement(sm.T);
                 if (sql == null) continue;
                 try { using var cmd = s.Conn.CreateCommand(); cmd.CommandText = sql; cmd.Prepare(); }
@@ -164,8 +159,9 @@ namespace SqlServerStandIn
         void RunSimple(List<Tok> t)
         {
             var rw = new Rewriter(s, vars);
+            if (rw.AddDefault(t) is { } d) { s.SetDefault(d.Schema, d.Table, d.Column, d.Expr); w.Done(TokenWriter.DoneMore, 0, 0); return; }
             string sql = rw.Statement(t);
-            if (sql == null) return; // an ignored form (EXEC, ADD CONSTRAINT, ...)
+            if (sql == null) return; // an ignored form (EXEC, other ADD CONSTRAINTs, ...)
             string head = t[0].Text.ToUpperInvariant();
             using (var cmd = Command(rw, sql))
             using (var r = cmd.ExecuteReader())
@@ -210,19 +206,26 @@ namespace SqlServerStandIn
                 r.GetValues(row);
                 rows.Add(row);
             }
-            var varTypes = SelectedVariableTypes(t);
+            var items = SelectItems(t);
+            if (items.Count != n || items.Any(it => it.Count > 0 && it[^1].IsOp("*") && (it.Count == 1 || it[^2].IsOp(".")))) items = null;
             var cols = new Column[n];
             for (int i = 0; i < n; i++)
             {
+                var item = items?[i];
+                // SELECT @var: the variable's declared type; SELECT [Col]: the name as written, as SQL Server names it
+                bool isVar = item is { Count: 1 or 3 } && item[0].Kind == K.Var && (item.Count == 1 || item[1].Is("AS")) && vars.ContainsKey(item[0].Text);
+                bool isName = item != null && item.Count % 2 == 1 && item.Select((x, k) => k % 2 == 0 ? x.IsName : x.IsOp(".")).All(b => b);
+                bool hasAlias = item is { Count: >= 2 } && item[^1].IsName && !item[^1].Is("END") && !item[^2].IsOp(".");
+                string name = item == null || hasAlias ? r.GetName(i) : isName ? item[^1].Text : ""; // SQL Server leaves expressions unnamed
                 SqlType? type = SqlTypes.FromDecl(decl[i], unknownIfBlob: true);
-                if (type == null && varTypes.TryGetValue(i, out var vt)) type = SqlTypes.FromDecl(vt);
+                if (type == null && isVar) type = SqlTypes.FromDecl(vars[item[0].Text].Type);
                 if (type == null)
                 {
                     var first = rows.Select(x => x[i]).FirstOrDefault(x => x is not DBNull);
                     type = first is long ? SqlType.Int : first is double ? SqlType.Float : SqlType.NVarChar;
                 }
                 if (type == SqlType.Int && rows.Any(x => x[i] is long l && (l > int.MaxValue || l < int.MinValue))) type = SqlType.BigInt;
-                cols[i] = new Column(r.GetName(i), type.Value);
+                cols[i] = new Column(name, type.Value);
             }
             var typed = rows.Select(row => Enumerable.Range(0, n).Select(i => SqlTypes.ToClr(row[i], cols[i].Type)).ToArray()).ToList();
             w.ColMetadata(cols);
@@ -231,27 +234,20 @@ namespace SqlServerStandIn
             return rows.Count;
         }
 
-        /// <summary>For SELECT @a AS x, @b ...: the declared types of the items that are just a variable.</summary>
-        Dictionary<int, string> SelectedVariableTypes(List<Tok> t)
+        /// <summary>The top-level items of a SELECT list (empty for other statements).</summary>
+        static List<List<Tok>> SelectItems(List<Tok> t)
         {
-            var result = new Dictionary<int, string>();
-            if (!t[0].Is("SELECT")) return result;
-            int end = 1, depth = 0;
+            if (!t[0].Is("SELECT")) return new List<List<Tok>>();
+            int start = 1, end = 1, depth = 0;
+            if (t.Count > 1 && t[1].Is("DISTINCT")) start = end = 2;
+            if (end < t.Count && t[end].Is("TOP")) start = end = t[end + 1].IsOp("(") ? t.FindIndex(end, x => x.IsOp(")")) + 1 : end + 2;
             for (; end < t.Count; end++)
             {
                 if (t[end].IsOp("(")) depth++;
                 if (t[end].IsOp(")")) depth--;
                 if (depth == 0 && (t[end].Is("FROM") || t[end].Is("WHERE") || t[end].Is("ORDER") || t[end].Is("UNION"))) break;
             }
-            var items = Parser.SplitTopLevel(t, 1, end);
-            for (int i = 0; i < items.Count; i++)
-            {
-                var it = items[i];
-                if (it.Count > 0 && it[0].Kind == K.Var && vars.TryGetValue(it[0].Text, out var v) &&
-                    (it.Count == 1 || (it.Count == 2 && it[1].IsName) || (it.Count == 3 && it[1].Is("AS"))))
-                    result[i] = v.Type;
-            }
-            return result;
+            return Parser.SplitTopLevel(t, start, end);
         }
 
         /// <summary>SQLite's error, told the way SQL Server tells it (number and message).</summary>

@@ -16,7 +16,8 @@ namespace SqlServerStandIn
     /// CREATE TABLE: IDENTITY -> INTEGER PRIMARY KEY AUTOINCREMENT, CLUSTERED/ON [PRIMARY]/WITH(...) dropped,
     /// char columns COLLATE NOCASE (SQL Server's default collation is case-insensitive), number and bit
     /// columns get a CHECK so that a value SQL Server cannot convert fails as it would there;
-    /// ALTER TABLE t ADD c type -> ALTER TABLE t ADD COLUMN c type; ALTER TABLE ... ADD CONSTRAINT is ignored.
+    /// ALTER TABLE t ADD c type -> ALTER TABLE t ADD COLUMN c type; ADD CONSTRAINT ... DEFAULT x FOR c -> the column's
+    /// DEFAULT written into the stored CREATE TABLE (Session.SetDefault); other ADD CONSTRAINTs are ignored.
     /// </summary>
     public sealed class Rewriter
     {
@@ -87,7 +88,7 @@ namespace SqlServerStandIn
         {
             var head = t[0];
             if (head.Is("CREATE") && t.Count > 1 && t[1].Is("TABLE")) return CreateTable(t);
-            if (head.Is("CREATE") && t.Count > 1 && t[1].Is("DATABASE")) { s.Attach(t[2].Text); return null; }
+            if (head.Is("CREATE") && t.Count > 2 && t[1].Is("DATABASE")) { Session.Create(t[2].Text); return null; }
             if (head.Is("CREATE") && t.Any(x => x.Is("INDEX")))
             {
                 int close = t.FindIndex(x => x.IsOp(")"));
@@ -197,6 +198,19 @@ namespace SqlServerStandIn
                 return string.Join("; ", Parser.SplitTopLevel(t, i + 1, t.Count).Select(d => $"ALTER TABLE {name} ADD COLUMN {ColumnDef(d)}"));
             }
             return $"ALTER TABLE {name} " + Emit(t, i, t.Count);
+        }
+
+        /// <summary>ALTER TABLE t ADD [CONSTRAINT c] DEFAULT expr FOR col (as SSMS scripts give defaults): its parts, else null.</summary>
+        public (string Schema, string Table, string Column, string Expr)? AddDefault(List<Tok> t)
+        {
+            if (t.Count < 6 || !t[0].Is("ALTER") || !t[1].Is("TABLE")) return null;
+            int i = 2;
+            var parts = ReadChain(t, ref i, t.Count);
+            if (++i >= t.Count || !t[i++].Is("ADD")) return null;
+            if (i + 1 < t.Count && t[i].Is("CONSTRAINT")) i += 2;
+            int f = t.FindLastIndex(x => x.Is("FOR"));
+            if (i >= t.Count || !t[i].Is("DEFAULT") || f < i || f + 1 >= t.Count) return null;
+            return (parts.Count >= 3 ? s.SchemaOf(parts[0]) : null, parts[^1], t[f + 1].Text, Emit(t, i + 1, f));
         }
 
         /// <summary>The token rules for everything else.</summary>

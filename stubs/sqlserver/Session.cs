@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -53,7 +54,14 @@ namespace SqlServerStandIn
             Db = Path.GetFileNameWithoutExtension(file);
             Conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false, DefaultTimeout = 10 }.ToString());
             Conn.Open();
+            Exec("PRAGMA foreign_keys = ON");
             RegisterFunctions();
+        }
+
+        public static void Create(string db)
+        {
+            using var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = FileOf(db), Pooling = false }.ToString());
+            c.Open();
         }
 
         public void Attach(string db)
@@ -82,6 +90,37 @@ namespace SqlServerStandIn
             cmd.CommandText = sql;
             foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
             cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// Gives an existing column a DEFAULT, by SQLite's documented procedure for changing a default:
+        /// edit the stored CREATE TABLE under writable_schema and bump schema_version.
+        /// </summary>
+        public void SetDefault(string schema, string table, string column, string expr)
+        {
+            string prefix = (schema == null ? "main" : Rewriter.Q(schema)) + ".";
+            string sql;
+            using (var cmd = Conn.CreateCommand())
+            {
+                cmd.CommandText = $"SELECT sql FROM {prefix}sqlite_master WHERE type = 'table' AND name = $t COLLATE NOCASE";
+                cmd.Parameters.AddWithValue("$t", table);
+                sql = cmd.ExecuteScalar() as string ?? throw new SqlError(208, $"Invalid object name '{table}'.");
+            }
+            var m = Regex.Match(sql, "[(,]\\s*" + Regex.Escape(Rewriter.Q(column)) + "\\s+\\w+(\\([^)]*\\))?", RegexOptions.IgnoreCase);
+            if (!m.Success) throw new SqlError(207, $"Invalid column name '{column}'.");
+            bool own = TranCount == 0;
+            if (own) Exec("BEGIN");
+            using (var cmd = Conn.CreateCommand())
+            {
+                cmd.CommandText = $"PRAGMA {prefix}schema_version";
+                long version = (long)cmd.ExecuteScalar();
+                Exec("PRAGMA writable_schema = ON");
+                Exec($"UPDATE {prefix}sqlite_master SET sql = $s WHERE type = 'table' AND name = $t COLLATE NOCASE",
+                    ("$s", sql.Insert(m.Index + m.Length, " DEFAULT (" + expr + ")")), ("$t", table));
+                Exec($"PRAGMA {prefix}schema_version = {version + 1}");
+                Exec("PRAGMA writable_schema = OFF");
+            }
+            if (own) Exec("COMMIT");
         }
 
         public static void Touch(string db, string table) => Modified[db + "|" + table] = DateTime.Now;
