@@ -41,12 +41,19 @@ namespace Server
 
         public static void Add_new_debug_line_to_excel_file(GlobalVariables.DebugInfoType debug_info)
         {
+            // The robot overwrites one DebugInfoType per debug row with each packet, so a copy of
+            // the row as it is now is queued; the background thread takes it under the lock.
             if (debug_info != null && Debug_selection_data_to_save != null)
-                Debug_selection_data_to_save.Add(debug_info);
+                lock (Debug_selection_data_to_save)
+                    Debug_selection_data_to_save.Add(new GlobalVariables.DebugInfoType { Debug_name = debug_info.Debug_name, Debug_row_number = debug_info.Debug_row_number, Time_stamp = debug_info.Time_stamp,
+                        Debug_data = debug_info.Debug_data.Select(param => new GlobalVariables.DebugInfoType.DebugParametersType { Show_param = param.Show_param, Name = param.Name, Value = param.Value }).ToList() });
 
             // Wakes the background thread so it can write the queued row to the workbook.
             if (Enable_excel_file)
+            {
+                Background_thread_state = GlobalVariables.BackgroundThreadState.Save_debug_param;
                 Robot_background_thread_pause_event.Set();
+            }
         }
 
         public static void Init_debug_excel_param()
