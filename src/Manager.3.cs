@@ -551,13 +551,14 @@ namespace Server
                         // ===================================================================== 
                         case GlobalVariables.BackgroundThreadState.Save_debug_param:
                             // Debug data goes to Excel only when Excel output is enabled and there
-                            // is something queued.
+                            // is something queued. The state stays while rows remain, then the
+                            // thread idles in Start.
                             if (Enable_excel_file && Debug_selection_data_to_save != null && Debug_selection_data_to_save.Count() > 0)
                             {
                                 Debug_insert_into_excel(Debug_selection_data_to_save);
                             }
 
-                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Finish;
+                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Start;
                             break;
 
                         // =====================================================================
