@@ -111,10 +111,12 @@ namespace Server
             if (Enable_excel_file && Excel_file_empty == false)
             {
                 // Busy-waits until the background thread has drained every queued debug row into
-                // the workbook, publishing the remaining count on each pass; the Excel file must
+                // the workbook, publishing the remaining count on each pass and waking the thread
+                // again (its retry budget can send it idle with rows left); the Excel file must
                 // not be saved while rows are still pending.
                 while (Debug_selection_data_to_save.Count() != 0)
                 {
+                   Add_new_debug_line_to_excel_file(null);
                    Publish(new Events.UpdateProgressBarEvent(GlobalVariables.ProccesState.in_proccess, double.NaN, "Left Rows: " + Debug_selection_data_to_save.Count().ToString()));
                 }
                 Debug_excel.Add_table(Debug_user_selection_table, Sheets_name["User Selection"], "User Selection", true, 0);
