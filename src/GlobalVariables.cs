@@ -2070,6 +2070,10 @@ namespace Server
 
     public const string LOCAL_ZIP_FILE_NAME_LOCAL_DB_TAMPLATE = "Local DB Tamplate.zip";
     public const string LOCAL_ZIP_FILE_NAME_STM_PROGRAMER = "STM Software Programmer.zip";
+    /// <summary>
+    /// The local database template, the schema of the local database (see AccessOleDbAPI).
+    /// </summary>
+    public const string LOCAL_DB_TAMPLATE_FILE_NAME = "Local DB Tamplate.xlsx";
 
     public const string SOFTWARE_PROGRAMER_FOLDER = "C:\\RenbeLio\\STM Software Programmer\\";
 
@@ -2310,7 +2314,7 @@ namespace Server
     public static int Application_id;
 
     /// <summary>
-    /// A table of the local database that is kept as its own xlsx file.
+    /// A table of the local database: a sheet of its database's xlsx file (see AccessOleDbAPI).
     /// </summary>
     public class XlsxTablesType
     {

@@ -1,27 +1,48 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ClosedXML.Excel;
 
 namespace Server
 {
     public static partial class Manager
     {
-        // Local database templates
+        // Local database templates. The template (GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME) is the
+        // schema of the local database, laid out as AccessOleDbAPI describes: one sheet per table,
+        // row 1 the column names, row 2 their types. It is kept in the edition's local database
+        // folder, where the background Download_files_tamlates state downloads it from
+        // Server_WEB_Templates_path; the program's own copy is src/Local DB Tamplate.xlsx, copied to
+        // the output folder.
         private static string Local_db_template_file_full_path;
+        // Table name without brackets ("Software Versions") -> its column names, from the template.
         private static Dictionary<string, List<string>> Local_db_schema_list;
 
+        /// <summary>
+        /// The folder of the templates, which is the local database folder of the edition (no
+        /// trailing "\"). It also completes Local_db_template_file_full_path for that folder.
+        /// </summary>
         private static string Complete_tamplates_db_folder_path()
         {
-            throw new NotImplementedException("#5");
+            Local_db_template_file_full_path = Local_sql_server_path.Dns_path + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME;
+            return Local_sql_server_path.Dns_path;
         }
 
         private static bool Local_db_tamplates_is_exit(string folder_path)
         {
-            throw new NotImplementedException("#5");
+            return File.Exists(folder_path + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME);
         }
 
+        /// <summary>
+        /// Each sheet's name and the names in its first row.
+        /// </summary>
         private static Dictionary<string, List<string>> Get_database_column_names_from_xlsx(string file_path)
         {
-            throw new NotImplementedException("#5");
+            using (XLWorkbook template = new XLWorkbook(file_path))
+            {
+                return template.Worksheets.ToDictionary(sheet => sheet.Name,
+                                                        sheet => sheet.Row(1).CellsUsed().Select(cell => cell.GetString()).ToList());
+            }
         }
     }
 }
