@@ -1043,14 +1043,14 @@ namespace Server
             try
             {
                 // Online needs both remote files and remote SQL. A local database alone means
-                // offline mode, and the stopwatch started here paces the reconnect in
+                // offline mode, and the stopwatch restarted here paces the reconnect in
                 // Connection_handler.
                 if(Remote_files_server_connection == true && Remote_sql_server_connection == true)
                     Network_connection = true;
                 else if (Local_sql_server_connection == true)
                 {
+                    Renew_network_communication_stopwatch.Restart();
                     Work_offline = true;
-                    Renew_network_communication_stopwatch.Start();
                 }
                
 
@@ -1058,6 +1058,13 @@ namespace Server
                 {
                      // Tables are loaded from whichever database was chosen above.
                      Sql_server_get_tables(Database_api);
+
+                     // A robot that connected before the tables were loaded gets its configuration now
+                     if (Robot_info.Is_connected && !Robot_info.Robot_configuration_recived)
+                     {
+                         Background_thread_state = GlobalVariables.BackgroundThreadState.Search_robot_configuration;
+                         Robot_background_thread_pause_event.Set();
+                     }
                 }
 
             }

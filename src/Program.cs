@@ -22,6 +22,7 @@ namespace Server
 
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             Manager.Client_up(project_type, project_type.ToString(), Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            Manager.Check_network_connection();
             Manager.Find_robot(true, com_port);
 
             ManualResetEvent stop = new ManualResetEvent(false);
