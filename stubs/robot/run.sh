@@ -1,8 +1,8 @@
 #!/bin/bash
 # Stand-in environment: runs a command as it would run on the workshop PC. Inside a private mount
 # namespace (nothing outside changes) /etc/hosts points the server names the code uses at
-# 127.0.0.1, and /sys/class/tty lists the stand-in serial ports so that SerialPort.GetPortNames()
-# reports them. Needs root (unshare -m, mount).
+# 127.0.0.1 (or the loopback address stubs/robot/hosts gives), and /sys/class/tty lists the
+# stand-in serial ports so that SerialPort.GetPortNames() reports them. Needs root (unshare -m, mount).
 # Usage: stubs/robot/run.sh <command> [args...]
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -11,7 +11,10 @@ hosts="$(mktemp)"
 trap 'rm -f "$hosts"' EXIT
 {
     cat /etc/hosts
-    grep -v '^#' "$here/hosts" | while read -r name; do [ -n "$name" ] && echo "127.0.0.1 $name"; done
+    # A line holds a name (pointed at 127.0.0.1) or a loopback address and a name
+    grep -v '^#' "$here/hosts" | while read -r first name; do
+        if [ -n "$name" ]; then echo "$first $name"; elif [ -n "$first" ]; then echo "127.0.0.1 $first"; fi
+    done
 } > "$hosts"
 
 unshare -m sh -c '
