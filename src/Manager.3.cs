@@ -447,12 +447,12 @@ namespace Server
 
                             if (Remote_files_server_connection == true && Remote_server_files_to_download.Count() > 0)
                             {
-                                // Each key is a local target path and its value is the remote
-                                // source. The whole queue is cleared only after every entry has
+                                // Each key is a remote source and its value is the local target
+                                // path. The whole queue is cleared only after every entry has
                                 // been downloaded.
-                                foreach (string target_path in Remote_server_files_to_download.Keys)
+                                foreach (string remote_path in Remote_server_files_to_download.Keys)
                                 {
-                                     DownloadDirectory(Remote_server_files_to_download[target_path], target_path);
+                                     DownloadDirectory(remote_path, Remote_server_files_to_download[remote_path]);
                                 }
 
                                 Remote_server_files_to_download.Clear();
@@ -1058,6 +1058,9 @@ namespace Server
                      // Tables are loaded from whichever database was chosen above.
                      Sql_server_get_tables(Database_api);
                 }
+
+                // Online: the files the server has newer than here are queued for download
+                Check_for_new_files_to_download(Project_type);
 
             }
             catch(Exception Exc)

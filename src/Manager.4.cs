@@ -836,7 +836,8 @@ namespace Server
                     Publish(new ServerPropertiesEvent(GlobalVariables.Tests_type_table, GlobalVariables.Software_version_table, "FTP Connection Failed", Network_connection, Work_offline));
                 }
                 // Signaled after both success and failure, so the robot background thread always
-                // resumes once the check is done.
+                // resumes once the check is done, in Download_files.
+                Background_thread_state = GlobalVariables.BackgroundThreadState.Download_files;
                 Robot_background_thread_pause_event.Set();
             }
         }
@@ -857,12 +858,13 @@ namespace Server
         /// </summary>
         private static bool Is_inside_folder(string base_folder, string path)
         {
-            string full_base = System.IO.Path.GetFullPath(string.IsNullOrEmpty(base_folder) ? "." : base_folder);
+            // The code's Windows separators count as separators on every system.
+            string full_base = System.IO.Path.GetFullPath(string.IsNullOrEmpty(base_folder) ? "." : base_folder.Replace('\\', System.IO.Path.DirectorySeparatorChar));
             if (!full_base.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 full_base += System.IO.Path.DirectorySeparatorChar;
             // GetFullPath resolves .. segments first, so C:\App\..\x becomes C:\x and fails the
             // prefix test.
-            return System.IO.Path.GetFullPath(path).StartsWith(full_base, StringComparison.OrdinalIgnoreCase);
+            return System.IO.Path.GetFullPath(path.Replace('\\', System.IO.Path.DirectorySeparatorChar)).StartsWith(full_base, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -698,9 +698,9 @@ namespace Server
                 request.Credentials = new NetworkCredential(user_name, pass);
                 // Get the response code.
                 request.Method = "HEAD";
-                var response = request.GetResponse() as HttpWebResponse;
-                response.Close();
-                return response.StatusCode == HttpStatusCode.OK;
+                // The status is read before the response is closed: a closed one throws.
+                using (var response = request.GetResponse() as HttpWebResponse)
+                    return response.StatusCode == HttpStatusCode.OK;
             }
             catch (System.Net.Sockets.SocketException)
             {
