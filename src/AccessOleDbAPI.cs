@@ -12,8 +12,7 @@ namespace Server
     /// <summary>
     /// The local database, used when no remote SQL server answers. Access over OLE DB exists on
     /// Windows only, so the database is a folder of xlsx files (ClosedXML) at Database_path, the
-    /// edition's Local_sql_server_path.Dns_path. Paths are built as the callers build them, folder +
-    /// "\" + file name (on Linux one plain file name in the working directory):
+    /// edition's Local_sql_server_path.Dns_path. Its files are File_path(Database_path, name):
     ///
     ///   Database_path\DATABASE.xlsx, e.g. "...\Local DB\SW_ROBOTOOLS.xlsx": one workbook per
     ///       database (Database_initial_catalog). One sheet per table, named as the table without
@@ -41,9 +40,20 @@ namespace Server
             @"^\s*SELECT\s+\*\s+FROM\s*(?<name>(\[[^\]]*\]|[\w]+)(\s*\.\s*(\[[^\]]*\]|\w*))*)\s*(WHERE\s*(?<column>\[[^\]]+\]|\w+)\s*=\s*'(?<value>([^']|'')*)')?\s*;?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-        private string Template_path { get { return database_path + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME; } }
+        /// <summary>
+        /// A file in a folder of the code's Windows paths (given without the trailing "\"), where
+        /// DownloadDirectory puts it and Check_for_local_files looks for it: folder + "\" + file on
+        /// Windows; on Linux, where the folder path is one directory name ending with its "\", the
+        /// file inside that directory.
+        /// </summary>
+        public static string File_path(string folder_path, string file_name)
+        {
+            return Path.Combine(folder_path + @"\", file_name);
+        }
 
-        private string Workbook_path(string database) { return database_path + @"\" + database + ".xlsx"; }
+        private string Template_path { get { return File_path(database_path, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME); } }
+
+        private string Workbook_path(string database) { return File_path(database_path, database + ".xlsx"); }
 
         public override bool Connect(string timeout = "3")
         {
@@ -134,6 +144,7 @@ namespace Server
                     int row = (sheet.LastRowUsed()?.RowNumber() ?? 1) + 1;
                     for (int i = 0; i < columns.Length; i++)
                         Set_cell(sheet.Cell(row, Column_number(sheet, columns[i])), Type_of(types, columns[i]), values[i], !convert_empty_to_null);
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                     workbook.SaveAs(path);
                 }
             }

@@ -1061,10 +1061,7 @@ namespace Server
 
                      // A robot that connected before the tables were loaded gets its configuration now
                      if (Robot_info.Is_connected && !Robot_info.Robot_configuration_recived)
-                     {
-                         Background_thread_state = GlobalVariables.BackgroundThreadState.Search_robot_configuration;
-                         Robot_background_thread_pause_event.Set();
-                     }
+                         Robot_info.Robot_configuration_recived = Find_robot_configuration();
                 }
 
                 // Online: the files the server has newer than here are queued for download

@@ -24,13 +24,13 @@ namespace Server
         /// </summary>
         private static string Complete_tamplates_db_folder_path()
         {
-            Local_db_template_file_full_path = Local_sql_server_path.Dns_path + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME;
+            Local_db_template_file_full_path = AccessOleDbAPI.File_path(Local_sql_server_path.Dns_path, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME);
             return Local_sql_server_path.Dns_path;
         }
 
         private static bool Local_db_tamplates_is_exit(string folder_path)
         {
-            return File.Exists(folder_path + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME);
+            return File.Exists(AccessOleDbAPI.File_path(folder_path, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME));
         }
 
         /// <summary>

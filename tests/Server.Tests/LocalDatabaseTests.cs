@@ -28,9 +28,11 @@ namespace Server.Tests
 
         public LocalDatabase(string folder)
         {
+            // Each server check waits longer for the lines that do not answer, up to 6 s: start at 1 s
+            Manager.Check_ftp_connection_timeout = 0;
             Folder = folder;
             File.Copy(Path.Combine(AppContext.BaseDirectory, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME),
-                      Folder + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME, true);
+                      AccessOleDbAPI.File_path(Folder, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME), true);
         }
 
         public AccessOleDbAPI Api(string database)
@@ -55,8 +57,8 @@ namespace Server.Tests
             GlobalVariables.Software_version_table = software_versions;
             GlobalVariables.Tests_type_table = tests;
             foreach (string database in databases)
-                File.Delete(Folder + @"\" + database + ".xlsx");
-            File.Delete(Folder + @"\" + GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME);
+                File.Delete(AccessOleDbAPI.File_path(Folder, database + ".xlsx"));
+            File.Delete(AccessOleDbAPI.File_path(Folder, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME));
         }
     }
 
@@ -132,7 +134,7 @@ namespace Server.Tests
         [Fact]
         public void Robot_configuration_comes_from_the_loaded_software_versions()
         {
-            // The robot connected before the load: the background thread finds its configuration
+            // The robot connected before the load: its configuration is found once the tables are in
             RobotConfigurationEvent found = db.Log.Wait<RobotConfigurationEvent>();
             Assert.Equal((GlobalVariables.RobotType.RS_robot, 101), (found.Robot_type, found.Robot_configuration));
             Assert.True(db.Robot.Robot_configuration_recived);
@@ -242,21 +244,23 @@ namespace Server.Tests
             GlobalVariables.Software_version_table = loaded;
         }
 
-        [Theory]
-        [InlineData(3, true)]
-        [InlineData(0, false)]
-        public void Local_files_check_clears_the_template_flag_when_the_local_database_folder_is_empty(int bytes, bool kept)
+        [Fact]
+        public void Local_files_check_keeps_the_template_flag_only_while_the_local_database_folder_has_files()
         {
-            // Check_for_local_files looks into the folder itself, so the file goes inside it here
-            string file = Path.Combine(Manager.Application_local_folder_path + @"Local DB\", "check.xlsx");
-            File.WriteAllBytes(file, new byte[bytes]);
             bool stm_files_exist = Manager.Stm_files_exist;
+            string folder = Manager.Application_local_folder_path;
             Manager.Local_db_tamplates_exist = true;
 
             Manager.Check_for_local_files();
+            Assert.True(Manager.Local_db_tamplates_exist);
 
-            Assert.Equal(kept, Manager.Local_db_tamplates_exist);
-            File.Delete(file);
+            string no_local_database = Directory.CreateTempSubdirectory("files").FullName;
+            Manager.Application_local_folder_path = no_local_database + "/";
+            Manager.Check_for_local_files();
+            Assert.False(Manager.Local_db_tamplates_exist);
+            Directory.Delete(no_local_database);
+
+            Manager.Application_local_folder_path = folder;
             Manager.Local_db_tamplates_exist = true;
             Manager.Stm_files_exist = stm_files_exist;
         }
