@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Server.Events;
 using Xunit;
 
@@ -22,6 +21,7 @@ namespace Server.Tests
         private readonly HashSet<string> databases = new HashSet<string>();
         private readonly GlobalVariables.RobotConfigurationInfo robot_info = Manager.Robot_info;
         private readonly bool network_connection = Manager.Network_connection;
+        private readonly DatabaseAPI database_api = Manager.Database_api;
         private readonly List<GlobalVariables.MailConfigurationType> mails_configuration = Manager.Mails_configuration;
         private readonly List<GlobalVariables.SoftwareVerions> software_versions = GlobalVariables.Software_version_table;
         private readonly List<GlobalVariables.TestType> tests = GlobalVariables.Tests_type_table;
@@ -53,6 +53,7 @@ namespace Server.Tests
             Manager.Work_offline = false;
             Manager.Robot_info = robot_info;
             Manager.Network_connection = network_connection;
+            Manager.Database_api = database_api;
             Manager.Mails_configuration = mails_configuration;
             GlobalVariables.Software_version_table = software_versions;
             GlobalVariables.Tests_type_table = tests;
@@ -150,7 +151,7 @@ namespace Server.Tests
         public void Offline_mode_retries_the_servers_every_30_seconds()
         {
             // The connection handler checks the servers again 30 s after the start's check went
-            // offline; a check waits up to 3 x 6 s for the SQL servers
+            // offline, and that check takes some seconds itself
             Assert.NotNull(db.Log.Wait<ServerPropertiesEvent>(any => db.Log.All<ServerPropertiesEvent>().Count >= 2, 60000));
             Assert.InRange(db.Since_check.Elapsed.TotalSeconds, 29, 50);
             Assert.True(db.Log.All<ServerPropertiesEvent>()[1].Work_offline);
