@@ -521,7 +521,7 @@ namespace Server
                 case GlobalVariables.DeviceType.Ate:
                     return "Server.AteAPI";
                 case GlobalVariables.DeviceType.Docking_station:
-                    return "Server.DockingStationApi";
+                    return "Server.DockingStationAPI";
                 case GlobalVariables.DeviceType.Gsm:
                     break;
                 default:
