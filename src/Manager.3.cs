@@ -1216,9 +1216,11 @@ namespace Server
             // This request runs before the debug bitmap read.
             Get_robot_eeprom_parameter_by_index((short)Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_ENABLE_GSM"), 2, false);
             
+            Robot_api.Eeprom_params_received.Reset();
             Get_robot_debug_misc_bitmap();
-            // Reads the value left by the bitmap request just above, so the two calls must stay in
-            // this order.
+            // Reads the value left by the bitmap request just above, once its answer is in, so the
+            // two calls must stay in this order.
+            Robot_api.Eeprom_params_received.WaitOne(TIME_FOR_ROBOT_RESPONSE);
             robot_debug_bitmap = (uint)RobotAPI.Requested_eeprom_param_value;
             Add_line_to_log_file("Robot Debug Bitmap", robot_debug_bitmap.ToString());
             

@@ -296,8 +296,6 @@ namespace Server
                     //Check if there is another packet that properly waited in queue
                     count = outgoing_packets_queue.Count;
                 }
-               
-                outgoing_packets_queue.m_outgoing_communication_auto_reset_event.Reset();
             }
         }
         public void Robot_packet_send(byte[] outgoing_packet)
