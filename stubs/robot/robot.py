@@ -1,0 +1,132 @@
+#!/usr/bin/env python3
+"""Stand-in for one robotic mower (family RS, RC, RX or RK) on a serial line.
+
+It speaks the packets of src/RobotAPI.cs: 170, length, 30, message id, two packet ids, payload,
+checksum (the sum of every byte before it, mod 256); values travel most significant byte first.
+It answers from its own state: its family and versions, EEPROM values, defaults and strings that
+writes change, telemetry and analog readings, robot messages; anything else it acknowledges with
+the packet ids it got.
+
+The line: stubs/robot/run.sh keeps a socat pty linked as /dev/<port> relayed to the unix socket
+/tmp/standin-<port>.sock; this program connects there, so it can stop and start while the port
+stays. It prints "ready" once connected.
+Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS]
+"""
+import os
+import socket
+import sys
+import time
+
+# The message ids of the robot classes' ApiMessageId, from 1
+NAMES = """A2d Telemetry Bit Acknowledge Dummy Eeprom_param_get Eeprom_param_set Factory_default
+Eeprom_string_get Menu_place_set Fake_button_press Eeprom_param_get_default Final_test_enable Reset
+Robot_configuration Sleep Charge_prepare Charge_exit Mow_motor Drive_navigation Automatic_operation
+Miscellaneous eeprom_string_set drive_motor eeprom_params_get remote_control user_message
+special_information external_data eeprom_default_params_get eeprom_params_set eeprom_params_get_1
+robot_operation_information_get rom_memory_test""".split()
+ID = {name: number + 1 for number, name in enumerate(NAMES)}
+EMPTY = 0xFFFFFFFF
+
+# family id, software configuration, software release id, mainboard version, model id (RX only)
+FAMILIES = {"RS": (1, 3, 301, 2, None), "RC": (2, 1, 412, 3, None), "RX": (3, 2, 520, 4, 2), "RK": (4, 1, 105, 1, None)}
+
+
+class Robot:
+    def __init__(self, family):
+        self.family, self.configuration, self.release, self.mainboard, model = FAMILIES[family]
+        # EEPROM: debug bitmap, software version, GSM, language, units, mowing height, rain sensor, anti-theft[, model]
+        self.defaults = [0, self.release, 0, 0, 0, 40, 1, 0] + ([model] if model is not None else [])
+        self.values = [0, self.release, 1, 2, 1, 55, 1, 1] + ([model] if model is not None else [])
+        self.strings = [family + "0001234", "MB" + family + "77001", family + " stand-in", family + "-BT-1234"]
+        # battery state, battery voltage, charging current, robot state, wire signal, software test id
+        self.telemetry = [2, 25600, 0, 1, 87, 7]
+        self.analog = [2560, 0, 120, 118, 300]
+        # user message id, system failure, stop reason (0: none)
+        self.messages = [0, 0, 0]
+
+    def answer(self, message_id, id1, id2, payload):
+        name = NAMES[message_id - 1] if 0 < message_id <= len(NAMES) else None
+        word = lambda at: (payload[at] << 8) | payload[at + 1]
+        if name == "Robot_configuration":
+            return packet(message_id, self.family, self.configuration, short(self.release) + [self.mainboard])
+        if name in ("Eeprom_param_get", "Eeprom_param_get_default"):
+            table = self.values if name == "Eeprom_param_get" else self.defaults
+            parameter = word(0)
+            return packet(message_id, id1, id2, long(table[parameter] if parameter < len(table) else EMPTY))
+        if name in ("eeprom_params_get", "eeprom_default_params_get"):
+            table = self.values if name == "eeprom_params_get" else self.defaults
+            first, last = word(0), min(word(2), len(table) - 1)
+            return packet(message_id, id1, id2, sum((long(value) for value in table[first:last + 1]), []))
+        if name == "Eeprom_param_set" and word(0) < len(self.values):
+            self.values[word(0)] = int.from_bytes(bytes(payload[3:7]), "big")
+        if name == "Eeprom_string_get":
+            string = self.strings[word(0)] if word(0) < len(self.strings) else ""
+            return packet(message_id, id1, id2, list(string.encode("ascii")))
+        if name == "eeprom_string_set" and word(0) < len(self.strings):
+            self.strings[word(0)] = bytes(payload[4:4 + payload[3]]).decode("ascii")
+        if name == "Telemetry":
+            return packet(message_id, id1, id2, sum((long(value) for value in self.telemetry), []))
+        if name == "A2d":
+            return packet(message_id, id1, id2, [len(self.analog)] + sum((short(value) for value in self.analog), []))
+        if name == "user_message":
+            # bitmap (bit 0 user message, 1 system failure, 2 stop reason), then the three ids
+            user, failure, stop = self.messages
+            body = [int(user > 0) | int(failure > 0) << 1 | int(stop > 0) << 2] + short(user) + short(stop) + short(failure)
+            return packet(message_id, body[0], body[1], body[2:])
+        return packet(ID["Acknowledge"], id1, id2, [])
+
+
+def short(value):
+    return [(value >> 8) & 0xFF, value & 0xFF]
+
+
+def long(value):
+    return [(value >> shift) & 0xFF for shift in (24, 16, 8, 0)]
+
+
+def packet(message_id, id1, id2, payload):
+    data = [170, 7 + len(payload), 30, message_id, id1, id2] + payload
+    return bytes(data + [sum(data) % 256])
+
+
+def serve(robot, line):
+    """Reads packets from the line and answers each one whose checksum fits."""
+    buffer = b""
+    while True:
+        data = line.recv(4096)
+        if not data:
+            return
+        buffer += data
+        while buffer:
+            start = buffer.find(170)
+            if start < 0:
+                buffer = b""
+                break
+            buffer = buffer[start:]
+            if len(buffer) < 2 or len(buffer) < buffer[1]:
+                break
+            received, buffer = buffer[:buffer[1]], buffer[buffer[1]:]
+            if len(received) < 7 or received[2] != 30 or sum(received[:-1]) % 256 != received[-1]:
+                buffer = received[1:] + buffer
+                continue
+            line.sendall(robot.answer(received[3], received[4], received[5], list(received[6:-1])))
+
+
+def main():
+    family = sys.argv[1] if len(sys.argv) > 1 else "RS"
+    port = sys.argv[2] if len(sys.argv) > 2 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
+    line = socket.socket(socket.AF_UNIX)
+    for _ in range(100):
+        try:
+            line.connect("/tmp/standin-%s.sock" % os.path.basename(port))
+            break
+        except OSError:
+            time.sleep(0.05)
+    else:
+        sys.exit("no line at /tmp/standin-%s.sock: start it through stubs/robot/run.sh" % port)
+    print("ready", flush=True)
+    serve(Robot(family), line)
+
+
+if __name__ == "__main__":
+    main()
