@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// The robot stand-in (stubs/robot/robot.py) of one family behind the robot's stand-in port,
+    /// the first of STANDIN_PORTS that stubs/robot/run.sh sets up.
+    /// </summary>
+    public sealed class RobotStandIn : IDisposable
+    {
+        /// <summary>
+        /// The stand-in ports, the robot's first.
+        /// </summary>
+        public static readonly string[] Port_names = (Environment.GetEnvironmentVariable("STANDIN_PORTS") ?? "ttyUSB9 ttyUSB10")
+                                                     .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(name => "/dev/" + name).ToArray();
+        public static readonly string Port_name = Port_names[0];
+        private Process process;
+
+        public RobotStandIn(string family)
+        {
+            Start(family);
+        }
+
+        public void Start(string family)
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
+            start.ArgumentList.Add(family);
+            start.ArgumentList.Add(Path.GetFileName(Port_name));
+            process = Process.Start(start);
+            if (process.StandardOutput.ReadLine() != "ready")
+                throw new InvalidOperationException("The robot stand-in found no line for " + Port_name + ": run the tests through stubs/robot/run.sh");
+        }
+
+        public void Stop()
+        {
+            if (process == null) return;
+            process.Kill();
+            process.WaitForExit();
+            process = null;
+        }
+
+        public void Dispose()
+        {
+            Stop();
+        }
+    }
+}
