@@ -33,7 +33,7 @@ unshare -m sh -c '
         pids="$pids $!"
     done
     for port in $STANDIN_PORTS; do
-        while [ ! -S "/tmp/standin-$port.sock" ]; do sleep 0.05; done
+        for try in $(seq 100); do [ -S "/tmp/standin-$port.sock" ] && break; sleep 0.05; done
     done
     mount --bind "$hosts" /etc/hosts
     if [ -n "$robot" ]; then python3 "$here/robot.py" "$robot" > /dev/null & pids="$pids $!"; fi

@@ -105,6 +105,37 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void A_short_silence_is_recovered_without_losing_the_robot()
+        {
+            robot = new RobotStandIn("RS");
+            Search(RobotStandIn.Port_name);
+            Assert.NotNull(Wait_for_robot(events, GlobalVariables.RobotType.RS_robot));
+            Manager.Robot_check_connection(true, 100);
+
+            using (EventLog after_pause = new EventLog())
+            {
+                // The check misses the robot; the recovery rounds (7 of 150 ms) find it again
+                robot.Pause(400);
+                Thread.Sleep(1500);
+                Assert.Empty(after_pause.All<ConnectedRobotChangeEvent>());
+            }
+            Assert.NotNull(Manager.Get_robot_info());
+        }
+
+        [Theory]
+        [InlineData(GlobalVariables.RobotType.RS_robot, 19200)]
+        [InlineData(GlobalVariables.RobotType.RX_robot, 57600)]
+        public void Robot_params_set_the_family_port_and_baud_rate(GlobalVariables.RobotType robot_type, int baud_rate)
+        {
+            Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
+            Manager.Set_robot_params(robot_type, RobotStandIn.Port_names[1]);
+
+            Assert.Equal(robot_type, Manager.Robot_api.Robot_type);
+            Assert.Equal(RobotStandIn.Port_names[1], Manager.Get_com_setting());
+            Assert.Equal(baud_rate, ((ComPort)Manager.Robot_api.Communication_device).Baud_rate());
+        }
+
+        [Fact]
         public void A_port_that_does_not_exist_finds_nothing()
         {
             Search("/dev/ttyUSB_none");

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace Server.Tests
 {
@@ -35,6 +36,16 @@ namespace Server.Tests
             process = Process.Start(start);
             if (process.StandardOutput.ReadLine() != "ready")
                 throw new InvalidOperationException("The robot stand-in found no line for " + Port_name + ": run the tests through stubs/robot/run.sh");
+        }
+
+        /// <summary>
+        /// The robot stays silent for a while, its process stopped, then answers again.
+        /// </summary>
+        public void Pause(int milliseconds)
+        {
+            Process.Start("kill", "-STOP " + process.Id).WaitForExit();
+            Thread.Sleep(milliseconds);
+            Process.Start("kill", "-CONT " + process.Id).WaitForExit();
         }
 
         public void Stop()
