@@ -97,19 +97,20 @@ def serve(robot, line):
         if not data:
             return
         buffer += data
-        while buffer:
+        while True:
             start = buffer.find(170)
-            if start < 0:
-                buffer = b""
+            buffer = buffer[start:] if start >= 0 else b""
+            if len(buffer) < 3 or (buffer[1] >= 7 and buffer[2] == 30 and len(buffer) < buffer[1]):
                 break
-            buffer = buffer[start:]
-            if len(buffer) < 2 or len(buffer) < buffer[1]:
-                break
-            received, buffer = buffer[:buffer[1]], buffer[buffer[1]:]
+            received = buffer[:buffer[1]]
             if len(received) < 7 or received[2] != 30 or sum(received[:-1]) % 256 != received[-1]:
-                buffer = received[1:] + buffer
+                buffer = buffer[1:]  # no packet starts here
                 continue
-            line.sendall(robot.answer(received[3], received[4], received[5], list(received[6:-1])))
+            buffer = buffer[len(received):]
+            try:
+                line.sendall(robot.answer(received[3], received[4], received[5], list(received[6:-1])))
+            except (IndexError, UnicodeDecodeError):
+                pass  # a request too short for its message: no answer
 
 
 def main():
