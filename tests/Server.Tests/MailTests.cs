@@ -117,7 +117,7 @@ namespace Server.Tests
             }
         }
 
-        [Fact(Skip = "Until #3: the telemetry dump needs RsAPI's TelemetryIndex and ApiMessageId")]
+        [Fact]
         public void Feedback_with_logs_arrives_with_the_zip_and_system_view_attached()
         {
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
