@@ -4,17 +4,29 @@
 It speaks the packets of src/RobotAPI.cs: 170, length, 30, message id, two packet ids, payload,
 checksum (the sum of every byte before it, mod 256); values travel most significant byte first.
 It answers from its own state: its family and versions, EEPROM values, defaults and strings that
-writes change, telemetry and analog readings, robot messages; anything else it acknowledges with
-the packet ids it got.
+writes change (lawn options and operation logs among the values), telemetry, analog readings that
+its motors change, robot messages, its ROM's CRC; anything else it acknowledges with the packet
+ids it got. While its debug bitmap (EEPROM value 0) is set it sends debug strings (packet type 9)
+and debug data rows (type 10) every 50 ms: bit 0 "1 1 left right mow sequence", bit 1
+"2 2 battery_voltage charging_current sequence" (short values; the Debug Parameters rows that
+describe them name these prefixes).
+It prints each request it takes, "<message name> <payload in hex>", on its standard output.
 
 The line: stubs/robot/run.sh keeps a socat pty linked as /dev/<port> relayed to the unix socket
 /tmp/standin-<port>.sock; this program connects there, so it can stop and start while the port
 stays. It prints "ready" once connected.
-Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS]
+Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS] [option...]
+Options (a robot on a bad line, or with something to say):
+  --messages USER,FAILURE,STOP  the robot's user message, system failure and stop reason ids
+  --short N                     its bulk EEPROM answers carry at most N values
+  --lose NAME                   it misses every other request of message NAME, the first included
+  --wrong-ids NAME              its answers to NAME carry other packet ids
+  --bad-checksum NAME           its answers to NAME carry a wrong checksum
 """
 import os
 import socket
 import sys
+import threading
 import time
 
 # The message ids of the robot classes' ApiMessageId, from 1
@@ -26,23 +38,53 @@ special_information external_data eeprom_default_params_get eeprom_params_set ee
 robot_operation_information_get rom_memory_test""".split()
 ID = {name: number + 1 for number, name in enumerate(NAMES)}
 EMPTY = 0xFFFFFFFF
+NOT_SET_DAY = 0xFFFF00FF  # departure time not set, no mowing time, no zone
 
 # family id, software configuration, software release id, mainboard version, model id (RX only)
 FAMILIES = {"RS": (1, 3, 301, 2, None), "RC": (2, 1, 412, 3, None), "RX": (3, 2, 520, 4, 2), "RK": (4, 1, 105, 1, None)}
 
+# EEPROM after the common values, as the family classes' EepromParameterId go on (RK has none):
+# lawn options (RS, RC: program bits, two inactive times "from << 16 | to" in minutes, inactive
+# days, program zones, zone area indexes four bits a zone; RX: program bits, one value a day from
+# Sunday "departure << 16 | mowing time in 10 minutes << 8 | zone"), then ten operation stop
+# events "reason << 24 | zone << 16 | operation minutes" and ten battery run times in minutes.
+LOG_VALUES = [2 << 24 | 0 << 16 | 95, 4 << 24 | 1 << 16 | 140, 5 << 24 | 0 << 16 | 30] + [EMPTY] * 7 + [62, 58, 61, 55] + [EMPTY] * 6
+LAWN = {"RS": ([0, EMPTY, EMPTY, 0, 1, 0], [5, 1320 << 16 | 360, 720 << 16 | 780, 0b1000001, 0b11, 0x13]),
+        "RX": ([0] + [NOT_SET_DAY] * 7, [1, NOT_SET_DAY, 540 << 16 | 12 << 8 | 0, NOT_SET_DAY, NOT_SET_DAY, 630 << 16 | 9 << 8 | 1, NOT_SET_DAY, NOT_SET_DAY])}
+LAWN["RC"] = LAWN["RS"]
+# The Miscellaneous type that asks for the id of the last EEPROM parameter (the classes' MiscellaneousType)
+EEPROM_PARAM_ID_NUMBER = 1
+
 
 class Robot:
-    def __init__(self, family):
+    def __init__(self, family, options):
+        self.name = family
         self.family, self.configuration, self.release, self.mainboard, model = FAMILIES[family]
         # EEPROM: debug bitmap, software version, GSM, language, units, mowing height, rain sensor, anti-theft[, model]
         self.defaults = [0, self.release, 0, 0, 0, 40, 1, 0] + ([model] if model is not None else [])
         self.values = [0, self.release, 1, 2, 1, 55, 1, 1] + ([model] if model is not None else [])
+        if family in LAWN:
+            self.defaults += LAWN[family][0] + [EMPTY] * 20
+            self.values += LAWN[family][1] + LOG_VALUES
         self.strings = [family + "0001234", "MB" + family + "77001", family + " stand-in", family + "-BT-1234"]
         # battery state, battery voltage, charging current, robot state, wire signal, software test id
         self.telemetry = [2, 25600, 0, 1, 87, 7]
-        self.analog = [2560, 0, 120, 118, 300]
         # user message id, system failure, stop reason (0: none)
-        self.messages = [0, 0, 0]
+        self.messages = [int(value) for value in options.get("--messages", "0,0,0").split(",")]
+        # The software in its ROM, and the motors: drive pwm left and right, mow pwm and when it stops
+        self.rom = ("%s software %d " % (family, self.release)).encode() * 64
+        self.drive, self.mow, self.mow_until = [0, 0], 0, 0
+        self.date = None
+        self.asleep_until = 0
+        self.options = options
+        self.missed = {}
+        self.line = None
+        self.sending = threading.Lock()
+
+    def analog(self):
+        """battery voltage, charger voltage, left and right drive and mow motor currents"""
+        mow = self.mow * 2 if time.time() < self.mow_until else 0
+        return [2560, 0, self.drive[0] * 3, self.drive[1] * 3, mow]
 
     def answer(self, message_id, id1, id2, payload):
         name = NAMES[message_id - 1] if 0 < message_id <= len(NAMES) else None
@@ -56,6 +98,7 @@ class Robot:
         if name in ("eeprom_params_get", "eeprom_default_params_get"):
             table = self.values if name == "eeprom_params_get" else self.defaults
             first, last = word(0), min(word(2), len(table) - 1)
+            last = min(last, first + int(self.options.get("--short", 255)) - 1)
             return packet(message_id, id1, id2, sum((long(value) for value in table[first:last + 1]), []))
         if name == "Eeprom_param_set" and word(0) < len(self.values):
             self.values[word(0)] = int.from_bytes(bytes(payload[3:7]), "big")
@@ -67,13 +110,78 @@ class Robot:
         if name == "Telemetry":
             return packet(message_id, id1, id2, sum((long(value) for value in self.telemetry), []))
         if name == "A2d":
-            return packet(message_id, id1, id2, [len(self.analog)] + sum((short(value) for value in self.analog), []))
+            analog = self.analog()
+            return packet(message_id, id1, id2, [len(analog)] + sum((short(value) for value in analog), []))
         if name == "user_message":
             # bitmap (bit 0 user message, 1 system failure, 2 stop reason), then the three ids
             user, failure, stop = self.messages
             body = [int(user > 0) | int(failure > 0) << 1 | int(stop > 0) << 2] + short(user) + short(stop) + short(failure)
             return packet(message_id, body[0], body[1], body[2:])
+        return self.command(name, message_id, id1, id2, payload)
+
+    def command(self, name, message_id, id1, id2, payload):
+        """The commands that change or report the robot's state; acknowledged unless they report."""
+        word = lambda at: (payload[at] << 8) | payload[at + 1]
+        if name == "Miscellaneous" and word(0) == EEPROM_PARAM_ID_NUMBER:
+            return packet(message_id, id1, id2, short(word(0)) + long(len(self.values) - 1))
+        if name == "rom_memory_test":
+            return packet(message_id, id1, id2, short(crc16(self.rom)))
+        if name == "Factory_default":
+            self.values = list(self.defaults)
+        if name == "Reset":
+            # It restarts: motors stop, and it hears nothing for a moment
+            self.drive, self.mow, self.asleep_until = [0, 0], 0, time.time() + 0.3
+        if name == "drive_motor":
+            self.drive = [payload[2], payload[3]]
+        if name == "Mow_motor":
+            self.mow, self.mow_until = payload[2] + payload[3], time.time() + word(0)
+        if name == "external_data":
+            self.date = payload[2:]
         return packet(ID["Acknowledge"], id1, id2, [])
+
+    def take(self, request):
+        """Answers one request, on a line as bad as the options say."""
+        name = NAMES[request[3] - 1] if 0 < request[3] <= len(NAMES) else str(request[3])
+        print(name, bytes(request[6:-1]).hex(), flush=True)
+        if time.time() < self.asleep_until:
+            return None
+        if self.options.get("--lose") == name:
+            self.missed[name] = not self.missed.get(name, False)
+            if self.missed[name]:
+                return None
+        reply = self.answer(request[3], request[4], request[5], list(request[6:-1]))
+        if self.options.get("--wrong-ids") == name:
+            reply = reply[:4] + bytes([reply[4] ^ 0x55, reply[5]]) + reply[6:-1]
+            reply += bytes([sum(reply) % 256])
+        if self.options.get("--bad-checksum") == name:
+            reply = reply[:-1] + bytes([(reply[-1] + 1) % 256])
+        return reply
+
+    def send(self, data):
+        with self.sending:
+            self.line.sendall(data)
+
+    def debug(self):
+        """Sends the debug rows its bitmap asks for while the line is up."""
+        sequence = 0
+        while True:
+            time.sleep(0.05)
+            bitmap = self.values[0]
+            if bitmap == 0 or bitmap == EMPTY:
+                continue
+            sequence = (sequence + 1) % 32768
+            rows = []
+            if bitmap & 1:
+                rows.append([1, 1] + self.analog()[2:] + [sequence])
+            if bitmap & 2:
+                rows.append([2, 2, self.telemetry[1], self.telemetry[2], sequence])
+            text = list(("%s state %d sequence %d\n" % (self.name, self.telemetry[3], sequence)).encode("ascii"))
+            try:
+                self.send(debug_packet(9, text))
+                for row in rows:
+                    self.send(debug_packet(10, [1] + sum((short(value) for value in row), [])))
+            except OSError:
+                return
 
 
 def short(value):
@@ -87,6 +195,21 @@ def long(value):
 def packet(message_id, id1, id2, payload):
     data = [170, 7 + len(payload), 30, message_id, id1, id2] + payload
     return bytes(data + [sum(data) % 256])
+
+
+def debug_packet(packet_type, payload):
+    data = [170, 4 + len(payload), packet_type] + payload
+    return bytes(data + [sum(data) % 256])
+
+
+def crc16(data):
+    """CRC-16/CCITT-FALSE"""
+    crc = 0xFFFF
+    for byte in data:
+        crc ^= byte << 8
+        for _ in range(8):
+            crc = ((crc << 1) ^ 0x1021) & 0xFFFF if crc & 0x8000 else (crc << 1) & 0xFFFF
+    return crc
 
 
 def serve(robot, line):
@@ -108,14 +231,20 @@ def serve(robot, line):
                 continue
             buffer = buffer[len(received):]
             try:
-                line.sendall(robot.answer(received[3], received[4], received[5], list(received[6:-1])))
+                reply = robot.take(received)
+                if reply:
+                    robot.send(reply)
             except (IndexError, UnicodeDecodeError):
                 pass  # a request too short for its message: no answer
 
 
 def main():
-    family = sys.argv[1] if len(sys.argv) > 1 else "RS"
-    port = sys.argv[2] if len(sys.argv) > 2 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
+    arguments = sys.argv[1:]
+    flags = arguments[next((at for at, argument in enumerate(arguments) if argument.startswith("--")), len(arguments)):]
+    arguments = arguments[:len(arguments) - len(flags)]
+    family = arguments[0] if arguments else "RS"
+    port = arguments[1] if len(arguments) > 1 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
+    robot = Robot(family, dict(zip(flags[::2], flags[1::2])))
     line = socket.socket(socket.AF_UNIX)
     for _ in range(100):
         try:
@@ -126,7 +255,9 @@ def main():
     else:
         sys.exit("no line at /tmp/standin-%s.sock: start it through stubs/robot/run.sh" % port)
     print("ready", flush=True)
-    serve(Robot(family), line)
+    robot.line = line
+    threading.Thread(target=robot.debug, daemon=True).start()
+    serve(robot, line)
 
 
 if __name__ == "__main__":

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -20,12 +22,17 @@ namespace Server.Tests
         public static readonly string Port_name = Port_names[0];
         private Process process;
 
-        public RobotStandIn(string family)
+        private readonly ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
+
+        /// <summary>
+        /// The robot of that family, with robot.py's options (a bad line, robot messages).
+        /// </summary>
+        public RobotStandIn(string family, params string[] options)
         {
-            Start(family);
+            Start(family, options);
         }
 
-        public void Start(string family)
+        public void Start(string family, params string[] options)
         {
             string folder = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
@@ -33,9 +40,28 @@ namespace Server.Tests
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
             start.ArgumentList.Add(family);
             start.ArgumentList.Add(Path.GetFileName(Port_name));
+            foreach (string option in options)
+                start.ArgumentList.Add(option);
             process = Process.Start(start);
-            if (process.StandardOutput.ReadLine() != "ready")
+            StreamReader output = process.StandardOutput;
+            if (output.ReadLine() != "ready")
                 throw new InvalidOperationException("The robot stand-in found no line for " + Port_name + ": run the tests through stubs/robot/run.sh");
+            // It prints each request it takes
+            new Thread(() => { for (string line; (line = output.ReadLine()) != null;) requests.Enqueue(line); }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// The payloads (hex) of the requests of that message the robot took, waiting up to
+        /// timeout_ms for count of them.
+        /// </summary>
+        public List<string> Requests(string name, int count = 1, int timeout_ms = 2000)
+        {
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            List<string> payloads;
+            while ((payloads = requests.Where(line => line.Split(' ')[0] == name).Select(line => line.Split(' ')[1]).ToList()).Count < count &&
+                   stopwatch.ElapsedMilliseconds < timeout_ms)
+                Thread.Sleep(20);
+            return payloads;
         }
 
         /// <summary>
