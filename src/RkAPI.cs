@@ -2,7 +2,8 @@ namespace Server
 {
     /// <summary>
     /// The RK robot family (19200 baud, see ComPort). It shows no robot messages
-    /// (RobotAPI.Analyze_incoming_user_message) and has no BIT list (Manager.Get_robot_bits).
+    /// (RobotAPI.Analyze_incoming_user_message), has no BIT list (Manager.Get_robot_bits) and keeps
+    /// no lawn options or logs.
     /// </summary>
     public class RkAPI : RobotFamilyAPI
     {

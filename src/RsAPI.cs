@@ -26,6 +26,10 @@ namespace Server
             }
         }
 
+        public override string[] Lawn_options_table_columns { get { return new[] { "Zone", "Area", "Program" }; } }
+        public override string[] Operation_events_log_table_columns { get { return new[] { "Event", "Stop Reason", "Zone", "Operation Time" }; } }
+        public override string[] Battery_run_time_log_table_columns { get { return new[] { "Charge", "Run Time" }; } }
+
         public enum ApiMessageId
         {
             A2d = 1, Telemetry, Bit, Acknowledge, Dummy, Eeprom_param_get, Eeprom_param_set, Factory_default, Eeprom_string_get,
@@ -39,7 +43,16 @@ namespace Server
         {
             API_EEPROM_PARAM_ID_DEBUG_MISC_BITMAP, API_EEPROM_PARAM_ID_SOFTWARE_VERSION, API_EEPROM_PARAM_ID_ENABLE_GSM,
             API_EEPROM_PARAM_ID_LANGUAGE, API_EEPROM_PARAM_ID_DISTANCE_UNITS, API_EEPROM_PARAM_ID_MOWING_HEIGHT,
-            API_EEPROM_PARAM_ID_RAIN_SENSOR_ENABLE, API_EEPROM_PARAM_ID_ANTI_THEFT_ENABLE
+            API_EEPROM_PARAM_ID_RAIN_SENSOR_ENABLE, API_EEPROM_PARAM_ID_ANTI_THEFT_ENABLE,
+            API_EEPROM_PARAM_ID_PROGRAM_ENABLE, API_EEPROM_PARAM_ID_INACTIVE_TIME_1, API_EEPROM_PARAM_ID_INACTIVE_TIME_2,
+            API_EEPROM_PARAM_ID_INACTIVE_DAYS, API_EEPROM_PARAM_ID_PROGRAM_ZONES, API_EEPROM_PARAM_ID_ZONE_AREAS,
+            API_EEPROM_PARAM_ID_STOP_EVENT_1, API_EEPROM_PARAM_ID_STOP_EVENT_2, API_EEPROM_PARAM_ID_STOP_EVENT_3, API_EEPROM_PARAM_ID_STOP_EVENT_4,
+            API_EEPROM_PARAM_ID_STOP_EVENT_5, API_EEPROM_PARAM_ID_STOP_EVENT_6, API_EEPROM_PARAM_ID_STOP_EVENT_7, API_EEPROM_PARAM_ID_STOP_EVENT_8,
+            API_EEPROM_PARAM_ID_STOP_EVENT_9, API_EEPROM_PARAM_ID_STOP_EVENT_10,
+            API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_1, API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_2, API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_3,
+            API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_4, API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_5, API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_6,
+            API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_7, API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_8, API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_9,
+            API_EEPROM_PARAM_ID_BATTERY_RUN_TIME_10
         }
 
         public enum EepromStringId
