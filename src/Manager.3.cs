@@ -616,7 +616,9 @@ namespace Server
         /// </summary>
         private static bool Backgrownd_thread_state_is_vaild(GlobalVariables.BackgroundThreadState requsted_state)
         {
-            if (Backgrownd_thread_state_max_retry == 0)
+            bool entering_state = requsted_state != Backgrownd_thread_checked_state;
+            Backgrownd_thread_checked_state = requsted_state;
+            if (Backgrownd_thread_state_max_retry == 0 && !entering_state)
             {
                 Backgrownd_thread_state_max_retry = 10;
                 return false;
@@ -633,7 +635,7 @@ namespace Server
                         if(Robot_info.Is_connected &&
                                  Robot_info.Robot_configuration_recived == false)
                         {   
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 20;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -643,7 +645,7 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Get_settings:
                         if(Robot_get_setting_enable == true)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 10;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -653,7 +655,7 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Renew_network_connection:
                         if (Network_connection == false && Renew_communication_retry < 3)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 10;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -665,7 +667,7 @@ namespace Server
                         // checks Remote_sql_server_connection. The two flags can differ.
                         if(Network_connection == true && GlobalVariables.New_translation_keys.Count > 0)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 10;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -675,7 +677,7 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Download_files:
                         if(Remote_files_server_connection == true && Remote_server_files_to_download.Count() > 0)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = LONG_TIME_FOR_ROBOT_RESPONSE;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -685,7 +687,7 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Download_files_tamlates:
                         if(Local_db_tamplates_exist == false)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 50;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -697,7 +699,7 @@ namespace Server
                             Remote_sql_server_tables_to_backup.Count() > 0 &&
                                 Project_type == GlobalVariables.ProjectType.Robotools)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 50;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -707,7 +709,7 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Download_stm_files:
                         if(Stm_files_exist == false)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 10;
                             else
                                 Backgrownd_thread_state_max_retry--;
@@ -717,7 +719,7 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Save_debug_param:
                         if (Enable_excel_file && Debug_selection_data_to_save != null && Debug_selection_data_to_save.Count() > 0)
                         {
-                            if(Background_thread_state != requsted_state)
+                            if(entering_state)
                                 Backgrownd_thread_state_max_retry = 10;
                             else
                                 Backgrownd_thread_state_max_retry--;

@@ -49,6 +49,7 @@ namespace Server
         private static GlobalVariables.BackgroundThreadState Async_backgrownd_thread_state; // The next state a step asks for, taken over at the end of the pass
         private static List<GlobalVariables.BackgroundThreadState> Un_handeled_background_thread_state;
         private static int Backgrownd_thread_state_max_retry;
+        private static GlobalVariables.BackgroundThreadState Backgrownd_thread_checked_state; // The state the previous pass checked
         private static string Start_application_date_time; // Saving the time when the application start;
         /// <summary>
         /// De-duplication list for general notifications. Clear_notification creates it anew, and
@@ -318,6 +319,8 @@ namespace Server
             Robot_Check_connection_time = ROBOT_CHECK_CONNECTION_ROBOT_CONNECTED_DEFAULT_TIME;
             Robot_connector_keep_alive_time = ROBOT_CONNRCTOR_KEEP_ALIVE_DEFAULT_TIME;
             Robot_reset_sleep_counter_time = ROBOT_RESET_SLEEP_COUNTER_DEFAULT_TIME;
+            Robot_telemetry_time = ROBOT_TELEMETRY_DEFAULT_TIME;
+            Robot_analog_data_time = ROBOT_ANALOG_DATA_DEFAULT_TIME;
             robot_lost_connection = 0;
             last_mainboard_serial = null;
 
@@ -514,6 +517,7 @@ namespace Server
         public static void Robot_enable_get_settings()
         {
             Robot_get_setting_enable = true;
+            Background_thread_state = GlobalVariables.BackgroundThreadState.Get_settings;
             Robot_background_thread_pause_event.Set();
         }
 
