@@ -472,7 +472,6 @@ namespace Server
         {
             if (incoming_packet[4] == Packet_id_1 && incoming_packet[5] == Packet_id_2)
             {
-                Eeprom_params_received.Set();
                 int index = 1;//The first eeprom value is in the first of api_parameters
                 Response_info[message_id].api_parameters[0].parameter = (incoming_packet[1] - 7) / 4;
                 for (int index_incoming_packet = 6; index_incoming_packet <= (incoming_packet[1] - 5); index_incoming_packet += 4)
@@ -481,6 +480,8 @@ namespace Server
                     Response_info[message_id].api_parameters[index].parameter = eeprom_parameter_value;
                     index++;
                 }
+                // The reader wakes once the count and the values are in
+                Eeprom_params_received.Set();
             }
         }
         public virtual void Analyze_incoming_bit_message(byte[] incoming_packet)
@@ -734,7 +735,7 @@ namespace Server
                             {
                                 Debug_info.Time_stamp = time_stamp;
 
-                                for (int index = 0; index < (Debug_info.Debug_data.Count - 1); index++)
+                                for (int index = 0; index < Debug_info.Debug_data.Count; index++)
                                 {
                                     Debug_info.Debug_data[index].Value = Debug_array[index + debug_offset_value];
                                     if (Debug_info.Debug_data[index].Show_param == true)//is it in filter of showed parameters
