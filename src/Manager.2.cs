@@ -640,8 +640,7 @@ namespace Server
             {
                 Robot_api.Robot_set_eeprom_param(GSM_enable, gsm_flag_to_set);
                 System.Threading.Thread.Sleep(400);
-                Robot_api.Robot_get_eeprom_param(GSM_enable);
-                if (RobotAPI.Requested_eeprom_param_value == (long)gsm_flag_to_set)
+                if (Get_robot_eeprom_parameter_value_by_index(GSM_enable) == (long)gsm_flag_to_set)
                     return true;
             }
             return false;

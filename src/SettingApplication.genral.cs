@@ -458,7 +458,8 @@ namespace Server
         {
             try
             {
-                string file_path = Application_local_folder_path + @"User Settings\" + Robot_info.Robot_serial_number + " - " + DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss") + ".csv";
+                // Inside the folder Get_robot_settings_List lists
+                string file_path = AccessOleDbAPI.File_path(Application_local_folder_path + "User Settings", Robot_info.Robot_serial_number + " - " + DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss") + ".csv");
                 string txt = String.Empty;
                 foreach (GlobalVariables.UserSettingType eeprom_index in GlobalVariables.User_settings_dictionary)
                 {
@@ -492,9 +493,9 @@ namespace Server
                 if (file.Name.StartsWith(Robot_info.Robot_serial_number))
                 {
                     if (get_dates_only)
-                        setting_dictionary.Add(file.Name.Replace(Robot_info.Robot_serial_number + " - ", "").Replace(".csv", ""), Application_local_folder_path + @"User Settings\" + file.Name);
+                        setting_dictionary.Add(file.Name.Replace(Robot_info.Robot_serial_number + " - ", "").Replace(".csv", ""), file.FullName);
                     else
-                        setting_dictionary.Add(file.Name.Replace(".csv", ""), Application_local_folder_path + @"User Settings\" + file.Name);
+                        setting_dictionary.Add(file.Name.Replace(".csv", ""), file.FullName);
                 }
             }
             return setting_dictionary;
