@@ -1,0 +1,86 @@
+using System;
+using System.Threading;
+using Server.Events;
+using Xunit;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// A robot stand-in found and connected as the start joins things (a device of its family on a
+    /// serial port, the client up, a search on the port), then its periodic jobs parked so that a
+    /// test's requests meet only their own answers. Disposing stops the jobs, the port and the robot.
+    /// </summary>
+    public sealed class ConnectedRobot : IDisposable
+    {
+        public readonly RobotStandIn Stand_in;
+        public readonly EventLog Events = new EventLog();
+
+        public ConnectedRobot(GlobalVariables.RobotType robot_type, params string[] options)
+        {
+            Stand_in = new RobotStandIn(robot_type.ToString().Substring(0, 2), options);
+            // The same robot as the last one: a robot change also asks the ERP (PriorityAPI) for a
+            // stolen robot, which is not stood in here
+            Manager.last_mainboard_serial = string.Empty;
+            Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, robot_type);
+            // The family's tables, as a robot change fills them
+            ((RobotFamilyAPI)Manager.Robot_api).Fill_robot_tables();
+            Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Robot test", "1");
+            Manager.Find_robot(true, RobotStandIn.Port_name);
+            Assert.NotNull(Events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == robot_type, 15000));
+            // The start of the communication ends with the first strings
+            Assert.NotNull(Events.Wait<EepromStringResponseEvent>(null, 15000));
+            Periodic(false);
+        }
+
+        /// <summary>
+        /// Wakes or parks the connection thread's periodic jobs; parking waits for the end of its
+        /// pass and of the answers to it.
+        /// </summary>
+        public void Periodic(bool enable)
+        {
+            Manager.Robot_enable_periodic_communication(enable);
+            if (!enable)
+                Thread.Sleep(300);
+        }
+
+        /// <summary>
+        /// The robot's EEPROM parameter of that name (API_EEPROM_PARAM_ID_ left out), as read now.
+        /// </summary>
+        public static long Parameter(string name, bool get_default = false)
+        {
+            return Manager.Get_robot_eeprom_parameter_value_by_index(Id(name), get_default);
+        }
+
+        public static short Id(string name)
+        {
+            return (short)Manager.Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_" + name);
+        }
+
+        /// <summary>
+        /// Robot_enable_get_settings, waiting for the settings it publishes at its end.
+        /// </summary>
+        public EepromParametersResponseEvent Get_settings()
+        {
+            using (EventLog log = new EventLog())
+            {
+                Manager.Robot_enable_get_settings();
+                return log.Wait<EepromParametersResponseEvent>(e => e.All_params_requested && !e.Get_settings_init, 10000);
+            }
+        }
+
+        public void Dispose()
+        {
+            Periodic(false);
+            Manager.Robot_check_connection(false);
+            Manager.Robot_enable_telemetry(false);
+            Manager.Robot_enable_analog_data(false);
+            Manager.Robot_enable_keep_alive(false);
+            Manager.Robot_reset_sleep_counter(false);
+            Manager.Robot_get_user_messages_enable(false);
+            Manager.Close_com_port(true);
+            Manager.Find_robot(false);
+            Stand_in.Dispose();
+            Events.Dispose();
+        }
+    }
+}
