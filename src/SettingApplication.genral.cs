@@ -179,10 +179,10 @@ namespace Server
                 }
                 else
                 {
-                    // On failure the recorded connection type for device 0 goes back to serial,
-                    // and a failed RemoteAccessEvent carrying the previous session id is
-                    // published.
+                    // On failure device 0 goes back to the serial port, and a failed
+                    // RemoteAccessEvent carrying the previous session id is published.
                     Devices[0].Connection_type = GlobalVariables.ConnectionType.Serial_port;
+                    Robot_api.Set_Connection_Type(Devices[0].Connection_type, null);
                     Publish(new Server.Events.RemoteAccessEvent(false, station_name, Properties.Settings.Default.Remote_access_session_id, robot_serial, false, "", 0, 0));
                 }
                 Search_robot_enable = true;
