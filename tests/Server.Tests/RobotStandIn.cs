@@ -7,8 +7,8 @@ using System.Threading;
 namespace Server.Tests
 {
     /// <summary>
-    /// The robot stand-in (stubs/robot/robot.py) of one family behind the robot's stand-in port,
-    /// the first of STANDIN_PORTS that stubs/robot/run.sh sets up.
+    /// The robot stand-in (stubs/robot/robot.py) of one family behind a stand-in port that
+    /// stubs/robot/run.sh sets up, by default the robot's, the first of STANDIN_PORTS.
     /// </summary>
     public sealed class RobotStandIn : IDisposable
     {
@@ -19,9 +19,11 @@ namespace Server.Tests
                                                      .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(name => "/dev/" + name).ToArray();
         public static readonly string Port_name = Port_names[0];
         private Process process;
+        private readonly string port_name;
 
-        public RobotStandIn(string family)
+        public RobotStandIn(string family, string port_name = null)
         {
+            this.port_name = port_name ?? Port_name;
             Start(family);
         }
 
@@ -32,10 +34,10 @@ namespace Server.Tests
             ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
             start.ArgumentList.Add(family);
-            start.ArgumentList.Add(Path.GetFileName(Port_name));
+            start.ArgumentList.Add(Path.GetFileName(port_name));
             process = Process.Start(start);
             if (process.StandardOutput.ReadLine() != "ready")
-                throw new InvalidOperationException("The robot stand-in found no line for " + Port_name + ": run the tests through stubs/robot/run.sh");
+                throw new InvalidOperationException("The robot stand-in found no line for " + port_name + ": run the tests through stubs/robot/run.sh");
         }
 
         /// <summary>
