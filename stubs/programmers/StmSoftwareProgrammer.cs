@@ -1,6 +1,7 @@
 // Stand-in for the maker's STM_Software_Programmer tool (RX robots): the members
-// Manager.Burn_new_software_verion calls.
-using System;
+// Manager.Burn_new_software_verion calls. Start takes the settings; Software_version_program_start
+// burns the image over the serial port (Programmers.UartBootloader) and returns when done.
+using Programmers;
 
 namespace STM_Software_Programmer
 {
@@ -8,6 +9,7 @@ namespace STM_Software_Programmer
     {
         /// <summary>2 on success, anything else a failure.</summary>
         public int m_result;
+        private string[] update_version_data;
 
         public FormMain(object owner)
         {
@@ -15,12 +17,12 @@ namespace STM_Software_Programmer
 
         public void Start(bool silent, string[] update_version_data)
         {
-            throw new NotImplementedException("#12");
+            this.update_version_data = update_version_data;
         }
 
         public void Software_version_program_start()
         {
-            throw new NotImplementedException("#12");
+            m_result = new UartBootloader().Burn(update_version_data) == null ? 2 : 3;
         }
     }
 }
