@@ -10,7 +10,11 @@ the packet ids it got.
 The line: stubs/robot/run.sh keeps a socat pty linked as /dev/<port> relayed to the unix socket
 /tmp/standin-<port>.sock; this program connects there, so it can stop and start while the port
 stays. It prints "ready" once connected.
-Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS]
+
+A sync byte (0x7F) alone on the line starts the robot's bootloader (the STM32 USART bootloader,
+ST AN3155: erase, write memory, go); go writes the flash it got to the image file and the robot
+answers again.
+Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS] [--image=FILE]
 """
 import os
 import socket
@@ -96,6 +100,8 @@ def serve(robot, line):
         data = line.recv(4096)
         if not data:
             return
+        if data == bytes([SYNC]):  # a programmer's sync byte alone: the bootloader takes the line
+            buffer, data = b"", bootloader(line)
         buffer += data
         while True:
             start = buffer.find(170)
@@ -113,7 +119,73 @@ def serve(robot, line):
                 pass  # a request too short for its message: no answer
 
 
+# ---- The robot's bootloader (firmware burning) ----
+
+SYNC, ACK, NACK = 0x7F, 0x79, 0x1F
+ERASE, WRITE_MEMORY, GO = 0x43, 0x31, 0x21
+FLASH = 0x08000000
+image_file = None  # --image=FILE: where go writes the flash
+
+
+def xor(data):
+    result = 0
+    for byte in data:
+        result ^= byte
+    return result
+
+
+def bootloader(line):
+    """Answers a programmer (ST AN3155: each command byte with its complement, then its arguments
+    with an XOR checksum, each step answered ACK or NACK) until go; returns what came after it."""
+    pending = b""
+    flash = bytearray()
+
+    def read(count):
+        nonlocal pending
+        while len(pending) < count:
+            data = line.recv(4096)
+            if not data:
+                sys.exit()
+            pending += data
+        taken, pending = pending[:count], pending[count:]
+        return taken
+
+    def answer(ok):
+        line.sendall(bytes([ACK if ok else NACK]))
+        return ok
+
+    answer(True)
+    while True:
+        command, complement = read(2)
+        if not answer(command ^ complement == 0xFF and command in (ERASE, WRITE_MEMORY, GO)):
+            continue
+        if command == ERASE:  # only the global erase: 0xFF 0x00
+            count = read(1)[0]
+            rest = read(1 if count == 0xFF else count + 2)
+            if answer(count == 0xFF and rest == b"\0"):
+                flash = bytearray()
+            continue
+        address = read(5)
+        offset = int.from_bytes(address[:4], "big") - FLASH
+        if xor(address) != 0 or offset < 0:
+            answer(False)
+        elif command == GO:  # the robot's program starts
+            if image_file:
+                with open(image_file, "wb") as image:
+                    image.write(flash)
+            answer(True)
+            return pending
+        elif answer(True):  # write memory: the byte count - 1, the bytes, checksum
+            count = read(1)
+            data = read(count[0] + 2)
+            if answer(xor(count + data) == 0):
+                flash.extend(b"\xff" * (offset + count[0] + 1 - len(flash)))
+                flash[offset:offset + count[0] + 1] = data[:-1]
+
+
 def main():
+    global image_file
+    image_file = next((arg[len("--image="):] for arg in sys.argv if arg.startswith("--image=")), None)
     family = sys.argv[1] if len(sys.argv) > 1 else "RS"
     port = sys.argv[2] if len(sys.argv) > 2 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
     line = socket.socket(socket.AF_UNIX)
