@@ -19,9 +19,14 @@ namespace Server.Tests
                                                      .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(name => "/dev/" + name).ToArray();
         public static readonly string Port_name = Port_names[0];
         private Process process;
+        private readonly string image_file;
 
-        public RobotStandIn(string family)
+        /// <summary>
+        /// image_file: where the robot's bootloader writes the flash it got when burning ends.
+        /// </summary>
+        public RobotStandIn(string family, string image_file = null)
         {
+            this.image_file = image_file;
             Start(family);
         }
 
@@ -33,6 +38,7 @@ namespace Server.Tests
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
             start.ArgumentList.Add(family);
             start.ArgumentList.Add(Path.GetFileName(Port_name));
+            if (image_file != null) start.ArgumentList.Add("--image=" + image_file);
             process = Process.Start(start);
             if (process.StandardOutput.ReadLine() != "ready")
                 throw new InvalidOperationException("The robot stand-in found no line for " + Port_name + ": run the tests through stubs/robot/run.sh");
