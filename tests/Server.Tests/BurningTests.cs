@@ -86,6 +86,7 @@ namespace Server.Tests
             Manager.Find_robot(true, RobotStandIn.Port_name);
             Assert.NotNull(events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == GlobalVariables.RobotType.RX_robot));
             Assert.NotNull(events.Wait<EepromStringResponseEvent>());
+            // The client stops the periodic robot jobs for the burn; Robot_burnning starts them again
             Manager.Robot_enable_periodic_communication(false);
 
             Manager.Robot_burnning(GlobalVariables.RobotType.RX_robot, "115200", image_path);
