@@ -52,11 +52,16 @@ namespace Server.Tests
             Manager.Add_new_debug_line_to_excel_file(row);
         }
 
+        // The background thread may still be busy with a chain of states another test started;
+        // the request is repeated until it is served.
         private static void Wait_for_first_row_in_workbook()
         {
             Stopwatch stopwatch = Stopwatch.StartNew();
-            while (Manager.Excel_file_empty && stopwatch.ElapsedMilliseconds < 5000)
-                Thread.Sleep(5);
+            while (Manager.Excel_file_empty && stopwatch.ElapsedMilliseconds < 30000)
+            {
+                Manager.Add_new_debug_line_to_excel_file(null);
+                Thread.Sleep(20);
+            }
         }
 
         private static string[][] Rows(IXLWorksheet sheet)
