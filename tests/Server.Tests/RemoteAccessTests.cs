@@ -17,7 +17,7 @@ namespace Server.Tests
         private const string STATION = "Station-1";
         private const string ROBOT_SERIAL = "RC0001234";
         private readonly EventLog events = new EventLog();
-        private readonly RobotStandIn station_robot = new RobotStandIn("RC", RobotStandIn.Port_names[1]);
+        private readonly RobotStandIn station_robot = new RobotStandIn("RC", port_name: RobotStandIn.Port_names[1]);
         private RobotStandIn serial_robot;
         private Process relay;
 

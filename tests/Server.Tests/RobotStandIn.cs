@@ -19,10 +19,16 @@ namespace Server.Tests
                                                      .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(name => "/dev/" + name).ToArray();
         public static readonly string Port_name = Port_names[0];
         private Process process;
+        private readonly string image_file;
         private readonly string port_name;
 
-        public RobotStandIn(string family, string port_name = null)
+        /// <summary>
+        /// image_file: where the robot's bootloader writes the flash it got when burning ends;
+        /// port_name: its line, by default the robot's port.
+        /// </summary>
+        public RobotStandIn(string family, string image_file = null, string port_name = null)
         {
+            this.image_file = image_file;
             this.port_name = port_name ?? Port_name;
             Start(family);
         }
@@ -35,6 +41,7 @@ namespace Server.Tests
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
             start.ArgumentList.Add(family);
             start.ArgumentList.Add(Path.GetFileName(port_name));
+            if (image_file != null) start.ArgumentList.Add("--image=" + image_file);
             process = Process.Start(start);
             if (process.StandardOutput.ReadLine() != "ready")
                 throw new InvalidOperationException("The robot stand-in found no line for " + port_name + ": run the tests through stubs/robot/run.sh");
