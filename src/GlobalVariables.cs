@@ -55,6 +55,12 @@ namespace Server
 
     public enum DealerDetails { logo_path };
 
+    /// <summary>
+    /// The Priority ERP's web service: API.PriorityAPI posts each call to this address followed by
+    /// the procedure's name.
+    /// </summary>
+    public const string PRIORITY_SERVICE_URL = "http://Robotoolspriority.synodor.example/Priority/";
+
     public static List<UserSettingType> User_settings_dictionary;
     public static Dictionary<string, int> Telemetry_data_dictionary;
     public static Dictionary<string, int> Eeprom_string_dictionary;
