@@ -881,12 +881,16 @@ namespace Server
                 
             }
 
-            // The serial number is read from the cached responses even after a failure or a
-            // partial range, so it may be stale.
+            // The serial numbers are read from the cached responses even after a failure or a
+            // partial range, so they may be stale.
             Robot_info.Robot_serial_number =
                 Robot_api.Response_info[Get_api_message_id("Eeprom_string_get")].
                                            api_parameters[GlobalVariables.Eeprom_string_dictionary
                                                          ["API_EEPROM_STRING_ID_ROBOT_SERIAL_NUMBER"]].parameter_string;
+            Robot_info.Mainboard_serial_number =
+                Robot_api.Response_info[Get_api_message_id("Eeprom_string_get")].
+                                           api_parameters[GlobalVariables.Eeprom_string_dictionary
+                                                         ["API_EEPROM_STRING_ID_MAINBOARD_SERIAL_NUMBER"]].parameter_string;
 
             Publish(new Events.EepromStringResponseEvent(Robot_api.Response_info, 
                                                          GlobalVariables.Eeprom_string_dictionary,
