@@ -15,6 +15,7 @@ Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS]
 import os
 import socket
 import sys
+import threading
 import time
 
 # The message ids of the robot classes' ApiMessageId, from 1
@@ -73,7 +74,34 @@ class Robot:
             user, failure, stop = self.messages
             body = [int(user > 0) | int(failure > 0) << 1 | int(stop > 0) << 2] + short(user) + short(stop) + short(failure)
             return packet(message_id, body[0], body[1], body[2:])
+        if name == "Miscellaneous":
+            bluetooth_rename(self, word(0))
         return packet(ID["Acknowledge"], id1, id2, [])
+
+
+# Miscellaneous types (the robot classes' MiscellaneousType) that rename the Bluetooth module, and
+# the string each takes the name from: the mainboard serial number, the Bluetooth device name
+BLUETOOTH_NAMES = {2: 1, 3: 3}
+
+
+def bluetooth_rename(robot, miscellaneous_type):
+    """The Bluetooth module takes the name from the robot's strings and restarts; once up (0.3 s)
+    it reports its link with its name on the Bluetooth channel (packets of type 32) every 0.2 s
+    for 2 s, until a new rename restarts it."""
+    if miscellaneous_type not in BLUETOOTH_NAMES:
+        return
+    robot.bluetooth_name = robot.strings[BLUETOOTH_NAMES[miscellaneous_type]]
+    robot.bluetooth_restarts = restart = getattr(robot, "bluetooth_restarts", 0) + 1
+
+    def report():
+        time.sleep(0.3)
+        for _ in range(10):
+            if robot.bluetooth_restarts != restart:
+                return
+            data = [170, 4 + len(robot.bluetooth_name), 32] + list(robot.bluetooth_name.encode("ascii"))
+            robot.line.sendall(bytes(data + [sum(data) % 256]))
+            time.sleep(0.2)
+    threading.Thread(target=report, daemon=True).start()
 
 
 def short(value):
@@ -91,6 +119,7 @@ def packet(message_id, id1, id2, payload):
 
 def serve(robot, line):
     """Reads packets from the line and answers each one whose checksum fits."""
+    robot.line = line
     buffer = b""
     while True:
         data = line.recv(4096)
