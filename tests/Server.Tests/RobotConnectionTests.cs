@@ -197,7 +197,7 @@ namespace Server.Tests
             Assert.True(port.Is_open());
         }
 
-        [Fact(Skip = "A robot change also checks the ERP for a stolen robot (PriorityAPI), which issue #13 writes")]
+        [Fact]
         public void A_new_robot_gets_its_family_api_and_its_port_goes_first_in_the_last_used_ports()
         {
             robot = new RobotStandIn("RX");
