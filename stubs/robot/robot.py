@@ -15,13 +15,19 @@ It prints each request it takes, "<message name> <payload in hex>", on its stand
 The line: stubs/robot/run.sh keeps a socat pty linked as /dev/<port> relayed to the unix socket
 /tmp/standin-<port>.sock; this program connects there, so it can stop and start while the port
 stays. It prints "ready" once connected.
+
+A sync byte (0x7F) alone on the line starts the robot's bootloader (the STM32 USART bootloader,
+ST AN3155: erase, write memory, go); go writes the flash it got to the image file and the robot
+answers again.
 Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS] [option...]
-Options (a robot on a bad line, or with something to say):
-  --messages USER,FAILURE,STOP  the robot's user message, system failure and stop reason ids
-  --short N                     its bulk EEPROM answers carry at most N values
-  --lose NAME                   it misses every other request of message NAME, the first included
-  --wrong-ids NAME              its answers to NAME carry other packet ids
-  --bad-checksum NAME           its answers to NAME carry a wrong checksum
+Options:
+  --image=FILE                  where go writes the flash
+and a robot on a bad line, or with something to say:
+  --messages=USER,FAILURE,STOP  the robot's user message, system failure and stop reason ids
+  --short=N                     its bulk EEPROM answers carry at most N values
+  --lose=NAME                   it misses every other request of message NAME, the first included
+  --wrong-ids=NAME              its answers to NAME carry other packet ids
+  --bad-checksum=NAME           its answers to NAME carry a wrong checksum
 """
 import os
 import socket
@@ -124,6 +130,8 @@ class Robot:
         word = lambda at: (payload[at] << 8) | payload[at + 1]
         if name == "Miscellaneous" and word(0) == EEPROM_PARAM_ID_NUMBER:
             return packet(message_id, id1, id2, short(word(0)) + long(len(self.values) - 1))
+        if name == "Miscellaneous":
+            bluetooth_rename(self, word(0))
         if name == "rom_memory_test":
             return packet(message_id, id1, id2, short(crc16(self.rom)))
         if name == "Factory_default":
@@ -184,6 +192,31 @@ class Robot:
                 return
 
 
+# Miscellaneous types (the robot classes' MiscellaneousType) that rename the Bluetooth module, and
+# the string each takes the name from: the mainboard serial number, the Bluetooth device name
+BLUETOOTH_NAMES = {2: 1, 3: 3}
+
+
+def bluetooth_rename(robot, miscellaneous_type):
+    """The Bluetooth module takes the name from the robot's strings and restarts; once up (0.3 s)
+    it reports its link with its name on the Bluetooth channel (packets of type 32) every 0.2 s
+    for 2 s, until a new rename restarts it."""
+    if miscellaneous_type not in BLUETOOTH_NAMES:
+        return
+    robot.bluetooth_name = robot.strings[BLUETOOTH_NAMES[miscellaneous_type]]
+    robot.bluetooth_restarts = restart = getattr(robot, "bluetooth_restarts", 0) + 1
+
+    def report():
+        time.sleep(0.3)
+        for _ in range(10):
+            if robot.bluetooth_restarts != restart:
+                return
+            data = [170, 4 + len(robot.bluetooth_name), 32] + list(robot.bluetooth_name.encode("ascii"))
+            robot.send(bytes(data + [sum(data) % 256]))
+            time.sleep(0.2)
+    threading.Thread(target=report, daemon=True).start()
+
+
 def short(value):
     return [(value >> 8) & 0xFF, value & 0xFF]
 
@@ -214,11 +247,14 @@ def crc16(data):
 
 def serve(robot, line):
     """Reads packets from the line and answers each one whose checksum fits."""
+    robot.line = line
     buffer = b""
     while True:
         data = line.recv(4096)
         if not data:
             return
+        if data == bytes([SYNC]):  # a programmer's sync byte alone: the bootloader takes the line
+            buffer, data = b"", bootloader(line)
         buffer += data
         while True:
             start = buffer.find(170)
@@ -238,13 +274,78 @@ def serve(robot, line):
                 pass  # a request too short for its message: no answer
 
 
+# ---- The robot's bootloader (firmware burning) ----
+
+SYNC, ACK, NACK = 0x7F, 0x79, 0x1F
+ERASE, WRITE_MEMORY, GO = 0x43, 0x31, 0x21
+FLASH = 0x08000000
+image_file = None  # --image=FILE: where go writes the flash
+
+
+def xor(data):
+    result = 0
+    for byte in data:
+        result ^= byte
+    return result
+
+
+def bootloader(line):
+    """Answers a programmer (ST AN3155: each command byte with its complement, then its arguments
+    with an XOR checksum, each step answered ACK or NACK) until go; returns what came after it."""
+    pending = b""
+    flash = bytearray()
+
+    def read(count):
+        nonlocal pending
+        while len(pending) < count:
+            data = line.recv(4096)
+            if not data:
+                sys.exit()
+            pending += data
+        taken, pending = pending[:count], pending[count:]
+        return taken
+
+    def answer(ok):
+        line.sendall(bytes([ACK if ok else NACK]))
+        return ok
+
+    answer(True)
+    while True:
+        command, complement = read(2)
+        if not answer(command ^ complement == 0xFF and command in (ERASE, WRITE_MEMORY, GO)):
+            continue
+        if command == ERASE:  # only the global erase: 0xFF 0x00
+            count = read(1)[0]
+            rest = read(1 if count == 0xFF else count + 2)
+            if answer(count == 0xFF and rest == b"\0"):
+                flash = bytearray()
+            continue
+        address = read(5)
+        offset = int.from_bytes(address[:4], "big") - FLASH
+        if xor(address) != 0 or offset < 0:
+            answer(False)
+        elif command == GO:  # the robot's program starts
+            if image_file:
+                with open(image_file, "wb") as image:
+                    image.write(flash)
+            answer(True)
+            return pending
+        elif answer(True):  # write memory: the byte count - 1, the bytes, checksum
+            count = read(1)
+            data = read(count[0] + 2)
+            if answer(xor(count + data) == 0):
+                flash.extend(b"\xff" * (offset + count[0] + 1 - len(flash)))
+                flash[offset:offset + count[0] + 1] = data[:-1]
+
+
 def main():
-    arguments = sys.argv[1:]
-    flags = arguments[next((at for at, argument in enumerate(arguments) if argument.startswith("--")), len(arguments)):]
-    arguments = arguments[:len(arguments) - len(flags)]
+    global image_file
+    options = dict(argument.split("=", 1) for argument in sys.argv[1:] if argument.startswith("--"))
+    arguments = [argument for argument in sys.argv[1:] if not argument.startswith("--")]
+    image_file = options.get("--image")
     family = arguments[0] if arguments else "RS"
     port = arguments[1] if len(arguments) > 1 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
-    robot = Robot(family, dict(zip(flags[::2], flags[1::2])))
+    robot = Robot(family, options)
     line = socket.socket(socket.AF_UNIX)
     for _ in range(100):
         try:

@@ -17,10 +17,10 @@ namespace Server.Tests
 
         public ConnectedRobot(GlobalVariables.RobotType robot_type, params string[] options)
         {
-            Stand_in = new RobotStandIn(robot_type.ToString().Substring(0, 2), options);
-            // The same robot as the last one: a robot change also asks the ERP (PriorityAPI) for a
-            // stolen robot, which is not stood in here
-            Manager.last_mainboard_serial = string.Empty;
+            Stand_in = new RobotStandIn(robot_type.ToString().Substring(0, 2), options: options);
+            // The same robot as the last one: a robot change would also read the settings and ask
+            // the ERP for a stolen robot while the test talks to the robot
+            Manager.last_mainboard_serial = Manager.Robot_info.Mainboard_serial_number;
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, robot_type);
             // The family's tables, as a robot change fills them
             ((RobotFamilyAPI)Manager.Robot_api).Fill_robot_tables();

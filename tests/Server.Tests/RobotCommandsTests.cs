@@ -56,7 +56,7 @@ namespace Server.Tests
             };
             try
             {
-                using var robot = new ConnectedRobot(GlobalVariables.RobotType.RC_robot, "--messages", robot_messages);
+                using var robot = new ConnectedRobot(GlobalVariables.RobotType.RC_robot, "--messages=" + robot_messages);
                 Manager.Clear_notification();
                 using var events = new EventLog();
                 Func<IEnumerable<(string, string, string)>> shown = () => events.All<UserNotificationEvent>().Where(e => !e.Clear)

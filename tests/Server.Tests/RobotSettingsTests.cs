@@ -187,15 +187,15 @@ namespace Server.Tests
         /// packet ids) or a broken one (checksum) is not taken.
         /// </summary>
         [Theory]
-        [InlineData("--short", "10", 20, true)]
-        [InlineData("--short", "10", 3, false)]
-        [InlineData("--lose", "eeprom_params_get", 2, true)]
-        [InlineData("--lose", "eeprom_params_get", 1, false)]
-        [InlineData("--wrong-ids", "eeprom_params_get", 2, false)]
-        [InlineData("--bad-checksum", "eeprom_params_get", 2, false)]
-        public void Parameters_are_read_in_packets_whole_and_intact(string fault, string fault_value, int max_retries, bool success)
+        [InlineData("--short=10", 20, true)]
+        [InlineData("--short=10", 3, false)]
+        [InlineData("--lose=eeprom_params_get", 2, true)]
+        [InlineData("--lose=eeprom_params_get", 1, false)]
+        [InlineData("--wrong-ids=eeprom_params_get", 2, false)]
+        [InlineData("--bad-checksum=eeprom_params_get", 2, false)]
+        public void Parameters_are_read_in_packets_whole_and_intact(string fault, int max_retries, bool success)
         {
-            using var robot = new ConnectedRobot(GlobalVariables.RobotType.RS_robot, fault, fault_value);
+            using var robot = new ConnectedRobot(GlobalVariables.RobotType.RS_robot, fault);
 
             Assert.Equal(success, Manager.Get_robot_eeprom_parameters(false, 0, -1, max_retries));
 
@@ -207,8 +207,8 @@ namespace Server.Tests
 
         [Theory]
         [InlineData(new string[0], true)]
-        [InlineData(new[] { "--wrong-ids", "Eeprom_param_set" }, false)]
-        [InlineData(new[] { "--bad-checksum", "Eeprom_param_set" }, false)]
+        [InlineData(new[] { "--wrong-ids=Eeprom_param_set" }, false)]
+        [InlineData(new[] { "--bad-checksum=Eeprom_param_set" }, false)]
         public void A_write_is_acknowledged_only_by_its_own_intact_answer(string[] fault, bool acknowledged)
         {
             using var robot = new ConnectedRobot(GlobalVariables.RobotType.RS_robot, fault);

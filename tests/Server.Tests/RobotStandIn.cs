@@ -9,8 +9,8 @@ using System.Threading;
 namespace Server.Tests
 {
     /// <summary>
-    /// The robot stand-in (stubs/robot/robot.py) of one family behind the robot's stand-in port,
-    /// the first of STANDIN_PORTS that stubs/robot/run.sh sets up.
+    /// The robot stand-in (stubs/robot/robot.py) of one family behind a stand-in port that
+    /// stubs/robot/run.sh sets up, by default the robot's, the first of STANDIN_PORTS.
     /// </summary>
     public sealed class RobotStandIn : IDisposable
     {
@@ -21,31 +21,39 @@ namespace Server.Tests
                                                      .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(name => "/dev/" + name).ToArray();
         public static readonly string Port_name = Port_names[0];
         private Process process;
-
+        private readonly string image_file;
+        private readonly string port_name;
+        private readonly string[] options;
         private readonly ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
 
         /// <summary>
-        /// The robot of that family, with robot.py's options (a bad line, robot messages).
+        /// image_file: where the robot's bootloader writes the flash it got when burning ends;
+        /// port_name: its line, by default the robot's port; options: robot.py's others (a bad
+        /// line, robot messages).
         /// </summary>
-        public RobotStandIn(string family, params string[] options)
+        public RobotStandIn(string family, string image_file = null, string port_name = null, params string[] options)
         {
-            Start(family, options);
+            this.image_file = image_file;
+            this.port_name = port_name ?? Port_name;
+            this.options = options;
+            Start(family);
         }
 
-        public void Start(string family, params string[] options)
+        public void Start(string family)
         {
             string folder = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
             ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
             start.ArgumentList.Add(family);
-            start.ArgumentList.Add(Path.GetFileName(Port_name));
+            start.ArgumentList.Add(Path.GetFileName(port_name));
+            if (image_file != null) start.ArgumentList.Add("--image=" + image_file);
             foreach (string option in options)
                 start.ArgumentList.Add(option);
             process = Process.Start(start);
             StreamReader output = process.StandardOutput;
             if (output.ReadLine() != "ready")
-                throw new InvalidOperationException("The robot stand-in found no line for " + Port_name + ": run the tests through stubs/robot/run.sh");
+                throw new InvalidOperationException("The robot stand-in found no line for " + port_name + ": run the tests through stubs/robot/run.sh");
             // It prints each request it takes
             new Thread(() => { for (string line; (line = output.ReadLine()) != null;) requests.Enqueue(line); }) { IsBackground = true }.Start();
         }
