@@ -450,6 +450,11 @@ namespace Server
                         default:
                             return false;
                     }
+                // The test devices keep the port's baud rate
+                case GlobalVariables.DeviceType.Ate:
+                case GlobalVariables.DeviceType.Docking_station:
+                case GlobalVariables.DeviceType.Mulitimeter:
+                    return Update_port_parameters(port_name, Serial_port.BaudRate);
                 default:
                     return false;
             }

@@ -1440,10 +1440,10 @@ namespace Server
 
             // The event is reset before sending so that an earlier signal is not taken as this
             // reply.
-            Robot_api.Api_params_returned.Reset();
+            ((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.Reset();
             ((RobotAPI)Devices[(int)device.Device_type]).Robot_packet_send(data.ToArray());
 
-            if (Robot_api.Api_params_returned.WaitOne(max_waiting_time))
+            if (((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.WaitOne(max_waiting_time))
             {
                 return true;
             }
@@ -1453,10 +1453,10 @@ namespace Server
 
         public static bool Telemetry_send(GlobalVariables.TestDeviceType device, bool wait_for_ack = false, int max_waiting_time = 500)
         {
-            Robot_api.Api_params_returned.Reset();
+            ((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.Reset();
             ((RobotAPI)Devices[(int)device.Device_type]).Robot_get_telemetry();
 
-            if (Robot_api.Api_params_returned.WaitOne(max_waiting_time))
+            if (((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.WaitOne(max_waiting_time))
             {
                 return true;
             }

@@ -46,9 +46,10 @@ namespace Server.Tests
             Assert.NotNull(typeof(Manager).Assembly.GetType(Manager.Get_api_name_of_device(device_type, robot_type)));
         }
 
-        [Fact(Skip = "The test-device APIs (AteAPI, DockingStationAPI, MultimeterAPI) build their message lists in issue #6")]
+        [Fact]
         public void Get_api_messges_lists_the_messages_of_every_device()
         {
+            Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             var messages = Manager.Get_api_messges();
 
             var rx_set = messages[GlobalVariables.DeviceType.Robot, GlobalVariables.RobotType.RX_robot]
@@ -58,6 +59,9 @@ namespace Server.Tests
                                  GlobalVariables.ApiMessageParameterType.ParameterType.Long },
                          rx_set.Parameters.ConvertAll(parameter => parameter.Type));
             Assert.True(rx_set.Parameters[0].Values.ContainsKey("API_EEPROM_PARAM_ID_ROBOT_MODEL_ID"));
+            var meter_telemetry = messages[GlobalVariables.DeviceType.Mulitimeter, GlobalVariables.RobotType.None].Find(message => message.Name == "Telemetry");
+            Assert.Equal(new[] { "reading", "mode" }, meter_telemetry.Result_Values);
+            Assert.Contains(messages[GlobalVariables.DeviceType.Ate, GlobalVariables.RobotType.None], message => message.Name == "Power_supply_set");
         }
     }
 }

@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// A test device stand-in (stubs/devices/devices.py: ATE, DS or MM) behind one of the stand-in
+    /// ports that stubs/robot/run.sh sets up.
+    /// </summary>
+    public sealed class DeviceStandIn : IDisposable
+    {
+        private readonly Process process;
+
+        public DeviceStandIn(string device, string port_name)
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(folder, "stubs", "devices", "devices.py"));
+            start.ArgumentList.Add(device);
+            start.ArgumentList.Add(port_name);
+            process = Process.Start(start);
+            if (process.StandardOutput.ReadLine() != "ready")
+                throw new InvalidOperationException("The " + device + " stand-in found no line for " + port_name + ": run the tests through stubs/robot/run.sh");
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+}
