@@ -10,7 +10,7 @@ namespace Server
     /// AnalogDataIndex...), because Manager finds them by name on the family's class; this class
     /// reads them the same way.
     /// </summary>
-    public abstract class RobotFamilyAPI : RobotAPI
+    public abstract partial class RobotFamilyAPI : RobotAPI
     {
         private static readonly Dictionary<Type, RobotFamilyAPI> instances = new Dictionary<Type, RobotFamilyAPI>();
 

@@ -4,8 +4,8 @@
 It speaks the packets of src/RobotAPI.cs: 170, length, 30, message id, two packet ids, payload,
 checksum (the sum of every byte before it, mod 256); values travel most significant byte first.
 It answers from its own state: its family and versions, EEPROM values, defaults and strings that
-writes change, telemetry and analog readings, robot messages; anything else it acknowledges with
-the packet ids it got.
+writes change, telemetry and analog readings, robot messages, built-in tests; anything else it
+acknowledges with the packet ids it got.
 
 The line: stubs/robot/run.sh keeps a socat pty linked as /dev/<port> relayed to the unix socket
 /tmp/standin-<port>.sock; this program connects there, so it can stop and start while the port
@@ -15,6 +15,7 @@ Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS]
 import os
 import socket
 import sys
+import threading
 import time
 
 # The message ids of the robot classes' ApiMessageId, from 1
@@ -47,6 +48,8 @@ class Robot:
     def answer(self, message_id, id1, id2, payload):
         name = NAMES[message_id - 1] if 0 < message_id <= len(NAMES) else None
         word = lambda at: (payload[at] << 8) | payload[at + 1]
+        if name == "Bit":
+            return self.bit(message_id, id1, id2, payload)
         if name == "Robot_configuration":
             return packet(message_id, self.family, self.configuration, short(self.release) + [self.mainboard])
         if name in ("Eeprom_param_get", "Eeprom_param_get_default"):
@@ -74,6 +77,26 @@ class Robot:
             body = [int(user > 0) | int(failure > 0) << 1 | int(stop > 0) << 2] + short(user) + short(stop) + short(failure)
             return packet(message_id, body[0], body[1], body[2:])
         return packet(ID["Acknowledge"], id1, id2, [])
+
+    def bit(self, message_id, id1, id2, payload):
+        """A built-in test (RobotFamilyAPI.Robot_start_bit): the test, its kind, then inputs (index and
+        4-byte value) that change its limits. It checks readings against their limits (200 unless
+        changed): error bit n is reading n over its limit; the readings are its outputs. It
+        acknowledges, then answers; the wire sensors' test listens to the wire for 2 s first."""
+        test = payload[0]
+        readings = {0: self.analog[2:5], 1: self.analog[2:4], 2: self.analog[4:5], 3: self.telemetry[4:5]}.get(test, [])
+        limits = [200] * len(readings)
+        for at in range(2, len(payload) - 4, 5):
+            if payload[at] < len(limits):
+                limits[payload[at]] = int.from_bytes(bytes(payload[at + 1:at + 5]), "big")
+        errors = sum(1 << n for n, (reading, limit) in enumerate(zip(readings, limits)) if reading > limit)
+        result = packet(message_id, id1, id2, [test] + long(errors) + long(0) + [0] + sum((long(value) for value in readings), []))
+        if test == 3:
+            later = threading.Timer(2, self.line.sendall, [result])
+            later.daemon = True
+            later.start()
+            result = b""
+        return packet(ID["Acknowledge"], id1, id2, []) + result
 
 
 def short(value):
@@ -126,7 +149,9 @@ def main():
     else:
         sys.exit("no line at /tmp/standin-%s.sock: start it through stubs/robot/run.sh" % port)
     print("ready", flush=True)
-    serve(Robot(family), line)
+    robot = Robot(family)
+    robot.line = line  # for answers that come later
+    serve(robot, line)
 
 
 if __name__ == "__main__":
