@@ -97,5 +97,17 @@ namespace Server
         {
             return string.Join(";", complex_list.Select(item => string.Join(",", item.range1) + ":" + string.Join(",", item.range2)));
         }
+
+        /// <summary>
+        /// The counterpart of Convert_db_complex_list_to_string: "0:5;1,2:0,9" gives position 0
+        /// holding 5, and positions 1 and 2 holding 0 and 9.
+        /// </summary>
+        public static List<GlobalVariables.DBComplexStringParse> Convert_db_string_to_complex_list(string db_string)
+        {
+            return db_string.Split(';').Where(entry => entry.Contains(':'))
+                            .Select(entry => new GlobalVariables.DBComplexStringParse() { range1 = Convert_db_string_format_to_List_int(entry.Split(':')[0]),
+                                                                                         range2 = Convert_db_string_format_to_List_int(entry.Split(':')[1]) })
+                            .ToList();
+        }
     }
 }

@@ -107,11 +107,11 @@ namespace Server
 
                 if (Search_robot_enable == true)
                 {
-                    // Every non-null device is searched with its own connection type. Null slots
-                    // are devices that were never added.
+                    // Every non-null device is searched with its own connection type until the
+                    // robot is found. Null slots are devices that were never added.
                     foreach (DeviceTypeAPI api in Devices)
                     {
-                        if (api == null)
+                        if (api == null || Search_robot_enable == false)
                         {
                             continue;
                         }

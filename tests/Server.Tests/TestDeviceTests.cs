@@ -18,7 +18,10 @@ namespace Server.Tests
         public void Dispose()
         {
             foreach (GlobalVariables.DeviceType device_type in device_types)
+            {
                 Manager.Release_device(device_type, GlobalVariables.ConnectionType.Serial_port);
+                Manager.Devices[(int)device_type] = null;
+            }
             stand_ins.ForEach(stand_in => stand_in.Dispose());
             events.Dispose();
         }
