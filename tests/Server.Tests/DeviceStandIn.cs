@@ -31,4 +31,20 @@ namespace Server.Tests
             process.WaitForExit();
         }
     }
+
+    /// <summary>
+    /// The ATE and multimeter stand-ins for all the tests of a class: a stand-in started again at
+    /// once could lose the first request to the line of the one before it.
+    /// </summary>
+    public sealed class AteAndMultimeterStandIns : IDisposable
+    {
+        private readonly DeviceStandIn ate = new DeviceStandIn("ATE", RobotStandIn.Port_names[1]);
+        private readonly DeviceStandIn meter = new DeviceStandIn("MM", RobotStandIn.Port_names[3]);
+
+        public void Dispose()
+        {
+            ate.Dispose();
+            meter.Dispose();
+        }
+    }
 }

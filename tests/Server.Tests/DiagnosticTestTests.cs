@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
@@ -13,12 +12,13 @@ namespace Server.Tests
 {
     /// <summary>
     /// Diagnostic tests (Testing) defined with Add_temp_test, run on the robot and test device
-    /// stand-ins. The multimeter's readings rise by 10 from 12000 (DC voltage) or 470 (resistance).
+    /// stand-ins. The multimeter's readings rise by 10 from 12000 (DC voltage) or 470 (resistance)
+    /// each time its mode is set.
     /// </summary>
-    public class DiagnosticTestTests : IDisposable
+    public class DiagnosticTestTests : IDisposable, IClassFixture<AteAndMultimeterStandIns>
     {
         private readonly EventLog events = new EventLog();
-        private readonly List<IDisposable> stand_ins = new List<IDisposable>();
+        private RobotStandIn robot;
         private static readonly TestDeviceType robot_device = new TestDeviceType { Device_id = 1, Device_type = DeviceType.Robot, Robot_type = RobotType.RS_robot };
         private static readonly TestDeviceType ate = new TestDeviceType { Device_id = 2, Device_type = DeviceType.Ate, Default_com = RobotStandIn.Port_names[1] };
         private static readonly TestDeviceType meter = new TestDeviceType { Device_id = 3, Device_type = DeviceType.Mulitimeter, Default_com = RobotStandIn.Port_names[3] };
@@ -41,13 +41,13 @@ namespace Server.Tests
                 Manager.Release_device(device_type, ConnectionType.Serial_port);
                 Manager.Devices[(int)device_type] = null;
             }
-            stand_ins.ForEach(stand_in => stand_in.Dispose());
+            robot?.Dispose();
             events.Dispose();
         }
 
         private void Start_robot()
         {
-            stand_ins.Add(new RobotStandIn("RS"));
+            robot = new RobotStandIn("RS");
             Manager.Add_new_device(DeviceType.Robot, ConnectionType.Serial_port, RobotType.RS_robot, RobotStandIn.Port_name);
         }
 
@@ -94,7 +94,6 @@ namespace Server.Tests
         /// </summary>
         private TestType Measure(params TestResultType[] results)
         {
-            stand_ins.Add(new DeviceStandIn("MM", meter.Default_com));
             return Run(Test(9100, Api(1, meter, (int)MultimeterAPI.ApiMessageId.Measure_mode_set, "0:0"), Api(2, meter, (int)MultimeterAPI.ApiMessageId.Telemetry, "", results)));
         }
 
@@ -107,7 +106,6 @@ namespace Server.Tests
         public void A_test_runs_on_the_robot_and_a_device_branches_loops_and_is_canceled()
         {
             Start_robot();
-            stand_ins.Add(new DeviceStandIn("ATE", ate.Default_com));
             TestType test = Test(9001,
                                  Prompt(1, CommandFunctions.User_message, "Put the robot on the ATE"),
                                  Api(2, ate, (int)AteAPI.ApiMessageId.Miscellaneous, "0,1,2:0,0,1", Result(0, expected_values: 1)),   // robot power relay on
@@ -191,7 +189,6 @@ namespace Server.Tests
         [InlineData(false, "3", "1,3", TestState.Finish_Success)]
         public void A_command_goes_on_to_its_pass_or_fail_next_command(bool fails, string next_command, string commands_run, TestState state)
         {
-            stand_ins.Add(new DeviceStandIn("MM", meter.Default_com));
             TestCommandType first = Api(1, meter, (int)MultimeterAPI.ApiMessageId.Telemetry, "", Result(0, max: fails ? 0 : (double?)null));
             if (fails)
                 first.Fail_next_command = next_command;
@@ -207,7 +204,6 @@ namespace Server.Tests
         public void A_command_that_gets_no_answer_times_out_after_its_retries()
         {
             // The ATE ignores a relay command without its relay and state
-            stand_ins.Add(new DeviceStandIn("ATE", ate.Default_com));
             TestCommandType command = Api(1, ate, (int)AteAPI.ApiMessageId.Miscellaneous, "", Result(0));
             command.Max_communication_retry = 2;
             Stopwatch elapsed = Stopwatch.StartNew();
@@ -239,7 +235,6 @@ namespace Server.Tests
         public void A_measured_value_is_saved_as_a_configuration_parameter_and_read_back_in_a_sub_test()
         {
             Start_robot();
-            stand_ins.Add(new DeviceStandIn("MM", meter.Default_com));
             Manager.Add_temp_test(Test(9601, new TestCommandType { Command_id = 1, Command_function = CommandFunctions.Read_configuration_parameter, Device_type = robot_device,
                                                                    Api_message_type = 5, Wait_for_result = true, Test_Results = { Result(5, expected_values: 470) } }));
 
