@@ -47,28 +47,35 @@ namespace Server
         /// </summary>
         public override void Analyze_incoming_communication_packet(byte[] incoming_packet)
         {
-            int length = incoming_packet[1];
-            if (length < 7 || incoming_packet[2] != 30 || incoming_packet[length - 1] != GlobalFunctions.Check_sum(incoming_packet, length))
-                return;
-            int message_id = incoming_packet[3];
-            switch (Enum.GetName(Device_enum("ApiMessageId"), message_id))
+            try
             {
-                case null:
+                int length = incoming_packet[1];
+                if (length < 7 || incoming_packet[2] != 30 || incoming_packet[length - 1] != GlobalFunctions.Check_sum(incoming_packet, length))
                     return;
-                case "Acknowledge":
-                    Analyze_incoming_acknowledge_message(incoming_packet);
-                    break;
-                case "Eeprom_param_get":
-                    Analyze_incoming_eeprom_param_get_message(incoming_packet, message_id);
-                    break;
-                default:
-                    for (int index = 0; 6 + index * 4 + 4 < length; index++)
-                        Response_info[message_id].api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, 6 + index * 4);
-                    break;
+                int message_id = incoming_packet[3];
+                switch (Enum.GetName(Device_enum("ApiMessageId"), message_id))
+                {
+                    case null:
+                        return;
+                    case "Acknowledge":
+                        Analyze_incoming_acknowledge_message(incoming_packet);
+                        break;
+                    case "Eeprom_param_get":
+                        Analyze_incoming_eeprom_param_get_message(incoming_packet, message_id);
+                        break;
+                    default:
+                        for (int index = 0; 6 + index * 4 + 4 < length; index++)
+                            Response_info[message_id].api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, 6 + index * 4);
+                        break;
+                }
+                Response_info[message_id].packet_id[0] = incoming_packet[4];
+                Response_info[message_id].packet_id[1] = incoming_packet[5];
+                Api_params_returned.Set();
             }
-            Response_info[message_id].packet_id[0] = incoming_packet[4];
-            Response_info[message_id].packet_id[1] = incoming_packet[5];
-            Api_params_returned.Set();
+            catch (Exception error)
+            {
+                Manager.Catch_exception(error, "Analyze_incoming_communication_packet");
+            }
         }
 
         /// <summary>
