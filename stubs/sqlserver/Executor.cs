@@ -20,7 +20,11 @@ namespace SqlServerStandIn
         readonly TokenWriter w;
         readonly Dictionary<string, Variable> vars = new(StringComparer.OrdinalIgnoreCase);
 
-        public Executor(Session session, TokenWriter writer) { s = session; w = writer; }
+        public Executor(Session session, TokenWriter writer, Dictionary<string, Variable> parameters = null)
+        {
+            s = session; w = writer;
+            foreach (var p in parameters ?? new()) vars[p.Key] = p.Value;
+        }
 
         /// <summary>Runs a whole batch; every outcome, errors included, ends up as tokens in the writer.</summary>
         public void RunBatch(string sql)
@@ -228,6 +232,9 @@ namespace SqlServerStandIn
                 cols[i] = new Column(name, type.Value);
             }
             var typed = rows.Select(row => Enumerable.Range(0, n).Select(i => SqlTypes.ToClr(row[i], cols[i].Type)).ToArray()).ToList();
+            // A decimal column is sent with as many digits after the point as its values need
+            for (int i = 0; i < n; i++)
+                if (cols[i].Type == SqlType.Decimal) cols[i] = cols[i] with { Scale = typed.Select(row => row[i] is decimal d ? SqlTypes.ScaleOf(d) : (byte)0).DefaultIfEmpty().Max() };
             w.ColMetadata(cols);
             foreach (var row in typed) w.Row(cols, row);
             w.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, 0xC1, rows.Count);

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft SQL Server used in tests: command line, seeding, and the TCP listener on 127.0.0.1.
+// Stand-in for Microsoft SQL Server used in tests: command line, seeding, and the TCP listener on loopback.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,40 +12,48 @@ namespace SqlServerStandIn
 {
     public static class Program
     {
-        const string Usage = "usage: SqlServerStandIn [--port N] [--data DIR] [--seed DATABASE=FILE.sql]...";
+        const string Usage = "usage: SqlServerStandIn [--address LOOPBACK] [--port N] [--data DIR] [--template DATABASE[,DATABASE...]=FILE.xlsx]... [--seed DATABASE=FILE.sql]...";
 
         public static int Main(string[] args)
         {
             int port = 1010;
-            var seeds = new List<(string Db, string File)>();
+            var address = IPAddress.Loopback;
+            // Databases that start afresh, each with the batches that fill it: a template's CREATE TABLEs, a seed's batches
+            var starts = new List<(string Db, string File, Func<IEnumerable<string>> Batches)>();
             for (int i = 0; i < args.Length; i++)
             {
                 string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException(Usage);
-                switch (args[i])
+                string arg = args[i];
+                switch (arg)
                 {
                     case "--port": port = int.Parse(Next()); break;
+                    case "--address": address = IPAddress.Parse(Next()); break;
                     case "--data": Session.DataDir = Path.GetFullPath(Next()); break;
+                    case "--template":
                     case "--seed":
                         var s = Next();
                         int eq = s.IndexOf('=');
                         if (eq <= 0) { Console.Error.WriteLine(Usage); return 2; }
-                        seeds.Add((s.Substring(0, eq), s.Substring(eq + 1)));
+                        string file = s.Substring(eq + 1);
+                        foreach (var db in s.Substring(0, eq).Split(','))
+                            starts.Add((db, file, arg == "--template" ? () => Template.Tables(file)
+                                : () => Regex.Split(File.ReadAllText(file), @"^\s*GO\s*;?\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)));
                         break;
                     default:
-                        if (int.TryParse(args[i], out var p)) port = p;
+                        if (int.TryParse(arg, out var p)) port = p;
                         else { Console.Error.WriteLine(Usage); return 2; }
                         break;
                 }
             }
             Directory.CreateDirectory(Session.DataDir);
 
-            // A seeded database starts from its seed: its old file goes, then each GO-separated batch runs.
-            foreach (var (db, file) in seeds)
+            // A database given a template or seed starts afresh: its old file goes, then each batch runs.
+            foreach (var db in starts.Select(x => x.Db).Distinct(StringComparer.OrdinalIgnoreCase))
+                if (File.Exists(Session.FileOf(db))) File.Delete(Session.FileOf(db));
+            foreach (var (db, file, batches) in starts)
             {
-                var path = Session.FileOf(db);
-                if (File.Exists(path)) File.Delete(path);
                 using var session = new Session(db);
-                foreach (var batch in Regex.Split(File.ReadAllText(file), @"^\s*GO\s*;?\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                foreach (var batch in batches())
                 {
                     if (string.IsNullOrWhiteSpace(batch)) continue;
                     var w = new TokenWriter();
@@ -55,9 +63,9 @@ namespace SqlServerStandIn
                 Console.WriteLine($"seeded {db} from {file}");
             }
 
-            var listener = new TcpListener(IPAddress.Loopback, port);
+            var listener = new TcpListener(address, port);
             listener.Start();
-            Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{port}, databases in {Session.DataDir}");
+            Console.WriteLine($"SQL Server stand-in listening on {address}:{port}, databases in {Session.DataDir}");
             while (true)
             {
                 var client = listener.AcceptTcpClient();

@@ -1,16 +1,19 @@
-// Stand-in for Microsoft SQL Server used in tests: the TDS 7.4 side (packets, PRELOGIN, LOGIN7, SQLBatch, attention, result tokens).
+// Stand-in for Microsoft SQL Server used in tests: the TDS 7.4 side (packets, PRELOGIN, LOGIN7, SQLBatch, RPC sp_executesql, attention, result tokens).
 using System;
 using System.Globalization;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Numerics;
 using System.Text;
 using System.Threading;
 
 namespace SqlServerStandIn
 {
-    public enum SqlType { TinyInt, SmallInt, Int, BigInt, Bit, Float, DateTime, Time, NVarChar }
+    public enum SqlType { TinyInt, SmallInt, Int, BigInt, Bit, Float, Decimal, DateTime, Time, NVarChar }
 
-    public sealed record Column(string Name, SqlType Type);
+    public sealed record Column(string Name, SqlType Type, byte Scale = 0);
 
     public static class SqlTypes
     {
@@ -26,12 +29,16 @@ namespace SqlServerStandIn
                 "tinyint" => SqlType.TinyInt,
                 "bit" or "bool" or "boolean" => SqlType.Bit,
                 "float" or "real" or "double" => SqlType.Float,
+                "decimal" or "numeric" or "money" or "smallmoney" => SqlType.Decimal,
                 "datetime" or "datetime2" or "smalldatetime" or "date" => SqlType.DateTime,
                 "time" => SqlType.Time,
                 "blob" or "" when unknownIfBlob => null,
                 _ => SqlType.NVarChar
             };
         }
+
+        /// <summary>The digits after the point a decimal needs: 25.1250 -> 3.</summary>
+        public static byte ScaleOf(decimal d) => (byte)((decimal.GetBits(d / 1.0000000000000000000000000000m)[3] >> 16) & 0xFF);
 
         public static bool ToBool(object v) => v switch
         {
@@ -58,6 +65,7 @@ namespace SqlServerStandIn
                     SqlType.TinyInt => checked((byte)ToLong(v)),
                     SqlType.Bit => ToBool(v),
                     SqlType.Float => Convert.ToDouble(v, CultureInfo.InvariantCulture),
+                    SqlType.Decimal => Convert.ToDecimal(v, CultureInfo.InvariantCulture),
                     SqlType.DateTime => DateTime.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture),
                     SqlType.Time => v is string s && (s.Contains('-') || s.Trim().Contains(' '))
                         ? DateTime.Parse(s, CultureInfo.InvariantCulture).TimeOfDay
@@ -86,6 +94,8 @@ namespace SqlServerStandIn
 
         public byte[] Take() { var b = ms.ToArray(); ms.SetLength(0); return b; }
         public bool HasError { get; private set; }
+        /// <summary>The answer to an RPC: statements end in DONEINPROC, the call in RETURNSTATUS and DONEPROC.</summary>
+        public bool Proc;
 
         void U8(int v) => ms.WriteByte((byte)v);
         void U16(int v) { U8(v); U8(v >> 8); }
@@ -104,7 +114,13 @@ namespace SqlServerStandIn
             U8(token); U16(b.Length); Bytes(b);
         }
 
-        public void Done(int status, int curCmd, long count) { U8(0xFD); U16(status); U16(curCmd); I64(count); }
+        public void Done(int status, int curCmd, long count)
+        {
+            int token = 0xFD;
+            if (Proc && (status & DoneMore) != 0) token = 0xFF;
+            else if (Proc) { U8(0x79); I32(HasError ? 1 : 0); token = 0xFE; }
+            U8(token); U16(status); U16(curCmd); I64(count);
+        }
 
         public void Error(int number, string message)
         {
@@ -139,6 +155,7 @@ namespace SqlServerStandIn
                     case SqlType.BigInt: U8(0x26); U8(8); break;
                     case SqlType.Bit: U8(0x68); U8(1); break;
                     case SqlType.Float: U8(0x6D); U8(8); break;
+                    case SqlType.Decimal: U8(0x6A); U8(17); U8(38); U8(c.Scale); break;
                     case SqlType.DateTime: U8(0x6F); U8(8); break;
                     case SqlType.Time: U8(0x29); U8(7); break;
                     default: U8(0xE7); U16(0xFFFF); Bytes(Collation); break; // nvarchar(max), sent as PLP
@@ -171,6 +188,12 @@ namespace SqlServerStandIn
                     case SqlType.BigInt: U8(8); I64((long)v); break;
                     case SqlType.Bit: U8(1); U8((bool)v ? 1 : 0); break;
                     case SqlType.Float: U8(8); Bytes(BitConverter.GetBytes((double)v)); break;
+                    case SqlType.Decimal:
+                        // sign, then the value times 10^scale as a 16-byte unsigned integer
+                        var d = (decimal)v;
+                        var digits = new BigInteger(Math.Round(Math.Abs(d) * (decimal)Math.Pow(10, cols[i].Scale))).ToByteArray();
+                        U8(17); U8(d < 0 ? 0 : 1); Bytes(digits.Concat(new byte[16]).Take(16).ToArray());
+                        break;
                     case SqlType.DateTime:
                         var dt = (DateTime)v;
                         long ticks300 = Math.Min((long)Math.Round(dt.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond), 300L * 86400 - 1);
@@ -182,6 +205,85 @@ namespace SqlServerStandIn
                         U8(5); for (int k = 0; k < 5; k++) U8((int)(t >> (8 * k)));
                         break;
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// An RPC request (MS-TDS 2.2.6.6) as SqlClient sends a SqlCommand with parameters: sp_executesql
+    /// with the statement, the parameters' declarations ("@a int,@b nvarchar(4000)") and their values.
+    /// The values arrive as INTN, BITN, FLTN, DATETIMN, NVARCHAR/NCHAR (PLP for max) or NTEXT.
+    /// </summary>
+    public static class Rpc
+    {
+        public static (string Sql, Dictionary<string, Variable> Parameters, string Error) ExecuteSql(byte[] p)
+        {
+            int i = BitConverter.ToInt32(p, 0); // ALL_HEADERS
+            if (BitConverter.ToUInt16(p, i) != 0xFFFF || BitConverter.ToUInt16(p, i + 2) != 10)
+                return (null, null, "The stand-in runs only sp_executesql (CommandType.Text): no stored procedures.");
+            i += 6; // procedure id and option flags
+            var values = new List<object>();
+            try
+            {
+                while (i < p.Length)
+                {
+                    i += 1 + p[i] * 2 + 1; // name (the declarations name it again) and status flags
+                    values.Add(Value(p, ref i));
+                }
+            }
+            catch (NotSupportedException e) { return (null, null, e.Message); }
+            var parameters = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
+            var declared = values.Count > 1 ? Lexer.Tokenize((string)values[1]) : new List<Tok>();
+            var decls = Parser.SplitTopLevel(declared, 0, declared.Count).Where(d => d.Count > 1).ToList();
+            for (int k = 0; k < decls.Count && k + 2 < values.Count; k++)
+                parameters[decls[k][0].Text] = new Variable { Type = string.Concat(decls[k].Skip(1).Where(x => !x.Is("OUTPUT") && !x.Is("OUT")).Select(x => x.Text)), Value = values[k + 2] };
+            return ((string)values[0], parameters, null);
+        }
+
+        /// <summary>TYPE_INFO and value of one parameter, as SQLite binds it (long, double, string or null).</summary>
+        static object Value(byte[] p, ref int i)
+        {
+            byte type = p[i++];
+            switch (type)
+            {
+                case 0x26: case 0x68: case 0x6D: case 0x6F: // INTN, BITN, FLTN, DATETIMN
+                    {
+                        int len = p[++i]; i++;
+                        int at = i; i += len;
+                        if (len == 0) return null;
+                        if (type == 0x6D) return len == 4 ? (double)BitConverter.ToSingle(p, at) : BitConverter.ToDouble(p, at);
+                        if (type == 0x6F)
+                            return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(p, at)).AddTicks((long)Math.Round(BitConverter.ToUInt32(p, at + 4) * (TimeSpan.TicksPerSecond / 300.0)))
+                                .ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                        return len switch { 1 => (long)p[at], 2 => BitConverter.ToInt16(p, at), 4 => BitConverter.ToInt32(p, at), _ => BitConverter.ToInt64(p, at) };
+                    }
+                case 0xE7: case 0xEF: // NVARCHAR, NCHAR
+                    {
+                        int max = BitConverter.ToUInt16(p, i); i += 2 + 5;
+                        if (max != 0xFFFF)
+                        {
+                            int len = BitConverter.ToUInt16(p, i); i += 2;
+                            if (len == 0xFFFF) return null;
+                            i += len;
+                            return Encoding.Unicode.GetString(p, i - len, len);
+                        }
+                        ulong total = BitConverter.ToUInt64(p, i); i += 8;
+                        if (total == ulong.MaxValue) return null;
+                        var text = new MemoryStream();
+                        for (int chunk; (chunk = BitConverter.ToInt32(p, i)) != 0; i += chunk) { i += 4; text.Write(p, i, chunk); }
+                        i += 4;
+                        return Encoding.Unicode.GetString(text.ToArray());
+                    }
+                case 0x63: // NTEXT
+                    {
+                        i += 4 + 5;
+                        int len = BitConverter.ToInt32(p, i); i += 4;
+                        if (len < 0) return null;
+                        i += len;
+                        return Encoding.Unicode.GetString(p, i - len, len);
+                    }
+                default:
+                    throw new NotSupportedException($"The stand-in does not take parameters of TDS type 0x{type:X2}.");
             }
         }
     }
@@ -216,8 +318,14 @@ namespace SqlServerStandIn
                             int headers = BitConverter.ToInt32(payload, 0); // ALL_HEADERS (transaction descriptor, ...)
                             new Executor(session, w).RunBatch(Encoding.Unicode.GetString(payload, headers, payload.Length - headers));
                             break;
+                        case 0x03 when session != null:
+                            w.Proc = true;
+                            var call = Rpc.ExecuteSql(payload);
+                            if (call.Error != null) { w.Error(2812, call.Error); w.Done(TokenWriter.DoneError, 0, 0); }
+                            else new Executor(session, w, call.Parameters).RunBatch(call.Sql);
+                            break;
                         default:
-                            w.Error(50000, $"The SQL Server stand-in does not take TDS message type {type} (only plain SQL batches: SqlCommand without parameters).");
+                            w.Error(50000, $"The SQL Server stand-in does not take TDS message type {type} (only SQL batches and sp_executesql: SqlCommand with or without parameters).");
                             w.Done(TokenWriter.DoneError, 0, 0);
                             break;
                     }
