@@ -24,7 +24,8 @@ namespace Server
     ///       schema of every table of the three editions. One sheet per table as above; row 1 holds
     ///       the column names and row 2 each column's .NET type name (Int32, Boolean, TimeSpan,
     ///       Double, String, DateTime...), the types SqlClient gives for the SQL Server tables and
-    ///       the loaders cast to. The program ships it (src/Local DB Tamplate.xlsx, copied to the
+    ///       the loaders cast to; row 3 holds IDENTITY under a column SQL Server numbers itself
+    ///       ([Test Types].[Test ID], which Insert_new_test reads back). The program ships it (src/Local DB Tamplate.xlsx, copied to the
     ///       output folder) and downloads it into the folder from the web server's templates.
     ///
     /// The folder holds a database when it holds the template and the database's workbook.
