@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
 
 namespace Server
 {
@@ -48,19 +50,69 @@ namespace Server
         public abstract int Get_last_column_value(string table_name, string column_name);
         public abstract DateTime Get_last_updated_date_time(string table_name);
 
+        /// <summary>
+        /// Stores the largest Index of the remote Translations table (0 while it is empty) under
+        /// "TranslationRequestType." + request_type; the Index column numbers the keys of all
+        /// languages.
+        /// </summary>
         public void CS_Database_api_Sql_server_get_last_max_index(GlobalVariables.TranslationRequestType request_type, string application_id)
         {
-            throw new NotImplementedException("#9");
+            languages_translation_max_indexes["TranslationRequestType." + request_type] =
+                (int)Sql_server_command("SELECT ISNULL(MAX([Index]), 0) FROM [SW_ROBOTOOLS].[dbo].[Translations]", command => command.ExecuteScalar());
         }
 
+        /// <summary>
+        /// Inserts each queued new key (GlobalVariables.New_translation_keys) that the table does
+        /// not hold yet (same English text and controller name) with the next index from
+        /// first_index on and no translations, and takes it off the queue.
+        /// </summary>
         public void CS_Database_api_Sql_server_insert_new_language_translation_key(GlobalVariables.TranslationRequestType request_type, string application_id, int first_index)
         {
-            throw new NotImplementedException("#9");
+            foreach (GlobalVariables.TranslationRowType key in GlobalVariables.New_translation_keys.ToList())
+            {
+                int inserted = (int)Sql_server_command(
+                    "IF NOT EXISTS (SELECT * FROM [SW_ROBOTOOLS].[dbo].[Translations] WHERE [English] = @English AND ISNULL([Controller Name], '') = ISNULL(@Controller_name, '')) " +
+                    "INSERT INTO [SW_ROBOTOOLS].[dbo].[Translations] ([Index], [Controller Name], [English], [Max Width], [Font Weight], [Font Family], [Font Style], [Font Stretch], [Font Size]) " +
+                    "VALUES (@Index, @Controller_name, @English, @Max_width, @Font_weight, @Font_family, @Font_style, @Font_stretch, @Font_size)",
+                    command =>
+                    {
+                        command.Parameters.AddWithValue("@Index", first_index);
+                        command.Parameters.AddWithValue("@Controller_name", (object)key.Controller_name ?? DBNull.Value);
+                        command.Parameters.AddWithValue("@English", key.Source_string);
+                        // Infinity and NaN widths are stored as NULL
+                        command.Parameters.AddWithValue("@Max_width", double.IsInfinity(key.Max_witdh) || double.IsNaN(key.Max_witdh) ? DBNull.Value : (object)key.Max_witdh);
+                        command.Parameters.AddWithValue("@Font_weight", (object)key.Font_weight ?? DBNull.Value);
+                        command.Parameters.AddWithValue("@Font_family", (object)key.Font_family ?? DBNull.Value);
+                        command.Parameters.AddWithValue("@Font_style", (object)key.Font_style ?? DBNull.Value);
+                        command.Parameters.AddWithValue("@Font_stretch", (object)key.Font_stretch ?? DBNull.Value);
+                        command.Parameters.AddWithValue("@Font_size", key.Font_size);
+                        return command.ExecuteNonQuery();
+                    });
+                if (inserted > 0)
+                    key.Index = first_index++;
+                GlobalVariables.New_translation_keys.Remove(key);
+            }
         }
 
+        /// <summary>
+        /// Loads the whole Translations table again into the dictionary of the selected language,
+        /// new keys included, and stores its largest index again.
+        /// </summary>
         public void CS_Database_api_Sql_server_get_all_traslation()
         {
-            throw new NotImplementedException("#9");
+            Manager.Get_selected_language(GlobalVariables.Selected_language);
+            CS_Database_api_Sql_server_get_last_max_index(GlobalVariables.TranslationRequestType.All_languges, GlobalVariables.Application_id.ToString());
+        }
+
+        // Runs a command on the SQL server this API points at, connected as SqlAPI connects.
+        private object Sql_server_command(string query, Func<SqlCommand, object> run)
+        {
+            using (SqlConnection connection = new SqlConnection("Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";"))
+            using (SqlCommand command = new SqlCommand(query, connection))
+            {
+                connection.Open();
+                return run(command);
+            }
         }
     }
 }

@@ -214,6 +214,7 @@ namespace Server
         {
             New_translation_keys.Add(translation_row);
             // Wakes the background thread so it can handle the queued key.
+            Background_thread_state = BackgroundThreadState.Insert_new_traslations;
             Robot_background_thread_pause_event.Set();
         }
 
