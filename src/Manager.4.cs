@@ -836,8 +836,10 @@ namespace Server
                     Publish(new ServerPropertiesEvent(GlobalVariables.Tests_type_table, GlobalVariables.Software_version_table, "FTP Connection Failed", Network_connection, Work_offline));
                 }
                 // Signaled after both success and failure, so the robot background thread always
-                // resumes once the check is done, in Download_files.
-                Background_thread_state = GlobalVariables.BackgroundThreadState.Download_files;
+                // resumes once the check is done: in Download_files, whose steps end in the local
+                // database backup, or, with nothing to download (Download_files would be skipped),
+                // in that backup itself.
+                Background_thread_state = Remote_server_files_to_download.Count > 0 ? GlobalVariables.BackgroundThreadState.Download_files : GlobalVariables.BackgroundThreadState.Download_loacl_db;
                 Robot_background_thread_pause_event.Set();
             }
         }
