@@ -938,6 +938,8 @@ namespace Server
         /// </summary>
         public static bool Check_network_connection()
         {   
+            // Online before this check: failing now is a loss (see the end)
+            bool was_online = Network_connection;
             Network_connection = false;
             Remote_files_server_connection = false;
             Remote_sql_server_connection = false;
@@ -1090,6 +1092,14 @@ namespace Server
         
             // Save log file
             Add_line_to_log_file("Test Connection", message); 
+
+            // After a loss the background thread tries the servers again, up to 3 times
+            if (was_online && !Network_connection)
+            {
+                Renew_communication_retry = 0;
+                Background_thread_state = GlobalVariables.BackgroundThreadState.Renew_network_connection;
+                Robot_background_thread_pause_event.Set();
+            }
 
             Publish(new ServerPropertiesEvent(
                             tests_type:GlobalVariables.Tests_type_table,
