@@ -33,6 +33,7 @@ namespace Server.Tests
 
         public void Start(params string[] options)
         {
+            if (process != null && !process.HasExited) return;
             // The stand-in built with the tests: stubs/sqlserver/bin/<configuration>/net10.0
             DirectoryInfo folder = new DirectoryInfo(AppContext.BaseDirectory);
             string configuration = folder.Parent.Name;
