@@ -107,7 +107,7 @@ namespace Server
         // Runs a command on the SQL server this API points at, connected as SqlAPI connects.
         private object Sql_server_command(string query, Func<SqlCommand, object> run)
         {
-            using (SqlConnection connection = new SqlConnection("Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";"))
+            using (SqlConnection connection = new SqlConnection("Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";Connection Timeout = 3;"))
             using (SqlCommand command = new SqlCommand(query, connection))
             {
                 connection.Open();
