@@ -43,9 +43,12 @@ namespace Server.Tests
             Stopwatch waited = Stopwatch.StartNew();
             while (true)
             {
-                try { using (TcpClient client = new TcpClient()) client.Connect(address, 1010); return; }
+                try { using (TcpClient client = new TcpClient()) client.Connect(address, 1010); break; }
                 catch (SocketException) when (waited.ElapsedMilliseconds < 30000 && !process.HasExited) { Thread.Sleep(100); }
             }
+            // The connection pools forget the failures they met while it was down, which they
+            // would otherwise repeat for some seconds without trying
+            SqlConnection.ClearAllPools();
         }
 
         public void Stop()
