@@ -1,0 +1,234 @@
+#!/usr/bin/env python3
+"""Stand-in for one robotic mower (family RS, RC, RX or RK) on a serial line.
+
+It speaks the packets of src/RobotAPI.cs: 170, length, 30, message id, two packet ids, payload,
+checksum (the sum of every byte before it, mod 256); values travel most significant byte first.
+It answers from its own state: its family and versions, EEPROM values, defaults and strings that
+writes change, telemetry and analog readings, robot messages; anything else it acknowledges with
+the packet ids it got.
+
+The line: stubs/robot/run.sh keeps a socat pty linked as /dev/<port> relayed to the unix socket
+/tmp/standin-<port>.sock; this program connects there, so it can stop and start while the port
+stays. It prints "ready" once connected.
+
+A sync byte (0x7F) alone on the line starts the robot's bootloader (the STM32 USART bootloader,
+ST AN3155: erase, write memory, go); go writes the flash it got to the image file and the robot
+answers again.
+Usage: robot.py RS|RC|RX|RK [port, default: the first of $STANDIN_PORTS] [--image=FILE]
+"""
+import os
+import socket
+import sys
+import threading
+import time
+
+# The message ids of the robot classes' ApiMessageId, from 1
+NAMES = """A2d Telemetry Bit Acknowledge Dummy Eeprom_param_get Eeprom_param_set Factory_default
+Eeprom_string_get Menu_place_set Fake_button_press Eeprom_param_get_default Final_test_enable Reset
+Robot_configuration Sleep Charge_prepare Charge_exit Mow_motor Drive_navigation Automatic_operation
+Miscellaneous eeprom_string_set drive_motor eeprom_params_get remote_control user_message
+special_information external_data eeprom_default_params_get eeprom_params_set eeprom_params_get_1
+robot_operation_information_get rom_memory_test""".split()
+ID = {name: number + 1 for number, name in enumerate(NAMES)}
+EMPTY = 0xFFFFFFFF
+
+# family id, software configuration, software release id, mainboard version, model id (RX only)
+FAMILIES = {"RS": (1, 3, 301, 2, None), "RC": (2, 1, 412, 3, None), "RX": (3, 2, 520, 4, 2), "RK": (4, 1, 105, 1, None)}
+
+
+class Robot:
+    def __init__(self, family):
+        self.family, self.configuration, self.release, self.mainboard, model = FAMILIES[family]
+        # EEPROM: debug bitmap, software version, GSM, language, units, mowing height, rain sensor, anti-theft[, model]
+        self.defaults = [0, self.release, 0, 0, 0, 40, 1, 0] + ([model] if model is not None else [])
+        self.values = [0, self.release, 1, 2, 1, 55, 1, 1] + ([model] if model is not None else [])
+        self.strings = [family + "0001234", "MB" + family + "77001", family + " stand-in", family + "-BT-1234"]
+        # battery state, battery voltage, charging current, robot state, wire signal, software test id
+        self.telemetry = [2, 25600, 0, 1, 87, 7]
+        self.analog = [2560, 0, 120, 118, 300]
+        # user message id, system failure, stop reason (0: none)
+        self.messages = [0, 0, 0]
+
+    def answer(self, message_id, id1, id2, payload):
+        name = NAMES[message_id - 1] if 0 < message_id <= len(NAMES) else None
+        word = lambda at: (payload[at] << 8) | payload[at + 1]
+        if name == "Robot_configuration":
+            return packet(message_id, self.family, self.configuration, short(self.release) + [self.mainboard])
+        if name in ("Eeprom_param_get", "Eeprom_param_get_default"):
+            table = self.values if name == "Eeprom_param_get" else self.defaults
+            parameter = word(0)
+            return packet(message_id, id1, id2, long(table[parameter] if parameter < len(table) else EMPTY))
+        if name in ("eeprom_params_get", "eeprom_default_params_get"):
+            table = self.values if name == "eeprom_params_get" else self.defaults
+            first, last = word(0), min(word(2), len(table) - 1)
+            return packet(message_id, id1, id2, sum((long(value) for value in table[first:last + 1]), []))
+        if name == "Eeprom_param_set" and word(0) < len(self.values):
+            self.values[word(0)] = int.from_bytes(bytes(payload[3:7]), "big")
+        if name == "Eeprom_string_get":
+            string = self.strings[word(0)] if word(0) < len(self.strings) else ""
+            return packet(message_id, id1, id2, list(string.encode("ascii")))
+        if name == "eeprom_string_set" and word(0) < len(self.strings):
+            self.strings[word(0)] = bytes(payload[4:4 + payload[3]]).decode("ascii")
+        if name == "Telemetry":
+            return packet(message_id, id1, id2, sum((long(value) for value in self.telemetry), []))
+        if name == "A2d":
+            return packet(message_id, id1, id2, [len(self.analog)] + sum((short(value) for value in self.analog), []))
+        if name == "user_message":
+            # bitmap (bit 0 user message, 1 system failure, 2 stop reason), then the three ids
+            user, failure, stop = self.messages
+            body = [int(user > 0) | int(failure > 0) << 1 | int(stop > 0) << 2] + short(user) + short(stop) + short(failure)
+            return packet(message_id, body[0], body[1], body[2:])
+        if name == "Miscellaneous":
+            bluetooth_rename(self, word(0))
+        return packet(ID["Acknowledge"], id1, id2, [])
+
+
+# Miscellaneous types (the robot classes' MiscellaneousType) that rename the Bluetooth module, and
+# the string each takes the name from: the mainboard serial number, the Bluetooth device name
+BLUETOOTH_NAMES = {2: 1, 3: 3}
+
+
+def bluetooth_rename(robot, miscellaneous_type):
+    """The Bluetooth module takes the name from the robot's strings and restarts; once up (0.3 s)
+    it reports its link with its name on the Bluetooth channel (packets of type 32) every 0.2 s
+    for 2 s, until a new rename restarts it."""
+    if miscellaneous_type not in BLUETOOTH_NAMES:
+        return
+    robot.bluetooth_name = robot.strings[BLUETOOTH_NAMES[miscellaneous_type]]
+    robot.bluetooth_restarts = restart = getattr(robot, "bluetooth_restarts", 0) + 1
+
+    def report():
+        time.sleep(0.3)
+        for _ in range(10):
+            if robot.bluetooth_restarts != restart:
+                return
+            data = [170, 4 + len(robot.bluetooth_name), 32] + list(robot.bluetooth_name.encode("ascii"))
+            robot.line.sendall(bytes(data + [sum(data) % 256]))
+            time.sleep(0.2)
+    threading.Thread(target=report, daemon=True).start()
+
+
+def short(value):
+    return [(value >> 8) & 0xFF, value & 0xFF]
+
+
+def long(value):
+    return [(value >> shift) & 0xFF for shift in (24, 16, 8, 0)]
+
+
+def packet(message_id, id1, id2, payload):
+    data = [170, 7 + len(payload), 30, message_id, id1, id2] + payload
+    return bytes(data + [sum(data) % 256])
+
+
+def serve(robot, line):
+    """Reads packets from the line and answers each one whose checksum fits."""
+    robot.line = line
+    buffer = b""
+    while True:
+        data = line.recv(4096)
+        if not data:
+            return
+        if data == bytes([SYNC]):  # a programmer's sync byte alone: the bootloader takes the line
+            buffer, data = b"", bootloader(line)
+        buffer += data
+        while True:
+            start = buffer.find(170)
+            buffer = buffer[start:] if start >= 0 else b""
+            if len(buffer) < 3 or (buffer[1] >= 7 and buffer[2] == 30 and len(buffer) < buffer[1]):
+                break
+            received = buffer[:buffer[1]]
+            if len(received) < 7 or received[2] != 30 or sum(received[:-1]) % 256 != received[-1]:
+                buffer = buffer[1:]  # no packet starts here
+                continue
+            buffer = buffer[len(received):]
+            try:
+                line.sendall(robot.answer(received[3], received[4], received[5], list(received[6:-1])))
+            except (IndexError, UnicodeDecodeError):
+                pass  # a request too short for its message: no answer
+
+
+# ---- The robot's bootloader (firmware burning) ----
+
+SYNC, ACK, NACK = 0x7F, 0x79, 0x1F
+ERASE, WRITE_MEMORY, GO = 0x43, 0x31, 0x21
+FLASH = 0x08000000
+image_file = None  # --image=FILE: where go writes the flash
+
+
+def xor(data):
+    result = 0
+    for byte in data:
+        result ^= byte
+    return result
+
+
+def bootloader(line):
+    """Answers a programmer (ST AN3155: each command byte with its complement, then its arguments
+    with an XOR checksum, each step answered ACK or NACK) until go; returns what came after it."""
+    pending = b""
+    flash = bytearray()
+
+    def read(count):
+        nonlocal pending
+        while len(pending) < count:
+            data = line.recv(4096)
+            if not data:
+                sys.exit()
+            pending += data
+        taken, pending = pending[:count], pending[count:]
+        return taken
+
+    def answer(ok):
+        line.sendall(bytes([ACK if ok else NACK]))
+        return ok
+
+    answer(True)
+    while True:
+        command, complement = read(2)
+        if not answer(command ^ complement == 0xFF and command in (ERASE, WRITE_MEMORY, GO)):
+            continue
+        if command == ERASE:  # only the global erase: 0xFF 0x00
+            count = read(1)[0]
+            rest = read(1 if count == 0xFF else count + 2)
+            if answer(count == 0xFF and rest == b"\0"):
+                flash = bytearray()
+            continue
+        address = read(5)
+        offset = int.from_bytes(address[:4], "big") - FLASH
+        if xor(address) != 0 or offset < 0:
+            answer(False)
+        elif command == GO:  # the robot's program starts
+            if image_file:
+                with open(image_file, "wb") as image:
+                    image.write(flash)
+            answer(True)
+            return pending
+        elif answer(True):  # write memory: the byte count - 1, the bytes, checksum
+            count = read(1)
+            data = read(count[0] + 2)
+            if answer(xor(count + data) == 0):
+                flash.extend(b"\xff" * (offset + count[0] + 1 - len(flash)))
+                flash[offset:offset + count[0] + 1] = data[:-1]
+
+
+def main():
+    global image_file
+    image_file = next((arg[len("--image="):] for arg in sys.argv if arg.startswith("--image=")), None)
+    family = sys.argv[1] if len(sys.argv) > 1 else "RS"
+    port = sys.argv[2] if len(sys.argv) > 2 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
+    line = socket.socket(socket.AF_UNIX)
+    for _ in range(100):
+        try:
+            line.connect("/tmp/standin-%s.sock" % os.path.basename(port))
+            break
+        except OSError:
+            time.sleep(0.05)
+    else:
+        sys.exit("no line at /tmp/standin-%s.sock: start it through stubs/robot/run.sh" % port)
+    print("ready", flush=True)
+    serve(Robot(family), line)
+
+
+if __name__ == "__main__":
+    main()
