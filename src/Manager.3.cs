@@ -493,13 +493,13 @@ namespace Server
                         // ===================================================================== 
 
                         case GlobalVariables.BackgroundThreadState.Download_files_tamlates:
-                            // Templates that are missing are downloaded, then the Download_files
-                            // step is run again in the same pass. That re-checks the files and the
-                            // template presence and reads the schema. With the templates in place
-                            // the local database backup follows.
+                            // Templates that are missing are downloaded and looked for again, then
+                            // the Download_files step is run again in the same pass. With the
+                            // templates in place the local database backup follows.
                             if(Local_db_tamplates_exist == false)
                             {
                                 DownloadDirectory(Server_WEB_Templates_path, Complete_tamplates_db_folder_path() + "\\");
+                                Local_db_tamplates_exist = Local_db_tamplates_is_exit(Complete_tamplates_db_folder_path());
                                 goto case GlobalVariables.BackgroundThreadState.Download_files;
                             }
                             Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_loacl_db;
