@@ -107,11 +107,11 @@ namespace Server
 
                 if (Search_robot_enable == true)
                 {
-                    // Every non-null device is searched with its own connection type. Null slots
-                    // are devices that were never added.
+                    // Every non-null device is searched with its own connection type until the
+                    // robot is found. Null slots are devices that were never added.
                     foreach (DeviceTypeAPI api in Devices)
                     {
-                        if (api == null)
+                        if (api == null || Search_robot_enable == false)
                         {
                             continue;
                         }
@@ -493,14 +493,16 @@ namespace Server
                         // ===================================================================== 
 
                         case GlobalVariables.BackgroundThreadState.Download_files_tamlates:
-                            // Templates that are missing are downloaded, then the Download_files
-                            // step is run again in the same pass. That re-checks the files and the
-                            // template presence and reads the schema.
+                            // Templates that are missing are downloaded and looked for again, then
+                            // the Download_files step is run again in the same pass. With the
+                            // templates in place the local database backup follows.
                             if(Local_db_tamplates_exist == false)
                             {
                                 DownloadDirectory(Server_WEB_Templates_path, Complete_tamplates_db_folder_path() + "\\");
+                                Local_db_tamplates_exist = Local_db_tamplates_is_exit(Complete_tamplates_db_folder_path());
                                 goto case GlobalVariables.BackgroundThreadState.Download_files;
                             }
+                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_loacl_db;
                             break; 
                         // =====================================================================
                         // Check to load tables from SQL server to local DB
@@ -938,6 +940,8 @@ namespace Server
         /// </summary>
         public static bool Check_network_connection()
         {   
+            // Online before this check: failing now is a loss (see the end)
+            bool was_online = Network_connection;
             Network_connection = false;
             Remote_files_server_connection = false;
             Remote_sql_server_connection = false;
@@ -1090,6 +1094,14 @@ namespace Server
         
             // Save log file
             Add_line_to_log_file("Test Connection", message); 
+
+            // After a loss the background thread tries the servers again, up to 3 times
+            if (was_online && !Network_connection)
+            {
+                Renew_communication_retry = 0;
+                Background_thread_state = GlobalVariables.BackgroundThreadState.Renew_network_connection;
+                Robot_background_thread_pause_event.Set();
+            }
 
             Publish(new ServerPropertiesEvent(
                             tests_type:GlobalVariables.Tests_type_table,
@@ -1442,10 +1454,10 @@ namespace Server
 
             // The event is reset before sending so that an earlier signal is not taken as this
             // reply.
-            Robot_api.Api_params_returned.Reset();
+            ((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.Reset();
             ((RobotAPI)Devices[(int)device.Device_type]).Robot_packet_send(data.ToArray());
 
-            if (Robot_api.Api_params_returned.WaitOne(max_waiting_time))
+            if (((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.WaitOne(max_waiting_time))
             {
                 return true;
             }
@@ -1455,10 +1467,10 @@ namespace Server
 
         public static bool Telemetry_send(GlobalVariables.TestDeviceType device, bool wait_for_ack = false, int max_waiting_time = 500)
         {
-            Robot_api.Api_params_returned.Reset();
+            ((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.Reset();
             ((RobotAPI)Devices[(int)device.Device_type]).Robot_get_telemetry();
 
-            if (Robot_api.Api_params_returned.WaitOne(max_waiting_time))
+            if (((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.WaitOne(max_waiting_time))
             {
                 return true;
             }

@@ -5,9 +5,9 @@ It speaks the packets of src/RobotAPI.cs: 170, length, 30, message id, two packe
 checksum (the sum of every byte before it, mod 256); values travel most significant byte first.
 It answers from its own state: its family and versions, EEPROM values, defaults and strings that
 writes change (lawn options and operation logs among the values), telemetry, analog readings that
-its motors change, robot messages, its ROM's CRC; anything else it acknowledges with the packet
-ids it got. While its debug bitmap (EEPROM value 0) is set it sends debug strings (packet type 9)
-and debug data rows (type 10) every 50 ms: bit 0 "1 1 left right mow sequence", bit 1
+its motors change, robot messages, built-in tests, its ROM's CRC; anything else it acknowledges
+with the packet ids it got. While its debug bitmap (EEPROM value 0) is set it sends debug strings
+(packet type 9) and debug data rows (type 10) every 50 ms: bit 0 "1 1 left right mow sequence", bit 1
 "2 2 battery_voltage charging_current sequence" (short values; the Debug Parameters rows that
 describe them name these prefixes).
 It prints each request it takes, "<message name> <payload in hex>", on its standard output.
@@ -95,6 +95,8 @@ class Robot:
     def answer(self, message_id, id1, id2, payload):
         name = NAMES[message_id - 1] if 0 < message_id <= len(NAMES) else None
         word = lambda at: (payload[at] << 8) | payload[at + 1]
+        if name == "Bit":
+            return self.bit(message_id, id1, id2, payload)
         if name == "Robot_configuration":
             return packet(message_id, self.family, self.configuration, short(self.release) + [self.mainboard])
         if name in ("Eeprom_param_get", "Eeprom_param_get_default"):
@@ -190,6 +192,28 @@ class Robot:
                     self.send(debug_packet(10, [1] + sum((short(value) for value in row), [])))
             except OSError:
                 return
+
+    def bit(self, message_id, id1, id2, payload):
+        """A built-in test (RobotFamilyAPI.Robot_start_bit): the test, its kind, then inputs (index and
+        4-byte value) that change its limits. It checks readings against their limits (200 unless
+        changed): error bit n is reading n over its limit; the readings are its outputs. The motor
+        tests run the motors: 120, 118 and 300 mA more than they draw. It acknowledges, then
+        answers; the wire sensors' test listens to the wire for 2 s first."""
+        test = payload[0]
+        motors = [current + load for current, load in zip(self.analog()[2:5], [120, 118, 300])]
+        readings = {0: motors, 1: motors[0:2], 2: motors[2:3], 3: self.telemetry[4:5]}.get(test, [])
+        limits = [200] * len(readings)
+        for at in range(2, len(payload) - 4, 5):
+            if payload[at] < len(limits):
+                limits[payload[at]] = int.from_bytes(bytes(payload[at + 1:at + 5]), "big")
+        errors = sum(1 << n for n, (reading, limit) in enumerate(zip(readings, limits)) if reading > limit)
+        result = packet(message_id, id1, id2, [test] + long(errors) + long(0) + [0] + sum((long(value) for value in readings), []))
+        if test == 3:
+            later = threading.Timer(2, self.send, [result])
+            later.daemon = True
+            later.start()
+            result = b""
+        return packet(ID["Acknowledge"], id1, id2, []) + result
 
 
 # Miscellaneous types (the robot classes' MiscellaneousType) that rename the Bluetooth module, and
