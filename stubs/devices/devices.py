@@ -14,7 +14,7 @@ import sys
 import time
 
 sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "robot"))
-from robot import long, packet, serve  # noqa: E402
+from robot import Device, long, packet, serve  # noqa: E402
 
 TELEMETRY, ACKNOWLEDGE, EEPROM_PARAM_GET, EEPROM_PARAM_SET, MISCELLANEOUS, OWN = 2, 4, 6, 7, 22, 40
 EMPTY = 0xFFFFFFFF
@@ -24,7 +24,7 @@ def values(numbers):
     return sum((long(number) for number in numbers), [])
 
 
-class Ate:
+class Ate(Device):
     """A bench supply for the robot's board behind relays (robot power, charger, load). Miscellaneous
     sets one relay and answers with all of them; the supply's voltage (mV) is set by its own message;
     Telemetry: the voltage at the robot and the current the load draws."""
@@ -44,7 +44,7 @@ class Ate:
         return packet(ACKNOWLEDGE, id1, id2, [])
 
 
-class DockingStation:
+class DockingStation(Device):
     """A charging dock that drives the perimeter wire. Its EEPROM holds the charging current limit
     (mA) and the wire signal level (%); its own message turns charging on or off. Telemetry: the
     charging voltage (mV) and current (mA), and the wire signal."""
@@ -65,7 +65,7 @@ class DockingStation:
         return packet(ACKNOWLEDGE, id1, id2, [])
 
 
-class Multimeter:
+class Multimeter(Device):
     """A multimeter on a robot battery that charges: each reading is 10 above the one before, from a
     start that depends on the mode its own message sets (DC mV, DC mA, ohm). Telemetry: the reading
     and the mode."""

@@ -62,10 +62,23 @@ LAWN["RC"] = LAWN["RS"]
 EEPROM_PARAM_ID_NUMBER = 1
 
 
-class Robot:
+class Device:
+    """What serve asks of what is on the line: take answers a request, send writes to the line."""
+    line = None
+
+    def take(self, request):
+        return self.answer(request[3], request[4], request[5], list(request[6:-1]))
+
+    def send(self, data):
+        self.line.sendall(data)
+
+
+class Robot(Device):
     def __init__(self, family, options):
         self.name = family
         self.family, self.configuration, self.release, self.mainboard, model = FAMILIES[family]
+        # What a factory default keeps: the software version and model id
+        self.kept = [1, 8] if model is not None else [1]
         # EEPROM: debug bitmap, software version, GSM, language, units, mowing height, rain sensor, anti-theft[, model]
         self.defaults = [0, self.release, 0, 0, 0, 40, 1, 0] + ([model] if model is not None else [])
         self.values = [0, self.release, 1, 2, 1, 55, 1, 1] + ([model] if model is not None else [])
@@ -137,7 +150,7 @@ class Robot:
         if name == "rom_memory_test":
             return packet(message_id, id1, id2, short(crc16(self.rom)))
         if name == "Factory_default":
-            self.values = list(self.defaults)
+            self.values = [self.values[index] if index in self.kept else default for index, default in enumerate(self.defaults)]
         if name == "Reset":
             # It restarts: motors stop, and it hears nothing for a moment
             self.drive, self.mow, self.asleep_until = [0, 0], 0, time.time() + 0.3

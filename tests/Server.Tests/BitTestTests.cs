@@ -54,7 +54,7 @@ namespace Server.Tests
         private void Connect()
         {
             robot = new RobotStandIn("RS");
-            Manager.last_mainboard_serial = string.Empty;
+            ConnectedRobot.Same_robot();
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Bit test", "1");
             Manager.Find_robot(true, RobotStandIn.Port_name);

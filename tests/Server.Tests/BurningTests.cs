@@ -80,6 +80,7 @@ namespace Server.Tests
         public void An_rx_image_burns_whole_and_the_robot_answers_again()
         {
             robot = new RobotStandIn("RX", flash_path);
+            ConnectedRobot.Settings_read_over();
             Manager.last_mainboard_serial = string.Empty;
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Burning test", "1");

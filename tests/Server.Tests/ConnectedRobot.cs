@@ -18,18 +18,43 @@ namespace Server.Tests
         public ConnectedRobot(GlobalVariables.RobotType robot_type, params string[] options)
         {
             Stand_in = new RobotStandIn(robot_type.ToString().Substring(0, 2), options: options);
-            // The same robot as the last one: a robot change would also read the settings and ask
-            // the ERP for a stolen robot while the test talks to the robot
-            Manager.last_mainboard_serial = Manager.Robot_info.Mainboard_serial_number;
+            Same_robot();
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, robot_type);
             // The family's tables, as a robot change fills them
             ((RobotFamilyAPI)Manager.Robot_api).Fill_robot_tables();
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Robot test", "1");
             Manager.Find_robot(true, RobotStandIn.Port_name);
-            Assert.NotNull(Events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == robot_type, 15000));
-            // The start of the communication ends with the first strings
-            Assert.NotNull(Events.Wait<EepromStringResponseEvent>(null, 15000));
-            Periodic(false);
+            try
+            {
+                Assert.NotNull(Events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == robot_type, 15000));
+                // The start of the communication ends with the first strings
+                Assert.NotNull(Events.Wait<EepromStringResponseEvent>(null, 15000));
+                Periodic(false);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// A settings read that an earlier robot change started in the background is over: it
+        /// talks on the same line.
+        /// </summary>
+        public static void Settings_read_over()
+        {
+            SpinWait.SpinUntil(() => !Manager.Robot_get_setting_enable, 20000);
+        }
+
+        /// <summary>
+        /// The robot found next is the last one seen: a robot change would also read all settings
+        /// and ask the ERP for a stolen robot while the test talks to the robot.
+        /// </summary>
+        public static void Same_robot()
+        {
+            Settings_read_over();
+            Manager.last_mainboard_serial = Manager.Robot_info.Mainboard_serial_number;
         }
 
         /// <summary>

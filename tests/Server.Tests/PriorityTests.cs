@@ -94,6 +94,7 @@ namespace Server.Tests
         /// </summary>
         private void Connect(string family, GlobalVariables.RobotType robot_type, int release, int mainboard)
         {
+            ConnectedRobot.Settings_read_over();
             robot = new RobotStandIn(family);
             // No robot seen before: the found robot is no robot change (which would also read all
             // settings and check the notifications in the background)

@@ -24,8 +24,7 @@ namespace Server.Tests
         public RemoteAccessTests()
         {
             Start_relay();
-            // The same robot as the last one: a robot change also checks the ERP (PriorityAPI)
-            Manager.last_mainboard_serial = string.Empty;
+            ConnectedRobot.Same_robot();
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Remote test", "1");
             // The serial search is set to the robot's port and stopped, its pass over, as before

@@ -19,9 +19,7 @@ namespace Server.Tests
         /// </summary>
         private static void Search(string port, bool add_device = true)
         {
-            // The same robot as the last one: a robot change also checks the ERP (PriorityAPI)
-            // for a stolen robot, which is not stood in here.
-            Manager.last_mainboard_serial = string.Empty;
+            ConnectedRobot.Same_robot();
             if (add_device)
                 Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Robot test", "1");
@@ -202,6 +200,7 @@ namespace Server.Tests
         {
             robot = new RobotStandIn("RX");
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
+            ConnectedRobot.Settings_read_over();
             Manager.last_mainboard_serial = null;
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Robot test", "1");
             Manager.Find_robot(true, RobotStandIn.Port_name);
