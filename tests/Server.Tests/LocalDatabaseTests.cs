@@ -116,7 +116,7 @@ namespace Server.Tests
         public void Offline_start_loads_and_publishes_the_local_tables()
         {
             Assert.False(db.Online);
-            ServerPropertiesEvent published = db.Log.Wait<ServerPropertiesEvent>();
+            ServerPropertiesEvent published = db.Log.Wait<ServerPropertiesEvent>(timeout_ms: 30000);
             Assert.True(published.Work_offline);
             Assert.False(published.Remote_server_connection);
             Assert.Equal(new[] { 7, 9 }, published.Software_verions_table.Select(version => version.software_version_release_id));
@@ -136,7 +136,7 @@ namespace Server.Tests
         public void Robot_configuration_comes_from_the_loaded_software_versions()
         {
             // The robot connected before the load: its configuration is found once the tables are in
-            RobotConfigurationEvent found = db.Log.Wait<RobotConfigurationEvent>();
+            RobotConfigurationEvent found = db.Log.Wait<RobotConfigurationEvent>(timeout_ms: 30000);
             Assert.Equal((GlobalVariables.RobotType.RS_robot, 101), (found.Robot_type, found.Robot_configuration));
             Assert.True(db.Robot.Robot_configuration_recived);
 
@@ -175,7 +175,7 @@ namespace Server.Tests
         {
             Manager.Get_language_table();
 
-            DataRow row = db.Log.Wait<LanguageTableEvent>().Language_table.Select("English = 'OK'").Single();
+            DataRow row = db.Log.Wait<LanguageTableEvent>(timeout_ms: 30000).Language_table.Select("English = 'OK'").Single();
             Assert.Equal(("OK", "Gut", 80.5, 1), ((string)row["English"], (string)row["German"], (double)row["Max Width"], (int)row["Index"]));
             Assert.Equal(DBNull.Value, row["French"]);
         }

@@ -187,7 +187,8 @@ namespace Server.Tests
             Manager.Close_com_port(true);
             Assert.False(port.Is_open());
             Manager.Close_com_port(false);
-            Assert.True(port.Is_open());
+            // The connection thread, woken again, may take the port for a moment
+            Assert.True(SpinWait.SpinUntil(port.Is_open, 5000));
 
             Manager.Get_all_ports(GlobalVariables.DeviceType.Robot);
             Assert.NotNull(events.Wait<ServerSettingEvent>(e => e.Server_com_ports != null));
