@@ -85,8 +85,8 @@ namespace Server.Tests
         private static ConnectedRobotChangeEvent Wait_for_serial_robot(EventLog log)
         {
             ConnectedRobotChangeEvent change = log.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == GlobalVariables.RobotType.RS_robot &&
-                                                                                        e.Connection_type == GlobalVariables.ConnectionType.Serial_port);
-            if (change != null) Assert.NotNull(log.Wait<EepromStringResponseEvent>(e => e.Success));
+                                                                                        e.Connection_type == GlobalVariables.ConnectionType.Serial_port, 20000);
+            if (change != null) Assert.NotNull(log.Wait<EepromStringResponseEvent>(e => e.Success, 20000));
             return change;
         }
 

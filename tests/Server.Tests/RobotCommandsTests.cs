@@ -135,7 +135,8 @@ namespace Server.Tests
             Assert.Equal(new[] { "" }, robot.Stand_in.Requests("Final_test_enable"));
             DateTime now = DateTime.Now;
             Assert.StartsWith($"0000{now.Day:x2}{now.Month:x2}{now.Year:x4}", robot.Stand_in.Requests("external_data").Single());
-            Assert.Equal(new[] { "000000", "0000", "000301" }, robot.Stand_in.Requests("Miscellaneous", 3));
+            // (a sleep counter reset of the connection's start may come in between)
+            Assert.Equal(new[] { "000000", "0000", "000301" }, robot.Stand_in.Requests("Miscellaneous", 3).Distinct());
 
             // The motors run: their currents; the sleep counter resets come every 100 ms, none in sleep mode
             try
