@@ -118,7 +118,8 @@ namespace Server.Tests
                 Assert.NotNull(after_stop.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == GlobalVariables.RobotType.None));
                 Assert.True(Manager.Search_robot_enable);
 
-                // The serial search goes on where it was
+                // The serial search goes on where it was, for the robot last seen
+                ConnectedRobot.Same_robot();
                 serial_robot = new RobotStandIn("RS");
                 Assert.NotNull(Wait_for_serial_robot(after_stop));
             }
@@ -165,6 +166,7 @@ namespace Server.Tests
             Assert.Equal((station, ROBOT_SERIAL, last_session_id), (session.Station_name, session.Robot_serial_number, session.Session_id));
             Assert.Contains(reason, events.Wait<UserMessageEvent>(e => e.Header == "Remote Access").Message);
 
+            ConnectedRobot.Same_robot();
             serial_robot = new RobotStandIn("RS");
             Assert.NotNull(Wait_for_serial_robot(events));
         }
