@@ -623,6 +623,9 @@ namespace Server
             if (Backgrownd_thread_state_max_retry == 0 && !entering_state)
             {
                 Backgrownd_thread_state_max_retry = 10;
+                // A spent state that asked for itself again is not taken up again
+                if (Async_backgrownd_thread_state == requsted_state)
+                    Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Start;
                 return false;
             }
             else 

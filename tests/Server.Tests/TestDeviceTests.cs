@@ -46,7 +46,8 @@ namespace Server.Tests
             Assert.True(SpinWait.SpinUntil(() => Manager.Get_miscellaneous_result(ate, 0) == 1, 2000));
             Assert.True(Manager.Device_send_api_message(ate, (int)AteAPI.ApiMessageId.Power_supply_set, new List<byte> { 100, 0 }, true, 1000));
             Assert.True(Manager.Telemetry_send(ate, true, 1000));
-            Assert.Equal(25600, Manager.Get_telemetry_result(ate, (int)AteAPI.TelemetryIndex.supply_voltage));
+            // (the relay's answer may wake the waits above before their own answers are in)
+            Assert.True(SpinWait.SpinUntil(() => Manager.Get_telemetry_result(ate, (int)AteAPI.TelemetryIndex.supply_voltage) == 25600, 2000));
 
             // Docking station: its EEPROM, and charging at its current limit
             Assert.True(Manager.Eeprom_param_get(dock, (int)DockingStationAPI.ApiMessageId.Eeprom_param_get, new List<byte> { 0, 1, 254 }, true, 1000));
