@@ -109,6 +109,8 @@ namespace Server.Tests
             // ids, and RobotAPI matches an acknowledge against the last ids only
             Manager.Robot_check_connection(false);
             Manager.Robot_enable_telemetry(false);
+            // The telemetry that carries the software test id may come after the first strings
+            SpinWait.SpinUntil(() => Manager.Robot_info.Software_test_id != 0, 2000);
             GlobalVariables.Software_version_table = new List<GlobalVariables.SoftwareVerions> { new GlobalVariables.SoftwareVerions {
                 Robot_type = (int)robot_type, Mainboard_versions = new List<int> { mainboard }, software_version_release_id = release,
                 software_version_test_id = Manager.Robot_info.Software_test_id } };
