@@ -58,6 +58,7 @@ namespace Server.Tests
         public void Dispose()
         {
             Manager.Remote_access(false, string.Empty, string.Empty);
+            ConnectedRobot.Settings_read_over();
             Manager.Robot_enable_periodic_communication(false);
             Thread.Sleep(300);
             Manager.Robot_check_connection(false);

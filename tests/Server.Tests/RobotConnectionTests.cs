@@ -20,6 +20,8 @@ namespace Server.Tests
         private static void Search(string port, bool add_device = true)
         {
             ConnectedRobot.Same_robot();
+            // The start of the communication names the debug file at its end
+            Manager.Debug_file_name = null;
             if (add_device)
                 Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Robot test", "1");
@@ -28,19 +30,21 @@ namespace Server.Tests
 
         /// <summary>
         /// Waits for the robot change the log reports and then for the end of the start of the
-        /// communication (its first strings); null if the robot was not found.
+        /// communication (its first strings, then the debug file it names); null if the robot was
+        /// not found.
         /// </summary>
         private static ConnectedRobotChangeEvent Wait_for_robot(EventLog log, GlobalVariables.RobotType robot_type, int timeout_ms = 5000)
         {
             ConnectedRobotChangeEvent change = log.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == robot_type, timeout_ms);
-            if (change != null) Assert.NotNull(log.Wait<EepromStringResponseEvent>());
+            if (change != null) Assert.True(log.Wait<EepromStringResponseEvent>() != null && SpinWait.SpinUntil(() => Manager.Debug_file_name != null, 20000));
             return change;
         }
 
         public void Dispose()
         {
-            // Parks the connection thread once its pass is over, stops every periodic job and
-            // closes the port, then the robot
+            // Parks the connection thread once its pass is over and a settings read a robot
+            // change started is over, stops every periodic job and closes the port, then the robot
+            ConnectedRobot.Settings_read_over();
             Manager.Robot_enable_periodic_communication(false);
             Thread.Sleep(300);
             Manager.Robot_check_connection(false);
@@ -203,6 +207,7 @@ namespace Server.Tests
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
             ConnectedRobot.Settings_read_over();
             Manager.last_mainboard_serial = null;
+            Manager.Debug_file_name = null;
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Robot test", "1");
             Manager.Find_robot(true, RobotStandIn.Port_name);
 
