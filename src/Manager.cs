@@ -598,15 +598,13 @@ namespace Server
             // A max_retries of 0 or less sends no request and returns false.
             while (!recived_success && max_retries > 0)
             {
+                Robot_api.Eeprom_params_received.Reset();
                 //get default from robot
                 if (get_default)
                     Robot_api.Robot_get_eeprom_default_param(param_index);
                 else
                     Robot_api.Robot_get_eeprom_param(param_index);
 
-                // The reset comes after the request is sent. A reply that arrives and sets the
-                // event before this reset is lost, and that attempt then times out.
-                Robot_api.Eeprom_params_received.Reset();
                 if (Robot_api.Eeprom_params_received.WaitOne(TIME_FOR_ROBOT_RESPONSE))
                 {
                     // The name lookup falls back to an empty string, so a parameter without a
@@ -672,11 +670,11 @@ namespace Server
                 // Max Params that eeprom can send from one package is 35
                 short tmp_last_param_index = (short)Math.Min(number_of_params_received + 35, param_string_countet);
 
+                Robot_api.Eeprom_params_received.Reset();
                 Robot_api.Robot_get_eeprom_params(command_id, 
                                                   (short)(first_param_index + number_of_params_received), 
                                                   tmp_last_param_index,
                                                   get_default_params);
-                Robot_api.Eeprom_params_received.Reset();
                 Add_line_to_log_file("Get EEprom Parameters", $"Param Number {number_of_params_received}");
                 if (Robot_api.Eeprom_params_received.WaitOne(Manager.SHORT_TIME_FOR_ROBOT_RESPONSE))
                 {
