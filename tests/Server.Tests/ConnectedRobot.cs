@@ -69,11 +69,13 @@ namespace Server.Tests
         }
 
         /// <summary>
-        /// The robot's EEPROM parameter of that name (API_EEPROM_PARAM_ID_ left out), as read now.
+        /// The robot's EEPROM parameter of that name (API_EEPROM_PARAM_ID_ left out), as read now
+        /// (in up to five tries: on a busy machine an answer may miss the 200 ms of one); -1 if
+        /// none came.
         /// </summary>
         public static long Parameter(string name, bool get_default = false)
         {
-            return Manager.Get_robot_eeprom_parameter_value_by_index(Id(name), get_default);
+            return Manager.Get_robot_eeprom_parameter_by_index(Id(name), 5, get_default) ? RobotAPI.Requested_eeprom_param_value : -1;
         }
 
         public static short Id(string name)
