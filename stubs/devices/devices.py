@@ -9,12 +9,10 @@ stubs/robot/run.sh relays to the pty /dev/<port>, and prints "ready" once connec
 Usage: devices.py ATE|DS|MM port
 """
 import os
-import socket
 import sys
-import time
 
 sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "robot"))
-from robot import Device, long, packet, serve  # noqa: E402
+from robot import Device, connect, long, packet, serve  # noqa: E402
 
 TELEMETRY, ACKNOWLEDGE, EEPROM_PARAM_GET, EEPROM_PARAM_SET, MISCELLANEOUS, OWN = 2, 4, 6, 7, 22, 40
 EMPTY = 0xFFFFFFFF
@@ -87,17 +85,7 @@ class Multimeter(Device):
 def main():
     device = {"ATE": Ate, "DS": DockingStation, "MM": Multimeter}[sys.argv[1]]()
     port = os.path.basename(sys.argv[2])
-    line = socket.socket(socket.AF_UNIX)
-    for _ in range(100):
-        try:
-            line.connect("/tmp/standin-%s.sock" % port)
-            break
-        except OSError:
-            time.sleep(0.05)
-    else:
-        sys.exit("no line at /tmp/standin-%s.sock: start it through stubs/robot/run.sh" % port)
-    print("ready", flush=True)
-    serve(device, line)
+    serve(device, connect(port))
 
 
 if __name__ == "__main__":

@@ -375,14 +375,8 @@ def bootloader(line):
                 flash[offset:offset + count[0] + 1] = data[:-1]
 
 
-def main():
-    global image_file
-    options = dict(argument.split("=", 1) for argument in sys.argv[1:] if argument.startswith("--"))
-    arguments = [argument for argument in sys.argv[1:] if not argument.startswith("--")]
-    image_file = options.get("--image")
-    family = arguments[0] if arguments else "RS"
-    port = arguments[1] if len(arguments) > 1 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
-    robot = Robot(family, options)
+def connect(port):
+    """The stand-in's end of the port's line (stubs/robot/run.sh relays it); prints "ready"."""
     line = socket.socket(socket.AF_UNIX)
     for _ in range(100):
         try:
@@ -393,6 +387,18 @@ def main():
     else:
         sys.exit("no line at /tmp/standin-%s.sock: start it through stubs/robot/run.sh" % port)
     print("ready", flush=True)
+    return line
+
+
+def main():
+    global image_file
+    options = dict(argument.split("=", 1) for argument in sys.argv[1:] if argument.startswith("--"))
+    arguments = [argument for argument in sys.argv[1:] if not argument.startswith("--")]
+    image_file = options.get("--image")
+    family = arguments[0] if arguments else "RS"
+    port = arguments[1] if len(arguments) > 1 else os.environ.get("STANDIN_PORTS", "ttyUSB9").split()[0]
+    robot = Robot(family, options)
+    line = connect(port)
     robot.line = line
     threading.Thread(target=robot.debug, daemon=True).start()
     serve(robot, line)
