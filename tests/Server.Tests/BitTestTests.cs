@@ -66,15 +66,7 @@ namespace Server.Tests
         {
             if (robot != null)
             {
-                Manager.Robot_enable_periodic_communication(false);
-                Thread.Sleep(300);
-                Manager.Robot_check_connection(false);
-                Manager.Robot_enable_telemetry(false);
-                Manager.Robot_enable_keep_alive(false);
-                Manager.Robot_reset_sleep_counter(false);
-                Manager.Robot_get_user_messages_enable(false);
-                Manager.Close_com_port(true);
-                Manager.Find_robot(false);
+                ConnectedRobot.Let_go();
                 robot.Dispose();
             }
             events.Dispose();

@@ -95,9 +95,14 @@ namespace Server.Tests
             }
         }
 
-        public void Dispose()
+        /// <summary>
+        /// Parks the connection thread once its pass is over, stops every periodic job, closes the
+        /// port and stops the search.
+        /// </summary>
+        public static void Let_go()
         {
-            Periodic(false);
+            Manager.Robot_enable_periodic_communication(false);
+            Thread.Sleep(300);
             Manager.Robot_check_connection(false);
             Manager.Robot_enable_telemetry(false);
             Manager.Robot_enable_analog_data(false);
@@ -106,6 +111,11 @@ namespace Server.Tests
             Manager.Robot_get_user_messages_enable(false);
             Manager.Close_com_port(true);
             Manager.Find_robot(false);
+        }
+
+        public void Dispose()
+        {
+            Let_go();
             Stand_in.Dispose();
             Events.Dispose();
         }

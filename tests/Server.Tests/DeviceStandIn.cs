@@ -14,8 +14,7 @@ namespace Server.Tests
 
         public DeviceStandIn(string device, string port_name)
         {
-            string folder = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            string folder = RobotStandIn.Repository_folder();
             ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "devices", "devices.py"));
             start.ArgumentList.Add(device);

@@ -31,8 +31,7 @@ namespace Server.Tests
             Port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
 
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Robotools.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string root = RobotStandIn.Repository_folder();
             server = Process.Start("bash", new[] { Path.Combine(root, "stubs/servers/smtp.sh"), Port.ToString(), folder, HOST });
             for (int i = 0; i < 100 && !Listening(); i++) Thread.Sleep(100);
 

@@ -35,10 +35,8 @@ namespace Server.Tests
         {
             if (process != null && !process.HasExited) return;
             // The stand-in built with the tests: stubs/sqlserver/bin/<configuration>/net10.0
-            DirectoryInfo folder = new DirectoryInfo(AppContext.BaseDirectory);
-            string configuration = folder.Parent.Name;
-            while (!File.Exists(Path.Combine(folder.FullName, "Robotools.sln"))) folder = folder.Parent;
-            string stand_in = Path.Combine(folder.FullName, "stubs", "sqlserver", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
+            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            string stand_in = Path.Combine(RobotStandIn.Repository_folder(), "stubs", "sqlserver", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
             process = Process.Start("dotnet", new[] { stand_in, "--address", address.ToString(), "--port", "1010", "--data", data }.Concat(options));
             Stopwatch waited = Stopwatch.StartNew();
             while (true)

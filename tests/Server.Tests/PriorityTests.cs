@@ -27,8 +27,7 @@ namespace Server.Tests
 
         public void Start()
         {
-            string folder = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            string folder = RobotStandIn.Repository_folder();
             Uri service = new Uri(GlobalVariables.PRIORITY_SERVICE_URL);
             ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "servers", "priority.py"));
@@ -127,14 +126,7 @@ namespace Server.Tests
 
         public void Dispose()
         {
-            Manager.Robot_enable_periodic_communication(false);
-            Thread.Sleep(300);
-            Manager.Robot_enable_telemetry(false);
-            Manager.Robot_enable_keep_alive(false);
-            Manager.Robot_reset_sleep_counter(false);
-            Manager.Robot_get_user_messages_enable(false);
-            Manager.Close_com_port(true);
-            Manager.Find_robot(false);
+            ConnectedRobot.Let_go();
             robot?.Dispose();
             events.Dispose();
             GlobalVariables.Software_version_table = software_versions;

@@ -37,8 +37,7 @@ namespace Server.Tests
 
         private void Start_relay()
         {
-            string folder = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            string folder = RobotStandIn.Repository_folder();
             ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string argument in new[] { Path.Combine(folder, "stubs", "servers", "remote_access.py"), "Robotoolsramain.synodor.example", "80",
                                                  STATION + "=" + RobotStandIn.Port_names[1] })
@@ -59,15 +58,7 @@ namespace Server.Tests
         {
             Manager.Remote_access(false, string.Empty, string.Empty);
             ConnectedRobot.Settings_read_over();
-            Manager.Robot_enable_periodic_communication(false);
-            Thread.Sleep(300);
-            Manager.Robot_check_connection(false);
-            Manager.Robot_enable_telemetry(false);
-            Manager.Robot_enable_keep_alive(false);
-            Manager.Robot_reset_sleep_counter(false);
-            Manager.Robot_get_user_messages_enable(false);
-            Manager.Close_com_port(true);
-            Manager.Find_robot(false);
+            ConnectedRobot.Let_go();
             Stop_relay();
             station_robot.Dispose();
             serial_robot?.Dispose();

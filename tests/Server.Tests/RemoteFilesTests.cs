@@ -30,8 +30,7 @@ namespace Server.Tests
 
         public void Run(string command, string line)
         {
-            string folder = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            string folder = RobotStandIn.Repository_folder();
             using (Process script = Process.Start("bash", new[] { Path.Combine(folder, "stubs", "servers", "fileservers.sh"), command, line, Root }))
             {
                 script.WaitForExit();

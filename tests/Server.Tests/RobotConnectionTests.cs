@@ -45,15 +45,7 @@ namespace Server.Tests
             // Parks the connection thread once its pass is over and a settings read a robot
             // change started is over, stops every periodic job and closes the port, then the robot
             ConnectedRobot.Settings_read_over();
-            Manager.Robot_enable_periodic_communication(false);
-            Thread.Sleep(300);
-            Manager.Robot_check_connection(false);
-            Manager.Robot_enable_telemetry(false);
-            Manager.Robot_enable_keep_alive(false);
-            Manager.Robot_reset_sleep_counter(false);
-            Manager.Robot_get_user_messages_enable(false);
-            Manager.Close_com_port(true);
-            Manager.Find_robot(false);
+            ConnectedRobot.Let_go();
             robot?.Dispose();
             events.Dispose();
         }

@@ -39,10 +39,19 @@ namespace Server.Tests
             Start(family);
         }
 
-        public void Start(string family)
+        /// <summary>
+        /// The folder of Robotools.sln, above the tests' binaries, where the stand-ins are.
+        /// </summary>
+        public static string Repository_folder()
         {
             string folder = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(folder, "Robotools.sln"))) folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
+
+        public void Start(string family)
+        {
+            string folder = Repository_folder();
             ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
             start.ArgumentList.Add(family);
