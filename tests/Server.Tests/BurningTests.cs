@@ -95,8 +95,7 @@ namespace Server.Tests
             Start_rmp(null);
 
             // The robot is stopped while the programmer tries to reach its bootloader
-            Task silence = Task.Run(() => robot.Pause(4500));
-            Thread.Sleep(200);
+            Task silence = robot.Pause(4500);
             Manager.Robot_burnning(GlobalVariables.RobotType.RMP_robot, "57600", image_path);
 
             BurningResponseEvent response = events.Wait<BurningResponseEvent>();

@@ -53,11 +53,11 @@ namespace Server.Tests
         }
 
         // The background thread may still be busy with a chain of states another test started;
-        // the request is repeated until it is served.
-        private static void Wait_for_first_row_in_workbook()
+        // the request is repeated until it is served. A row leaves the queue once it is written.
+        internal static void Wait_for_first_row_in_workbook()
         {
             Stopwatch stopwatch = Stopwatch.StartNew();
-            while (Manager.Excel_file_empty && stopwatch.ElapsedMilliseconds < 30000)
+            while ((Manager.Excel_file_empty || Manager.Debug_selection_data_to_save.Count > 0) && stopwatch.ElapsedMilliseconds < 30000)
             {
                 Manager.Add_new_debug_line_to_excel_file(null);
                 Thread.Sleep(20);

@@ -193,22 +193,11 @@ namespace Server.Tests
             Assert.Null(priority.Next_call(0));
         }
 
-        /// <summary>
-        /// The robot goes silent for a while (its stand-in paused, so what is sent meanwhile does
-        /// not wait on the line for the next test's robot).
-        /// </summary>
-        private Task Silence(int milliseconds)
-        {
-            Task silence = Task.Run(() => robot.Pause(milliseconds));
-            Thread.Sleep(200);
-            return silence;
-        }
-
         [Fact]
         public void Mainboard_replacement_stops_when_the_mainboard_serial_cannot_be_read()
         {
             Connect("RS", GlobalVariables.RobotType.RS_robot, 301, 2);
-            Task silence = Silence(6000);
+            Task silence = robot.Pause(6000);
 
             Assert.Equal(("eeprom get problem - Check communication with robot", false, false), Unpack(Replace("RS0009876")));
             Assert.Null(priority.Next_call(0));
@@ -228,7 +217,7 @@ namespace Server.Tests
                 try
                 {
                     Assert.NotNull(log.Wait<EepromStringResponseEvent>());
-                    silence = Silence(1500);
+                    silence = robot.Pause(1500);
                 }
                 finally
                 {

@@ -56,6 +56,10 @@ namespace Server.Tests
 
         public void Dispose()
         {
+            // The connection thread is parked while the session is still up: a pass asking the
+            // remote robot then gets its answers, and no late "robot lost" hits the next test
+            Manager.Robot_enable_periodic_communication(false);
+            Thread.Sleep(300);
             Manager.Remote_access(false, string.Empty, string.Empty);
             ConnectedRobot.Settings_read_over();
             ConnectedRobot.Let_go();

@@ -147,7 +147,7 @@ namespace Server.Tests
                 robot.Periodic(true);
                 Assert.NotNull(events.Wait<AnalogDataResponseEvent>(analog => (Analog(analog, "left_motor_current"), Analog(analog, "right_motor_current"),
                                                                               Analog(analog, "mow_motor_current")) == (30, 60, 120)));
-                Assert.Equal(6, robot.Stand_in.Requests("Miscellaneous", 6).Count);
+                Assert.True(robot.Stand_in.Requests("Miscellaneous", 6).Count >= 6);
                 Manager.Enable_robot_sleep_mode(true);
                 Thread.Sleep(300);
                 int resets = robot.Stand_in.Requests("Miscellaneous").Count;

@@ -109,7 +109,7 @@ namespace Server.Tests
             using (EventLog after_pause = new EventLog())
             {
                 // The check misses the robot; the recovery rounds (7 of 150 ms) find it again
-                robot.Pause(400);
+                robot.Pause(400).Wait();
                 Thread.Sleep(1500);
                 Assert.Empty(after_pause.All<ConnectedRobotChangeEvent>());
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -114,9 +113,7 @@ namespace Server.Tests
             using var events = new EventLog();
             Assert.NotNull(events.Wait<DebugEvent>(e => events.All<DebugEvent>().Count(row => row.Selected_parameters != null) >= 10));
             // The background thread has put rows in the workbook (an empty one is not saved)
-            Stopwatch stopwatch = Stopwatch.StartNew();
-            while (Manager.Excel_file_empty && stopwatch.ElapsedMilliseconds < 10000)
-                Thread.Sleep(20);
+            ExcelTests.Wait_for_first_row_in_workbook();
 
             Assert.True(Task.Run(() => Manager.Save_debug_file(prefix, "session", false)).Wait(30000));
 

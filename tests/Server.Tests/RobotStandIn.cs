@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Server.Tests
 {
@@ -82,13 +83,18 @@ namespace Server.Tests
         }
 
         /// <summary>
-        /// The robot stays silent for a while, its process stopped, then answers again.
+        /// The robot goes silent now, its process stopped (so what is sent meanwhile does not wait
+        /// on the line for the next test's robot), and answers again once the task is over.
         /// </summary>
-        public void Pause(int milliseconds)
+        public Task Pause(int milliseconds)
         {
-            Process.Start("kill", "-STOP " + process.Id).WaitForExit();
-            Thread.Sleep(milliseconds);
-            Process.Start("kill", "-CONT " + process.Id).WaitForExit();
+            int id = process.Id;
+            Process.Start("kill", "-STOP " + id).WaitForExit();
+            return Task.Run(() =>
+            {
+                Thread.Sleep(milliseconds);
+                Process.Start("kill", "-CONT " + id).WaitForExit();
+            });
         }
 
         public void Stop()
