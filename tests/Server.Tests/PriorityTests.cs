@@ -101,9 +101,11 @@ namespace Server.Tests
             Manager.last_mainboard_serial = string.Empty;
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, robot_type);
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Priority test", "1");
+            Manager.Debug_file_name = null;
             Manager.Find_robot(true, RobotStandIn.Port_name);
             Assert.NotNull(events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == robot_type));
-            Assert.NotNull(events.Wait<EepromStringResponseEvent>());
+            // The start of the communication, which turns the jobs below on, ends naming the debug file
+            Assert.True(SpinWait.SpinUntil(() => Manager.Debug_file_name != null, 20000));
             // Connection checks and periodic telemetry off: each telemetry request takes new packet
             // ids, and RobotAPI matches an acknowledge against the last ids only
             Manager.Robot_check_connection(false);
