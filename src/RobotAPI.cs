@@ -816,6 +816,8 @@ namespace Server
         }
         public virtual byte[] Robot_prepare_packet_to_send(int message_id, byte packet_id1 = 0, byte packet_id2 = 0, List<byte> parameters = null, int parameter_id = 0, byte bitmap = 0)
         {
+            // An acknowledge that came before this packet is not its own; its own may come before the caller waits
+            Acknowledge_recived_auto_reset_event.Reset();
             if (packet_id1 == 0 && packet_id2 == 0 && message_id != 22 && message_id != 15)
             {
                 Random ran = new Random();
@@ -1072,7 +1074,6 @@ namespace Server
             foreach (Byte character in physical)
                 temp.Add(character);
             Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_string_set", GlobalVariables.DeviceType.Robot), 0, 0, temp.ToList(), param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
-            RobotAPI.Acknowledge_recived_auto_reset_event.Reset();
             if (RobotAPI.Acknowledge_recived_auto_reset_event.WaitOne(GlobalVariables.MaxWaitingTime500) == false) return false;
             else
                 return true;
@@ -1212,7 +1213,6 @@ namespace Server
         public virtual bool Wait_for_acknowledge(int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
             Acknowledge_recived = false;
-            Acknowledge_recived_auto_reset_event.Reset();
             if (Acknowledge_recived_auto_reset_event.WaitOne(max_waiting_time) == false) return false;
             else
             {
