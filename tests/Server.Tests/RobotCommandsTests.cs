@@ -68,11 +68,13 @@ namespace Server.Tests
                 Manager.Robot_get_user_messages_enable(null, 0);
                 Manager.Robot_get_user_messages_enable(null, 0);
                 robot.Stand_in.Requests("user_message", 2);
+                SpinWait.SpinUntil(() => shown().SequenceEqual(expected), 2000);
                 Thread.Sleep(300);
                 Assert.Equal(expected, shown());
                 Manager.Clear_notification();
                 Manager.Robot_get_user_messages_enable(null, 0);
                 robot.Stand_in.Requests("user_message", 3);
+                SpinWait.SpinUntil(() => shown().Count() == 2 * expected.Count, 2000);
                 Thread.Sleep(300);
                 Assert.Equal(expected.Concat(expected).OrderBy(e => e), shown());
                 Manager.Send_notifications("Robot serviced");
