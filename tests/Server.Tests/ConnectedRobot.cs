@@ -30,6 +30,9 @@ namespace Server.Tests
                 // The start of the communication ends with the first strings
                 Assert.NotNull(Events.Wait<EepromStringResponseEvent>(null, 15000));
                 Periodic(false);
+                // A robot of another family than the last one is a robot change: its settings
+                // read in the background would talk on the line with the test
+                Settings_read_over();
             }
             catch
             {
