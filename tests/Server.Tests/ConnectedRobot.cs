@@ -64,7 +64,7 @@ namespace Server.Tests
         /// Wakes or parks the connection thread's periodic jobs; parking waits for the end of its
         /// pass and of the answers to it.
         /// </summary>
-        public void Periodic(bool enable)
+        public static void Periodic(bool enable)
         {
             Manager.Robot_enable_periodic_communication(enable);
             if (!enable)
@@ -104,8 +104,7 @@ namespace Server.Tests
         /// </summary>
         public static void Let_go()
         {
-            Manager.Robot_enable_periodic_communication(false);
-            Thread.Sleep(300);
+            Periodic(false);
             Manager.Robot_check_connection(false);
             Manager.Robot_enable_telemetry(false);
             Manager.Robot_enable_analog_data(false);

@@ -58,8 +58,7 @@ namespace Server.Tests
         {
             // The connection thread is parked while the session is still up: a pass asking the
             // remote robot then gets its answers, and no late "robot lost" hits the next test
-            Manager.Robot_enable_periodic_communication(false);
-            Thread.Sleep(300);
+            ConnectedRobot.Periodic(false);
             Manager.Remote_access(false, string.Empty, string.Empty);
             ConnectedRobot.Settings_read_over();
             ConnectedRobot.Let_go();

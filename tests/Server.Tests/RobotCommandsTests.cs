@@ -29,9 +29,9 @@ namespace Server.Tests
             Manager.Robot_enable_telemetry(true, 0);
             Assert.Single(events.All<TelemetryResponseEvent>());
             Manager.Robot_enable_analog_data(true, 100);
-            robot.Periodic(true);
+            ConnectedRobot.Periodic(true);
             Thread.Sleep(1000);
-            robot.Periodic(false);
+            ConnectedRobot.Periodic(false);
 
             Assert.InRange(events.All<TelemetryResponseEvent>().Count, 3, 8);
             TelemetryResponseEvent telemetry = events.All<TelemetryResponseEvent>().Last();
@@ -146,7 +146,7 @@ namespace Server.Tests
                 Manager.Enable_robot_sleep_mode(false);
                 Manager.Robot_reset_sleep_counter(true, 100);
                 Manager.Robot_enable_analog_data(true, 100);
-                robot.Periodic(true);
+                ConnectedRobot.Periodic(true);
                 Assert.NotNull(events.Wait<AnalogDataResponseEvent>(analog => (Analog(analog, "left_motor_current"), Analog(analog, "right_motor_current"),
                                                                               Analog(analog, "mow_motor_current")) == (30, 60, 120)));
                 Assert.True(robot.Stand_in.Requests("Miscellaneous", 6).Count >= 6);
