@@ -121,7 +121,7 @@ namespace Server
                 }
                 Debug_excel.Add_table(Debug_user_selection_table, Sheets_name["User Selection"], "User Selection", true, 0);
                 Debug_excel.Save_excel(Path.GetDirectoryName(file_path + "\\" + file_name), Path.GetFileName(file_path + "\\" + file_name), override_file);
-                Debug_excel.Release_excel();
+                Release_excel_file();
                 Responses += Environment.NewLine + "Excel File Saved";
             }
             Publish(new Events.UpdateProgressBarEvent(GlobalVariables.ProccesState.finish, double.NaN, Responses));
@@ -262,6 +262,7 @@ namespace Server
         public static void Select_language(GlobalVariables.LanguagesType language)
         {
             if (language == GlobalVariables.Selected_language) return;
+            GlobalVariables.Selected_language = language;
             // The enum is stored through GetHashCode, which for an enum gives its underlying
             // integer value.
             Properties.Settings.Default.Selected_language = language.GetHashCode();
@@ -648,7 +649,10 @@ namespace Server
         public static void Robot_check_rom_crc()
         {
             if (Robot_info.Rom_crc == null)
+            {
                 Publish(new Events.RomCrcTestEvent(false, "Unknown Rom CRC"));
+                return;
+            }
 
             bool response = false;
             // Up to three attempts are made to read the ROM CRC, stopping at the first answer.

@@ -811,7 +811,8 @@ namespace Server
                     (last_mainboard_serial != Robot_info.Mainboard_serial_number &&
                     robot_type != GlobalVariables.RobotType.None) ||
                     (robot_type != Robot_info.Robot_type && robot_type != GlobalVariables.RobotType.None &&
-                        Robot_info.Robot_type != GlobalVariables.RobotType.None))
+                        Robot_info.Robot_type != GlobalVariables.RobotType.None) ||
+                    (robot_type != Robot_api.Robot_type && robot_type != GlobalVariables.RobotType.None))
                 {
                     robot_change = true;
                 }
@@ -894,7 +895,8 @@ namespace Server
                         Robot_info.Robot_configuration_recived = Find_robot_configuration();
                         Clear_notification();
                         Check_for_notifications();
-                        Robot_enable_get_settings();
+                        // Asked for here, read once the start of the communication is over
+                        Robot_get_setting_enable = true;
                     }
                 }
                 
@@ -1280,6 +1282,8 @@ namespace Server
             Debug_file_name = Robot_info.Robot_serial_number + "-" + Start_application_date_time;
             if (Robot_get_debug_enable == true)
                 Robot_debug_enable(true, true);
+            if (Robot_get_setting_enable)
+                Robot_enable_get_settings();
         }
 
         /// <summary>
@@ -1388,7 +1392,9 @@ namespace Server
                 case GlobalVariables.RobotType.None:
                     break;
             }
-            Robot_api.Communication_device.Update_port_parameters(port, GlobalVariables.DeviceType.Robot,robot_type);
+            Devices[0] = Robot_api;
+            Robot_api.Communication_device.Update_port_parameters(port, GlobalVariables.DeviceType.Robot,
+                robot_type == GlobalVariables.RobotType.None ? Robot_api.Robot_type : robot_type);
         }
         public static void Set_connect_robot_wating_time(int time)
         {

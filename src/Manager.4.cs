@@ -552,7 +552,7 @@ namespace Server
                 // device reports, or COM1 if it reports none.
                 if (Settings.Default.Last_used_com_ports.Count == 0)
                 {
-                    if (Robot_api.Communication_device.Get_ports_name().Count > 0)
+                    if (Robot_api != null && Robot_api.Communication_device.Get_ports_name().Count > 0)
                         Settings.Default.Last_used_com_ports.Add(Robot_api.Communication_device.Get_ports_name()[0].ToString());
                     else
                         Settings.Default.Last_used_com_ports.Add("COM1");
@@ -657,7 +657,6 @@ namespace Server
             }
             catch (Exception ex)
             {
-
             }
 
             // Builds a "name: value" line for each setting. Collections get their name on one line
@@ -712,6 +711,7 @@ namespace Server
             all_saved_settings.Last_used_com_ports = default_com_ports.ToList();
             all_saved_settings.distance_format_feet = Settings.Default.distance_format_feet;
             all_saved_settings.time_format_twelve_hours = Settings.Default.time_format_twelve_hours;
+            all_saved_settings.Dealer_logo_image_path = Settings.Default.Dealer_logo_image_path;
 
             return all_saved_settings;
         }

@@ -30,7 +30,12 @@ namespace Server
         public bool Is_smart_test = false;
         Byte Packet_id_1;
         Byte Packet_id_2;
-        private static AutoResetEvent Acknowledge_recived_auto_reset_event;
+        // An acknowledge is matched with its own request by the packet ids: those of the last packet
+        // each thread prepared, and those acknowledged and not yet taken by a wait
+        [ThreadStatic] private static int Awaited_acknowledge_ids;
+        private static readonly HashSet<int> Acknowledged_packet_ids = new HashSet<int>();
+        // The ids of the last request of each message, which its answer carries back
+        private readonly int[] Sent_packet_ids = new int[256];
         public AutoResetEvent ble_connection_type;
         public AutoResetEvent uart_connection_type;
         public AutoResetEvent Eeprom_params_received;
@@ -103,7 +108,6 @@ namespace Server
             Init_Robot_settings();
             Robot_connection_type = GlobalVariables.ConnectionType.No_connection;
 
-            Acknowledge_recived_auto_reset_event = new AutoResetEvent(true);
             uart_connection_type = new AutoResetEvent(true);
             ble_connection_type = new AutoResetEvent(true);
             Eeprom_params_received = new AutoResetEvent(true);
@@ -418,7 +422,8 @@ namespace Server
                                     Analyze_incoming_eeprom_params_get_message(incoming_packet, api_message_id);
                                     break;
                                 case "Robot_configuration":
-                                    Acknowledge_recived_auto_reset_event.Set();
+                                    // Its request went with ids 0,0
+                                    Acknowledge(0);
                                     Update_robot_configuration(incoming_packet);
                                     break;
                                 case "remote_control":
@@ -470,7 +475,7 @@ namespace Server
         }
         public virtual void Analyze_incoming_eeprom_params_get_message(byte[] incoming_packet, int message_id)
         {
-            if (incoming_packet[4] == Packet_id_1 && incoming_packet[5] == Packet_id_2)
+            if ((incoming_packet[4] << 8 | incoming_packet[5]) == Sent_packet_ids[message_id])
             {
                 int index = 1;//The first eeprom value is in the first of api_parameters
                 Response_info[message_id].api_parameters[0].parameter = (incoming_packet[1] - 7) / 4;
@@ -497,11 +502,15 @@ namespace Server
         {
             Response_info[Manager.Get_api_message_id("Acknowledge", GlobalVariables.DeviceType.Robot)].api_parameters[0].parameter = incoming_packet[4];
             Response_info[Manager.Get_api_message_id("Acknowledge", GlobalVariables.DeviceType.Robot)].api_parameters[1].parameter = incoming_packet[5];
-            if (incoming_packet[4] == Packet_id_1 && incoming_packet[5] == Packet_id_2)
+            Acknowledge(incoming_packet[4] << 8 | incoming_packet[5]);
+        }
+        private static void Acknowledge(int packet_ids)
+        {
+            lock (Acknowledged_packet_ids)
             {
-                Acknowledge_recived_auto_reset_event.Set();
+                Acknowledged_packet_ids.Add(packet_ids);
+                Monitor.PulseAll(Acknowledged_packet_ids);
             }
-
         }
         public virtual void Analyze_incoming_eeprom_param_get_message(byte[] incoming_packet, int message_id)
         {
@@ -816,18 +825,20 @@ namespace Server
         }
         public virtual byte[] Robot_prepare_packet_to_send(int message_id, byte packet_id1 = 0, byte packet_id2 = 0, List<byte> parameters = null, int parameter_id = 0, byte bitmap = 0)
         {
-            // An acknowledge that came before this packet is not its own; its own may come before the caller waits
-            Acknowledge_recived_auto_reset_event.Reset();
             if (packet_id1 == 0 && packet_id2 == 0 && message_id != 22 && message_id != 15)
             {
                 Random ran = new Random();
                 Byte[] temp_array = new byte[2];
                 ran.NextBytes(temp_array);
-                Packet_id_1 = temp_array[0];
-                Packet_id_2 = temp_array[1];
-                packet_id1 = Packet_id_1;
-                packet_id2 = Packet_id_2;
+                packet_id1 = temp_array[0];
+                packet_id2 = temp_array[1];
             }
+            Packet_id_1 = packet_id1;
+            Packet_id_2 = packet_id2;
+            Sent_packet_ids[message_id] = Awaited_acknowledge_ids = packet_id1 << 8 | packet_id2;
+            // An acknowledge with these ids that came before this packet is not its own; its own may come before the caller waits
+            lock (Acknowledged_packet_ids)
+                Acknowledged_packet_ids.Remove(Awaited_acknowledge_ids);
 
             List<Byte> Robot_packet_configuration = new List<Byte>();
             Robot_packet_configuration.Add(170);
@@ -1074,7 +1085,7 @@ namespace Server
             foreach (Byte character in physical)
                 temp.Add(character);
             Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_string_set", GlobalVariables.DeviceType.Robot), 0, 0, temp.ToList(), param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
-            if (RobotAPI.Acknowledge_recived_auto_reset_event.WaitOne(GlobalVariables.MaxWaitingTime500) == false) return false;
+            if (Wait_for_acknowledge(GlobalVariables.MaxWaitingTime500) == false) return false;
             else
                 return true;
         }
@@ -1213,12 +1224,12 @@ namespace Server
         public virtual bool Wait_for_acknowledge(int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
             Acknowledge_recived = false;
-            if (Acknowledge_recived_auto_reset_event.WaitOne(max_waiting_time) == false) return false;
-            else
-            {
-                Acknowledge_recived = true;
-                return true;
-            }
+            Stopwatch waited = Stopwatch.StartNew();
+            lock (Acknowledged_packet_ids)
+                while (!Acknowledged_packet_ids.Remove(Awaited_acknowledge_ids))
+                    if (!Monitor.Wait(Acknowledged_packet_ids, Math.Max(0, max_waiting_time - (int)waited.ElapsedMilliseconds))) return false;
+            Acknowledge_recived = true;
+            return true;
         }
         #endregion
         public enum EepromParameterBitmap

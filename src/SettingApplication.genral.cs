@@ -485,7 +485,7 @@ namespace Server
         {
             Dictionary<string, string> setting_dictionary = new Dictionary<string, string>();
             System.IO.DirectoryInfo dinfo = new System.IO.DirectoryInfo(Application_local_folder_path + @"User Settings\");
-            System.IO.FileInfo[] Files = dinfo.GetFiles();
+            System.IO.FileInfo[] Files = dinfo.GetFiles().OrderBy(file => file.Name).ToArray();
             foreach (System.IO.FileInfo file in Files)
             {
                 // Any file whose name starts with the serial is included, so a serial that is a

@@ -60,7 +60,7 @@ namespace Server
             List<TestTreeType> rows = output_values.Select((value, index) => new TestTreeType(bit_test_id, 0, index, TestState.Pass, test_name, "",
                                                                                               index < output_names.Count ? output_names[index] : index.ToString(), value)).ToList();
             rows.AddRange(GlobalVariables.Bit_errors_messages.Select(message => new TestTreeType(bit_test_id, 0, -1, TestState.Fail, test_name, "", message, "")));
-            rows.Add(new TestTreeType(bit_test_id, 0, -1, bit_errors == 0 ? TestState.Finish_Success : TestState.Finish_Fail, test_name, "", "Warnings", bit_warnings.ToString()));
+            rows.Add(new TestTreeType(bit_test_id, 0, -1, bit_errors == 0 && GlobalVariables.Bit_errors_messages.Count == 0 ? TestState.Finish_Success : TestState.Finish_Fail, test_name, "", "Warnings", bit_warnings.ToString()));
             foreach (TestTreeType row in rows)
                 Manager.Publish(new UpdateTestTreeEvent(row, 1, false, false));
             Manager.Wait_for_bit_result = false;

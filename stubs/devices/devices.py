@@ -36,7 +36,8 @@ class Ate(Device):
             return packet(message_id, id1, id2, values([volts, volts // 20 if self.relays[2] else 0]))
         if message_id == MISCELLANEOUS:
             self.relays[(payload[0] << 8) | payload[1]] = payload[2]
-            return packet(message_id, id1, id2, values(self.relays))
+            # A command it takes is acknowledged first, as the robot does
+            return packet(ACKNOWLEDGE, id1, id2, []) + packet(message_id, id1, id2, values(self.relays))
         if message_id == OWN:
             self.millivolts = (payload[0] << 8) | payload[1]
         return packet(ACKNOWLEDGE, id1, id2, [])

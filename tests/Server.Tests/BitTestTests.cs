@@ -78,6 +78,8 @@ namespace Server.Tests
         public void A_bit_returns_the_messages_of_its_error_bits_and_publishes_its_outputs(bool table_inputs, string error_message)
         {
             Connect();
+            // The periodic packets go on meanwhile, each with ids of its own
+            Manager.Robot_enable_telemetry(true, 20);
             if (table_inputs)
                 Manager.Start_bit_test(0, 2, Manager.Get_bit_test_input_params(2, GlobalVariables.RobotType.RS_robot).Values
                                                     .Select((value, index) => new { value, index }).ToDictionary(input => input.index, input => input.value));
@@ -91,6 +93,20 @@ namespace Server.Tests
             Assert.Equal(error_message == null ? new string[0] : new[] { error_message }, GlobalVariables.Bit_errors_messages);
             GlobalVariables.TestTreeType output = events.Wait<UpdateTestTreeEvent>(e => e.Test_tree.Result_Name == "Mow motor current").Test_tree;
             Assert.Equal(("Bit_mow_motor", "300"), (output.Test_Name, output.Result_value));
+            Assert.Single(robot.Requests("Bit"));
+        }
+
+        [Fact]
+        public void A_bit_stopped_by_a_system_failure_ends_failed()
+        {
+            Connect();
+            // The wire sensors' test answers after 2 s, without error bits
+            Manager.Start_bit_test(0, "Bit_wire_sensors");
+            Manager.Stop_test_by_system_failure("Wire cut");
+
+            UpdateTestTreeEvent end = events.Wait<UpdateTestTreeEvent>(e => !e.Is_test && e.Test_tree.Result_Name == "Warnings");
+            Assert.Equal(GlobalVariables.TestState.Finish_Fail, end.Test_tree.Result_status);
+            Assert.Contains(events.All<UpdateTestTreeEvent>(), e => e.Test_tree.Result_Name == "Wire cut" && e.Test_tree.Result_status == GlobalVariables.TestState.Fail);
         }
 
         [Fact]

@@ -95,6 +95,10 @@ namespace Server.Tests
             Assert.Equal(new[] { new[] { "Time Stamp", "Left", "Right" } }.Concat(packets.Select(p => new[] { "t" + p, "L" + p, "R" + p })), Rows(workbook.Worksheet("Motors_1")));
             Assert.Equal(new[] { new[] { "Time Stamp", "Lat" } }.Concat(packets.Select(p => new[] { "g" + p, "N" + p })), Rows(workbook.Worksheet("Gps_2")));
             Assert.Equal(new[] { new[] { "Time Stamp", "Left" } }.Concat(packets.Select(p => new[] { "t" + p, "L" + p })), Rows(workbook.Worksheet("User Selection")));
+
+            // The saved workbook is released: a second save has no workbook to save
+            Manager.Save_debug_file(prefix, "again", false);
+            Assert.False(File.Exists(prefix + "\\again.xlsx"));
         }
 
         [Fact]

@@ -106,8 +106,8 @@ namespace Server.Tests
             Assert.NotNull(events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == robot_type));
             // The start of the communication, which turns the jobs below on, ends naming the debug file
             Assert.True(SpinWait.SpinUntil(() => Manager.Debug_file_name != null, 20000));
-            // Connection checks and periodic telemetry off: each telemetry request takes new packet
-            // ids, and RobotAPI matches an acknowledge against the last ids only
+            // Connection checks and periodic telemetry off: their answers would wake the reads of the
+            // tests, which take any answer as theirs
             Manager.Robot_check_connection(false);
             Manager.Robot_enable_telemetry(false);
             // The telemetry that carries the software test id may come after the first strings

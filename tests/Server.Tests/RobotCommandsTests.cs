@@ -127,7 +127,7 @@ namespace Server.Tests
             Manager.Set_robot_date_time();
             Manager.Robot_enable_keep_alive(true, 0);
             Manager.Robot_reset_sleep_counter(true, 0);
-            Assert.True(Manager.Robot_miscellaneous("bluetooth_device_name", new List<byte> { 1 }));
+            Assert.True(Manager.Robot_miscellaneous("bluetooth_device_name", new List<byte> { 1 }, true));
             Testing.Test_canceled = false;
 
             Assert.Equal(new[] { "02fe", "01fe" }, robot.Stand_in.Requests("Fake_button_press", 2));
@@ -179,6 +179,17 @@ namespace Server.Tests
             {
                 Manager.Robot_info.Rom_crc = null;
             }
+        }
+
+        [Fact]
+        public void An_unknown_rom_crc_is_reported_without_asking_the_robot()
+        {
+            using var robot = new ConnectedRobot(GlobalVariables.RobotType.RS_robot);
+
+            Manager.Robot_check_rom_crc();
+
+            Assert.Empty(robot.Stand_in.Requests("rom_memory_test", 1, 1000));
+            Assert.Equal("Unknown Rom CRC", robot.Events.All<RomCrcTestEvent>().Single().Message);
         }
     }
 }

@@ -95,6 +95,7 @@ namespace Server.Tests
             {
                 robot.Start("RC");
                 Assert.NotNull(Wait_for_robot(after_start, GlobalVariables.RobotType.RC_robot));
+                Assert.IsType<RcAPI>(Manager.Robot_api);
             }
         }
 
@@ -126,6 +127,13 @@ namespace Server.Tests
 
             Assert.Equal(robot_type, Manager.Robot_api.Robot_type);
             Assert.Equal(RobotStandIn.Port_names[1], Manager.Get_com_setting());
+            Assert.Equal(baud_rate, ((ComPort)Manager.Robot_api.Communication_device).Baud_rate());
+
+            // The new API is the robot device; with no family it keeps its own and takes the port
+            Manager.Change_com_port(GlobalVariables.DeviceType.Robot, RobotStandIn.Port_names[2]);
+            Assert.Equal(RobotStandIn.Port_names[2], Manager.Get_com_setting());
+            Manager.Set_robot_params(GlobalVariables.RobotType.None, RobotStandIn.Port_names[3]);
+            Assert.Equal(RobotStandIn.Port_names[3], Manager.Get_com_setting());
             Assert.Equal(baud_rate, ((ComPort)Manager.Robot_api.Communication_device).Baud_rate());
         }
 
@@ -205,6 +213,8 @@ namespace Server.Tests
 
             Assert.NotNull(Wait_for_robot(events, GlobalVariables.RobotType.RX_robot));
             Assert.IsType<RxAPI>(Manager.Robot_api);
+            // Its settings are read once the start of the communication is over, all of them
+            Assert.True(events.Wait<EepromParametersResponseEvent>(e => e.All_params_requested && !e.Get_settings_init, 20000).All_params_returned);
             Assert.Contains(GlobalVariables.Eeprom_param_values, parameter => parameter.Parameter_name == "API_EEPROM_PARAM_ID_ROBOT_MODEL_ID");
             Assert.Equal(RobotStandIn.Port_name, Properties.Settings.Default.Last_used_com_ports[0]);
         }

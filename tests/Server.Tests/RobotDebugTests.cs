@@ -158,13 +158,15 @@ namespace Server.Tests
                 Assert.Equal((false, true, false, !auto_start), (Properties.Settings.Default.Debug_window_show_raw_data, Properties.Settings.Default.Debug_window_show_selection,
                                                                  Properties.Settings.Default.Debug_window_show_graph, Properties.Settings.Default.debug_auto_start_enable));
                 Assert.Equal((int)GlobalVariables.LanguagesType.Swedish, Properties.Settings.Default.Selected_language);
+                Manager.Select_language(GlobalVariables.LanguagesType.English);
+                Properties.Settings.Default.Reload();
+                Assert.Equal((int)GlobalVariables.LanguagesType.English, Properties.Settings.Default.Selected_language);
             }
             finally
             {
                 Manager.Set_debug_window_view_configuration(window[0], window[1], window[2]);
                 Manager.Enable_debug_auto_start(auto_start);
-                Properties.Settings.Default.Selected_language = language;
-                Properties.Settings.Default.Save();
+                Manager.Select_language((GlobalVariables.LanguagesType)language);
             }
         }
     }

@@ -87,6 +87,9 @@ namespace Server.Tests
             Assert.True(Manager.Save_robot_eeprom_to_file());
             Assert.True(Manager.Save_robot_setting());
             Dictionary<string, string> saved = Manager.Get_robot_settings_List();
+            // An older save, whose name comes first
+            string older = Path.Combine(Path.GetDirectoryName(saved.Values.Single()), "RS0001234 - 2000.01.01_00.00.00.csv");
+            File.WriteAllText(older, "5,API_EEPROM_PARAM_ID_MOWING_HEIGHT,70");
             Assert.True(Manager.Set_robot_eeprom_param(ConnectedRobot.Id("MOWING_HEIGHT"), 70, true));
             Manager.Load_robot_settings(latest ? null : saved.Values.Single());
 
@@ -98,6 +101,7 @@ namespace Server.Tests
             Assert.Contains("5,API_EEPROM_PARAM_ID_MOWING_HEIGHT,40,55", File.ReadAllLines(eeprom_file));
             File.Delete(eeprom_file);
             File.Delete(saved.Values.Single());
+            File.Delete(older);
         }
 
         [Fact]

@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Server.Tests
@@ -71,6 +75,42 @@ namespace Server.Tests
             Assert.True(File.Exists(Manager.Application_local_folder_path + @"Company Settings\" + Path.GetFileName(logo)));
             Assert.Equal(logo, Manager.Get_dealer_info().Logo_image_path);
             Assert.Equal(logo, new Properties.Settings().Dealer_logo_image_path);
+            // The server settings the next run starts with carry it
+            MethodInfo server_settings_info = typeof(Manager).GetMethod("Get_server_settings_info", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal(logo, ((GlobalVariables.ServerSettingsInfo)server_settings_info.Invoke(null, null)).Dealer_logo_image_path);
+        }
+
+        [Fact]
+        public void A_first_start_saves_the_default_settings()
+        {
+            // The program started as a new user, with a home folder of its own
+            string home = Directory.CreateTempSubdirectory("home").FullName;
+            Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = home, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Server.dll"));
+            start.ArgumentList.Add("Robotools");
+            start.ArgumentList.Add("/dev/ttyUSB_none");
+            start.Environment["HOME"] = home;
+            start.Environment.Remove("XDG_DATA_HOME");
+            Dictionary<string, string> saved = new Dictionary<string, string>();
+            using (Process program = Process.Start(start))
+            {
+                program.BeginOutputReadLine();
+                SpinWait.SpinUntil(() =>
+                {
+                    string file = Directory.GetFiles(home, "user.config", SearchOption.AllDirectories).FirstOrDefault();
+                    try { saved = XDocument.Load(file).Descendants("setting").ToDictionary(setting => setting.Attribute("name").Value, setting => setting.Value.Trim()); }
+                    catch (Exception) { }
+                    return saved.ContainsKey("Dealer_logo_image_path");
+                }, 30000);
+                program.Kill(true);
+            }
+
+            // With no robot device port listed yet, the first port remembered is COM1; the settings
+            // after it are filled in too
+            Assert.Equal("COM1", saved["Last_used_com_ports"]);
+            Assert.Equal("", saved["Dealer_logo_image_path"]);
+            Directory.Delete(home, true);
         }
 
         [Fact]

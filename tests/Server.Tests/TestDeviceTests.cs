@@ -42,7 +42,7 @@ namespace Server.Tests
             var meter = new GlobalVariables.TestDeviceType { Device_type = GlobalVariables.DeviceType.Mulitimeter };
 
             // ATE: the relay powers the robot, the supply is set to 25.6 V
-            Assert.True(Manager.Miscellaneous_send(ate, (int)AteAPI.MiscellaneousType.relay_robot_power, new List<byte> { 1 }));
+            Assert.True(Manager.Miscellaneous_send(ate, (int)AteAPI.MiscellaneousType.relay_robot_power, new List<byte> { 1 }, true, 1000));
             Assert.True(SpinWait.SpinUntil(() => Manager.Get_miscellaneous_result(ate, 0) == 1, 2000));
             Assert.True(Manager.Device_send_api_message(ate, (int)AteAPI.ApiMessageId.Power_supply_set, new List<byte> { 100, 0 }, true, 1000));
             Assert.True(Manager.Telemetry_send(ate, true, 1000));
