@@ -1100,14 +1100,6 @@ namespace Server
             // Save log file
             Add_line_to_log_file("Test Connection", message); 
 
-            // After a loss the background thread tries the servers again, up to 3 times
-            if (was_online && !Network_connection)
-            {
-                Renew_communication_retry = 0;
-                Background_thread_state = GlobalVariables.BackgroundThreadState.Renew_network_connection;
-                Robot_background_thread_pause_event.Set();
-            }
-
             Publish(new ServerPropertiesEvent(
                             tests_type:GlobalVariables.Tests_type_table,
                             software_verions_table:GlobalVariables.Software_version_table,
@@ -1115,6 +1107,15 @@ namespace Server
                             work_offline:Work_offline,
                             message:message)
                             ); 
+
+            // After a loss the background thread tries the servers again, up to 3 times; this
+            // call's state is published first, since its own checks reset it
+            if (was_online && !Network_connection)
+            {
+                Renew_communication_retry = 0;
+                Background_thread_state = GlobalVariables.BackgroundThreadState.Renew_network_connection;
+                Robot_background_thread_pause_event.Set();
+            }
             
                 return Network_connection;
         }

@@ -191,7 +191,8 @@ namespace Server
 
                 for (int i = 0; i < Log_file_messages.Count(); i++)
                 {
-                    File.AppendAllText(Application_local_folder_path + @"Logs\" + Start_application_date_time + ".txt", Log_file_messages[i]);
+                    // Inside the Logs folder, where Send_Feedback takes the logs from
+                    File.AppendAllText(AccessOleDbAPI.File_path(Application_local_folder_path + "Logs", Start_application_date_time + ".txt"), Log_file_messages[i]);
                     Log_file_messages.Remove(Log_file_messages[i]);
                 }
             }
@@ -334,7 +335,7 @@ namespace Server
                 Directory.CreateDirectory(@"C:\RenbeLio\Robotools\Project\Files\Temp\zip temp");
                 foreach (string file_name in files_to_attach)
                 {
-                    File.Copy(file_name, @"C:\RenbeLio\Robotools\Project\Files\Temp\" + "\\zip temp\\" + Path.GetFileName(file_name));
+                    File.Copy(file_name, Path.Combine(@"C:\RenbeLio\Robotools\Project\Files\Temp\zip temp", Path.GetFileName(file_name)));
                 }
 
                 // ZipFile.CreateFromDirectory throws if the target zip exists, so the old one is

@@ -654,6 +654,8 @@ namespace Server
 
             //- Alert if robot is stolen
             string[] stolen_robot_result =  API.PriorityAPI.Check_stolen_robot_flag(Robot_info.Robot_serial_number);
+            if (stolen_robot_result.Length > 1 && stolen_robot_result[1] == "Y")
+                Send_notifications("The robot is reported stolen");
         }
 
         /// <summary>

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Server.Events;
 using Xunit;
@@ -127,8 +129,11 @@ namespace Server.Tests
             Assert.True(answer.Success, answer.Message);
             string mail = Assert.Single(smtp.Messages(subject));
             Assert.Contains("X-RcptTo: Bug_report@synodor.example, service@synodor.example", mail);
-            // On Linux the code's Windows paths are flat file names, so the zip attached is empty.
             Assert.Contains("zip temp.zip\"", mail);
+            // It holds the log files
+            string zip_attached = Regex.Match(mail.Substring(mail.LastIndexOf("zip temp.zip\"")), @"\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value;
+            using (ZipArchive zip = new ZipArchive(new MemoryStream(Convert.FromBase64String(zip_attached))))
+                Assert.NotEmpty(zip.Entries);
             Assert.Contains("system_view.txt\"", mail);
             Assert.False(File.Exists(Manager.Application_local_folder_path + @"Temp\system_view.txt"));
         }

@@ -206,6 +206,8 @@ namespace Server.Tests
             {
                 online.Sql.Stop();
                 Assert.False(online.Check(false));
+                // Its own state: offline on the local database its backup wrote
+                Assert.True(log.Wait<ServerPropertiesEvent>().Work_offline);
 
                 Assert.NotNull(log.Wait<ReneweNetworkCommunicationResponseEvent>(renew => !renew.Network_connection, 30000));
                 online.Sql.Start();

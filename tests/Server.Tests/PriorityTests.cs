@@ -238,8 +238,17 @@ namespace Server.Tests
             Connect("RS", GlobalVariables.RobotType.RS_robot, 301, 2);
 
             Manager.Check_for_notifications();
-
             Assert.Equal("Check_stolen_robot_flag serial_number=RS0001234 -> 'RS0001234\\nN'", priority.Next_call());
+
+            // A robot the ERP flags: the user is told once
+            Manager.Clear_notification();
+            Manager.Robot_info.Robot_serial_number = "RS0006666";
+            Manager.Check_for_notifications();
+            Manager.Check_for_notifications();
+            Assert.Equal("Check_stolen_robot_flag serial_number=RS0006666 -> 'RS0006666\\nY'", priority.Next_call());
+            Assert.NotNull(priority.Next_call());
+            Thread.Sleep(300);
+            Assert.Single(events.All<UserNotificationEvent>(), e => e.Notification_message == "The robot is reported stolen");
         }
 
         [Fact]

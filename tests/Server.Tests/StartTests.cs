@@ -18,12 +18,6 @@ namespace Server.Tests
     /// </summary>
     public class StartTests
     {
-        private static string[] Files_starting_with(string prefix)
-        {
-            return Directory.GetFiles(Directory.GetCurrentDirectory())
-                            .Where(file => Path.GetFileName(file).StartsWith(prefix)).ToArray();
-        }
-
         [Theory]
         [InlineData(GlobalVariables.ProjectType.Robotools, @"C:\RenbeLio\Robotools\Project\Files\")]
         [InlineData(GlobalVariables.ProjectType.Robotest, @"C:\RenbeLio\Robotests\Project\Files\")]
@@ -37,7 +31,7 @@ namespace Server.Tests
             Assert.True(Directory.Exists(folder + @"Temp\"));
             Assert.True(File.Exists(folder + @"Temp\" + Manager.Debug_file_name + ".txt"));
             Assert.True(File.Exists(folder + @"Temp\unfiltered_" + Manager.Debug_file_name + ".txt"));
-            Assert.Contains(Files_starting_with(folder + @"Logs\"),
+            Assert.Contains(Directory.GetFiles(AccessOleDbAPI.File_path(folder + "Logs", "")),
                             log => File.ReadAllText(log).Contains("Start test: " + edition + " Version -: 9.8.7."));
         }
 
