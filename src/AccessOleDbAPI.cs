@@ -134,7 +134,8 @@ namespace Server
                 Dictionary<string, Type> types = Template_column_types(table);
                 using (XLWorkbook workbook = File.Exists(path) ? Open(path) : new XLWorkbook())
                 {
-                    if (!workbook.TryGetWorksheet(table, out IXLWorksheet sheet))
+                    IXLWorksheet sheet;
+                    if (!workbook.TryGetWorksheet(table, out sheet))
                     {
                         sheet = workbook.AddWorksheet(table);
                         int column = 1;
@@ -145,6 +146,43 @@ namespace Server
                     int row = (sheet.LastRowUsed()?.RowNumber() ?? 1) + 1;
                     for (int i = 0; i < columns.Length; i++)
                         Set_cell(sheet.Cell(row, Column_number(sheet, columns[i])), Type_of(types, columns[i]), values[i], !convert_empty_to_null);
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+                    workbook.SaveAs(path);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Replaces the sheets of the tables (by name) in the database's workbook, in one save: row 1
+        /// the template's columns of the table, then one row per table row. Tables the template does
+        /// not hold are left out, as offline mode cannot read them; other sheets stay.
+        /// </summary>
+        public void Replace_tables(Dictionary<string, DataTable> tables)
+        {
+            lock (file_lock)
+            {
+                string path = Workbook_path(database_initial);
+                Dictionary<string, Dictionary<string, Type>> template = Template_tables(Template_path);
+                using (XLWorkbook workbook = File.Exists(path) ? Open(path) : new XLWorkbook())
+                {
+                    foreach (KeyValuePair<string, DataTable> table in tables)
+                    {
+                        string sheet_name = Bare_name(table.Key);
+                        Dictionary<string, Type> template_columns;
+                        IXLWorksheet old_sheet;
+                        if (!template.TryGetValue(sheet_name, out template_columns))
+                            continue;
+                        if (workbook.TryGetWorksheet(sheet_name, out old_sheet))
+                            old_sheet.Delete();
+                        IXLWorksheet sheet = workbook.AddWorksheet(sheet_name);
+                        List<DataColumn> columns = template_columns.Keys.Where(table.Value.Columns.Contains).Select(column => table.Value.Columns[column]).ToList();
+                        for (int column = 0; column < columns.Count; column++)
+                        {
+                            sheet.Cell(1, column + 1).Value = columns[column].ColumnName;
+                            for (int row = 0; row < table.Value.Rows.Count; row++)
+                                sheet.Cell(row + 2, column + 1).Value = XLCellValue.FromObject(table.Value.Rows[row][columns[column]] is DBNull ? null : table.Value.Rows[row][columns[column]]);
+                        }
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                     workbook.SaveAs(path);
                 }
@@ -280,7 +318,8 @@ namespace Server
                     return data_table;
                 using (XLWorkbook workbook = Open(path))
                 {
-                    if (!workbook.TryGetWorksheet(table, out IXLWorksheet sheet))
+                    IXLWorksheet sheet;
+                    if (!workbook.TryGetWorksheet(table, out sheet))
                         return data_table;
 
                     Dictionary<string, Type> types = Template_column_types(table);
@@ -312,20 +351,35 @@ namespace Server
         /// </summary>
         private Dictionary<string, Type> Template_column_types(string table)
         {
-            Dictionary<string, Type> types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-            using (XLWorkbook template = Open(Template_path))
-            {
-                if (!template.TryGetWorksheet(table, out IXLWorksheet sheet))
-                    throw new ArgumentException("Invalid object name '" + table + "' in the local database template.");
-                foreach (IXLCell cell in sheet.Row(1).CellsUsed())
-                    types[cell.GetString()] = Type.GetType("System." + sheet.Cell(2, cell.Address.ColumnNumber).GetString()) ?? typeof(string);
-            }
+            Dictionary<string, Type> types;
+            if (!Template_tables(Template_path).TryGetValue(table, out types))
+                throw new ArgumentException("Invalid object name '" + table + "' in the local database template.");
             return types;
+        }
+
+        /// <summary>
+        /// Each table of a template file (its sheets) with its columns, in order, and their types.
+        /// </summary>
+        public static Dictionary<string, Dictionary<string, Type>> Template_tables(string template_path)
+        {
+            Dictionary<string, Dictionary<string, Type>> tables = new Dictionary<string, Dictionary<string, Type>>(StringComparer.OrdinalIgnoreCase);
+            using (XLWorkbook template = Open(template_path))
+            {
+                foreach (IXLWorksheet sheet in template.Worksheets)
+                {
+                    Dictionary<string, Type> types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+                    foreach (IXLCell cell in sheet.Row(1).CellsUsed())
+                        types[cell.GetString()] = Type.GetType("System." + sheet.Cell(2, cell.Address.ColumnNumber).GetString()) ?? typeof(string);
+                    tables[sheet.Name] = types;
+                }
+            }
+            return tables;
         }
 
         private static Type Type_of(Dictionary<string, Type> types, string column_name)
         {
-            return types.TryGetValue(Bare_name(column_name), out Type type) ? type : typeof(string);
+            Type type;
+            return types.TryGetValue(Bare_name(column_name), out type) ? type : typeof(string);
         }
 
         // An empty value is NULL, or "" in a text column when empty_is_text.

@@ -104,10 +104,18 @@ namespace Server
             CS_Database_api_Sql_server_get_last_max_index(GlobalVariables.TranslationRequestType.All_languges, GlobalVariables.Application_id.ToString());
         }
 
+        /// <summary>
+        /// How SqlAPI connects to the SQL server this API points at.
+        /// </summary>
+        protected string Sql_connection_string(string timeout)
+        {
+            return "Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";Connection Timeout = " + timeout + ";";
+        }
+
         // Runs a command on the SQL server this API points at, connected as SqlAPI connects.
         private object Sql_server_command(string query, Func<SqlCommand, object> run)
         {
-            using (SqlConnection connection = new SqlConnection("Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";Connection Timeout = 3;"))
+            using (SqlConnection connection = new SqlConnection(Sql_connection_string("3")))
             using (SqlCommand command = new SqlCommand(query, connection))
             {
                 connection.Open();

@@ -62,7 +62,8 @@ namespace Server
 
         public static bool Is_valid_email(string email)
         {
-            return MailAddress.TryCreate(email, out MailAddress address) && address.Address == email;
+            MailAddress address;
+            return MailAddress.TryCreate(email, out address) && address.Address == email;
         }
     }
 }

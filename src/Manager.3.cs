@@ -613,8 +613,9 @@ namespace Server
         /// <summary>
         /// Retry budget for the background states. Entering a state sets its budget, and each
         /// further pass in the same state uses one. When the budget reaches 0 it is set back to 10
-        /// and false is returned, which forces Start. Example: Search_robot_configuration allows
-        /// about 20 passes.
+        /// and false is returned, which forces Start; a spent state that asked for itself again is
+        /// not taken up again at its own request. Example: Search_robot_configuration allows about
+        /// 20 passes.
         /// </summary>
         private static bool Backgrownd_thread_state_is_vaild(GlobalVariables.BackgroundThreadState requsted_state)
         {

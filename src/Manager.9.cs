@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using ClosedXML.Excel;
 
 namespace Server
 {
@@ -15,8 +13,8 @@ namespace Server
         // Server_WEB_Templates_path; the program's own copy is src/Local DB Tamplate.xlsx, copied to
         // the output folder.
         private static string Local_db_template_file_full_path;
-        // Table name without brackets ("Software Versions") -> its column names, from the template.
-        private static Dictionary<string, List<string>> Local_db_schema_list;
+        // Table name without brackets ("Software Versions") -> its columns and their types, from the template.
+        private static Dictionary<string, Dictionary<string, Type>> Local_db_schema_list;
 
         /// <summary>
         /// The folder of the templates, which is the local database folder of the edition (no
@@ -34,15 +32,11 @@ namespace Server
         }
 
         /// <summary>
-        /// Each sheet's name and the names in its first row.
+        /// Each table of the template file with its columns (AccessOleDbAPI.Template_tables).
         /// </summary>
-        private static Dictionary<string, List<string>> Get_database_column_names_from_xlsx(string file_path)
+        private static Dictionary<string, Dictionary<string, Type>> Get_database_column_names_from_xlsx(string file_path)
         {
-            using (XLWorkbook template = new XLWorkbook(file_path))
-            {
-                return template.Worksheets.ToDictionary(sheet => sheet.Name,
-                                                        sheet => sheet.Row(1).CellsUsed().Select(cell => cell.GetString()).ToList());
-            }
+            return AccessOleDbAPI.Template_tables(file_path);
         }
     }
 }

@@ -18,10 +18,8 @@ namespace Server
         public const int TIME_FOR_ROBOT_RESPONSE = 200;
         /// <summary>
         /// This "short" timeout is longer than TIME_FOR_ROBOT_RESPONSE (500 ms against 200 ms),
-        /// despite its name.
-        /// Delays and timeouts in milliseconds. The short one is the pause after a remote session
-        /// opens. The long one is the wait before a remote session is opened and the per-write
-        /// timeout in Load_robot_settings.
+        /// despite its name. It is also the pause after a remote session opens; the long one is the
+        /// wait before a remote session is opened and the per-write timeout in Load_robot_settings.
         /// </summary>
         public const int SHORT_TIME_FOR_ROBOT_RESPONSE = 500;
         public const int LONG_TIME_FOR_ROBOT_RESPONSE = 1000;
@@ -123,7 +121,6 @@ namespace Server
         public static string Ftp_server_folder_path;
 
         /* Database Param */
-        // DB parameters
         private static List<GlobalVariables.DbTablesType> Db_tables;
         /// <summary>
         /// Ordered server lists: the first entry is the main line and later entries are backups,

@@ -117,6 +117,9 @@ namespace Server
             Outgoing_auto_reset_event = new AutoResetEvent(false);
             Api_params_returned = new AutoResetEvent(true);
             Response_info = new List<GlobalVariables.ResponseInfoType>();
+            // One response slot for each message id of the device class, indexed by the id
+            for (int message_id = 0; message_id <= Enum.GetValues(Device_enum("ApiMessageId")).Cast<int>().Max(); message_id++)
+                Response_info.Add(new GlobalVariables.ResponseInfoType() { api_message_id = message_id });
             outgoing_packets_queue = new GlobalVariables.OutgoingPacketsQueue();
             Bit_test_id = 0;
 
@@ -130,6 +133,44 @@ namespace Server
 
             Set_Connection_Type(connection_type, com_port);
         }
+        /// <summary>
+        /// The device class's nested enum of that name (ApiMessageId, TelemetryIndex...), as Manager
+        /// finds them by name on the class; a class without it has an empty one.
+        /// </summary>
+        protected Type Device_enum(string name)
+        {
+            return GetType().GetNestedType(name) ?? typeof(NoMembers);
+        }
+
+        private enum NoMembers { }
+
+        /// <summary>
+        /// Every message of the device class with what follows its packet ids and the names of the
+        /// values its answer carries.
+        /// </summary>
+        public override List<GlobalVariables.ApiMessageCommandType> Build_api_messages()
+        {
+            Type message_ids = Device_enum("ApiMessageId");
+            return Enum.GetNames(message_ids)
+                       .Select(name => new GlobalVariables.ApiMessageCommandType(name, (int)Enum.Parse(message_ids, name), Message_results(name), Message_parameters(name)))
+                       .ToList();
+        }
+
+        protected abstract List<string> Message_results(string name);
+
+        protected abstract List<GlobalVariables.ApiMessageParameterType> Message_parameters(string name);
+
+        /// <summary>
+        /// A parameter of the given size; with choices, one of the enum's members.
+        /// </summary>
+        protected static GlobalVariables.ApiMessageParameterType Parameter(string name, GlobalVariables.ApiMessageParameterType.ParameterType type, Type choices = null)
+        {
+            if (choices == null)
+                return new GlobalVariables.ApiMessageParameterType(name, type);
+            return new GlobalVariables.ApiMessageParameterType(name, type, GlobalVariables.ApiMessageParameterType.ParameterOptions.List,
+                                                               Enum.GetNames(choices).ToList(), Enum.GetValues(choices).Cast<int>().ToList());
+        }
+
         public void Init_Robot_settings()
         {
             debug_raw_data = string.Empty;

@@ -17,7 +17,7 @@ namespace Server
         /// </summary>
         public override int Get_bit_test_id(string test_name)
         {
-            Type bit_tests = Family_enum("BitNormalType");
+            Type bit_tests = Device_enum("BitNormalType");
             return Enum.IsDefined(bit_tests, test_name) ? (int)Enum.Parse(bit_tests, test_name) : -1;
         }
 

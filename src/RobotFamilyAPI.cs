@@ -18,11 +18,6 @@ namespace Server
         protected RobotFamilyAPI(GlobalVariables.ConnectionType connection_type, GlobalVariables.RobotType robot_type, string com_port)
             : base(connection_type, GlobalVariables.DeviceType.Robot, robot_type, com_port)
         {
-            // One response slot for each message id, indexed by the id
-            int last_message_id = Enum.GetValues(Family_enum("ApiMessageId")).Cast<int>().Max();
-            for (int message_id = 0; message_id <= last_message_id; message_id++)
-                Response_info.Add(new GlobalVariables.ResponseInfoType() { api_message_id = message_id });
-
             // The first robot API made gives the tables until a found robot's family takes over (Instance)
             if (GlobalVariables.Telemetry_data_dictionary == null)
                 Fill_robot_tables();
@@ -63,7 +58,7 @@ namespace Server
             GlobalVariables.Telemetry_data_dictionary = Enum_dictionary("TelemetryIndex");
             GlobalVariables.Eeprom_string_dictionary = Enum_dictionary("EepromStringId");
             GlobalVariables.Analog_data_dictionary = Enum_dictionary("AnalogDataIndex");
-            Type parameter_ids = Family_enum("EepromParameterId");
+            Type parameter_ids = Device_enum("EepromParameterId");
             GlobalVariables.Eeprom_param_values = Enum.GetValues(parameter_ids).Cast<object>()
                 .Select(parameter => new GlobalVariables.APIEepromParameterType(parameter.ToString(), (int)parameter)).ToList();
             GlobalVariables.User_settings_dictionary = User_setting_ids
@@ -71,19 +66,9 @@ namespace Server
         }
 
         /// <summary>
-        /// Every message of the family with what follows its packet ids, as Robot_prepare_packet_to_send
-        /// lays it out, and the names of the values its answer carries.
+        /// The names of the values each answer carries (Build_api_messages).
         /// </summary>
-        public override List<GlobalVariables.ApiMessageCommandType> Build_api_messages()
-        {
-            Type message_ids = Family_enum("ApiMessageId");
-            return Enum.GetNames(message_ids)
-                       .Select(name => new GlobalVariables.ApiMessageCommandType(name, (int)Enum.Parse(message_ids, name),
-                                                                                 Message_results(name), Message_parameters(name)))
-                       .ToList();
-        }
-
-        private List<string> Message_results(string name)
+        protected override List<string> Message_results(string name)
         {
             switch (name)
             {
@@ -109,7 +94,10 @@ namespace Server
             }
         }
 
-        private List<GlobalVariables.ApiMessageParameterType> Message_parameters(string name)
+        /// <summary>
+        /// What follows the packet ids of each message, as Robot_prepare_packet_to_send lays it out.
+        /// </summary>
+        protected override List<GlobalVariables.ApiMessageParameterType> Message_parameters(string name)
         {
             var parameters = new List<GlobalVariables.ApiMessageParameterType>();
             switch (name)
@@ -121,7 +109,7 @@ namespace Server
                     parameters.Add(Parameter("type", GlobalVariables.ApiMessageParameterType.ParameterType.Byte));
                     break;
                 case "Bit":
-                    parameters.Add(Parameter("test", GlobalVariables.ApiMessageParameterType.ParameterType.Byte, Family_enum("BitNormalType")));
+                    parameters.Add(Parameter("test", GlobalVariables.ApiMessageParameterType.ParameterType.Byte, Device_enum("BitNormalType")));
                     break;
                 case "Factory_default":
                     parameters.Add(Parameter("type", GlobalVariables.ApiMessageParameterType.ParameterType.Byte, typeof(FactoryDefaultType)));
@@ -129,14 +117,14 @@ namespace Server
                 case "Eeprom_param_get":
                 case "Eeprom_param_get_default":
                 case "Eeprom_param_set":
-                    parameters.Add(Parameter("parameter", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Family_enum("EepromParameterId")));
+                    parameters.Add(Parameter("parameter", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Device_enum("EepromParameterId")));
                     parameters.Add(Parameter("bitmap", GlobalVariables.ApiMessageParameterType.ParameterType.Byte));
                     if (name == "Eeprom_param_set")
                         parameters.Add(Parameter("value", GlobalVariables.ApiMessageParameterType.ParameterType.Long));
                     break;
                 case "Eeprom_string_get":
                 case "eeprom_string_set":
-                    parameters.Add(Parameter("string", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Family_enum("EepromStringId")));
+                    parameters.Add(Parameter("string", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Device_enum("EepromStringId")));
                     parameters.Add(Parameter("bitmap", GlobalVariables.ApiMessageParameterType.ParameterType.Byte));
                     if (name == "eeprom_string_set")
                         parameters.Add(Parameter("length", GlobalVariables.ApiMessageParameterType.ParameterType.Byte));
@@ -148,10 +136,10 @@ namespace Server
                     parameters.Add(Parameter("last_parameter", GlobalVariables.ApiMessageParameterType.ParameterType.Short));
                     break;
                 case "Miscellaneous":
-                    parameters.Add(Parameter("type", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Family_enum("MiscellaneousType")));
+                    parameters.Add(Parameter("type", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Device_enum("MiscellaneousType")));
                     break;
                 case "external_data":
-                    parameters.Add(Parameter("type", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Family_enum("ExternalDataType")));
+                    parameters.Add(Parameter("type", GlobalVariables.ApiMessageParameterType.ParameterType.Short, Device_enum("ExternalDataType")));
                     break;
                 case "Fake_button_press":
                     parameters.Add(Parameter("button", GlobalVariables.ApiMessageParameterType.ParameterType.Byte));
@@ -168,16 +156,6 @@ namespace Server
             return parameters;
         }
 
-        /// <summary>
-        /// A parameter of the given size; with choices, one of the enum's members.
-        /// </summary>
-        private static GlobalVariables.ApiMessageParameterType Parameter(string name, GlobalVariables.ApiMessageParameterType.ParameterType type, Type choices = null)
-        {
-            if (choices == null)
-                return new GlobalVariables.ApiMessageParameterType(name, type);
-            return new GlobalVariables.ApiMessageParameterType(name, type, GlobalVariables.ApiMessageParameterType.ParameterOptions.List,
-                                                               Enum.GetNames(choices).ToList(), Enum.GetValues(choices).Cast<int>().ToList());
-        }
 
         /// <summary>
         /// Telemetry: a four-byte value for each TelemetryIndex, in its order.
@@ -434,20 +412,10 @@ namespace Server
         }
         #endregion
 
-        /// <summary>
-        /// The family's nested enum of that name; a family without it has an empty one.
-        /// </summary>
-        private Type Family_enum(string name)
-        {
-            return GetType().GetNestedType(name) ?? typeof(NoMembers);
-        }
-
         private Dictionary<string, int> Enum_dictionary(string enum_name)
         {
-            Type enum_type = Family_enum(enum_name);
+            Type enum_type = Device_enum(enum_name);
             return Enum.GetNames(enum_type).ToDictionary(name => name, name => (int)Enum.Parse(enum_type, name));
         }
-
-        private enum NoMembers { }
     }
 }

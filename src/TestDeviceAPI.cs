@@ -17,25 +17,9 @@ namespace Server
         protected TestDeviceAPI(GlobalVariables.ConnectionType connection_type, GlobalVariables.DeviceType device_type, string com_port)
             : base(connection_type, device_type, GlobalVariables.RobotType.None, com_port)
         {
-            // One response slot for each message id, indexed by the id
-            for (int message_id = 0; message_id <= Enum.GetValues(Device_enum("ApiMessageId")).Cast<int>().Max(); message_id++)
-                Response_info.Add(new GlobalVariables.ResponseInfoType() { api_message_id = message_id });
         }
 
-        /// <summary>
-        /// The parameters that follow the packet ids of the device's own messages.
-        /// </summary>
-        protected abstract List<GlobalVariables.ApiMessageParameterType> Message_parameters(string name);
-
-        public override List<GlobalVariables.ApiMessageCommandType> Build_api_messages()
-        {
-            Type message_ids = Device_enum("ApiMessageId");
-            return Enum.GetNames(message_ids)
-                       .Select(name => new GlobalVariables.ApiMessageCommandType(name, (int)Enum.Parse(message_ids, name), Message_results(name), Message_parameters(name)))
-                       .ToList();
-        }
-
-        private List<string> Message_results(string name)
+        protected override List<string> Message_results(string name)
         {
             string values = name == "Telemetry" ? "TelemetryIndex" : name == "Miscellaneous" ? "MiscellaneousType" : name == "Eeprom_param_get" ? "EepromParameterId" : null;
             return values == null ? new List<string>() : Enum.GetNames(Device_enum(values)).ToList();
@@ -76,22 +60,6 @@ namespace Server
             {
                 Manager.Catch_exception(error, "Analyze_incoming_communication_packet");
             }
-        }
-
-        /// <summary>
-        /// A parameter of the given size; with choices, one of the enum's members.
-        /// </summary>
-        protected static GlobalVariables.ApiMessageParameterType Parameter(string name, GlobalVariables.ApiMessageParameterType.ParameterType type, Type choices = null)
-        {
-            if (choices == null)
-                return new GlobalVariables.ApiMessageParameterType(name, type);
-            return new GlobalVariables.ApiMessageParameterType(name, type, GlobalVariables.ApiMessageParameterType.ParameterOptions.List,
-                                                               Enum.GetNames(choices).ToList(), Enum.GetValues(choices).Cast<int>().ToList());
-        }
-
-        private Type Device_enum(string name)
-        {
-            return GetType().GetNestedType(name);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Server.API
             sql_params.Select_command = new SqlCommand();
             sql_params.Connection = new SqlConnection();
 
-            sql_params.Connection.ConnectionString = "Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";Connection Timeout = " + timeout + ";";
+            sql_params.Connection.ConnectionString = Sql_connection_string(timeout);
             try
             {
                 sql_params.Connection.Open();
