@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 
 namespace Server.Tests
@@ -10,24 +9,16 @@ namespace Server.Tests
     /// </summary>
     public sealed class DeviceStandIn : IDisposable
     {
-        private readonly Process process;
+        private readonly StandInProcess process;
 
         public DeviceStandIn(string device, string port_name)
         {
-            string folder = RobotStandIn.Repository_folder();
-            ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(folder, "stubs", "devices", "devices.py"));
-            start.ArgumentList.Add(device);
-            start.ArgumentList.Add(port_name);
-            process = Process.Start(start);
-            if (process.StandardOutput.ReadLine() != "ready")
-                throw new InvalidOperationException("The " + device + " stand-in found no line for " + port_name + ": run the tests through stubs/robot/run.sh");
+            process = StandInProcess.Script(Path.Combine("devices", "devices.py"), null, device, port_name);
         }
 
         public void Dispose()
         {
-            process.Kill();
-            process.WaitForExit();
+            process.Dispose();
         }
     }
 

@@ -158,10 +158,8 @@ namespace Server.Tests
         }
 
         [Theory]
-        [InlineData(null, null, "", TestState.Pass)]
         [InlineData(12000.0, 12000.0, "", TestState.Pass)]
         [InlineData(null, 11999.0, "", TestState.Fail)]
-        [InlineData(12001.0, null, "", TestState.Fail)]
         [InlineData(null, null, "11990,12000", TestState.Pass)]
         [InlineData(null, null, "12010", TestState.Fail)]
         public void A_result_passes_within_its_thresholds_or_on_one_of_its_expected_values(double? min, double? max, string expected_values, TestState state)

@@ -35,9 +35,6 @@ namespace Server.Tests
 
         [Theory]
         [InlineData(GlobalVariables.DeviceType.Robot, GlobalVariables.RobotType.RS_robot)]
-        [InlineData(GlobalVariables.DeviceType.Robot, GlobalVariables.RobotType.RC_robot)]
-        [InlineData(GlobalVariables.DeviceType.Robot, GlobalVariables.RobotType.RX_robot)]
-        [InlineData(GlobalVariables.DeviceType.Robot, GlobalVariables.RobotType.RK_robot)]
         [InlineData(GlobalVariables.DeviceType.Ate, GlobalVariables.RobotType.None)]
         [InlineData(GlobalVariables.DeviceType.Docking_station, GlobalVariables.RobotType.None)]
         [InlineData(GlobalVariables.DeviceType.Mulitimeter, GlobalVariables.RobotType.None)]

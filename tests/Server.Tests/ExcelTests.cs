@@ -16,23 +16,13 @@ namespace Server.Tests
     /// releasing it, and the export and import of a table. The end-to-end check through the robot
     /// stand-in's debug stream belongs with that stream (issue #4).
     /// </summary>
-    public class ExcelTests : IDisposable
+    public class ExcelTests : SavedFilesTest
     {
-        private readonly bool excel_was_enabled = Manager.Enable_excel_file;
-        private readonly string prefix = "excel-test-" + Guid.NewGuid().ToString("N");
-
         public ExcelTests()
         {
             Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Excel test", "1");
             Manager.Enable_debug_excel_file(true);
             Manager.Init_debug_excel_param();
-        }
-
-        public void Dispose()
-        {
-            Manager.Enable_debug_excel_file(excel_was_enabled);
-            foreach (string file in Directory.GetFiles(".", prefix + "*"))
-                File.Delete(file);
         }
 
         private static GlobalVariables.DebugInfoType Debug_row(string name, int row_number, params string[] parameters)
@@ -62,11 +52,6 @@ namespace Server.Tests
                 Manager.Add_new_debug_line_to_excel_file(null);
                 Thread.Sleep(20);
             }
-        }
-
-        private static string[][] Rows(IXLWorksheet sheet)
-        {
-            return sheet.RangeUsed().Rows().Select(row => row.Cells().Select(cell => cell.GetString()).ToArray()).ToArray();
         }
 
         [Fact]

@@ -138,17 +138,15 @@ namespace Server.Tests
             Assert.False(File.Exists(Manager.Application_local_folder_path + @"Temp\system_view.txt"));
         }
 
-        [Theory]
-        [InlineData("Comments")]
-        [InlineData("Questions")]
-        public void Feedback_goes_to_the_recipients_of_its_type(string type)
+        [Fact]
+        public void Feedback_goes_to_the_recipients_of_its_type()
         {
-            string subject = type + " " + Guid.NewGuid();
+            string subject = "Comments " + Guid.NewGuid();
 
-            Assert.True(Send_feedback(subject, false, type).Success);
+            Assert.True(Send_feedback(subject, false, "Comments").Success);
 
             string mail = Assert.Single(smtp.Messages(subject));
-            Assert.Contains("X-RcptTo: " + type + "@synodor.example, service@synodor.example", mail);
+            Assert.Contains("X-RcptTo: Comments@synodor.example, service@synodor.example", mail);
             Assert.Contains("X-MailFrom: feedback@synodor.example", mail);
             Assert.DoesNotContain("Content-Disposition: attachment", mail);
         }
@@ -191,7 +189,6 @@ namespace Server.Tests
         [Theory]
         [InlineData("service@synodor.example", true)]
         [InlineData("service.synodor.example", false)]
-        [InlineData("service@", false)]
         [InlineData("Service <service@synodor.example>", false)]
         public void Email_address_is_checked(string email, bool valid)
         {

@@ -23,7 +23,7 @@ namespace Server.Tests
     {
         private readonly string data = Directory.CreateTempSubdirectory("sqlserver").FullName;
         private readonly IPAddress address = Dns.GetHostAddresses("Robotoolssqlmain.synodor.example")[0];
-        private Process process;
+        private StandInProcess process;
 
         public SqlServer()
         {
@@ -33,17 +33,12 @@ namespace Server.Tests
 
         public void Start(params string[] options)
         {
-            if (process != null && !process.HasExited) return;
+            if (process != null) return;
             // The stand-in built with the tests: stubs/sqlserver/bin/<configuration>/net10.0
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             string stand_in = Path.Combine(RobotStandIn.Repository_folder(), "stubs", "sqlserver", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
-            process = Process.Start("dotnet", new[] { stand_in, "--address", address.ToString(), "--port", "1010", "--data", data }.Concat(options));
-            Stopwatch waited = Stopwatch.StartNew();
-            while (true)
-            {
-                try { using (TcpClient client = new TcpClient()) client.Connect(address, 1010); break; }
-                catch (SocketException) when (waited.ElapsedMilliseconds < 30000 && !process.HasExited) { Thread.Sleep(100); }
-            }
+            process = new StandInProcess("SQL Server stand-in listening", null, "dotnet",
+                                         new[] { stand_in, "--address", address.ToString(), "--port", "1010", "--data", data }.Concat(options).ToArray());
             // The connection pools forget the failures they met while it was down, which they
             // would otherwise repeat for some seconds without trying
             SqlConnection.ClearAllPools();
@@ -51,8 +46,8 @@ namespace Server.Tests
 
         public void Stop()
         {
-            process.Kill();
-            process.WaitForExit();
+            process?.Dispose();
+            process = null;
             // The pooled connections went with it
             SqlConnection.ClearAllPools();
         }

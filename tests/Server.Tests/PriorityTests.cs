@@ -18,7 +18,7 @@ namespace Server.Tests
     public sealed class PriorityStandIn : IDisposable
     {
         public readonly BlockingCollection<string> Calls = new BlockingCollection<string>();
-        private Process process;
+        private StandInProcess process;
 
         public PriorityStandIn()
         {
@@ -27,19 +27,9 @@ namespace Server.Tests
 
         public void Start()
         {
-            string folder = RobotStandIn.Repository_folder();
             Uri service = new Uri(GlobalVariables.PRIORITY_SERVICE_URL);
-            ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(folder, "stubs", "servers", "priority.py"));
-            start.ArgumentList.Add(Dns.GetHostAddresses(service.Host)[0].ToString());
-            start.ArgumentList.Add(service.Port.ToString());
             while (Calls.TryTake(out _)) { }
-            process = Process.Start(start);
-            process.OutputDataReceived += (sender, line) => { if (line.Data != null) Calls.Add(line.Data); };
-            process.BeginOutputReadLine();
-            if (Next_call() == "ready") return;
-            Stop();
-            throw new InvalidOperationException("The Priority stand-in did not start: run the tests through stubs/robot/run.sh");
+            process = StandInProcess.Script(Path.Combine("servers", "priority.py"), Calls.Add, Dns.GetHostAddresses(service.Host)[0].ToString(), service.Port.ToString());
         }
 
         /// <summary>
@@ -52,14 +42,13 @@ namespace Server.Tests
 
         public void Signal(string signal)
         {
-            Process.Start("kill", "-" + signal + " " + process.Id).WaitForExit();
+            process.Signal(signal);
         }
 
         public void Stop()
         {
             if (process == null) return;
-            process.Kill();
-            process.WaitForExit();
+            process.Dispose();
             process = null;
         }
 

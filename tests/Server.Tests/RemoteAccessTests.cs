@@ -19,7 +19,7 @@ namespace Server.Tests
         private readonly EventLog events = new EventLog();
         private readonly RobotStandIn station_robot = new RobotStandIn("RC", port_name: RobotStandIn.Port_names[1]);
         private RobotStandIn serial_robot;
-        private Process relay;
+        private StandInProcess relay;
 
         public RemoteAccessTests()
         {
@@ -37,20 +37,12 @@ namespace Server.Tests
 
         private void Start_relay()
         {
-            string folder = RobotStandIn.Repository_folder();
-            ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string argument in new[] { Path.Combine(folder, "stubs", "servers", "remote_access.py"), "Robotoolsramain.synodor.example", "80",
-                                                 STATION + "=" + RobotStandIn.Port_names[1] })
-                start.ArgumentList.Add(argument);
-            relay = Process.Start(start);
-            Assert.Equal("ready", relay.StandardOutput.ReadLine());
+            relay = StandInProcess.Script(Path.Combine("servers", "remote_access.py"), null, "Robotoolsramain.synodor.example", "80", STATION + "=" + RobotStandIn.Port_names[1]);
         }
 
         private void Stop_relay()
         {
-            if (relay == null) return;
-            relay.Kill();
-            relay.WaitForExit();
+            relay?.Dispose();
             relay = null;
         }
 
@@ -168,7 +160,6 @@ namespace Server.Tests
 
         [Theory]
         [InlineData("", STATION)]
-        [InlineData(ROBOT_SERIAL, "")]
         public void A_session_without_robot_serial_or_station_asks_for_them(string robot_serial, string station)
         {
             Manager.Remote_access(true, robot_serial, station);

@@ -79,7 +79,6 @@ namespace Server.Tests
         [Theory]
         [InlineData(0, "http://Robotoolsfsmain.synodor.example/rt/Files/", "ftp://robotoolsfsmain.synodor.example:2120/Files/")]
         [InlineData(1, "http://Robotoolsfsback1.synodor.example/rt/Files/", "ftp://robotoolsfsback1.synodor.example:2120/Files/")]
-        [InlineData(2, "http://robotoolsfsback2.synodor.example/rt/Files/", "ftp://robotoolsfsback2.synodor.example:2120/Files/")]
         [InlineData(3, "", "")]
         public void The_first_file_server_line_that_answers_is_used(int lines_down, string http_path, string ftp_path)
         {

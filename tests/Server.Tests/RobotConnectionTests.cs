@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Server.Events;
 using Xunit;
@@ -192,8 +193,9 @@ namespace Server.Tests
             // The connection thread, woken again, may take the port for a moment
             Assert.True(SpinWait.SpinUntil(port.Is_open, 5000));
 
+            // (each port object made publishes its list too; this one is the last)
             Manager.Get_all_ports(GlobalVariables.DeviceType.Robot);
-            Assert.NotNull(events.Wait<ServerSettingEvent>(e => e.Server_com_ports != null));
+            Assert.Contains(RobotStandIn.Port_name, events.All<ServerSettingEvent>().Last().Server_com_ports);
 
             Manager.Change_com_port(GlobalVariables.DeviceType.Robot, RobotStandIn.Port_names[1]);
             Assert.Equal(RobotStandIn.Port_names[1], Manager.Get_com_setting());

@@ -14,11 +14,9 @@ namespace Server.Tests
     /// The robot's debug stream (the stand-in sends it while its debug bitmap is set), its capture
     /// to text files and to a workbook, and the debug window settings.
     /// </summary>
-    public class RobotDebugTests : IDisposable
+    public class RobotDebugTests : SavedFilesTest
     {
         private readonly List<GlobalVariables.DebugInfoType> debug_table = GlobalVariables.Debug_info_Table;
-        private readonly bool excel_was_enabled = Manager.Enable_excel_file;
-        private readonly string prefix = "debug-test-" + Guid.NewGuid().ToString("N");
 
         public RobotDebugTests()
         {
@@ -31,12 +29,10 @@ namespace Server.Tests
             };
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             GlobalVariables.Debug_info_Table = debug_table;
-            Manager.Enable_debug_excel_file(excel_was_enabled);
-            foreach (string file in Directory.GetFiles(".", prefix + "*"))
-                File.Delete(file);
+            base.Dispose();
         }
 
         private static GlobalVariables.DebugInfoType Debug_row(int id, string name, params string[] parameters)
@@ -131,11 +127,6 @@ namespace Server.Tests
             Assert.Equal(Enumerable.Range(first, motors.Length - 1).Select(sequence => sequence.ToString()), motors.Skip(1).Select(row => row[4]));
             Assert.Equal(motors.Skip(1).Select(row => new[] { row[0], row[1] }), Rows(workbook.Worksheet("User Selection")).Skip(1));
             Assert.Contains(File.ReadAllLines(prefix + "\\session.txt"), line => line.StartsWith("1 1 30 60 0 " + first));
-        }
-
-        private static string[][] Rows(IXLWorksheet sheet)
-        {
-            return sheet.RangeUsed().Rows().Select(row => row.Cells().Select(cell => cell.GetString()).ToArray()).ToArray();
         }
 
         [Fact]

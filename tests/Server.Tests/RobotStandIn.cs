@@ -21,7 +21,7 @@ namespace Server.Tests
         public static readonly string[] Port_names = (Environment.GetEnvironmentVariable("STANDIN_PORTS") ?? "ttyUSB9 ttyUSB10")
                                                      .Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(name => "/dev/" + name).ToArray();
         public static readonly string Port_name = Port_names[0];
-        private Process process;
+        private StandInProcess process;
         private readonly string image_file;
         private readonly string port_name;
         private readonly string[] options;
@@ -52,20 +52,11 @@ namespace Server.Tests
 
         public void Start(string family)
         {
-            string folder = Repository_folder();
-            ProcessStartInfo start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(folder, "stubs", "robot", "robot.py"));
-            start.ArgumentList.Add(family);
-            start.ArgumentList.Add(Path.GetFileName(port_name));
-            if (image_file != null) start.ArgumentList.Add("--image=" + image_file);
-            foreach (string option in options)
-                start.ArgumentList.Add(option);
-            process = Process.Start(start);
-            StreamReader output = process.StandardOutput;
-            if (output.ReadLine() != "ready")
-                throw new InvalidOperationException("The robot stand-in found no line for " + port_name + ": run the tests through stubs/robot/run.sh");
+            List<string> arguments = new List<string> { family, Path.GetFileName(port_name) };
+            if (image_file != null) arguments.Add("--image=" + image_file);
+            arguments.AddRange(options);
             // It prints each request it takes
-            new Thread(() => { for (string line; (line = output.ReadLine()) != null;) requests.Enqueue(line); }) { IsBackground = true }.Start();
+            process = StandInProcess.Script(Path.Combine("robot", "robot.py"), requests.Enqueue, arguments.ToArray());
         }
 
         /// <summary>
@@ -88,20 +79,19 @@ namespace Server.Tests
         /// </summary>
         public Task Pause(int milliseconds)
         {
-            int id = process.Id;
-            Process.Start("kill", "-STOP " + id).WaitForExit();
+            StandInProcess paused = process;
+            paused.Signal("STOP");
             return Task.Run(() =>
             {
                 Thread.Sleep(milliseconds);
-                Process.Start("kill", "-CONT " + id).WaitForExit();
+                paused.Signal("CONT");
             });
         }
 
         public void Stop()
         {
             if (process == null) return;
-            process.Kill();
-            process.WaitForExit();
+            process.Dispose();
             process = null;
         }
 

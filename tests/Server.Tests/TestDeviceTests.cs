@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using Server.Events;
@@ -62,7 +63,7 @@ namespace Server.Tests
             Assert.Equal(470, Manager.Get_telemetry_result(meter, (int)MultimeterAPI.TelemetryIndex.reading));
 
             Manager.Get_all_ports(GlobalVariables.DeviceType.Mulitimeter);
-            Assert.NotNull(events.Wait<ServerSettingEvent>(e => e.Server_com_ports != null));
+            Assert.Contains(RobotStandIn.Port_names[3], events.All<ServerSettingEvent>().Last().Server_com_ports);
             foreach (GlobalVariables.DeviceType device_type in device_types)
             {
                 Manager.Release_device(device_type, GlobalVariables.ConnectionType.Serial_port);
