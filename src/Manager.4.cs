@@ -657,6 +657,7 @@ namespace Server
             }
             catch (Exception ex)
             {
+
             }
 
             // Builds a "name: value" line for each setting. Collections get their name on one line

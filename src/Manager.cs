@@ -342,9 +342,9 @@ namespace Server
             Is_bit_test = false;
             Search_robot_com_ports = new List<string>();
 
-            // Local files and settings
-            Check_for_user_setting_exist();
+            // Local files and settings; the folders come first, the log file is in one of them
             Validate_local_Folders();
+            Check_for_user_setting_exist();
             Load_dealer_info();
             GlobalVariables.Server_settings = Get_server_settings_info();
             GlobalVariables.Languages_dictionary = new Dictionary<GlobalVariables.TranslationRowType, string>();
