@@ -215,7 +215,9 @@ namespace Server.Tests
 
             Assert.NotNull(Wait_for_robot(events, GlobalVariables.RobotType.RX_robot));
             Assert.IsType<RxAPI>(Manager.Robot_api);
-            // Its settings are read once the start of the communication is over, all of them
+            // Its settings are read once the start of the communication is over, all of them (the
+            // periodic jobs parked: on a busy machine their answers would hold up the robot's)
+            ConnectedRobot.Periodic(false);
             Assert.True(events.Wait<EepromParametersResponseEvent>(e => e.All_params_requested && !e.Get_settings_init, 20000).All_params_returned);
             Assert.Contains(GlobalVariables.Eeprom_param_values, parameter => parameter.Parameter_name == "API_EEPROM_PARAM_ID_ROBOT_MODEL_ID");
             Assert.Equal(RobotStandIn.Port_name, Properties.Settings.Default.Last_used_com_ports[0]);
