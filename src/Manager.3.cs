@@ -1284,8 +1284,13 @@ namespace Server
             Debug_file_name = Robot_info.Robot_serial_number + "-" + Start_application_date_time;
             if (Robot_get_debug_enable == true)
                 Robot_debug_enable(true, true);
+            // The settings a robot change asked for, read once the start is over and on this thread,
+            // as the HTTP connection reads them, so that no periodic job talks on the line meanwhile
             if (Robot_get_setting_enable)
-                Robot_enable_get_settings();
+            {
+                Get_robot_settings(2000, 2000);
+                Robot_get_setting_enable = false;
+            }
         }
 
         /// <summary>

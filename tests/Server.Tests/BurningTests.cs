@@ -79,8 +79,10 @@ namespace Server.Tests
             Manager.Find_robot(true, RobotStandIn.Port_name);
             Assert.NotNull(events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == GlobalVariables.RobotType.RX_robot));
             Assert.NotNull(events.Wait<EepromStringResponseEvent>());
+            // (a robot change reads the settings at the end of the start)
+            ConnectedRobot.Settings_read_over();
             // The client stops the periodic robot jobs for the burn; Robot_burnning starts them again
-            Manager.Robot_enable_periodic_communication(false);
+            ConnectedRobot.Periodic(false);
 
             Manager.Robot_burnning(GlobalVariables.RobotType.RX_robot, "115200", image_path);
 
