@@ -156,7 +156,6 @@ namespace Server
             return parameters;
         }
 
-
         /// <summary>
         /// Telemetry: a four-byte value for each TelemetryIndex, in its order.
         /// </summary>
