@@ -300,13 +300,18 @@ namespace Server
             {
                 SerialPort sp = sender as SerialPort;
                 // The loop drains every byte waiting at this moment, because one DataReceived
-                // event can stand for several bytes.
+                // event can stand for several bytes; each pass takes them in one Read call.
                 while (sp.IsOpen && sp.BytesToRead > 0)
                 {
-                    Incomming_buffer[Receive_buffer_cyclic_index] = (byte)sp.ReadByte();
-                    // The index wraps to 0 at the buffer size, so older bytes get overwritten if
-                    // the reader falls behind by a full buffer.
-                    Receive_buffer_cyclic_index = (Receive_buffer_cyclic_index + 1) % COM_INCOMING_BUFFER_BYTES_NUMBER_MAX;
+                    byte[] bytes = new byte[sp.BytesToRead];
+                    int count = sp.Read(bytes, 0, bytes.Length);
+                    for (int i = 0; i < count; i++)
+                    {
+                        Incomming_buffer[Receive_buffer_cyclic_index] = bytes[i];
+                        // The index wraps to 0 at the buffer size, so older bytes get overwritten if
+                        // the reader falls behind by a full buffer.
+                        Receive_buffer_cyclic_index = (Receive_buffer_cyclic_index + 1) % COM_INCOMING_BUFFER_BYTES_NUMBER_MAX;
+                    }
                     Incoming_byte_auto_reset_event.Set();
                 }
             }

@@ -563,20 +563,22 @@ namespace Server
         }
         public virtual void Analyze_incoming_eeprom_string_get_message(byte[] incoming_packet)
         {
-            Received_string_id = incoming_packet[5];
             try
             {
-                Response_info[Manager.Get_api_message_id("Eeprom_string_get", GlobalVariables.DeviceType.Robot)].api_parameters[Requested_string_id].parameter_string = string.Empty;
+                // The string is stored whole, and its id told after it, so a reader never sees it half built
+                string parameter_string = string.Empty;
                 int data_length = incoming_packet[1] - 7;
                 for (int data_index = 0; data_index < data_length; data_index++)
                 {
-                    Response_info[Manager.Get_api_message_id("Eeprom_string_get", GlobalVariables.DeviceType.Robot)].api_parameters[Requested_string_id].parameter_string += Convert.ToChar(incoming_packet[6 + data_index]).ToString();
+                    parameter_string += Convert.ToChar(incoming_packet[6 + data_index]).ToString();
                 }
+                Response_info[Manager.Get_api_message_id("Eeprom_string_get", GlobalVariables.DeviceType.Robot)].api_parameters[Requested_string_id].parameter_string = parameter_string;
             }
             catch (Exception error)
             {
                 Manager.Catch_exception(error, "Analyze_incoming_eeprom_string_get_message", 948, "");
             }
+            Received_string_id = incoming_packet[5];
         }
         public virtual void Analyze_incoming_miscellaneous_message(byte[] incoming_packet)
         {
