@@ -121,9 +121,12 @@ namespace Server
                             case GlobalVariables.ConnectionType.Serial_port:
                                 {
                                     // First time search a robot
-                                    if (Saerch_mode == GlobalVariables.SearchRobotComPortMode.all_ports)
+                                    lock (Saerch_mode_lock)
                                     {
-                                        Get_Comport_list();
+                                        if (Saerch_mode == GlobalVariables.SearchRobotComPortMode.all_ports)
+                                        {
+                                            Get_Comport_list();
+                                        }
                                     }
 
                                     // The body replaces Search_robot_com_ports. The foreach keeps
@@ -1220,12 +1223,15 @@ namespace Server
                 }
 
                 // Saerch_mode - init to all ports in default
-                if(com_port == "Auto")
-                    Saerch_mode = GlobalVariables.SearchRobotComPortMode.all_ports;
-                else
+                lock (Saerch_mode_lock)
                 {
-                    Saerch_mode = GlobalVariables.SearchRobotComPortMode.singel_port;
-                    Search_robot_com_ports = new List<string> {com_port};
+                    if(com_port == "Auto")
+                        Saerch_mode = GlobalVariables.SearchRobotComPortMode.all_ports;
+                    else
+                    {
+                        Saerch_mode = GlobalVariables.SearchRobotComPortMode.singel_port;
+                        Search_robot_com_ports = new List<string> {com_port};
+                    }
                 }
             }
 

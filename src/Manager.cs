@@ -95,6 +95,8 @@ namespace Server
 
         /* Search robot mode */
         private static GlobalVariables.SearchRobotComPortMode Saerch_mode;
+        // Held while the search mode and its port list are set together
+        private static readonly object Saerch_mode_lock = new object();
 
         /* Check Ftp connection */
         public static int Check_ftp_connection_timeout; // valid values from 0 to 5

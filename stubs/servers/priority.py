@@ -12,7 +12,7 @@ Each call is printed on stdout as one line: procedure, fields, "->", answer.
 Usage: priority.py <address> <port>; prints "ready" once it listens.
 """
 import sys
-from http.server import BaseHTTPRequestHandler, HTTPServer
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs
 
 # serial number: robot type (family id), stolen flag, software version, mainboard serial, mainboard version
@@ -58,6 +58,10 @@ PROCEDURES = {"Check_stolen_robot_flag": check_stolen_robot_flag,
 
 
 class Handler(BaseHTTPRequestHandler):
+    # Keeps a connection open for the client's next call, as a web server does; with HTTP/1.0 it
+    # closed each one, and a client that sent its next call on it got no answer
+    protocol_version = "HTTP/1.1"
+
     def do_POST(self):
         folder, _, name = self.path.rpartition("/")
         body = self.rfile.read(int(self.headers.get("Content-Length", 0))).decode()
@@ -79,7 +83,7 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def main():
-    server = HTTPServer((sys.argv[1], int(sys.argv[2])), Handler)
+    server = ThreadingHTTPServer((sys.argv[1], int(sys.argv[2])), Handler)
     print("ready", flush=True)
     server.serve_forever()
 

@@ -106,12 +106,9 @@ namespace Server.Tests
         public void A_test_runs_on_the_robot_and_a_device_branches_loops_and_is_canceled()
         {
             Start_robot();
-            // The relays come after the ATE's acknowledge
-            TestResultType relay = Result(0, expected_values: 1);
-            relay.Sampling_delay = 100;
             TestType test = Test(9001,
                                  Prompt(1, CommandFunctions.User_message, "Put the robot on the ATE"),
-                                 Api(2, ate, (int)AteAPI.ApiMessageId.Miscellaneous, "0,1,2:0,0,1", relay),   // robot power relay on
+                                 Api(2, ate, (int)AteAPI.ApiMessageId.Miscellaneous, "0,1,2:0,0,1", Result(0, expected_values: 1)),   // robot power relay on
                                  Api(3, ate, (int)AteAPI.ApiMessageId.Power_supply_set, "0,1:100,0"),                                // 25.6 V
                                  Api(4, ate, (int)AteAPI.ApiMessageId.Telemetry, "", Result(0, 25000, 26000)),
                                  Api(5, robot_device, (int)RsAPI.ApiMessageId.Eeprom_param_get, "0,1,2:0,3,254", Result(3, expected_values: 0)),  // language 2
