@@ -200,7 +200,11 @@ namespace Server
             switch (connection_type)
             {
                 case GlobalVariables.ConnectionType.Serial_port:
+                    // The new port goes on from the index the last device reached, where the
+                    // reader of this API stands, so that its first answer is not skipped
+                    int receive_index = Communication_device == null ? 0 : Communication_device.Receive_buffer_cyclic_index;
                     Communication_device = new Server.ComPort(Incoming_auto_reset_event);
+                    Communication_device.Receive_buffer_cyclic_index = receive_index;
                     if (com_port != null)
                     {
                         Communication_device.Update_port_parameters(com_port, this.Device_type, this.Robot_type);
