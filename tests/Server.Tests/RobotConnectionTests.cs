@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Server.Events;
@@ -64,6 +65,8 @@ namespace Server.Tests
             Assert.True(events.Wait<EepromStringResponseEvent>().Success);
             // Start_robot_communication: GSM parameter, debug bitmap, telemetry, first strings, periodic jobs
             Assert.Contains(events.All<EepromParameterResponseEvent>(), e => e.Param_index == 2 && e.Param_value == 1);
+            // The first answer on the port the robot was found on is taken: the GSM parameter is asked once
+            Assert.Single(robot.Requests("Eeprom_param_get", 2), "0002fe");
             Assert.Equal(0u, Manager.robot_debug_bitmap);
             Assert.NotEmpty(events.All<TelemetryResponseEvent>());
             GlobalVariables.RobotConfigurationInfo info = Manager.Get_robot_info();
@@ -167,13 +170,15 @@ namespace Server.Tests
         [Fact]
         public void The_connect_wait_time_bounds_the_wait_for_the_robot_configuration()
         {
-            robot = new RobotStandIn("RS");
+            // The robot misses the first request: the first try waits out the whole wait time
+            robot = new RobotStandIn("RS", options: "--lose=Robot_configuration");
             Manager.Add_new_device(GlobalVariables.DeviceType.Robot, GlobalVariables.ConnectionType.Serial_port, GlobalVariables.RobotType.RS_robot);
-            Manager.Set_connect_robot_wating_time(0);
+            Manager.Set_connect_robot_wating_time(1000);
+            Stopwatch stopwatch = Stopwatch.StartNew();
             Search(RobotStandIn.Port_name, false);
-            Assert.Null(Wait_for_robot(events, GlobalVariables.RobotType.RS_robot, 1000));
 
-            Manager.Set_connect_robot_wating_time(120);
+            Assert.NotNull(events.Wait<ConnectedRobotChangeEvent>(e => e.Robot_type == GlobalVariables.RobotType.RS_robot));
+            Assert.InRange(stopwatch.ElapsedMilliseconds, 1000, 5000);
             Assert.NotNull(Wait_for_robot(events, GlobalVariables.RobotType.RS_robot));
         }
 
