@@ -519,8 +519,9 @@ namespace Server
             {
                  Manager.Catch_exception(ex, "Write");
                 // After a failed write the port is closed, so later writes return false until the
-                // port is opened again.
-                if (Serial_port.IsOpen) Close();
+                // port is opened again. A write that failed because another caller closed the port
+                // (InvalidOperationException) leaves it as that caller has it now, maybe open again.
+                if (Serial_port.IsOpen && !(ex is InvalidOperationException)) Close();
                 return false;
             }
             
