@@ -391,9 +391,8 @@ namespace Server
                     {
                         Serial_port.DiscardInBuffer();
                         Serial_port.Close();
-                        // Returns IsOpen, so a successful close returns false, which is the
-                        // opposite of the early return true above.
-                        return Serial_port.IsOpen;
+                        // True once the port is closed, as the early return above
+                        return !Serial_port.IsOpen;
                     }
                 }
                 catch (Exception ex)
@@ -570,8 +569,8 @@ namespace Server
             while (Serial_port.BytesToRead > 0 && stopWatch.ElapsedMilliseconds < time_out)
             {
                 bytes_to_read = Serial_port.BytesToRead;
-                Serial_port.Read(incoming_buffer, start_index, bytes_to_read);
-                start_index += bytes_to_read;
+                // Read may give fewer bytes than asked for: the next ones go right after them
+                start_index += Serial_port.Read(incoming_buffer, start_index, bytes_to_read);
             }
             stopWatch.Restart();
             stopWatch.Stop();

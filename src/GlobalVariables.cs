@@ -1860,14 +1860,17 @@ namespace Server
           timeout = DateTime.Now.AddSeconds(new_timeout);
         }
 
-        // The duplicate check takes and releases the mutex on its own, before Enqueue takes it for
-        // the Add. Two threads enqueueing the same bytes at the same moment can therefore both
-        // pass the check and both add the packet.
-        if (Packet_exist(new_value)) return;
+        // The duplicate check and the Add are made under one hold of the mutex (Packet_exist
+        // takes it again, which the owning thread may), so the same bytes are queued once.
+        mutex.WaitOne();
+
+        if (Packet_exist(new_value))
+        {
+          mutex.ReleaseMutex();
+          return;
+        }
 
         OutgoingPacketsQueueItem new_packet = new OutgoingPacketsQueueItem(new_value, ref communication, new_priority, timeout);
-
-        mutex.WaitOne();
 
         m_items.Add(new_packet);
         // The event is set while the mutex is still held, so a woken consumer that calls

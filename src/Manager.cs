@@ -804,7 +804,7 @@ namespace Server
                 int retry = 0;
                 // Up to 10 telemetry requests of up to 500 ms each, about 5 s at worst. After
                 // that, -1 is returned, which can clash with a real value of -1.
-                while (!Get_robot_telemetry() && retry < 10)
+                while (retry < 10 && !Get_robot_telemetry())
                 {
                     retry++;
                 }
@@ -863,12 +863,11 @@ namespace Server
                 // A string counts as received only when the event fires and the reported ID
                 // matches the requested one, which rejects late replies for earlier strings. There
                 // are up to 4 resends per string.
-                while ((!Robot_api.Api_params_returned.WaitOne(wait_for_string_recive) || Robot_api.Received_string_id != counter) && retry > 0)
+                while ((!Robot_api.Api_params_returned.WaitOne(wait_for_string_recive) || Robot_api.Received_string_id != counter) && retry-- > 0)
                 {
                     Add_line_to_log_file("Get EEprom String", $"Get String Number {counter} - Retry");
                     Robot_api.Api_params_returned.Reset();
                     Robot_api.Robot_get_eeprom_string(counter);
-                    retry--;
                 }
                 if (Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type == GlobalVariables.ConnectionType.Http_client)
                 {
@@ -876,9 +875,8 @@ namespace Server
                                                          $"Recive EEprom Strings: {counter}/{last_string_index}", last_string_index, counter));
                 }
 
-                // A retry of 0 marks failure even when the fourth resend was answered, because the
-                // counter is decremented after each resend.
-                if (retry == 0) success = false;
+                // retry goes below 0 only when the answer to the fourth resend did not come either
+                if (retry < 0) success = false;
                 
             }
 
@@ -1066,7 +1064,7 @@ namespace Server
             if (index != null)
                 Robot_api.Debug_Raw_data_index_filter[(int)index] = (bool)is_enable;
             // Clear all Filters
-            if (clear_all != null)
+            if (clear_all == true)
             {
                 Robot_api.Debug_Raw_data_filter = "";
                 Robot_api.Debug_Raw_data_index_filter = new List<bool>();

@@ -404,7 +404,7 @@ namespace Server
                     }
                     catch (Exception error)
                     {
-                        if(error.GetType().IsAssignableFrom(typeof(UnauthorizedAccessException)))
+                        if(typeof(UnauthorizedAccessException).IsAssignableFrom(error.GetType()))
                         {
                             Communication_device.Add_new_locked_comport(port);
                         }
@@ -861,7 +861,7 @@ namespace Server
                     Manager.Robot_info.Software_configuration_id = incoming_packet[(int)RobotConfigurationParameters.software_configuration_id + 4];
                     Manager.Robot_info.Software_release_id = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, (int)RobotConfigurationParameters.software_version_release_id + 4);
                     Manager.Robot_info.Mainboard_version = incoming_packet[8];
-                    Response_info[Manager.Get_api_message_id("Robot_configuration", GlobalVariables.DeviceType.Robot)].api_parameters[0].parameter = (Int64)Manager.Robot_info.Robot_type;
+                    Response_info[Manager.Get_api_message_id("Robot_configuration", GlobalVariables.DeviceType.Robot)].api_parameters[0].parameter = incoming_packet[(int)RobotConfigurationParameters.family_type + 4];
                     Response_info[Manager.Get_api_message_id("Robot_configuration", GlobalVariables.DeviceType.Robot)].api_parameters[1].parameter = Manager.Robot_info.Software_configuration_id;
                     Response_info[Manager.Get_api_message_id("Robot_configuration", GlobalVariables.DeviceType.Robot)].api_parameters[2].parameter = Manager.Robot_info.Software_release_id;
                     Response_info[Manager.Get_api_message_id("Robot_configuration", GlobalVariables.DeviceType.Robot)].api_parameters[3].parameter = Manager.Robot_info.Mainboard_version;
