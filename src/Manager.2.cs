@@ -233,8 +233,8 @@ namespace Server
             Properties.Settings.Default.Debug_window_show_selection = debug_show_selection_window;
             Properties.Settings.Default.Debug_window_show_graph = debug_show_graph_window;
             Properties.Settings.Default.Save();
-            // Upgrade runs after Save, so the stored values are the ones just written.
-            Properties.Settings.Default.Upgrade();
+            // Reload runs after Save, so the values in memory are the ones just written.
+            Properties.Settings.Default.Reload();
 
         }
 
@@ -248,7 +248,7 @@ namespace Server
             Enable_excel_file = enable;
             Properties.Settings.Default.Enable_excel_file = enable;
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
+            Properties.Settings.Default.Reload();
             if (enable)
             {
                 Init_debug_excel_param();
@@ -267,7 +267,7 @@ namespace Server
             // integer value.
             Properties.Settings.Default.Selected_language = language.GetHashCode();
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
+            Properties.Settings.Default.Reload();
         }
 
         public static void Enable_debug_auto_start(bool enable)
@@ -278,7 +278,7 @@ namespace Server
             Debug_auto_start_enable = enable;
             Properties.Settings.Default.debug_auto_start_enable = enable;
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
+            Properties.Settings.Default.Reload();
 
          Publish(new Events.DebugWindowConfigurationEvent(Debug_show_raw_data_window, Debug_show_selection_window, Debug_show_graph_window, Enable_excel_file, Debug_auto_start_enable, Robot_sleep_mode_enable));
 
@@ -292,7 +292,7 @@ namespace Server
             Robot_sleep_mode_enable = enable;
             Properties.Settings.Default.Robot_sleep_mode_enable = enable;
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
+            Properties.Settings.Default.Reload();
         }
         
         public static bool Robot_miscellaneous(string miscellaneous_type, List<byte> parameters, bool wait_for_ack=false, int max_waiting_time=SHORT_TIME_FOR_ROBOT_RESPONSE)

@@ -1311,7 +1311,7 @@ namespace Server
             {
                 Properties.Settings.Default.Last_used_com_ports = new StringCollection() { port_name };
                 Properties.Settings.Default.Save();
-                Properties.Settings.Default.Upgrade();
+                Properties.Settings.Default.Reload();
             }
             else if (Properties.Settings.Default.Last_used_com_ports[0] != port_name)
             {
@@ -1329,7 +1329,7 @@ namespace Server
                     Properties.Settings.Default.Last_used_com_ports.Insert(0, port_name);
 
                 Properties.Settings.Default.Save();
-                Properties.Settings.Default.Upgrade();
+                Properties.Settings.Default.Reload();
             }
         }
         /// <summary>

@@ -545,7 +545,7 @@ namespace Server
                 {
                     Settings.Default.Last_used_com_ports = new System.Collections.Specialized.StringCollection();
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 // Makes sure at least one COM port is remembered: the first port the communication
@@ -557,7 +557,7 @@ namespace Server
                     else
                         Settings.Default.Last_used_com_ports.Add("COM1");
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 // Only the most recently used port is added to the search list used to look for
@@ -569,7 +569,7 @@ namespace Server
                 {
                     Settings.Default.Dealer_logo_image_path = "";
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 // Indexing by name is used here instead of the typed property so that a missing
@@ -578,70 +578,70 @@ namespace Server
                 {
                     Settings.Default.Remote_access_session_id = 0;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Remote_access_staion_name"] == null)
                 {
                     Settings.Default.Remote_access_staion_name = "";
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Remote_access_robot_serial_number"] == null)
                 {
                     Settings.Default.Remote_access_robot_serial_number = "";
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Enable_excel_file"] == null)
                 {
                     Settings.Default.Enable_excel_file = true;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["debug_auto_start_enable"] == null)
                 {
                     Settings.Default.debug_auto_start_enable = true;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Robot_sleep_mode_enable"] == null)
                 {
                     Settings.Default.Robot_sleep_mode_enable = true;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Debug_window_show_raw_data"] == null)
                 {
                     Settings.Default.Debug_window_show_raw_data = true;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Debug_window_show_selection"] == null)
                 {
                     Settings.Default.Debug_window_show_selection = true;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Debug_window_show_graph"] == null)
                 {
                     Settings.Default.Debug_window_show_graph = true;
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
 
                 if (Settings.Default["Selected_language"] == null)
                 {
                     Settings.Default.Selected_language = GlobalVariables.LanguagesType.English.GetHashCode();
                     Settings.Default.Save();
-                    Settings.Default.Upgrade();
+                    Settings.Default.Reload();
                 }
                 // The stored integer is cast back to LanguagesType, so it must be one of that
                 // enum's values.
@@ -742,7 +742,7 @@ namespace Server
             Settings.Default.time_format_twelve_hours = new_settings.time_format_twelve_hours;
             Settings.Default.Dealer_logo_image_path = new_settings.Dealer_logo_image_path;
             Settings.Default.Save();
-            Settings.Default.Upgrade();
+            Settings.Default.Reload();
         }
         /// <summary>
         /// Updates the in-memory copy first and then saves the same object, so Get_server_settings

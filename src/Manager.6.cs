@@ -42,7 +42,7 @@ namespace Server
             // whole burn.
             Properties.Settings.Default.update_version_baud_rate = baud_rate;
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
+            Properties.Settings.Default.Reload();
 
             try
             {

@@ -263,13 +263,13 @@ namespace Server
                         settings.Formatting = Newtonsoft.Json.Formatting.Indented;
                         settings.ContractResolver = new DictionaryAsArrayResolver();
                     };
-                    // The setting is saved and then Upgrade is called, so the local copy matches
+                    // The setting is saved and then reloaded, so the local copy matches
                     // the table that was just read.
                     Server.Properties.Settings.Default.Traslation_jason = string.Empty;
                     Server.Properties.Settings.Default.Traslation_jason = Newtonsoft.Json.JsonConvert.SerializeObject(Languages_dictionary, settings); ;
 
                     Server.Properties.Settings.Default.Save();
-                    Server.Properties.Settings.Default.Upgrade();
+                    Server.Properties.Settings.Default.Reload();
                     
                 }
             }

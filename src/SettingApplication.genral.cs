@@ -170,9 +170,9 @@ namespace Server
                     Properties.Settings.Default.Remote_access_session_id = (Robot_api.Communication_device as HttpClientDevice).Get_Session_id();
                     Properties.Settings.Default.Remote_access_staion_name = station_name;
                     Properties.Settings.Default.Save();
-                    // Save persists the values first; Upgrade is called after it, the same
+                    // Save persists the values first; Reload is called after it, the same
                     // sequence Set_dealer_info uses.
-                    Properties.Settings.Default.Upgrade();
+                    Properties.Settings.Default.Reload();
                     
                     Publish(new Server.Events.RemoteAccessEvent(true, station_name, Properties.Settings.Default.Remote_access_session_id, robot_serial, false, "", 0, 0));
                     await Task.Delay(SHORT_TIME_FOR_ROBOT_RESPONSE);
@@ -598,7 +598,7 @@ namespace Server
                     return;
             }
             Properties.Settings.Default.Save();
-            Properties.Settings.Default.Upgrade();
+            Properties.Settings.Default.Reload();
         }
 
         public static GlobalVariables.DealerInfoType Get_dealer_info()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -136,6 +137,12 @@ namespace Server.Tests
             bool auto_start = Manager.Debug_auto_start_enable;
             int language = Properties.Settings.Default.Selected_language;
             using var events = new EventLog();
+            // The settings of an earlier version of the program are kept beside this version's
+            Manager.Set_debug_window_view_configuration(true, false, true);
+            string settings_file = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
+            string earlier_version = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(settings_file)), "0.0.0.1");
+            Directory.CreateDirectory(earlier_version);
+            File.Copy(settings_file, Path.Combine(earlier_version, "user.config"), true);
             try
             {
                 Manager.Set_debug_window_view_configuration(false, true, false);
@@ -155,6 +162,7 @@ namespace Server.Tests
             }
             finally
             {
+                Directory.Delete(earlier_version, true);
                 Manager.Set_debug_window_view_configuration(window[0], window[1], window[2]);
                 Manager.Enable_debug_auto_start(auto_start);
                 Manager.Select_language((GlobalVariables.LanguagesType)language);
