@@ -203,10 +203,9 @@ namespace Server
                     {
                         // Selected parameters sharing one time stamp are merged into the last row
                         // of the user-selection table; a new time stamp starts a new row, and
-                        // columns are added the first time a parameter name appears. The
-                        // comparison is between an object cell and a string, so it checks
-                        // reference identity rather than text.
-                        if (Debug_user_selection_table.Rows.Count == 0 || (Debug_user_selection_table.Rows[Debug_user_selection_table.Rows.Count - 1]["Time Stamp"] != debug_info_type.Time_stamp))
+                        // columns are added the first time a parameter name appears. The time
+                        // stamps are compared as text.
+                        if (Debug_user_selection_table.Rows.Count == 0 || (Debug_user_selection_table.Rows[Debug_user_selection_table.Rows.Count - 1]["Time Stamp"].ToString() != debug_info_type.Time_stamp))
                         {
                             Debug_user_selection_table.Rows.Add();
                             Debug_user_selection_table.Rows[Debug_user_selection_table.Rows.Count - 1]["Time Stamp"] = debug_info_type.Time_stamp;
@@ -218,8 +217,9 @@ namespace Server
                 }
                 Debug_excel.Add_row(Sheets_name[sheetName], new_row, true);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Catch_exception(ex, "Add_debug_row_to_excel");
             }
         }
 
@@ -604,16 +604,29 @@ namespace Server
             {
                 string software_version_file_name = Path.GetFileName(Robot_info.Software_update_version_path);
                 // With no explicit path, the firmware file is taken from the local Software
-                // Versions folder, downloaded there first if missing; a zero-length file after
-                // download is reported as not found on the server.
+                // Versions folder, downloaded there first if missing; a download that fails or
+                // leaves a zero-length file is reported as not found on the server, and nothing
+                // is burned or kept.
                 software_version_local_full_path = Application_local_folder_path + "Software Versions\\" + software_version_file_name;
                 if (!File.Exists(software_version_local_full_path))
                 {
                     long server_software_version_size = 0;
-                    await File_download_http(Robot_info.Software_update_version_path, software_version_local_full_path);
-                    server_software_version_size = new FileInfo(software_version_local_full_path).Length;
+                    try
+                    {
+                        await File_download_http(Robot_info.Software_update_version_path, software_version_local_full_path);
+                    }
+                    catch (Exception ex)
+                    {
+                        Catch_exception(ex, "Robot_burnning");
+                    }
+                    server_software_version_size = File.Exists(software_version_local_full_path) ? new FileInfo(software_version_local_full_path).Length : 0;
                     if (server_software_version_size == 0)
+                    {
                         Publish(new Events.UpdateProgressBarEvent(GlobalVariables.ProccesState.file_download, 0, "Can't Find the file in the server, Please check your FTP connection."));
+                        File.Delete(software_version_local_full_path);
+                        Robot_enable_periodic_communication(true);
+                        return;
+                    }
                     else
                         Publish(new Events.UpdateProgressBarEvent(GlobalVariables.ProccesState.file_download, 0, "Download Burning File"));
                 }

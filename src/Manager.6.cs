@@ -58,7 +58,7 @@ namespace Server
                 // reports true, this blocks without end.
                 Robot_api.Communication_device.Close(); Thread.Sleep(200);
                 while (!Robot_api.Communication_device.Close()) { Thread.Sleep(50); }
-                path.Replace(@"\\", @"\");
+                path = path.Replace(@"\\", @"\");
                 // The settings are fixed by index and labelled by the trailing comments. Slot 3 is
                 // always the literal True and slot 7 asks for a single loop. The CPU memory size
                 // is taken from the current Robot_info as its integer enum value.
@@ -139,7 +139,9 @@ namespace Server
                             {
                                 // Any other error publishes the last known update_result, which is
                                 // still 0 if programming never returned. The error does not reach
-                                // the outer handler, so no failure line is logged for it.
+                                // the outer handler, so no failure line is logged for it. The port
+                                // closed at the start is given back to the robot link.
+                                Robot_api.Communication_device.Open(5);
                                 Publish(new BurningResponseEvent(false, update_result.ToString()));
                                 Robot_enable_periodic_communication(true);
                             }
@@ -148,7 +150,8 @@ namespace Server
                     case RobotType.RX_robot:
                         {
                             // The RX path uses the STM programmer, which is built with a null
-                            // argument and then started with the same settings array.
+                            // argument and then started once with the settings array. A start
+                            // that fails is logged and burns nothing (update_result 1 is a failure).
                             STM_Software_Programmer.FormMain stm_software_programmer = new STM_Software_Programmer.FormMain(null);
                             try
                             {
@@ -156,14 +159,17 @@ namespace Server
                             }
                             catch (Exception e)
                             {
+                                Catch_exception(e, nameof(Burn_new_software_verion));
                                 update_result = 1;
                             }
 
-                            stm_software_programmer.Start(true, update_version_data);
-                            stm_software_programmer.Software_version_program_start();
-                            // m_result is read once after Software_version_program_start returns,
-                            // so unlike the RMP path no progress events are published.
-                            update_result = stm_software_programmer.m_result;
+                            if (update_result != 1)
+                            {
+                                stm_software_programmer.Software_version_program_start();
+                                // m_result is read once after Software_version_program_start
+                                // returns, so unlike the RMP path no progress events are published.
+                                update_result = stm_software_programmer.m_result;
+                            }
 
                             // Reopening the robot port is tried up to five times, waiting
                             // ROBOT_CHECK_CONNECTION_ROBOT_DISCONNECTED_DEFAULT_TIME between

@@ -82,7 +82,7 @@ namespace Server
                 // This edition sets up only SQL and has no HTTP or FTP lines, so no remote file
                 // folders are listed for download.
                 case GlobalVariables.ProjectType.Robotest:
-                    Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlmain.synodor.example", "SQL connection error" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTESTS"));
+                    Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlmain.synodor.example", "SQL Connection OK" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTESTS"));
                     Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlback1.synodor.example", "SQL Connection Forword to Backup Line 1" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTOOLS"));
                     Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlback2.synodor.example", "SQL Connection Forword to Backup Line 2" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTOOLS"));
                     Local_sql_server_path = new GlobalVariables.SqlParamType(@"C:\RenbeLio\Robotests\Project\Files\Local DB", "", "<SERVER_USER>", "<SERVER_PASSWORD>", "", "SW_ROBOTESTS");
@@ -99,7 +99,7 @@ namespace Server
                 // Uses the same three SQL lines as Robotest, but its local database and folder
                 // point to the RndTools location, and it loads only the version and BIT tables.
                 case GlobalVariables.ProjectType.Devtools:
-                    Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlmain.synodor.example", "SQL connection error" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTESTS"));
+                    Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlmain.synodor.example", "SQL Connection OK" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTESTS"));
                     Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlback1.synodor.example", "SQL Connection Forword to Backup Line 1" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTOOLS"));
                     Sql_server_dns_list.Add(new GlobalVariables.SqlParamType("Robotoolssqlback2.synodor.example", "SQL Connection Forword to Backup Line 2" + Environment.NewLine, "<SERVER_USER>", "<SERVER_PASSWORD>", @"\DMZ-SQL,1010", "SW_ROBOTOOLS"));
                     
@@ -150,6 +150,11 @@ namespace Server
                 await Task.Delay(LONG_TIME_FOR_ROBOT_RESPONSE);
                 if (robot_serial == string.Empty || station_name == string.Empty)
                 {
+                    // No session: device 0 goes back to the serial port and its search, as on a
+                    // failed open
+                    Devices[0].Connection_type = GlobalVariables.ConnectionType.Serial_port;
+                    Robot_api.Set_Connection_Type(Devices[0].Connection_type, null);
+                    Search_robot_enable = true;
                     Show_user_message("Remote Access", "Please enter a vaild robot serial and station name");
                     return;
                 }
@@ -479,7 +484,7 @@ namespace Server
         /// Lists the files in User Settings whose names start with the current robot serial. When
         /// get_dates_only is true, the key is the timestamp with the serial prefix and extension
         /// removed; otherwise it is the file name without ".csv". Each value is the file's full
-        /// path. An empty serial matches every file.
+        /// path.
         /// </summary>
         public static Dictionary<string, string> Get_robot_settings_List(bool get_dates_only = true)
         {
@@ -488,9 +493,8 @@ namespace Server
             System.IO.FileInfo[] Files = dinfo.GetFiles().OrderBy(file => file.Name).ToArray();
             foreach (System.IO.FileInfo file in Files)
             {
-                // Any file whose name starts with the serial is included, so a serial that is a
-                // prefix of another robot's serial also picks up that robot's files.
-                if (file.Name.StartsWith(Robot_info.Robot_serial_number))
+                // The files of this serial: "<serial> - <date>.csv"
+                if (file.Name.StartsWith(Robot_info.Robot_serial_number + " - "))
                 {
                     if (get_dates_only)
                         setting_dictionary.Add(file.Name.Replace(Robot_info.Robot_serial_number + " - ", "").Replace(".csv", ""), file.FullName);

@@ -92,6 +92,21 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void An_image_the_server_does_not_have_is_neither_burned_nor_kept()
+        {
+            Start_rmp(flash_path);
+            Manager.Robot_info.Software_update_version_path = "http://Robotoolsfsmain.synodor.example/rt/Files/Software Versions/RS_none.hex";
+            string local_image = Manager.Application_local_folder_path + "Software Versions\\RS_none.hex";
+
+            // No file server answers: the download leaves nothing
+            Manager.Robot_burnning(GlobalVariables.RobotType.RMP_robot, "115200");
+
+            Assert.StartsWith("Can't Find the file", events.Wait<UpdateProgressBarEvent>(e => e.Proccess_state == GlobalVariables.ProccesState.file_download, 10000).Message);
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(local_image), 5000));
+            Assert.Null(events.Wait<BurningResponseEvent>(timeout_ms: 3000));
+        }
+
+        [Fact]
         public async Task A_robot_that_does_not_answer_fails_the_burning()
         {
             Start_rmp(null);

@@ -167,7 +167,11 @@ namespace Server.Tests
             UserMessageEvent message = events.Wait<UserMessageEvent>(e => e.Header == "Remote Access");
             Assert.Equal("Please enter a vaild robot serial and station name", message.Message);
             Assert.Empty(events.All<RemoteAccessEvent>());
-            Assert.False(Manager.Search_robot_enable);
+
+            // No session opened: the serial search goes on
+            ConnectedRobot.Same_robot();
+            serial_robot = new RobotStandIn("RS");
+            Assert.NotNull(Wait_for_serial_robot(events));
         }
     }
 }
