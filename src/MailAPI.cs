@@ -7,7 +7,7 @@ namespace Server
 {
     /// <summary>
     /// Sends HTML mail from one account through its SMTP server (STARTTLS, the account's
-    /// credentials). Manager builds one and reuses it for every feedback.
+    /// credentials). Manager builds one for each feedback, from the selected mail settings.
     /// </summary>
     public class MailAPI
     {

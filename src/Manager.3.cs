@@ -317,9 +317,16 @@ namespace Server
                     {
                         Renew_network_communication_stopwatch.Restart();
 
-                        // Calling the function that check network connection and build the database
-                        Check_network_connection();
-                        
+                        // Calling the function that check network connection and build the database.
+                        // A failed table load is logged and published there, then rethrown: this
+                        // endless loop goes on.
+                        try
+                        {
+                            Check_network_connection();
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                 }
             }

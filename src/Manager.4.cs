@@ -344,34 +344,37 @@ namespace Server
                         // @@IDENTITY holds the identity just created by the Test Types insert, and
                         // every device, command and result row below uses it as its test id.
                         query.Append("set @NewTestId = @@IDENTITY ");
-                        query.Append("INSERT INTO [Test Devices]");
-                        query.Append(" (");
-                        // Unlike the Test Types list, device column names are written without
-                        // brackets and start at index 0, the column that receives @NewTestId.
-                        for (int column = 0; column < GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names.Count(); column++)
+                        // A test with no devices inserts none: an empty VALUES list is not valid SQL
+                        if (test.Devices.Count() > 0)
                         {
-                            if (column == GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names.Count() - 1)
-                                query.Append(GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names[column]);
-                            else
-                                query.Append(GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names[column] + ",");
-                        }
-                        query.Append(") ");
-                        query.Append("VALUES");
-                        // All devices go into one multi-row VALUES list, with commas only between
-                        // rows; a test with no devices would leave VALUES empty and make the batch
-                        // fail.
-                        for (int device = 0; device < test.Devices.Count(); device++)
-                        {
-                            query.Append("(");
-                            query.Append("@NewTestId,");
-                            query.Append(Get_valid_sql_row_value(test.Devices[device].Device_id) + ",");
-                            query.Append(Get_valid_sql_row_value(test.Devices[device].Device_type.GetHashCode()) + ",");
-                            query.Append(Get_valid_sql_row_value(test.Devices[device].Robot_type.GetHashCode()) + ",");
-                            query.Append(Get_valid_sql_row_value(test.Devices[device].Device_name) + ",");
-                            query.Append(Get_valid_sql_row_value(test.Devices[device].Default_com));
+                            query.Append("INSERT INTO [Test Devices]");
+                            query.Append(" (");
+                            // Unlike the Test Types list, device column names are written without
+                            // brackets and start at index 0, the column that receives @NewTestId.
+                            for (int column = 0; column < GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names.Count(); column++)
+                            {
+                                if (column == GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names.Count() - 1)
+                                    query.Append(GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names[column]);
+                                else
+                                    query.Append(GlobalVariables.SqlServerTestDevicesTableColumnNames.Column_names[column] + ",");
+                            }
                             query.Append(") ");
-                            if (device != test.Devices.Count() - 1)
-                                query.Append(",");
+                            query.Append("VALUES");
+                            // All devices go into one multi-row VALUES list, with commas only between
+                            // rows.
+                            for (int device = 0; device < test.Devices.Count(); device++)
+                            {
+                                query.Append("(");
+                                query.Append("@NewTestId,");
+                                query.Append(Get_valid_sql_row_value(test.Devices[device].Device_id) + ",");
+                                query.Append(Get_valid_sql_row_value(test.Devices[device].Device_type.GetHashCode()) + ",");
+                                query.Append(Get_valid_sql_row_value(test.Devices[device].Robot_type.GetHashCode()) + ",");
+                                query.Append(Get_valid_sql_row_value(test.Devices[device].Device_name) + ",");
+                                query.Append(Get_valid_sql_row_value(test.Devices[device].Default_com));
+                                query.Append(") ");
+                                if (device != test.Devices.Count() - 1)
+                                    query.Append(",");
+                            }
                         }
                         // Each command gets its own INSERT into Test Commands followed by its own
                         // multi-row INSERT into Test Results.
@@ -420,51 +423,54 @@ namespace Server
 
                             query.Append(") ");
                             // The result limits are inserted right after their command, in the
-                            // same batch, so they share the same @NewTestId.
-                            query.Append("INSERT INTO [Test Results]");
-                            query.Append(" (");
-                            for (int column = 0; column < GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names.Count(); column++)
+                            // same batch, so they share the same @NewTestId. A command with no results
+                            // inserts none.
+                            if (test.Test_commands[command].Test_Results.Count() > 0)
                             {
-                                if (column == GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names.Count() - 1)
-                                    query.Append(GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names[column]);
-                                else
-                                    query.Append(GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names[column] + ",");
-                            }
-                            query.Append(") ");
-                            query.Append("VALUES");
-                            // One VALUES row per result, with commas between rows; a command with
-                            // no results leaves this VALUES list empty.
-                            for (int results = 0; results < test.Test_commands[command].Test_Results.Count(); results++)
-                            {
-                                query.Append("(");
-                                query.Append("@NewTestId,");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Command_id) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Result_index) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Loop_id) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Result_name) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Min_expected_value) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Max_expected_value) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Analize_function.GetHashCode()) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_time) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_number) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_delay) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_timeout) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Required_value_min) + ",");
-                                query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Required_value_max) + ",");
-                                // Joins the expected values the same way as the robot
-                                // configuration, so [0, 2, 5] is stored as "0,2,5".
-                                string Expected_values_str = string.Empty;
-                                foreach (int expected_value in test.Test_commands[command].Test_Results[results].Expected_values)
+                                query.Append("INSERT INTO [Test Results]");
+                                query.Append(" (");
+                                for (int column = 0; column < GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names.Count(); column++)
                                 {
-                                    Expected_values_str += expected_value.ToString() + ",";
+                                    if (column == GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names.Count() - 1)
+                                        query.Append(GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names[column]);
+                                    else
+                                        query.Append(GlobalVariables.SqlServerTestResultsTableColumnNames.Column_names[column] + ",");
                                 }
-                                if (Expected_values_str.EndsWith(","))
-                                    Expected_values_str = Expected_values_str.Remove(Expected_values_str.Length - 1);
-                                query.Append(Get_valid_sql_row_value(Expected_values_str));
-
                                 query.Append(") ");
-                                if (results != test.Test_commands[command].Test_Results.Count() - 1)
-                                    query.Append(",");
+                                query.Append("VALUES");
+                                // One VALUES row per result, with commas between rows.
+                                for (int results = 0; results < test.Test_commands[command].Test_Results.Count(); results++)
+                                {
+                                    query.Append("(");
+                                    query.Append("@NewTestId,");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Command_id) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Result_index) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Loop_id) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Result_name) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Min_expected_value) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Max_expected_value) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Analize_function.GetHashCode()) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_time) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_number) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_delay) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Sampling_timeout) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Required_value_min) + ",");
+                                    query.Append(Get_valid_sql_row_value(test.Test_commands[command].Test_Results[results].Required_value_max) + ",");
+                                    // Joins the expected values the same way as the robot
+                                    // configuration, so [0, 2, 5] is stored as "0,2,5".
+                                    string Expected_values_str = string.Empty;
+                                    foreach (int expected_value in test.Test_commands[command].Test_Results[results].Expected_values)
+                                    {
+                                        Expected_values_str += expected_value.ToString() + ",";
+                                    }
+                                    if (Expected_values_str.EndsWith(","))
+                                        Expected_values_str = Expected_values_str.Remove(Expected_values_str.Length - 1);
+                                    query.Append(Get_valid_sql_row_value(Expected_values_str));
+
+                                    query.Append(") ");
+                                    if (results != test.Test_commands[command].Test_Results.Count() - 1)
+                                        query.Append(",");
+                                }
                             }
                         }
                     }
@@ -480,9 +486,8 @@ namespace Server
                     // read.
                     System.Data.DataTable result = Database_api.Send_query(query.ToString());
 
-                    // Cast straight to int, so a NULL test id (for example if the first insert
-                    // failed) throws here and the event is never published.
-                    int new_test_id = (int)result.Rows[0]["NewTestId"];
+                    // A NULL test id (the first insert failed) is published as -1 with the error
+                    int new_test_id = result.Rows[0]["NewTestId"] is DBNull ? -1 : (int)result.Rows[0]["NewTestId"];
                     int error_count = result.Rows[0]["ErrorCount"] is DBNull ? 0 : (int)result.Rows[0]["ErrorCount"];
                     String error_messages = result.Rows[0]["ErrorMessages"] is DBNull ? "" : result.Rows[0]["ErrorMessages"].ToString();
 
@@ -492,6 +497,9 @@ namespace Server
                 }
                 catch (Exception ex)
                 {
+                    // No answer from the server (the query failed): reported as no test inserted
+                    Catch_exception(ex, "Insert_new_test");
+                    Publish(new AddNewTestEvent(-1, 1, ex.Message));
                 }
             }
 

@@ -175,8 +175,8 @@ namespace Server
 
         /// <summary>
         /// Queues the line in Log_file_messages and then flushes the queue into a per-run file
-        /// named after Start_application_date_time. If the append throws, the entry stays queued
-        /// and is written by a later call. All errors are swallowed, so logging never throws into
+        /// named after Start_application_date_time. If the append throws, the entry and those after
+        /// it stay queued and are written, in order, by a later call. All errors are swallowed, so logging never throws into
         /// its caller.
         /// </summary>
         public static void Add_line_to_log_file(string header, string data)
@@ -189,11 +189,11 @@ namespace Server
                 // file name.
                 Log_file_messages.Add(DateTime.Now.ToString("HH.mm.ss.ffff - dd") + ": " + header + ": " + data + "." + Environment.NewLine);
 
-                for (int i = 0; i < Log_file_messages.Count(); i++)
+                while (Log_file_messages.Count() > 0)
                 {
                     // Inside the Logs folder, where Send_Feedback takes the logs from
-                    File.AppendAllText(AccessOleDbAPI.File_path(Application_local_folder_path + "Logs", Start_application_date_time + ".txt"), Log_file_messages[i]);
-                    Log_file_messages.Remove(Log_file_messages[i]);
+                    File.AppendAllText(AccessOleDbAPI.File_path(Application_local_folder_path + "Logs", Start_application_date_time + ".txt"), Log_file_messages[0]);
+                    Log_file_messages.RemoveAt(0);
                 }
             }
             catch (Exception) { }
@@ -221,10 +221,9 @@ namespace Server
                 // Picks the mail settings for this application and feedback type. type must be a
                 // name in MailFeedbackType or Enum.Parse throws ArgumentException.
                 Selected_mail_configuration = Mails_configuration.Find(mail_conf => mail_conf.Application_type == App_name && mail_conf.Feedback_type == (GlobalVariables.MailFeedbackType)Enum.Parse(typeof(GlobalVariables.MailFeedbackType), type));
-                // The MailAPI is built once, from the first call's settings, and reused
-                // afterwards; later calls with another feedback type still send through that first
-                // account.
-                if (Send_feedback_mail_api == null) Send_feedback_mail_api = new MailAPI(Selected_mail_configuration.Source_mail, Selected_mail_configuration.Password, Selected_mail_configuration.Smtp, Selected_mail_configuration.Port);
+                // The MailAPI is built from the selected settings, so each feedback type sends
+                // through its own account.
+                Send_feedback_mail_api = new MailAPI(Selected_mail_configuration.Source_mail, Selected_mail_configuration.Password, Selected_mail_configuration.Smtp, Selected_mail_configuration.Port);
                 Send_feedback_mail_api.Release_mail();
 
                 
@@ -565,7 +564,7 @@ namespace Server
 
         /// <summary>
         /// Downloads the robot's update file into Software Versions only when no local copy exists;
-        /// an existing file of any size is reused. The shared software_version_local_full_path is
+        /// an existing file is reused, so only a whole download is kept. The shared software_version_local_full_path is
         /// set in both cases.
         /// </summary>
         private static void Download_software_verion()
@@ -598,6 +597,10 @@ namespace Server
                     download_try++;
                 }
                 while ((size_local_file != size_ftp_file) && (download_try != 3));
+
+                // A file that did not come whole, or that the server does not have, is not kept
+                if (size_local_file != size_ftp_file || size_ftp_file == 0)
+                    File.Delete(software_version_local_full_path);
             }
         }
 

@@ -134,6 +134,7 @@ namespace Server
         /// </summary>
         public static int Get_last_test_id()
         {
+            bool connected = false;
             // Servers are tried in list order, and the first one that answers is used.
             foreach (var sql_param in Sql_server_dns_list)
             {
@@ -151,18 +152,17 @@ namespace Server
 
                   
                     Remote_sql_server_connection = true;
+                    connected = true;
                     break;
                 }
             }
 
-            // The catalog is set after the loop whether or not a server answered. This uses
-            // whatever Database_api already held when no server answered.
-            Database_api.Database_initial_catalog = "SW_ROBOTESTS";
-
-            // Remote_sql_server_connection is never reset here, so a true value from an earlier
-            // call also counts.
-            if (Remote_sql_server_connection)
+            // Only a server that answered now is asked, in its Robotest catalog
+            if (connected)
+            {
+                Database_api.Database_initial_catalog = "SW_ROBOTESTS";
                 return (Database_api.Get_last_column_value("[Test Types]", "[Test Id]") + 1);
+            }
             else
                 return -1;
         }
@@ -273,9 +273,9 @@ namespace Server
                     
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                Catch_exception(ex, "Get_selected_language");
             }
         }
 

@@ -224,7 +224,8 @@ namespace Server.API
             sql_params.Data_adapter.Dispose();
             Disconnect();
 
-            if (data_table.Rows[0][column_requested] == DBNull.Value)
+            // No row with that id gives an empty value, as a NULL cell does
+            if (data_table.Rows.Count == 0 || data_table.Rows[0][column_requested] == DBNull.Value)
             {
                 return "";
             }
@@ -428,7 +429,9 @@ namespace Server.API
             DataTable data_table = new DataTable();
 
             sql_params.Select_command.Connection = sql_params.Connection;
-            sql_params.Select_command.CommandText = "SELECT DATA_TYPE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = " + table_name + " AND COLUMN_NAME = '" + column_id_name?.Replace("'", "''") + "'";
+            sql_params.Select_command.CommandText = "SELECT DATA_TYPE FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table_name AND COLUMN_NAME = @column_name";
+            sql_params.Select_command.Parameters.AddWithValue("@table_name", table_name);
+            sql_params.Select_command.Parameters.AddWithValue("@column_name", column_id_name);
             sql_params.Data_adapter.SelectCommand = sql_params.Select_command;
 
             dataset.BeginInit();
@@ -441,7 +444,8 @@ namespace Server.API
             dataset.Dispose();
             Disconnect();
 
-            if (data_table.Rows[0][0] == DBNull.Value)
+            // A column the table does not have gives an empty type, as a NULL cell does
+            if (data_table.Rows.Count == 0 || data_table.Rows[0][0] == DBNull.Value)
             {
                 return "";
             }
@@ -624,8 +628,10 @@ namespace Server.API
                 dataSet.Dispose();
                 Disconnect();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Manager.Catch_exception(e, nameof(Send_query));
+                Disconnect();
             }
 
             //return empty table or if we led to good connection the data table with the results
@@ -751,8 +757,11 @@ namespace Server.API
 
             data_table = dataSet.Tables[0];
 
-            DateTime last_updated_date;
-            DateTime.TryParse(data_table.Rows[1]["last_user_update"].ToString(), out last_updated_date);
+            // The usage rows follow the sys.objects row in the same table; a table with no usage
+            // statistics (none since the server started) has none
+            DateTime last_updated_date = new DateTime();
+            if (data_table.Rows.Count > 1)
+                DateTime.TryParse(data_table.Rows[1]["last_user_update"].ToString(), out last_updated_date);
 
             //return the latest date and time from the last_updated_date and modify_date
             retVal = new DateTime[2] { modify_date, last_updated_date}.Max();

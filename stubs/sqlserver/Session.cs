@@ -149,6 +149,7 @@ namespace SqlServerStandIn
             Conn.CreateFunction("__trancount", () => (long)TranCount);
             Conn.CreateFunction("__error", () => (long)(CurrentError?.Number ?? 0));
             Conn.CreateFunction("__modified", (string table) => ModifiedText(table));
+            Conn.CreateFunction("__updated", (string table) => Modified.ContainsKey(Db + "|" + table));
         }
 
         // ---- catalog views, materialized as TEMP tables with SQL types just before a statement names them ----
@@ -163,8 +164,9 @@ namespace SqlServerStandIn
             ["sys.columns"] = ("object_id int, name nvarchar COLLATE NOCASE, column_id int",
                 "SELECT m.rowid, p.name, p.cid + 1 FROM main.sqlite_master m JOIN pragma_table_info(m.name, 'main') p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%'"),
             ["sys.extended_properties"] = ("class int, major_id int, minor_id int, name nvarchar, value nvarchar", "SELECT 1, 0, 0, '', '' WHERE 0"),
+            // A row for each table written since the server started, as SQL Server keeps them
             ["sys.dm_db_index_usage_stats"] = ("database_id int, object_id int, index_id int, user_updates int, last_user_update datetime",
-                "SELECT 1, m.rowid, 1, 1, __modified(m.name) " + UserTables),
+                "SELECT 1, m.rowid, 1, 1, __modified(m.name) " + UserTables + " AND __updated(m.name)"),
             ["information_schema.columns"] = ("TABLE_CATALOG nvarchar, TABLE_SCHEMA nvarchar, TABLE_NAME nvarchar COLLATE NOCASE, COLUMN_NAME nvarchar COLLATE NOCASE, ORDINAL_POSITION int, COLUMN_DEFAULT nvarchar, IS_NULLABLE nvarchar, DATA_TYPE nvarchar",
                 "SELECT DB_NAME(), 'dbo', m.name, p.name, p.cid + 1, p.dflt_value, CASE WHEN p.\"notnull\" THEN 'NO' ELSE 'YES' END, " +
                 "replace(lower(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END), 'integer', 'int') " +

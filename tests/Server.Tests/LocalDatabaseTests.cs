@@ -4,6 +4,8 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Server.Events;
 using Xunit;
 
@@ -301,6 +303,31 @@ namespace Server.Tests
                 Assert.Empty(wheels.Test_commands[1].Test_Results);
                 Assert.Equal(new List<int> { 1, 2 }, wheels.Test_commands[2].Test_Results.Single().Expected_values);
                 Assert.Equal(101, GlobalVariables.Software_version_table.Single().Configuration);
+            }
+        }
+    }
+
+    public class LocalDatabaseRetryTests
+    {
+        [Fact]
+        public void A_table_load_that_fails_at_the_offline_retry_leaves_the_connection_thread_running()
+        {
+            using (LocalDatabase db = new LocalDatabase(@"C:\RenbeLio\Robotools\Project\Files\Local DB"))
+            {
+                db.Add("SW_PRODUCT_LINE", "Model", "product family id|model id|model name", "1|10|RS 100");
+                db.Add("SW_ROBOTOOLS", "[Robot Messages]", "Message Type|Robot Type|Message Id|Message", "1|1|12|Lift the robot");
+                Manager.Client_up(GlobalVariables.ProjectType.Robotools, "Local DB test", "1");
+                Manager.Robot_enable_periodic_communication(true);
+                Assert.False(Manager.Check_network_connection());
+                Assert.True(Manager.Work_offline);
+
+                // The product line database goes bad before the retry, 30 s later
+                File.WriteAllText(AccessOleDbAPI.File_path(db.Folder, "SW_PRODUCT_LINE.xlsx"), "not a workbook");
+                using (EventLog retry = new EventLog())
+                    Assert.False(retry.Wait<ServerPropertiesEvent>(timeout_ms: 60000).Work_offline);
+                Thread.Sleep(500);
+                Thread connection_thread = (Thread)typeof(Manager).GetField("Connection_handler_thread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.True(connection_thread.IsAlive);
             }
         }
     }

@@ -286,11 +286,60 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void The_next_test_id_follows_the_last_one()
+        public void A_new_test_without_devices_or_results_is_inserted_with_its_commands()
+        {
+            online.Sql.Fill("SW_ROBOTESTS", "Test Types", "Test ID|Test Name", new object[] { 40, "Old test" });
+            GlobalVariables.TestType test = new GlobalVariables.TestType { Test_name = "Blades", Robot_type = 1, Robot_configuration = new List<int> { 101 } };
+            test.Test_commands.Add(new GlobalVariables.TestCommandType { Command_id = 1, Command_name = "Stop blades" });
+
+            AddNewTestEvent added;
+            using (EventLog log = new EventLog())
+            {
+                Manager.Insert_new_test(new List<GlobalVariables.TestType> { test });
+
+                added = log.Wait<AddNewTestEvent>();
+            }
+            Assert.Equal(0, added.Error_count);
+            Assert.InRange(added.New_test_id, 41, int.MaxValue);
+            Assert.Equal(added.New_test_id.ToString(), string.Join(",", online.Sql.Select("SW_ROBOTESTS", "SELECT [Test Id] FROM [Test Commands] WHERE [Command Name] = 'Stop blades'").Rows.Cast<DataRow>().Select(row => row[0])));
+        }
+
+        [Fact]
+        public void The_next_test_id_follows_the_last_one_and_with_the_server_down_no_id_or_test_is_given()
         {
             online.Sql.Fill("SW_ROBOTESTS", "Test Types", "Test ID|Test Name", new object[] { 7, "First" }, new object[] { 41, "Last" });
 
             Assert.Equal(42, Manager.Get_last_test_id());
+
+            online.Sql.Stop();
+            try
+            {
+                Assert.Equal(-1, Manager.Get_last_test_id());
+                using (EventLog log = new EventLog())
+                {
+                    Manager.Insert_new_test(new List<GlobalVariables.TestType> { new GlobalVariables.TestType { Test_name = "Wheels", Robot_configuration = new List<int> { 101 } } });
+
+                    AddNewTestEvent added = log.Wait<AddNewTestEvent>(timeout_ms: 30000);
+                    Assert.Equal((-1, 1), (added.New_test_id, added.Error_count));
+                }
+            }
+            finally
+            {
+                online.Sql.Start();
+            }
+        }
+
+        [Fact]
+        public void Sql_lookups_take_a_plain_table_name_and_give_an_empty_value_for_an_id_with_no_row()
+        {
+            online.Sql.Fill("SW_ROBOTESTS", "Test Types", "Test ID|Test Name", new object[] { 7, "Wheels" });
+            Assert.True(online.Check());
+            DatabaseAPI sql = Manager.Database_api;
+            sql.Database_initial_catalog = "SW_ROBOTESTS";
+
+            Assert.Equal("int", sql.Get_column_type("Test Types", "Test ID"));
+            Assert.Equal("Wheels", sql.Get_value("[Test Types]", "[Test ID]", "7", "[Test Name]"));
+            Assert.Equal("", sql.Get_value("[Test Types]", "[Test ID]", "8", "[Test Name]"));
         }
 
         [Fact]
