@@ -23,11 +23,11 @@ namespace Server
         public static string Get_testing_param_to_change(int api_message_id, GlobalVariables.ApiMessageCommandType Selected_api_message)
         {
             // Each entry pairs a list of byte positions (range1) with the byte values written
-            // there (range2). cnt runs across all parameters, so positions follow one another in
-            // the order of Selected_api_message.Parameters.
+            // there (range2). byte_position runs across all parameters, so positions follow one
+            // another in the order of Selected_api_message.Parameters.
             List<GlobalVariables.DBComplexStringParse> list_commands = new List<GlobalVariables.DBComplexStringParse>();
             GlobalVariables.DBComplexStringParse complex_param;
-            int cnt = 0;
+            int byte_position = 0;
 
             foreach (GlobalVariables.ApiMessageParameterType parameter_type in Selected_api_message.Parameters)
             {
@@ -38,7 +38,7 @@ namespace Server
                     // gives positions 0, then 1 and 2.
                     case GlobalVariables.ApiMessageParameterType.ParameterType.Byte:
                         {
-                            complex_param.range1.Add(cnt++);
+                            complex_param.range1.Add(byte_position++);
                             complex_param.range2.Add(parameter_type.Calculated_value);
                             break;
                         }
@@ -49,7 +49,7 @@ namespace Server
                         {
                             for (int i = 0; i < 2; i++)
                             {
-                                complex_param.range1.Add(cnt++);
+                                complex_param.range1.Add(byte_position++);
                             }
                             byte[] short_byte = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_type.Calculated_value);
                             complex_param.range2.Add(short_byte[0]);
@@ -64,19 +64,19 @@ namespace Server
                         {
                             for (int i = 0; i < 4; i++)
                             {
-                                complex_param.range1.Add(cnt++);
+                                complex_param.range1.Add(byte_position++);
                             }
-                            byte[] short_byte = GlobalFunctions.Convert_long_value_to_byte_array((uint)parameter_type.Calculated_value);
-                            complex_param.range2.Add(short_byte[0]);
-                            complex_param.range2.Add(short_byte[1]);
-                            complex_param.range2.Add(short_byte[2]);
-                            complex_param.range2.Add(short_byte[3]);
+                            byte[] long_bytes = GlobalFunctions.Convert_long_value_to_byte_array((uint)parameter_type.Calculated_value);
+                            complex_param.range2.Add(long_bytes[0]);
+                            complex_param.range2.Add(long_bytes[1]);
+                            complex_param.range2.Add(long_bytes[2]);
+                            complex_param.range2.Add(long_bytes[3]);
                             break;
                         }
                 }
 
                 // One entry is added per parameter, even for a type with no case here. Such an
-                // entry has empty ranges and does not advance cnt.
+                // entry has empty ranges and does not advance byte_position.
                 list_commands.Add(complex_param);
             }
             return GlobalFunctions.Convert_db_complex_list_to_string(list_commands);
@@ -121,9 +121,9 @@ namespace Server
                             case GlobalVariables.ConnectionType.Serial_port:
                                 {
                                     // First time search a robot
-                                    lock (Saerch_mode_lock)
+                                    lock (Search_mode_lock)
                                     {
-                                        if (Saerch_mode == GlobalVariables.SearchRobotComPortMode.all_ports)
+                                        if (Search_mode == GlobalVariables.SearchRobotComPortMode.all_ports)
                                         {
                                             Get_Comport_list();
                                         }
@@ -140,7 +140,7 @@ namespace Server
                                             if (robot_type != GlobalVariables.RobotType.None)
                                             {
                                                 // Mark for can stop thr seach robot while is in PC app loop
-                                                Saerch_mode = GlobalVariables.SearchRobotComPortMode.singel_port;
+                                                Search_mode = GlobalVariables.SearchRobotComPortMode.singel_port;
                                                 Search_robot_com_ports = new List<string> { com_port_name };
 
                                                 // Set_robot_type must come before
@@ -313,7 +313,7 @@ namespace Server
                 // remote servers are retried at most once every 30 s.
                 if (!Network_connection && Work_offline)
                 {
-                    if (Renew_network_communication_stopwatch.ElapsedMilliseconds >= 30000)
+                    if (Renew_network_communication_stopwatch.ElapsedMilliseconds >= RENEW_COMMUNICATION_TIME_INTERVAL)
                     {
                         Renew_network_communication_stopwatch.Restart();
 
@@ -349,7 +349,7 @@ namespace Server
             // Enalbe Periodic Communication
             Robot_enable_periodic_communication(true);
             // State machine. Background_thread_state is the state run on this pass. A step picks
-            // the next one by writing Async_backgrownd_thread_state, which is promoted at the
+            // the next one by writing Async_background_thread_state, which is promoted at the
             // bottom of the loop. Other code can also set Background_thread_state directly.
             while(true)
             {
@@ -402,7 +402,7 @@ namespace Server
                             // Check if the connection recovered
                             // Network connection not recovered
                             if (Network_connection == false &&
-                                Renew_communication_retry < 3)
+                                Renew_communication_retry < RENEW_COMMUNICATION_RETRY_MAX)
                             {
 
                                 // The failure event is published only when the check returns
@@ -414,11 +414,11 @@ namespace Server
                                 Renew_communication_retry++;
                             }
                             // Network connection recovered
-                            else if(Renew_communication_retry < 3)
+                            else if(Renew_communication_retry < RENEW_COMMUNICATION_RETRY_MAX)
                             {
                                 Renew_communication_retry = 5;
 
-                                Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Insert_new_traslations;
+                                Async_background_thread_state = GlobalVariables.BackgroundThreadState.Insert_new_traslations;
                             }
                         break;
 
@@ -447,7 +447,7 @@ namespace Server
                             
                             // The step moves on to Download_files whether or not anything was
                             // inserted.
-                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_files;
+                            Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_files;
                             break;
 
                         // =====================================================================
@@ -495,7 +495,7 @@ namespace Server
                                 }
                              }
                                     
-                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_files_tamlates;
+                            Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_files_tamlates;
                             break;
 
                         // =====================================================================
@@ -512,7 +512,7 @@ namespace Server
                                 Local_db_tamplates_exist = Local_db_tamplates_is_exit(Complete_tamplates_db_folder_path());
                                 goto case GlobalVariables.BackgroundThreadState.Download_files;
                             }
-                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_loacl_db;
+                            Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_loacl_db;
                             break; 
                         // =====================================================================
                         // Check to load tables from SQL server to local DB
@@ -531,11 +531,11 @@ namespace Server
                                 List<GlobalVariables.XlsxTablesType> xlsx_default_tables = new List<GlobalVariables.XlsxTablesType>(
                                                 GlobalVariables.Xlsx_default_tables_file);
                                 Sync_software_version_default_tables(xlsx_default_tables);
-                                Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_stm_files;
+                                Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_stm_files;
                             }
                             else
                             {
-                                Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Download_stm_files;
+                                Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_stm_files;
                                 goto case GlobalVariables.BackgroundThreadState.Download_stm_files;
                             }
                             break;
@@ -553,7 +553,7 @@ namespace Server
                                 // Start downloading files from server
                                 DownloadDirectory(Remote_files_stm_folder_path,
                                     (Local_files_stm_folder_path + "\\"));
-                                Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Save_debug_param;
+                                Async_background_thread_state = GlobalVariables.BackgroundThreadState.Save_debug_param;
                             }
 
                             break;
@@ -570,11 +570,11 @@ namespace Server
                                 Debug_insert_into_excel(Debug_selection_data_to_save);
                             }
 
-                            Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Start;
+                            Async_background_thread_state = GlobalVariables.BackgroundThreadState.Start;
                             break;
 
                         // =====================================================================
-                        // Exite backgrownd thread
+                        // Exit background thread
                         // ===================================================================== 
                         case GlobalVariables.BackgroundThreadState.Finish:
                             break;
@@ -592,14 +592,14 @@ namespace Server
                 // Check for exit
                 // ===================================================================== 
                 // Reset background task state in case no one requested it meanwhile
-                if(Backgrownd_thread_state_is_vaild(Background_thread_state) != true)
+                if(Background_thread_state_is_valid(Background_thread_state) != true)
                 {
                      Background_thread_state = GlobalVariables.BackgroundThreadState.Start;
                 }
 
                 // Takes over the next state requested by the step that just ran and clears the
                 // request. While the request is Start, the current state is kept.
-                switch (Async_backgrownd_thread_state)
+                switch (Async_background_thread_state)
                 {
                     case GlobalVariables.BackgroundThreadState.Search_robot_configuration:
                     case GlobalVariables.BackgroundThreadState.Renew_network_connection:
@@ -610,8 +610,8 @@ namespace Server
                     case GlobalVariables.BackgroundThreadState.Download_stm_files:
                     case GlobalVariables.BackgroundThreadState.Save_debug_param:
                     case GlobalVariables.BackgroundThreadState.Get_settings:
-                        Background_thread_state = Async_backgrownd_thread_state;
-                        Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Start;
+                        Background_thread_state = Async_background_thread_state;
+                        Async_background_thread_state = GlobalVariables.BackgroundThreadState.Start;
                         break;
                     case GlobalVariables.BackgroundThreadState.Finish:
                           // Finish ends the loop and with it the background handler.
@@ -627,21 +627,21 @@ namespace Server
         /// not taken up again at its own request. Example: Search_robot_configuration allows about
         /// 20 passes.
         /// </summary>
-        private static bool Backgrownd_thread_state_is_vaild(GlobalVariables.BackgroundThreadState requsted_state)
+        private static bool Background_thread_state_is_valid(GlobalVariables.BackgroundThreadState requested_state)
         {
-            bool entering_state = requsted_state != Backgrownd_thread_checked_state;
-            Backgrownd_thread_checked_state = requsted_state;
-            if (Backgrownd_thread_state_max_retry == 0 && !entering_state)
+            bool entering_state = requested_state != Background_thread_checked_state;
+            Background_thread_checked_state = requested_state;
+            if (Background_thread_state_max_retry == 0 && !entering_state)
             {
-                Backgrownd_thread_state_max_retry = 10;
+                Background_thread_state_max_retry = 10;
                 // A spent state that asked for itself again is not taken up again
-                if (Async_backgrownd_thread_state == requsted_state)
-                    Async_backgrownd_thread_state = GlobalVariables.BackgroundThreadState.Start;
+                if (Async_background_thread_state == requested_state)
+                    Async_background_thread_state = GlobalVariables.BackgroundThreadState.Start;
                 return false;
             }
             else 
             {   
-                switch (requsted_state)
+                switch (requested_state)
                 {
                     // Start is not an active state and always counts as invalid, which keeps it at
                     // Start.
@@ -652,9 +652,9 @@ namespace Server
                                  Robot_info.Robot_configuration_recived == false)
                         {   
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 20;
+                                Background_thread_state_max_retry = 20;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -662,19 +662,19 @@ namespace Server
                         if(Robot_get_setting_enable == true)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 10;
+                                Background_thread_state_max_retry = 10;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break; 
                     case GlobalVariables.BackgroundThreadState.Renew_network_connection:
-                        if (Network_connection == false && Renew_communication_retry < 3)
+                        if (Network_connection == false && Renew_communication_retry < RENEW_COMMUNICATION_RETRY_MAX)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 10;
+                                Background_thread_state_max_retry = 10;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -684,9 +684,9 @@ namespace Server
                         if(Network_connection == true && GlobalVariables.New_translation_keys.Count > 0)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 10;
+                                Background_thread_state_max_retry = 10;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -694,9 +694,9 @@ namespace Server
                         if(Remote_files_server_connection == true && Remote_server_files_to_download.Count() > 0)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = LONG_TIME_FOR_ROBOT_RESPONSE;
+                                Background_thread_state_max_retry = LONG_TIME_FOR_ROBOT_RESPONSE;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -704,9 +704,9 @@ namespace Server
                         if(Local_db_tamplates_exist == false)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 50;
+                                Background_thread_state_max_retry = 50;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -716,9 +716,9 @@ namespace Server
                                 Project_type == GlobalVariables.ProjectType.Robotools)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 50;
+                                Background_thread_state_max_retry = 50;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -726,9 +726,9 @@ namespace Server
                         if(Stm_files_exist == false)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 10;
+                                Background_thread_state_max_retry = 10;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
@@ -736,15 +736,15 @@ namespace Server
                         if (Enable_excel_file && Debug_selection_data_to_save != null && Debug_selection_data_to_save.Count() > 0)
                         {
                             if(entering_state)
-                                Backgrownd_thread_state_max_retry = 10;
+                                Background_thread_state_max_retry = 10;
                             else
-                                Backgrownd_thread_state_max_retry--;
+                                Background_thread_state_max_retry--;
                             return true;
                         }
                         break;
                     case GlobalVariables.BackgroundThreadState.Finish:
                         // Finish is always valid so that the exit is not overridden.
-                        Backgrownd_thread_state_max_retry = 20;
+                        Background_thread_state_max_retry = 20;
                         return true;   
                 }
                 return false;
@@ -758,25 +758,25 @@ namespace Server
         public static void Robot_lost_connection()
         {   
 
-            robot_lost_connection = 0;
+            robot_lost_connection_count = 0;
             bool robot_lost = true;
-            // Retry value handed to Robot_get_type: 150 for serial, doubled to 300 for HTTP.
-            int num_retry = 150;
+            // Wait in ms handed to Robot_get_type: 150 for serial, doubled to 300 for HTTP.
+            int type_query_timeout = 150;
             
             if (Robot_api.Get_robot_connection_type() == GlobalVariables.ConnectionType.Http_client)
-                num_retry = 300;
+                type_query_timeout = 300;
             
             // Up to 7 rounds. Both operands are bool, so the non-short-circuit & gives the same
             // result as &&.
-            while (robot_lost_connection < 7 & robot_lost == true)
+            while (robot_lost_connection_count < MAX_LOST_CONNECTION_TO_ROBOT & robot_lost == true)
             {   
-                robot_lost_connection++;
-                 Add_line_to_log_file("Robot Lost Connection","index - " + robot_lost_connection + ", check connection time -" + Robot_Check_connection_time);    
+                robot_lost_connection_count++;
+                 Add_line_to_log_file("Robot Lost Connection","index - " + robot_lost_connection_count + ", check connection time -" + Robot_Check_connection_time);    
                 // Without robot debug mode there is one query per round. With it, up to 3 queries
                 // per round, 30 ms apart, so a robot busy with debug output gets more chances.
                 if(Get_robot_debug_enable() == false)
                 {
-                    if(Robot_get_type(true, num_retry) != GlobalVariables.RobotType.None)
+                    if(Robot_get_type(true, type_query_timeout) != GlobalVariables.RobotType.None)
                     {
                         robot_lost = false;
                     }
@@ -785,7 +785,7 @@ namespace Server
                 {
                     for(int i = 0; i<3; i++)
                     {   
-                        if(Robot_get_type(true, num_retry) != GlobalVariables.RobotType.None)
+                        if(Robot_get_type(true, type_query_timeout) != GlobalVariables.RobotType.None)
                         {
                             robot_lost = false;
                             break;
@@ -838,23 +838,23 @@ namespace Server
                     switch (robot_type)
                     {
                         case GlobalVariables.RobotType.RS_robot:
-                            Robot_api = RsAPI.Instance(Devices[0].Connection_type,port_name);
+                            Robot_api = RsAPI.Instance(Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type,port_name);
                             break;
                         case GlobalVariables.RobotType.RC_robot:
-                            Robot_api = RcAPI.Instance(Devices[0].Connection_type,port_name);
+                            Robot_api = RcAPI.Instance(Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type,port_name);
                             break;
                         case GlobalVariables.RobotType.RX_robot:
-                            Robot_api = RxAPI.Instance(Devices[0].Connection_type,port_name);
+                            Robot_api = RxAPI.Instance(Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type,port_name);
                             break;
                         case GlobalVariables.RobotType.RK_robot:
-                            Robot_api = RkAPI.Instance(Devices[0].Connection_type,port_name);
+                            Robot_api = RkAPI.Instance(Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type,port_name);
                             break;
                         case GlobalVariables.RobotType.None:
                             break;
                     }
 
                     // Update
-                    Devices[0] = Robot_api;
+                    Devices[(int)GlobalVariables.DeviceType.Robot] = Robot_api;
                     if (!Robot_api.Communication_device.Is_open() )
                     {
                         Robot_api.Communication_device.Open(5, false);
@@ -872,7 +872,7 @@ namespace Server
                 {
                     // The same robot kind was found again, so the existing API only switches to
                     // the given port.
-                    Robot_api.Set_Connection_Type(Devices[0].Connection_type, port_name);
+                    Robot_api.Set_Connection_Type(Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type, port_name);
                 }
 
                 // No robot was connected, need to start the seraching the robot
@@ -889,13 +889,13 @@ namespace Server
                 {
                     // Turns the connection check on with the default period when it is off or
                     // running at a period other than 2000 ms.
-                    if(!Robot_connection_enable || Robot_Check_connection_time != 2000)
+                    if(!Robot_connection_enable || Robot_Check_connection_time != ROBOT_CHECK_CONNECTION_ROBOT_CONNECTED_DEFAULT_TIME)
                         Robot_check_connection(true,-1); 
 
                     // Update local values
                     Robot_info.Robot_type = robot_type;
                     Robot_info.Is_connected = true;
-                    robot_lost_connection = 0;
+                    robot_lost_connection_count = 0;
                     Search_robot_enable = false;  
                     last_mainboard_serial = Robot_info.Mainboard_serial_number;
 
@@ -917,7 +917,7 @@ namespace Server
                     // every repeated call.
                     Publish(new ConnectedRobotChangeEvent(
                         Robot_info.Robot_type,
-                        Devices[0].Connection_type));
+                        Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type));
                 }
                 
                 Add_line_to_log_file("Set Robot Type","Robot type - " + Robot_info.Robot_type.ToString()+ ", robot connection state changed - " + robot_connection_state_changed.ToString() + ", robot_change - " + robot_change.ToString());
@@ -963,13 +963,12 @@ namespace Server
             Remote_sql_server_connection = false;
             Local_sql_server_connection = false;
             Work_offline = false;
-            string Connection_bundle_version = String.Empty;
             string message = string.Empty;
 
             // The default API stays in place when no SQL server answers.
             Database_api = new SqlAPI();
             // The counter goes up on each call but stops at 6.
-            if (!(Check_ftp_connection_timeout > 5))
+            if (!(Check_ftp_connection_timeout > MAX_FTP_CONNECTION_TIMEOUT))
                 Check_ftp_connection_timeout++;
             try
             {
@@ -1148,9 +1147,9 @@ namespace Server
                 {
                     if (Search_robot_com_ports.Contains(Properties.Settings.Default.Last_used_com_ports[i - 1]))
                     {
-                        string my_com_port_name = Search_robot_com_ports[Search_robot_com_ports.IndexOf(Properties.Settings.Default.Last_used_com_ports[i - 1])];
+                        string recent_port_name = Search_robot_com_ports[Search_robot_com_ports.IndexOf(Properties.Settings.Default.Last_used_com_ports[i - 1])];
                         Search_robot_com_ports.Remove(Search_robot_com_ports[Search_robot_com_ports.IndexOf(Properties.Settings.Default.Last_used_com_ports[i - 1])]);
-                        Search_robot_com_ports.Insert(0, my_com_port_name);
+                        Search_robot_com_ports.Insert(0, recent_port_name);
                     }
                 }
             }
@@ -1186,23 +1185,23 @@ namespace Server
                             Robot_api = new RkAPI(connection_type,com_port);
                             break;
                     }
-                    Devices[0] = Robot_api;
+                    Devices[(int)GlobalVariables.DeviceType.Robot] = Robot_api;
                     break;
 
                 case GlobalVariables.DeviceType.Docking_station:
                         Docking_station_api = new DockingStationAPI(connection_type,com_port);
                         Docking_station_api.Device_type = deviceType;
-                        Devices[2] = Docking_station_api;
+                        Devices[(int)GlobalVariables.DeviceType.Docking_station] = Docking_station_api;
                     break;
 
                 case GlobalVariables.DeviceType.Ate:
                         Ate_api = new AteAPI(connection_type,com_port);
-                        Devices[1] = Ate_api;
+                        Devices[(int)GlobalVariables.DeviceType.Ate] = Ate_api;
                     break;
 
                 case GlobalVariables.DeviceType.Mulitimeter:
                         Multimeter_api = new MultimeterAPI(connection_type,com_port);
-                        Devices[3] = Multimeter_api;
+                        Devices[(int)GlobalVariables.DeviceType.Mulitimeter] = Multimeter_api;
                     break;
             }
         }
@@ -1229,14 +1228,14 @@ namespace Server
                     return;
                 }
 
-                // Saerch_mode - init to all ports in default
-                lock (Saerch_mode_lock)
+                // Search_mode - init to all ports in default
+                lock (Search_mode_lock)
                 {
                     if(com_port == "Auto")
-                        Saerch_mode = GlobalVariables.SearchRobotComPortMode.all_ports;
+                        Search_mode = GlobalVariables.SearchRobotComPortMode.all_ports;
                     else
                     {
-                        Saerch_mode = GlobalVariables.SearchRobotComPortMode.singel_port;
+                        Search_mode = GlobalVariables.SearchRobotComPortMode.singel_port;
                         Search_robot_com_ports = new List<string> {com_port};
                     }
                 }
@@ -1327,7 +1326,7 @@ namespace Server
                     Properties.Settings.Default.Last_used_com_ports.Remove(port_name);
                     Properties.Settings.Default.Last_used_com_ports.Insert(0, port_name);
                 }
-                else if (Properties.Settings.Default.Last_used_com_ports.Count == 5)
+                else if (Properties.Settings.Default.Last_used_com_ports.Count == GlobalVariables.MAX_PORTS_SETTING_TO_SAVE)
                 {
                     Properties.Settings.Default.Last_used_com_ports.Insert(0, port_name);
                     Properties.Settings.Default.Last_used_com_ports.RemoveAt(Properties.Settings.Default.Last_used_com_ports.Count - 1);
@@ -1355,9 +1354,9 @@ namespace Server
 
         public static void Get_all_ports(GlobalVariables.DeviceType device_type)
         {
-            ServerSettingEvent s = new ServerSettingEvent();
-            s.Server_com_ports = ((RobotAPI)Devices[(int)device_type]).Communication_device.Get_available_port_names();
-            Publish(s);
+            ServerSettingEvent server_setting_event = new ServerSettingEvent();
+            server_setting_event.Server_com_ports = ((RobotAPI)Devices[(int)device_type]).Communication_device.Get_available_port_names();
+            Publish(server_setting_event);
         }       
 
         public static void Close_com_port(bool close)
@@ -1412,7 +1411,7 @@ namespace Server
                 case GlobalVariables.RobotType.None:
                     break;
             }
-            Devices[0] = Robot_api;
+            Devices[(int)GlobalVariables.DeviceType.Robot] = Robot_api;
             Robot_api.Communication_device.Update_port_parameters(port, GlobalVariables.DeviceType.Robot,
                 robot_type == GlobalVariables.RobotType.None ? Robot_api.Robot_type : robot_type);
         }
@@ -1445,7 +1444,7 @@ namespace Server
         /// <summary>
         /// Without an ack wait the send is always reported as true.
         /// </summary>
-        public static bool Miscellaneous_send(GlobalVariables.TestDeviceType device, int miscellaneous_type, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = 500)
+        public static bool Miscellaneous_send(GlobalVariables.TestDeviceType device, int miscellaneous_type, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = SHORT_TIME_FOR_ROBOT_RESPONSE)
         {
            bool result = ((RobotAPI)Devices[(int)device.Device_type]).Robot_send_miscellaneous(miscellaneous_type, parameters, wait_for_ack, max_waiting_time);
             if (wait_for_ack == true)
@@ -1454,7 +1453,7 @@ namespace Server
                 return true;
         }
 
-        public static bool Eeprom_param_get(GlobalVariables.TestDeviceType device, int api_message_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = 500)
+        public static bool Eeprom_param_get(GlobalVariables.TestDeviceType device, int api_message_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = SHORT_TIME_FOR_ROBOT_RESPONSE)
         {
             // The first two parameter bytes are read as the EEPROM parameter index, so parameters
             // needs at least two bytes.
@@ -1462,24 +1461,24 @@ namespace Server
             return Device_send_api_message(device, api_message_id, parameters, wait_for_ack, max_waiting_time);
         }
 
-        public static bool Device_send_api_message(GlobalVariables.TestDeviceType device, int api_message_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = 500)
+        public static bool Device_send_api_message(GlobalVariables.TestDeviceType device, int api_message_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = SHORT_TIME_FOR_ROBOT_RESPONSE)
         {
             List<byte> data = new List<byte>();
             // Frame layout: start byte, length, message type 30, API id, message id, reserved,
             // parameters, checksum.
-            data.Add((byte)170); // packet start
-            data.Add((byte)0); // length
-            data.Add((byte)30); // message type
+            data.Add(GlobalVariables.API_MSG_PREAMBLE); // packet start
+            data.Add(0); // length
+            data.Add(GlobalVariables.API_MSG_TYPE_UART); // message type
             data.Add((byte)api_message_id);
-            data.Add((byte)0); // msg ID
-            data.Add((byte)0); // reserved
+            data.Add(0); // msg ID
+            data.Add(0); // reserved
 
             data.AddRange(parameters);
 
             // The length counts the checksum byte that is added next. Example: 2 parameters make 8
             // bytes, so the length is 9.
-            data[1] = (byte)(data.Count() + 1);
-            data.Add(GlobalFunctions.Check_sum(data.ToArray(), data[1]));
+            data[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] = (byte)(data.Count() + 1);
+            data.Add(GlobalFunctions.Check_sum(data.ToArray(), data[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE]));
 
             // The event is reset before sending so that an earlier signal is not taken as this
             // reply.
@@ -1494,7 +1493,7 @@ namespace Server
                 return false;
         }
 
-        public static bool Telemetry_send(GlobalVariables.TestDeviceType device, bool wait_for_ack = false, int max_waiting_time = 500)
+        public static bool Telemetry_send(GlobalVariables.TestDeviceType device, bool wait_for_ack = false, int max_waiting_time = SHORT_TIME_FOR_ROBOT_RESPONSE)
         {
             ((RobotAPI)Devices[(int)device.Device_type]).Api_params_returned.Reset();
             ((RobotAPI)Devices[(int)device.Device_type]).Robot_get_telemetry();
@@ -1507,7 +1506,7 @@ namespace Server
                 return false;
         }
 
-        public static void Bit_send(GlobalVariables.TestDeviceType device, byte test_type, int test_id, Dictionary<int, string> param_to_change = null, bool wait_for_ack = false, int max_waiting_time = 500)
+        public static void Bit_send(GlobalVariables.TestDeviceType device, byte test_type, int test_id, Dictionary<int, string> param_to_change = null, bool wait_for_ack = false, int max_waiting_time = SHORT_TIME_FOR_ROBOT_RESPONSE)
         {
             // Error lists are replaced before the test so that results from a previous run are not
             // mixed in.

@@ -630,7 +630,7 @@ namespace Server
             Notification_messages = new List<string>();
             Robot_messages = new List<string>();
             Robot_system_failures = new List<string>();
-            Robot_stop_resons = new List<string>();
+            Robot_stop_reasons = new List<string>();
         }
 
         #region Check For Notifications
@@ -704,9 +704,9 @@ namespace Server
                         }
                         break;
                     case GlobalVariables.RobotMessageType.Stop_reason:
-                        if (!Robot_stop_resons.Contains(message))
+                        if (!Robot_stop_reasons.Contains(message))
                         {
-                            Robot_stop_resons.Add(message);
+                            Robot_stop_reasons.Add(message);
                             Publish(new UserNotificationEvent("", "", "", message, false, ""));
                         }
                         break;                   

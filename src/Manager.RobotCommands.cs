@@ -23,8 +23,8 @@ namespace Server
                 // Takes the first debug type of this robot whose data contains the parameter; if
                 // none matches, indexing the empty list throws and the exception handler reports
                 // it.
-                var robot_info_type = debug_info_type_list.Where(current_row => current_row.Debug_data.Find(current_param => current_param.Name == param_name) != null).ToList()[0];
-                robot_info_type.Debug_data.Find(current_param => current_param.Name == param_name).Show_param = is_enable;
+                var matching_debug_info = debug_info_type_list.Where(current_row => current_row.Debug_data.Find(current_param => current_param.Name == param_name) != null).ToList()[0];
+                matching_debug_info.Debug_data.Find(current_param => current_param.Name == param_name).Show_param = is_enable;
             }
             catch (Exception ex)
             {
@@ -636,7 +636,7 @@ namespace Server
             // Periodic communication is re-enabled and the first strings are re-read once burning
             // has finished.
             Robot_enable_periodic_communication(true);
-            Get_robot_eeprom_strings(0, 3, 1000);
+            Get_robot_eeprom_strings(0, 3, LONG_TIME_FOR_ROBOT_RESPONSE);
         }
 
         public static void Robot_remote_control(bool mow_enable, bool down_enable, bool up_enable, bool right_enable, bool left_enable)
@@ -647,14 +647,14 @@ namespace Server
         {
             uint gsm_flag_to_set = gsm_enable ? (uint)1 : 0;
 
-            short GSM_enable = (short)Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_ENABLE_GSM");
+            short gsm_enable_param_id = (short)Get_index_of_enum_value("EepromParameterId", "API_EEPROM_PARAM_ID_ENABLE_GSM");
             // Each attempt writes the flag, waits 400 ms, reads it back, and succeeds only when
             // the read value matches; after max_retry mismatches it returns false.
             for (int i = 0; i < max_retry; i++)
             {
-                Robot_api.Robot_set_eeprom_param(GSM_enable, gsm_flag_to_set);
+                Robot_api.Robot_set_eeprom_param(gsm_enable_param_id, gsm_flag_to_set);
                 System.Threading.Thread.Sleep(400);
-                if (Get_robot_eeprom_parameter_value_by_index(GSM_enable) == (long)gsm_flag_to_set)
+                if (Get_robot_eeprom_parameter_value_by_index(gsm_enable_param_id) == gsm_flag_to_set)
                     return true;
             }
             return false;
@@ -671,7 +671,7 @@ namespace Server
             // Up to three attempts are made to read the ROM CRC, stopping at the first answer.
             for (int trials = 0;trials<3;trials++)
             {
-                if (Robot_api.Robot_get_rom_crc(true, ROBOT_CONNRCTOR_KEEP_ALIVE_DEFAULT_TIME))
+                if (Robot_api.Robot_get_rom_crc(true, ROBOT_CONNECTOR_KEEP_ALIVE_DEFAULT_TIME))
                 {
                     response = true;
                     break;
@@ -692,34 +692,34 @@ namespace Server
 
         public static byte[] Robot_api_message(string api_message_name, List<uint> parameters = null, int parameter_id = 0, byte bitmap = 0, bool wait_for_ack = false, int max_waiting_time= SHORT_TIME_FOR_ROBOT_RESPONSE)
         {
-            List<byte> prepared_message_parametes = new List<byte>();
+            List<byte> prepared_message_parameters = new List<byte>();
             int api_message_id = Get_index_of_enum_value("ApiMessageId", api_message_name);
-            foreach (uint prepered_message_parameter in parameters ?? new List<uint>())
+            foreach (uint message_parameter in parameters ?? new List<uint>())
             {
                 // Persistent-memory parameter values are expanded to their full byte form; every
                 // other message sends each value truncated to a single byte.
                 if (api_message_name == "Eeprom_param_set")
                 {
-                    prepared_message_parametes.AddRange(GlobalFunctions.Convert_long_value_to_byte_array(prepered_message_parameter).ToList());
+                    prepared_message_parameters.AddRange(GlobalFunctions.Convert_long_value_to_byte_array(message_parameter).ToList());
                 }
                 else
                 {
-                    prepared_message_parametes.Add((byte)prepered_message_parameter);
+                    prepared_message_parameters.Add((byte)message_parameter);
                 }
             }
-           return Robot_api.Robot_send_api_message(api_message_id, prepared_message_parametes, parameter_id, bitmap, wait_for_ack, max_waiting_time);
+           return Robot_api.Robot_send_api_message(api_message_id, prepared_message_parameters, parameter_id, bitmap, wait_for_ack, max_waiting_time);
         }
 
         public static async void Wait_for_robot_response(bool publish_response=true, int max_waiting_time=-1)
         {
-            Stopwatch waiting_time = new Stopwatch();
-            waiting_time.Restart();
+            Stopwatch waiting_stopwatch = new Stopwatch();
+            waiting_stopwatch.Restart();
             // With max_waiting_time of -1 it polls until the robot answers, with no upper bound.
-            while (!Robot_dummy(Manager.SHORT_TIME_FOR_ROBOT_RESPONSE) && (max_waiting_time== -1 || waiting_time.ElapsedMilliseconds < max_waiting_time))
+            while (!Robot_dummy(Manager.SHORT_TIME_FOR_ROBOT_RESPONSE) && (max_waiting_time== -1 || waiting_stopwatch.ElapsedMilliseconds < max_waiting_time))
             {
                 await Task.Delay(10);
             }
-            waiting_time.Stop();
+            waiting_stopwatch.Stop();
             if(publish_response)
                 Publish(new Events.RobotResponseEvent());
         }
@@ -743,14 +743,14 @@ namespace Server
             Robot_api.Erase_operation_log();
             // The parameters are re-read after erasing so the published log tables reflect the
             // cleared state.
-            Get_robot_eeprom_parameters(false,0,-1,-1, 200);
+            Get_robot_eeprom_parameters(false,0,-1,-1, TIME_FOR_ROBOT_RESPONSE);
             Publish(new Events.OperationLogResponseEvent(Robot_api.Get_operation_events_log_table(), Robot_api.Get_battery_run_time_log_table()));
         }
 
         public static void Erase_battery_run_time_log_data()
         {
             Robot_api.Erase_battery_run_time_log();
-            Get_robot_eeprom_parameters(false, 0, -1, -1, 200);
+            Get_robot_eeprom_parameters(false, 0, -1, -1, TIME_FOR_ROBOT_RESPONSE);
             Publish(new Events.OperationLogResponseEvent(Robot_api.Get_operation_events_log_table(), Robot_api.Get_battery_run_time_log_table()));
         }
         public static void Get_lawn_options_data()

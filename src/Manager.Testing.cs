@@ -158,9 +158,9 @@ namespace Server
         /// </summary>
         public static List<string> Get_bit_error_messages(int bit_test_id, GlobalVariables.RobotType robot_type, long error_number)
         {
-            // value is the mask for the current bit and doubles on each pass: 1, 2, 4 and so on up
+            // bit_mask is the mask for the current bit and doubles on each pass: 1, 2, 4 and so on up
             // to bit 31. Bits of error_number above 31 are never examined.
-            long value = 1;
+            long bit_mask = 1;
             int total_error_bits = 32;
 
             Dictionary<int, string> bit_errors_table = new Dictionary<int, string>();
@@ -180,7 +180,7 @@ namespace Server
 
             for (int i = 0; i < total_error_bits; i++)
             {
-                if ((error_number & value) != 0)
+                if ((error_number & bit_mask) != 0)
                 {
                     // A set bit with no message defined is skipped without notice, so an unknown
                     // error can produce an empty list.
@@ -189,7 +189,7 @@ namespace Server
                         bit_error_messages.Add(bit_errors_table[i]);
                     }
                 }
-                value <<= 1;
+                bit_mask <<= 1;
             }
             return bit_error_messages;
         }
@@ -540,7 +540,6 @@ namespace Server
         /// </summary>
         private static void Check_for_user_setting_exist()
         {
-            string default_com_port = string.Empty;
             try
             {
                 // The baud rate used for updates is stored as text and defaults to 19200.
@@ -561,7 +560,7 @@ namespace Server
                 if (Settings.Default.Last_used_com_ports.Count == 0)
                 {
                     if (Robot_api != null && Robot_api.Communication_device.Get_ports_name().Count > 0)
-                        Settings.Default.Last_used_com_ports.Add(Robot_api.Communication_device.Get_ports_name()[0].ToString());
+                        Settings.Default.Last_used_com_ports.Add(Robot_api.Communication_device.Get_ports_name()[0]);
                     else
                         Settings.Default.Last_used_com_ports.Add("COM1");
                     Settings.Default.Save();
@@ -570,8 +569,7 @@ namespace Server
 
                 // Only the most recently used port is added to the search list used to look for
                 // the robot.
-                default_com_port = Settings.Default.Last_used_com_ports[0];
-                Search_robot_com_ports.Add(default_com_port);
+                Search_robot_com_ports.Add(Settings.Default.Last_used_com_ports[0]);
 
                 if (Settings.Default.Dealer_logo_image_path == null)
                 {
@@ -783,16 +781,16 @@ namespace Server
                     ftp_files_info = Ftp_api.Get_info_files(Ftp_server_folder_path);
                     foreach (GlobalVariables.FtpFileInfoType ftp_file_info in ftp_files_info)
                     {
-                        System.IO.FileInfo Remote_file_info = new System.IO.FileInfo(Application_local_folder_path + ftp_file_info.Path.Trim('/'));
+                        System.IO.FileInfo local_file_info = new System.IO.FileInfo(Application_local_folder_path + ftp_file_info.Path.Trim('/'));
                         // Reaching web.config ends the first pass, so files listed after it are
                         // never checked.
-                        if (Remote_file_info.Name == "web.config")
+                        if (local_file_info.Name == "web.config")
                         {
                             break;
                         }
                         // Both forms of the local path must resolve inside the application folder;
                         // a remote path such as ../x resolves outside it and is skipped.
-                        if (!Is_inside_folder(Application_local_folder_path, Remote_file_info.FullName) || !Is_inside_folder(Application_local_folder_path, Application_local_folder_path + ftp_file_info.Path.Replace('/', '\\')))
+                        if (!Is_inside_folder(Application_local_folder_path, local_file_info.FullName) || !Is_inside_folder(Application_local_folder_path, Application_local_folder_path + ftp_file_info.Path.Replace('/', '\\')))
                         {
                             continue;
                         }
@@ -800,11 +798,11 @@ namespace Server
                         {
                             Remote_server_files_to_download.Add(Http_server_folder_path + ftp_file_info.Path, Application_local_folder_path + ftp_file_info.Path.Replace('/', '\\'));
                         }
-                        else if (Remote_file_info.LastWriteTime < ftp_file_info.Date_time || Remote_file_info.Length != ftp_file_info.Size)
+                        else if (local_file_info.LastWriteTime < ftp_file_info.Date_time || local_file_info.Length != ftp_file_info.Size)
                         {
                             // The stale local copy is deleted before being queued, so the old file
                             // is gone even if the download later fails.
-                            Remote_file_info.Delete();
+                            local_file_info.Delete();
                             Remote_server_files_to_download.Add(Http_server_folder_path + ftp_file_info.Path, Application_local_folder_path + ftp_file_info.Path.Replace('/', '\\'));
                             // A newer database template also clears every file in the local
                             // database folder.
@@ -822,14 +820,14 @@ namespace Server
                         ftp_files_info = Ftp_api.Get_all_files(Ftp_server_folder_path + Folder_to_download + "/");
                         foreach (GlobalVariables.FtpFileInfoType ftp_file_info in ftp_files_info)
                         {
-                            System.IO.FileInfo Remote_file_info = new System.IO.FileInfo(Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Trim('/'));
-                            if (!Is_inside_folder(Application_local_folder_path, Remote_file_info.FullName) || !Is_inside_folder(Application_local_folder_path, Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Replace('/', '\\')))
+                            System.IO.FileInfo local_file_info = new System.IO.FileInfo(Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Trim('/'));
+                            if (!Is_inside_folder(Application_local_folder_path, local_file_info.FullName) || !Is_inside_folder(Application_local_folder_path, Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Replace('/', '\\')))
                             {
                                 continue;
                             }
                             // Unlike the first pass, stale files in these folders are queued
                             // without first deleting the local copy.
-                            if (!System.IO.File.Exists(Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Trim('/')) || Remote_file_info.LastWriteTime < ftp_file_info.Date_time || Remote_file_info.Length != ftp_file_info.Size)
+                            if (!System.IO.File.Exists(Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Trim('/')) || local_file_info.LastWriteTime < ftp_file_info.Date_time || local_file_info.Length != ftp_file_info.Size)
                             {
                                 Remote_server_files_to_download.Add(Http_server_folder_path + Folder_to_download + "/" + ftp_file_info.Path, Application_local_folder_path + Folder_to_download + "\\" + ftp_file_info.Path.Replace('/', '\\'));
                             }

@@ -24,14 +24,14 @@ namespace Server
         public const int SHORT_TIME_FOR_ROBOT_RESPONSE = 500;
         public const int LONG_TIME_FOR_ROBOT_RESPONSE = 1000;
         /// <summary>
-        /// Upper bound for robot_lost_connection, the counter of consecutive failed connection
+        /// Upper bound for robot_lost_connection_count, the counter of consecutive failed connection
         /// checks.
         /// </summary>
         public const int MAX_LOST_CONNECTION_TO_ROBOT = 7;
         private const int ROBOT_CHECK_CONNECTION_ROBOT_CONNECTED_DEFAULT_TIME = 2000;
         private const int ROBOT_CHECK_CONNECTION_ROBOT_CONNECTED_DEFAULT_TIME_REMOTE_ACCESS = 2000;
         private const int ROBOT_CHECK_CONNECTION_ROBOT_DISCONNECTED_DEFAULT_TIME = 100;
-        private const int ROBOT_CONNRCTOR_KEEP_ALIVE_DEFAULT_TIME = 10000;
+        private const int ROBOT_CONNECTOR_KEEP_ALIVE_DEFAULT_TIME = 10000;
         private const int ROBOT_RESET_SLEEP_COUNTER_DEFAULT_TIME = 60000;
         private const int ROBOT_TELEMETRY_DEFAULT_TIME = 200;
         private const int ROBOT_ANALOG_DATA_DEFAULT_TIME = 200;
@@ -44,10 +44,10 @@ namespace Server
 
         /* Background Thread - parameters */
         private static GlobalVariables.BackgroundThreadState Background_thread_state; // Flag the shows that Database thread are run. Not connected when start
-        private static GlobalVariables.BackgroundThreadState Async_backgrownd_thread_state; // The next state a step asks for, taken over at the end of the pass
-        private static List<GlobalVariables.BackgroundThreadState> Un_handeled_background_thread_state;
-        private static int Backgrownd_thread_state_max_retry;
-        private static GlobalVariables.BackgroundThreadState Backgrownd_thread_checked_state; // The state the previous pass checked
+        private static GlobalVariables.BackgroundThreadState Async_background_thread_state; // The next state a step asks for, taken over at the end of the pass
+        private static List<GlobalVariables.BackgroundThreadState> Unhandled_background_thread_state;
+        private static int Background_thread_state_max_retry;
+        private static GlobalVariables.BackgroundThreadState Background_thread_checked_state; // The state the previous pass checked
         private static string Start_application_date_time; // Saving the time when the application start;
         /// <summary>
         /// De-duplication list for general notifications. Clear_notification creates it anew, and
@@ -94,9 +94,9 @@ namespace Server
         public static bool Is_bit_test;
 
         /* Search robot mode */
-        private static GlobalVariables.SearchRobotComPortMode Saerch_mode;
+        private static GlobalVariables.SearchRobotComPortMode Search_mode;
         // Held while the search mode and its port list are set together
-        private static readonly object Saerch_mode_lock = new object();
+        private static readonly object Search_mode_lock = new object();
 
         /* Check Ftp connection */
         public static int Check_ftp_connection_timeout; // valid values from 0 to 5
@@ -187,7 +187,7 @@ namespace Server
         /// </summary>
         private static List<string> Robot_messages;
         private static List<string> Robot_system_failures;
-        private static List<string> Robot_stop_resons;
+        private static List<string> Robot_stop_reasons;
         #endregion
         #region Member Variables
 
@@ -224,7 +224,7 @@ namespace Server
         private static List<string> Search_robot_com_ports;
 
         /* Stop parameters - for debug */
-        private static int robot_lost_connection;
+        private static int robot_lost_connection_count;
 
         /**************************/
         /* Timer variables */
@@ -309,18 +309,18 @@ namespace Server
             Robot_get_debug_enable = false;
             Robot_get_messages_enable = false;
 
-            Saerch_mode = GlobalVariables.SearchRobotComPortMode.all_ports;
+            Search_mode = GlobalVariables.SearchRobotComPortMode.all_ports;
             Remote_server_files_to_download = new Dictionary<string, string>();
             Remote_sql_server_tables_to_backup = new List<GlobalVariables.LocalDatabaseBackupType>();
             Renew_communication_retry = 0;
 
             // Default times
             Robot_Check_connection_time = ROBOT_CHECK_CONNECTION_ROBOT_CONNECTED_DEFAULT_TIME;
-            Robot_connector_keep_alive_time = ROBOT_CONNRCTOR_KEEP_ALIVE_DEFAULT_TIME;
+            Robot_connector_keep_alive_time = ROBOT_CONNECTOR_KEEP_ALIVE_DEFAULT_TIME;
             Robot_reset_sleep_counter_time = ROBOT_RESET_SLEEP_COUNTER_DEFAULT_TIME;
             Robot_telemetry_time = ROBOT_TELEMETRY_DEFAULT_TIME;
             Robot_analog_data_time = ROBOT_ANALOG_DATA_DEFAULT_TIME;
-            robot_lost_connection = 0;
+            robot_lost_connection_count = 0;
             last_mainboard_serial = null;
 
             Clear_notification();
@@ -435,7 +435,7 @@ namespace Server
 
             // If -1 set to default
             if (connector_keep_alive_time == -1)
-                Robot_connector_keep_alive_time = ROBOT_CONNRCTOR_KEEP_ALIVE_DEFAULT_TIME;
+                Robot_connector_keep_alive_time = ROBOT_CONNECTOR_KEEP_ALIVE_DEFAULT_TIME;
             else if (connector_keep_alive_time == 0)
                 Robot_api.Robot_connector_keep_alive(0);
             else
@@ -592,10 +592,10 @@ namespace Server
                                                                int max_retries = 2, 
                                                                bool get_default = false)
         {
-            bool recived_success = false;
+            bool received_success = false;
 
             // A max_retries of 0 or less sends no request and returns false.
-            while (!recived_success && max_retries > 0)
+            while (!received_success && max_retries > 0)
             {
                 Robot_api.Eeprom_params_received.Reset();
                 //get default from robot
@@ -608,19 +608,19 @@ namespace Server
                 {
                     // The name lookup falls back to an empty string, so a parameter without a
                     // known name still publishes its event.
-                    string temp_string = (Get_robot_eeprom_param_names().ContainsKey(param_index))  
+                    string param_name = (Get_robot_eeprom_param_names().ContainsKey(param_index))  
                                          ? Get_robot_eeprom_param_names()[param_index]
                                          : "";
                     Publish(new Events.EepromParameterResponseEvent(param_index,
                                                                     RobotAPI.Requested_eeprom_param_value,
-                                                                    param_name: temp_string));
+                                                                    param_name: param_name));
 
-                    recived_success = true;
+                    received_success = true;
                     break;
                 }
                 max_retries--;
             }
-            return recived_success;
+            return received_success;
         }
 
         public static bool Get_robot_eeprom_parameters(bool get_default_params = false, 
@@ -631,9 +631,9 @@ namespace Server
         {
             bool success = true;
             short number_of_params_received = 0;
-            // Despite its name, this holds the index of the last parameter, inclusive. The loop
-            // below expects last - first + 1 values.
-            short param_string_countet = last_param_index;
+            // The index of the last parameter, inclusive. The loop below expects last - first + 1
+            // values.
+            short resolved_last_param_index = last_param_index;
             int retry = max_retries;
 
             Add_line_to_log_file("Get EEprom Param", "Start");
@@ -645,16 +645,16 @@ namespace Server
                 Robot_miscellaneous("eeprom_param_id_number", new List<byte>());
                 if (Robot_api.Api_params_returned.WaitOne(Manager.SHORT_TIME_FOR_ROBOT_RESPONSE))
                 {
-                    param_string_countet = (short)Robot_api.Response_info[Get_api_message_id("Miscellaneous")].
+                    resolved_last_param_index = (short)Robot_api.Response_info[Get_api_message_id("Miscellaneous")].
                                                             api_parameters[Get_index_of_enum_value("MiscellaneousEepromParameterType",
                                                             "eeprom_param_number")].parameter;
-                    GlobalVariables.Number_of_eeproms_in_robot = param_string_countet;
+                    GlobalVariables.Number_of_eeproms_in_robot = resolved_last_param_index;
                 }
                 else
                 {
                     // When the robot gives no count within 500 ms, the highest EepromParameterId
                     // value is used as the last index instead.
-                    param_string_countet = (short)Get_max_value_of_enum("EepromParameterId");
+                    resolved_last_param_index = (short)Get_max_value_of_enum("EepromParameterId");
                 }
             }
             int command_id = Get_api_message_id("eeprom_params_get");
@@ -664,41 +664,41 @@ namespace Server
             }
 
             // Get all the eeprom params from robot
-            while (number_of_params_received < param_string_countet - first_param_index + 1 && retry != 0)
+            while (number_of_params_received < resolved_last_param_index - first_param_index + 1 && retry != 0)
             {
                 // Max Params that eeprom can send from one package is 35
-                short tmp_last_param_index = (short)Math.Min(number_of_params_received + 35, param_string_countet);
+                short packet_last_param_index = (short)Math.Min(number_of_params_received + 35, resolved_last_param_index);
 
                 Robot_api.Eeprom_params_received.Reset();
                 Robot_api.Robot_get_eeprom_params(command_id, 
                                                   (short)(first_param_index + number_of_params_received), 
-                                                  tmp_last_param_index,
+                                                  packet_last_param_index,
                                                   get_default_params);
                 Add_line_to_log_file("Get EEprom Parameters", $"Param Number {number_of_params_received}");
                 if (Robot_api.Eeprom_params_received.WaitOne(Manager.SHORT_TIME_FOR_ROBOT_RESPONSE))
                 {
                     // Element 0 of the response holds the count of values it carries. The values
                     // themselves start at element 1.
-                    int number_of_param_in_respond = (int)Robot_api.
+                    int number_of_params_in_response = (int)Robot_api.
                                                             Response_info[command_id].
                                                             api_parameters[0].parameter;
 
                     if (Devices[(int)GlobalVariables.DeviceType.Robot].Connection_type == GlobalVariables.ConnectionType.Http_client)
                     {
                         string api_string = "Get EEprom " + (get_default_params ? "Default Param: " : "Param: ");
-                        Publish(new Events.RemoteAccessEvent(Robot_api.Communication_device.Is_open(), "", 0, "", true, api_string + $"{tmp_last_param_index}\\{param_string_countet}",
-                                                             eeprom_count:param_string_countet, recived_eeprom_index:tmp_last_param_index));
+                        Publish(new Events.RemoteAccessEvent(Robot_api.Communication_device.Is_open(), "", 0, "", true, api_string + $"{packet_last_param_index}\\{resolved_last_param_index}",
+                                                             eeprom_count:resolved_last_param_index, recived_eeprom_index:packet_last_param_index));
                     }
 
                     // A short packet still counts as progress but also uses up one retry, so
                     // repeated short packets can end the loop early.
-                    if (number_of_param_in_respond < (tmp_last_param_index - number_of_params_received))
+                    if (number_of_params_in_response < (packet_last_param_index - number_of_params_received))
                     {
                         retry--;
                     }
 
                     // Save all the param values in the eeprom param values list
-                    for (int parameter_index = 0; parameter_index < number_of_param_in_respond; parameter_index++)
+                    for (int parameter_index = 0; parameter_index < number_of_params_in_response; parameter_index++)
                     {
                         var parameter_value = (int)Robot_api.Response_info[command_id].api_parameters[parameter_index + 1].parameter;
 
@@ -720,7 +720,7 @@ namespace Server
                             }
                         }
                     }
-                    number_of_params_received += (short)number_of_param_in_respond; // Number getting mix value acurding to array
+                    number_of_params_received += (short)number_of_params_in_response; // Number getting mix value acurding to array
                     // A 20 ms pause (1000 / 50) between packets lets the robot refill its serial
                     // output before the next request.
                     Thread.Sleep(LONG_TIME_FOR_ROBOT_RESPONSE / 50); // We wait because the robot get all the data and putting it in the Serial port buffer
@@ -733,7 +733,7 @@ namespace Server
 
             // Success requires at least last - first + 1 values. For example, indexes 0 to 99 need
             // 100 values, and 99 or fewer is a failure.
-            if (number_of_params_received <= param_string_countet - first_param_index)
+            if (number_of_params_received <= resolved_last_param_index - first_param_index)
                 success = false;
             Add_line_to_log_file("Get EEprom String", $"Get Param Finish - {success}");
             return success;
@@ -742,8 +742,8 @@ namespace Server
         /***************************/
         /* GET SELECTOR INFORMATION FUNCTION */
         /*************************/
-        private static void Get_robot_settings(int wait_for_param_recive = TIME_FOR_ROBOT_RESPONSE,
-                                               int wait_for_string_recive = LONG_TIME_FOR_ROBOT_RESPONSE)
+        private static void Get_robot_settings(int wait_for_param_receive = TIME_FOR_ROBOT_RESPONSE,
+                                               int wait_for_string_receive = LONG_TIME_FOR_ROBOT_RESPONSE)
         {
             GlobalVariables.Received_all_robot_settings = false;
 
@@ -759,17 +759,17 @@ namespace Server
             Thread.Sleep(30); // Wait between each command 30 ms
             // The order is strings, then defaults, then current values, then saving the user
             // setting, with 30 ms gaps between commands.
-            bool string_success = Get_robot_eeprom_strings(0, -1, wait_for_string_recive);
+            bool string_success = Get_robot_eeprom_strings(0, -1, wait_for_string_receive);
 
             Thread.Sleep(30); // Wait between each command 30 ms
-            bool ee_default_success = Get_robot_eeprom_parameters(true, 0, -1, 20, wait_for_param_recive);
+            bool ee_default_success = Get_robot_eeprom_parameters(true, 0, -1, 20, wait_for_param_receive);
 
             Thread.Sleep(30); // Wait between each command 30 ms
-            bool ee_success = Get_robot_eeprom_parameters(false, 0, -1, 20, wait_for_param_recive);
+            bool ee_success = Get_robot_eeprom_parameters(false, 0, -1, 20, wait_for_param_receive);
 
             Thread.Sleep(30); // Wait between each command 30 ms
             // The save result does not affect Received_all_robot_settings.
-            bool tmpSuccess = Save_user_setting();
+            Save_user_setting();
 
             if (string_success && ee_success && ee_default_success)
             {
@@ -840,7 +840,7 @@ namespace Server
 
         private static bool Get_robot_eeprom_strings(int first_string_index = 0,
                                                      int last_string_index = -1,
-                                                     int wait_for_string_recive = LONG_TIME_FOR_ROBOT_RESPONSE)
+                                                     int wait_for_string_receive = LONG_TIME_FOR_ROBOT_RESPONSE)
         {
             int counter;
             Add_line_to_log_file("Get EEprom String", "Start");
@@ -863,7 +863,7 @@ namespace Server
                 // A string counts as received only when the event fires and the reported ID
                 // matches the requested one, which rejects late replies for earlier strings. There
                 // are up to 4 resends per string.
-                while ((!Robot_api.Api_params_returned.WaitOne(wait_for_string_recive) || Robot_api.Received_string_id != counter) && retry-- > 0)
+                while ((!Robot_api.Api_params_returned.WaitOne(wait_for_string_receive) || Robot_api.Received_string_id != counter) && retry-- > 0)
                 {
                     Add_line_to_log_file("Get EEprom String", $"Get String Number {counter} - Retry");
                     Robot_api.Api_params_returned.Reset();
