@@ -34,7 +34,7 @@ namespace Server
         // *************
         // *   Burn    *
         // *************
-        private async static Task Burn_new_software_verion(RobotType robot_type, string baud_rate, string path, string com_port = null, bool verify = false)
+        private async static Task Burn_new_software_version(RobotType robot_type, string baud_rate, string path, string com_port = null, bool verify = false)
         {
             // The chosen baud rate is written to the application settings and saved before
             // anything else, so it is kept even when the burn later fails or throws. All waits in
@@ -89,22 +89,22 @@ namespace Server
                             { 
                                 // The SW_Version_Programmer form is driven directly through its
                                 // methods, and its m_result is polled for completion.
-                                SW_Version_Programmer.FormMain software_programer = new SW_Version_Programmer.FormMain(update_version_data);
-                                software_programer.Start_programming();
+                                SW_Version_Programmer.FormMain software_programmer = new SW_Version_Programmer.FormMain(update_version_data);
+                                software_programmer.Start_programming();
                                 // Polls every LONG_TIME_FOR_ROBOT_RESPONSE while m_result is 1 and
                                 // publishes percent complete. Example: 30 of 120 pages gives 3000
                                 // / 120 = 25.0. With zero total pages, the double division gives
                                 // NaN or infinity rather than throwing.
-                                while (software_programer.m_result == 1)
+                                while (software_programmer.m_result == 1)
                                 {
                                     Thread.Sleep(LONG_TIME_FOR_ROBOT_RESPONSE);
-                                    uint received_pages = software_programer.Get_received_pages_number();
-                                    uint total_pages = software_programer.Get_total_pages_number();
+                                    uint received_pages = software_programmer.Get_received_pages_number();
+                                    uint total_pages = software_programmer.Get_total_pages_number();
                                     double progress = ((double)(received_pages * 100) / total_pages);
                                     Publish(new UpdateProgressBarEvent(ProccesState.burn, progress));
                                 }
                                 Thread.Sleep(SHORT_TIME_FOR_ROBOT_RESPONSE);
-                                update_result = software_programer.m_result;
+                                update_result = software_programmer.m_result;
                                 // The port closed at the start is reopened for the robot link
                                 // whatever the result, and the 300 ms wait follows before any
                                 // result is published.
@@ -119,9 +119,9 @@ namespace Server
                                 {
                                     // A failure publishes the programmer's user_info_str when it
                                     // is not empty, otherwise the numeric m_result as text.
-                                    if (software_programer.user_info_str != "")
+                                    if (software_programmer.user_info_str != "")
                                     {
-                                        Publish(new BurningResponseEvent(false, software_programer.user_info_str));
+                                        Publish(new BurningResponseEvent(false, software_programmer.user_info_str));
                                     }
                                     else Publish(new BurningResponseEvent(false, update_result.ToString()));
                                 }
@@ -159,7 +159,7 @@ namespace Server
                             }
                             catch (Exception e)
                             {
-                                Catch_exception(e, nameof(Burn_new_software_verion));
+                                Catch_exception(e, nameof(Burn_new_software_version));
                                 update_result = 1;
                             }
 
@@ -230,7 +230,7 @@ namespace Server
                 // Errors outside the RMP inner handlers end here, such as those from the RX path
                 // or from closing the port. This handler itself publishes no BurningResponseEvent.
                 Add_line_to_log_file("Burning Finish Failed", "");
-                Catch_exception(e, nameof(Burn_new_software_verion));
+                Catch_exception(e, nameof(Burn_new_software_version));
             }
         }
 
@@ -246,18 +246,18 @@ namespace Server
             // The handler is shared, so its catalog is reassigned on every pass before the fetch.
             // The order of Db_tables is the load order, which matters for the dependent Insert
             // methods.
-            foreach (DbTablesType db_tables in Db_tables)
+            foreach (DbTablesType db_table_entry in Db_tables)
             {
                 DataTable db_table = new DataTable();
-                db_handler.Database_initial_catalog = db_tables.Db_name;
-                db_table = db_handler.Get_table(db_tables.Table_name, db_tables.Column_name_for_sorting); ; // Save data in DataSet to new DataTable
+                db_handler.Database_initial_catalog = db_table_entry.Db_name;
+                db_table = db_handler.Get_table(db_table_entry.Table_name, db_table_entry.Column_name_for_sorting); ; // Save data in DataSet to new DataTable
                 // The rows come back sorted by the entry's sorting column and are then parsed by
                 // that entry's own delegate.
-                db_tables.Save_table_function(db_table);                                                    // Parse DataTable to objects
-                last_update_date = db_handler.Get_last_updated_date_time(db_tables.Table_name);
+                db_table_entry.Save_table_function(db_table);                                                    // Parse DataTable to objects
+                last_update_date = db_handler.Get_last_updated_date_time(db_table_entry.Table_name);
                 // Each pass appends one backup record with the fetched table and its last update
                 // time. The list is not cleared here, so repeated calls add the same tables again.
-                Remote_sql_server_tables_to_backup.Add(new LocalDatabaseBackupType(db_tables.Db_name, db_tables.Table_name, db_table, last_update_date));
+                Remote_sql_server_tables_to_backup.Add(new LocalDatabaseBackupType(db_table_entry.Db_name, db_table_entry.Table_name, db_table, last_update_date));
             }
 
             return;
@@ -294,7 +294,7 @@ namespace Server
                     // name, so pairs must be contiguous. Example: names 1 and 2 set and 3 null
                     // gives two params, and any set from 4 to 50 are ignored. A name with a null
                     // value throws, because DBNull cannot be cast to int.
-                    for (int i = 1; i <= 50; i++)
+                    for (int i = 1; i <= SMART_TEST_MAX_INPUT_PARAM; i++)
                     {
                         if (row["Input Param " + i + " Name"] != DBNull.Value)
                         {
@@ -333,12 +333,11 @@ namespace Server
                     if (row["Test ID"] != DBNull.Value) new_output_param.test_id = (int)row["Test ID"];
                     if (row["Test Name"] != DBNull.Value) new_output_param.test_name = row["Test Name"].ToString();
 
-                    for (int i = 1; i <= 50; i++)
+                    for (int i = 1; i <= SMART_TEST_MAX_OUTPUT_PARAM; i++)
                     {
                         if (row["Output Param " + i + " Name"] != DBNull.Value)
                         {
-                            string output_ = row["Output Param " + i + " Name"].ToString();
-                            new_output_param.output_param_names.Add(output_);
+                            new_output_param.output_param_names.Add(row["Output Param " + i + " Name"].ToString());
                         }
                         else break;
                     }

@@ -470,18 +470,18 @@ namespace Server
                                 // Check STM files exist localy - download from the server time
                                 Remote_files_stm_folder_download_time_use = Stopwatch.StartNew();
                                 Thread.Sleep(3000);
-                                Stm_files_exist = STM_files_is_exit(Local_files_stm_folder_path);
+                                Stm_files_exist = Stm_folder_is_complete(Local_files_stm_folder_path);
                                 if (Stm_files_exist)
                                 {
                                     Remote_files_stm_folder_download_time = Remote_files_stm_folder_download_time_use.Elapsed;
                                 }
 
                                 // Check temlate files exist localy - download from the server time
-                                Remote_files_tamplates_folder_download_time_use = Stopwatch.StartNew();
-                                Local_db_tamplates_exist = Local_db_tamplates_is_exit(Complete_tamplates_db_folder_path());
+                                Remote_files_templates_folder_download_time_use = Stopwatch.StartNew();
+                                Local_db_tamplates_exist = Local_db_template_file_exists(Complete_templates_db_folder_path());
                                 if (Local_db_tamplates_exist == true)
                                 {
-                                    Remote_files_tamplates_folder_download_time = Remote_files_tamplates_folder_download_time_use.Elapsed;
+                                    Remote_files_templates_folder_download_time = Remote_files_templates_folder_download_time_use.Elapsed;
                                 }
 
                                 // Get schema from local excel file
@@ -508,8 +508,8 @@ namespace Server
                             // templates in place the local database backup follows.
                             if(Local_db_tamplates_exist == false)
                             {
-                                DownloadDirectory(Server_WEB_Templates_path, Complete_tamplates_db_folder_path() + "\\");
-                                Local_db_tamplates_exist = Local_db_tamplates_is_exit(Complete_tamplates_db_folder_path());
+                                DownloadDirectory(Server_WEB_Templates_path, Complete_templates_db_folder_path() + "\\");
+                                Local_db_tamplates_exist = Local_db_template_file_exists(Complete_templates_db_folder_path());
                                 goto case GlobalVariables.BackgroundThreadState.Download_files;
                             }
                             Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_loacl_db;
@@ -526,7 +526,7 @@ namespace Server
                                     Project_type == GlobalVariables.ProjectType.Robotools)
                             {
                                 // 1) Backup all tables to xlsx files
-                                Run_complite_backup();
+                                Run_complete_backup();
                                 // 2) Sync again local default tables
                                 List<GlobalVariables.XlsxTablesType> xlsx_default_tables = new List<GlobalVariables.XlsxTablesType>(
                                                 GlobalVariables.Xlsx_default_tables_file);

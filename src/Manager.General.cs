@@ -305,21 +305,21 @@ namespace Server
                 }
                 else
                 {
-                    // r collects the mainboard service reply or a validation message, and it is
-                    // appended to every result text in this branch.
-                    string r = string.Empty;
+                    // mainboard_check_message collects the mainboard service reply or a validation
+                    // message, and it is appended to every result text in this branch.
+                    string mainboard_check_message = string.Empty;
                     if (Network_connection)
                     {
                         // Accepts only letters, digits and spaces; the empty string also matches,
                         // which is why emptiness is checked separately.
-                        System.Text.RegularExpressions.Regex regx = new System.Text.RegularExpressions.Regex("^[a-zA-Z0-9 ]*$");
-                        if (Robot_info.Robot_serial_number != string.Empty && regx.IsMatch(Robot_info.Robot_serial_number) && Robot_info.Mainboard_serial_number != string.Empty)
-                            r = API.PriorityAPI.Update_priority_mainboard_version(Robot_info.Robot_serial_number, (int)Robot_info.Robot_type, 
+                        System.Text.RegularExpressions.Regex serial_number_pattern = new System.Text.RegularExpressions.Regex("^[a-zA-Z0-9 ]*$");
+                        if (Robot_info.Robot_serial_number != string.Empty && serial_number_pattern.IsMatch(Robot_info.Robot_serial_number) && Robot_info.Mainboard_serial_number != string.Empty)
+                            mainboard_check_message = API.PriorityAPI.Update_priority_mainboard_version(Robot_info.Robot_serial_number, (int)Robot_info.Robot_type, 
                                 Robot_info.Mainboard_serial_number, Robot_info.Mainboard_version);
-                        else if (Robot_info.Robot_serial_number == string.Empty || !regx.IsMatch(Robot_info.Robot_serial_number))
-                            r += "Invalid Robot Serial Number";
+                        else if (Robot_info.Robot_serial_number == string.Empty || !serial_number_pattern.IsMatch(Robot_info.Robot_serial_number))
+                            mainboard_check_message += "Invalid Robot Serial Number";
                         else
-                            r += "Invalid Mainboard Serial Number";
+                            mainboard_check_message += "Invalid Mainboard Serial Number";
                     }
 
                     // Matches the first row for this robot type whose mainboard version list
@@ -334,14 +334,14 @@ namespace Server
                     {
                         have_update = true;
                         need_update = false;
-                        update_result = "Unsupported Mainboard Version" + Environment.NewLine + r;
+                        update_result = "Unsupported Mainboard Version" + Environment.NewLine + mainboard_check_message;
                         required_download_version = string.Empty;
                     }
                     else if (Robot_info.Software_test_id == 255 && Robot_info.Software_release_id != current_software_version.software_version_release_id)
                     {
                         have_update = false;
                         need_update = true;
-                        update_result = r;
+                        update_result = mainboard_check_message;
                         required_download_version = current_software_version.software_version_release_id + "." + current_software_version.software_version_test_id;
                     }
                     else if ((Robot_info.Software_release_id != current_software_version.software_version_release_id) ||
@@ -349,14 +349,14 @@ namespace Server
                     {
                         have_update = false;
                         need_update = true;
-                        update_result = r;
+                        update_result = mainboard_check_message;
                         required_download_version = current_software_version.software_version_release_id + "." + current_software_version.software_version_test_id;
                     }
                     else
                     {
                         have_update = false;
                         need_update = false;
-                        update_result = r;
+                        update_result = mainboard_check_message;
                         required_download_version = string.Empty;
                     }
 
@@ -414,7 +414,7 @@ namespace Server
         /// second '=', and bool.Parse throws on anything other than True or False. An empty third
         /// line leaves the text empty, and the download version is always empty.
         /// </summary>
-        private static SoftwareUpdatesEvent Analize_software_update_result(List<string> result)
+        private static SoftwareUpdatesEvent Analyze_software_update_result(List<string> result)
         {
             bool have_update = bool.Parse(result[0].Split('=')[1]);
             bool need_update = bool.Parse(result[1].Split('=')[1]);
@@ -441,9 +441,9 @@ namespace Server
                 // fall in the same second, in which case AppendAllText adds to the same file.
                 string file_path = Application_local_folder_path + @"Temp\" + Robot_info.Robot_serial_number + " - " + DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss") + ".csv";
                 string txt = String.Empty;
-                foreach (GlobalVariables.APIEepromParameterType eeprom_index in GlobalVariables.Eeprom_param_values)
+                foreach (GlobalVariables.APIEepromParameterType eeprom_param in GlobalVariables.Eeprom_param_values)
                 {
-                    txt += eeprom_index.Parameter_id + "," + eeprom_index.Parameter_name + "," + eeprom_index.Parameter_default_value + "," + eeprom_index.Parameter_value + Environment.NewLine;
+                    txt += eeprom_param.Parameter_id + "," + eeprom_param.Parameter_name + "," + eeprom_param.Parameter_default_value + "," + eeprom_param.Parameter_value + Environment.NewLine;
                 }
                 System.IO.File.AppendAllText(file_path, txt);
                 return true;
@@ -466,9 +466,9 @@ namespace Server
                 // Inside the folder Get_robot_settings_List lists
                 string file_path = AccessOleDbAPI.File_path(Application_local_folder_path + "User Settings", Robot_info.Robot_serial_number + " - " + DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss") + ".csv");
                 string txt = String.Empty;
-                foreach (GlobalVariables.UserSettingType eeprom_index in GlobalVariables.User_settings_dictionary)
+                foreach (GlobalVariables.UserSettingType user_setting in GlobalVariables.User_settings_dictionary)
                 {
-                    txt += eeprom_index.Param_index + "," + eeprom_index.Param_name + "," + eeprom_index.Param_value + Environment.NewLine;
+                    txt += user_setting.Param_index + "," + user_setting.Param_name + "," + user_setting.Param_value + Environment.NewLine;
                 }
                 System.IO.File.AppendAllText(file_path, txt);
                 return true;
@@ -489,9 +489,9 @@ namespace Server
         public static Dictionary<string, string> Get_robot_settings_List(bool get_dates_only = true)
         {
             Dictionary<string, string> setting_dictionary = new Dictionary<string, string>();
-            System.IO.DirectoryInfo dinfo = new System.IO.DirectoryInfo(Application_local_folder_path + @"User Settings\");
-            System.IO.FileInfo[] Files = dinfo.GetFiles().OrderBy(file => file.Name).ToArray();
-            foreach (System.IO.FileInfo file in Files)
+            System.IO.DirectoryInfo user_settings_folder = new System.IO.DirectoryInfo(Application_local_folder_path + @"User Settings\");
+            System.IO.FileInfo[] sorted_files = user_settings_folder.GetFiles().OrderBy(file => file.Name).ToArray();
+            foreach (System.IO.FileInfo file in sorted_files)
             {
                 // The files of this serial: "<serial> - <date>.csv"
                 if (file.Name.StartsWith(Robot_info.Robot_serial_number + " - "))
@@ -645,8 +645,7 @@ namespace Server
             string message = string.Empty;
             Robot_enable_telemetry(null, 0);
             await Task.Delay(200);
-            SoftwareUpdatesEvent software_updates_event = Get_Software_Update_Event();
-            if (software_updates_event.Have_update == true)
+            if (Get_Software_Update_Event().Have_update == true)
             {
                 message = "A new robot software is available";
                 if (!Notification_messages.Contains(message))

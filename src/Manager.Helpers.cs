@@ -71,7 +71,7 @@ namespace Server
             if (!Directory.Exists(@"C:\RenbeLio\STM Software Programmer\"))
                 Stm_files_exist = false;
             //Check the file burner correctly download
-            else if (Directory.GetFiles(@"C:\RenbeLio\STM Software Programmer\", "*", SearchOption.AllDirectories).Sum(t => (new FileInfo(t).Length)) != 7352572)
+            else if (Directory.GetFiles(@"C:\RenbeLio\STM Software Programmer\", "*", SearchOption.AllDirectories).Sum(t => (new FileInfo(t).Length)) != STM_FILES_TOTAL_SIZE)
             {
                 // The programmer folder counts as valid only when its files, summed recursively,
                 // come to exactly this byte total. Any other total, for example from a
@@ -238,16 +238,16 @@ namespace Server
 
                     // Passing true reads telemetry of the last connected robot too, so a feedback
                     // can still carry data after a disconnect.
-                    foreach (var type_name in Get_enum_as_list("TelemetryIndex", true))
+                    foreach (var telemetry_name in Get_enum_as_list("TelemetryIndex", true))
                     {
-                        string type_value = Robot_api.Response_info[Get_index_of_enum_value("ApiMessageId", "Telemetry")].api_parameters[Get_index_of_enum_value("TelemetryIndex", type_name)].parameter.ToString();
-                        File.AppendAllText(Application_local_folder_path + @"Temp\system_view.txt", type_name + ": " + type_value + Environment.NewLine);
+                        string telemetry_value = Robot_api.Response_info[Get_index_of_enum_value("ApiMessageId", "Telemetry")].api_parameters[Get_index_of_enum_value("TelemetryIndex", telemetry_name)].parameter.ToString();
+                        File.AppendAllText(Application_local_folder_path + @"Temp\system_view.txt", telemetry_name + ": " + telemetry_value + Environment.NewLine);
                     }
 
-                    long file_info_length = new FileInfo(Application_local_folder_path + @"Temp\system_view.txt").Length;
+                    long system_view_file_length = new FileInfo(Application_local_folder_path + @"Temp\system_view.txt").Length;
                     // Logs always come from this fixed folder, while system_view.txt uses
                     // Application_local_folder_path.
-                    DirectoryInfo dinfo = new DirectoryInfo(@"C:\RenbeLio\Robotools\Project\Files\Logs\");
+                    DirectoryInfo logs_folder = new DirectoryInfo(@"C:\RenbeLio\Robotools\Project\Files\Logs\");
 
                     // Shrinks the attachment step by step: it zips the newest 10 log files, then
                     // 9, and so on, and keeps the first zip that fits. Example: with Max_size
@@ -255,12 +255,12 @@ namespace Server
                     // passes because 4,902,000 < 5,000,000.
                     for (int i = 10; i >= 1; i--)
                     {
-                        List<string> files_take_in_order = new List<string>();
-                        files_take_in_order.AddRange(dinfo.GetFiles().OrderByDescending(fi => fi.LastWriteTime).Take(i).Select(n => n.FullName).ToList());
-                        Extract_files_to_zip(files_take_in_order);
-                        long format_zip_file_length = new FileInfo(@"C:\RenbeLio\Robotools\Project\Files\Temp\zip temp.zip").Length;
+                        List<string> newest_log_files = new List<string>();
+                        newest_log_files.AddRange(logs_folder.GetFiles().OrderByDescending(fi => fi.LastWriteTime).Take(i).Select(n => n.FullName).ToList());
+                        Extract_files_to_zip(newest_log_files);
+                        long zip_file_length = new FileInfo(@"C:\RenbeLio\Robotools\Project\Files\Temp\zip temp.zip").Length;
 
-                        if (format_zip_file_length + file_info_length < Selected_mail_configuration.Max_size)
+                        if (zip_file_length + system_view_file_length < Selected_mail_configuration.Max_size)
                         {
                             attached_files.AddRange(new string[] { @"C:\RenbeLio\Robotools\Project\Files\Temp\zip temp.zip", Application_local_folder_path + @"Temp\system_view.txt" });
                             break;
@@ -270,7 +270,7 @@ namespace Server
                         // sizes are appended to the HTML body.
                         if (i == 1)
                         {
-                            message += "</br>Erorr : The logs files bigger from valid size</br>Zip file size :" + format_zip_file_length.ToString() + "</br>System view file size :" + file_info_length.ToString();
+                            message += "</br>Erorr : The logs files bigger from valid size</br>Zip file size :" + zip_file_length.ToString() + "</br>System view file size :" + system_view_file_length.ToString();
                         }
                     }
 
@@ -383,29 +383,29 @@ namespace Server
         {
             for (int i = 0; i < data_table.Rows.Count; i++)
             {
-                for (int i1 = 8; i1 < data_table.Rows[i].ItemArray.Count(); i1++)
+                for (int column = 8; column < data_table.Rows[i].ItemArray.Count(); column++)
                 {
-                    if (!data_table.Rows[i][i1].Equals(DBNull.Value))
+                    if (!data_table.Rows[i][column].Equals(DBNull.Value))
                     {
-                        data_table.Rows[i][i1] = data_table.Rows[i][i1].ToString().ToLower();
-                        data_table.Rows[i][i1] = data_table.Rows[i][i1].ToString().Replace("_", " ");
-                        data_table.Rows[i][i1] = data_table.Rows[i][i1].ToString().Replace("-", " ");
-                        data_table.Rows[i][i1] = data_table.Rows[i][i1].ToString().Replace(".", " ");
-                        List<string> j = data_table.Rows[i][i1].ToString().Split(' ').ToList();
+                        data_table.Rows[i][column] = data_table.Rows[i][column].ToString().ToLower();
+                        data_table.Rows[i][column] = data_table.Rows[i][column].ToString().Replace("_", " ");
+                        data_table.Rows[i][column] = data_table.Rows[i][column].ToString().Replace("-", " ");
+                        data_table.Rows[i][column] = data_table.Rows[i][column].ToString().Replace(".", " ");
+                        List<string> words = data_table.Rows[i][column].ToString().Split(' ').ToList();
                         // Runs of separators leave empty split parts; they are skipped so the
                         // result never has double spaces.
-                        data_table.Rows[i][i1] = "";
-                        for (int j1 = 0; j1 < j.Count(); j1++)
+                        data_table.Rows[i][column] = "";
+                        for (int word_index = 0; word_index < words.Count(); word_index++)
                         {
-                            if (j[j1] != "")
+                            if (words[word_index] != "")
                             {
-                                data_table.Rows[i][i1] += Char.ToUpper(j[j1][0]) + j[j1].Substring(1) + " ";
+                                data_table.Rows[i][column] += Char.ToUpper(words[word_index][0]) + words[word_index].Substring(1) + " ";
                             }
                         }
                         // Removes the trailing space added after the last word; a cell with only
                         // separators stays as "".
-                        if (data_table.Rows[i][i1].ToString().Length > 0)
-                            data_table.Rows[i][i1] = data_table.Rows[i][i1].ToString().Remove(data_table.Rows[i][i1].ToString().Length - 1);
+                        if (data_table.Rows[i][column].ToString().Length > 0)
+                            data_table.Rows[i][column] = data_table.Rows[i][column].ToString().Remove(data_table.Rows[i][column].ToString().Length - 1);
                     }
                 }
             }
@@ -429,11 +429,11 @@ namespace Server
             try
             {
                 Type enum_api_type = Type.GetType(Robot_api.GetType().ToString() + "+" + type);
-                foreach (var enum_robot in Enum.GetValues(enum_api_type))
+                foreach (var enum_value in Enum.GetValues(enum_api_type))
                 {
-                    if (enum_robot.ToString() == value)
+                    if (enum_value.ToString() == value)
                     {
-                        return (int)enum_robot;
+                        return (int)enum_value;
                     }
                 }
             }
@@ -454,9 +454,9 @@ namespace Server
 
             Type enum_api_type = Type.GetType(Robot_api.GetType().ToString() + "+" + enum_type);
             List<string> items = new List<string>();
-            foreach (var enum_robot in Enum.GetValues(enum_api_type))
+            foreach (var enum_value in Enum.GetValues(enum_api_type))
             {
-                items.Add(enum_robot.ToString());
+                items.Add(enum_value.ToString());
             }
             return items;
         }
@@ -477,9 +477,9 @@ namespace Server
             Type enum_api_type = Type.GetType(api_name + "+" + enum_name);
             if (enum_api_type == null) return items;
 
-            foreach (var enum_robot in Enum.GetValues(enum_api_type))
+            foreach (var enum_value in Enum.GetValues(enum_api_type))
             {
-                items.Add(enum_robot.GetHashCode(), enum_robot.ToString());
+                items.Add(enum_value.GetHashCode(), enum_value.ToString());
             }
 
             return items;
@@ -567,7 +567,7 @@ namespace Server
         /// an existing file is reused, so only a whole download is kept. The shared software_version_local_full_path is
         /// set in both cases.
         /// </summary>
-        private static void Download_software_verion()
+        private static void Download_software_version()
         {
             string file_name = Path.GetFileName(Robot_info.Software_update_version_path);
             software_version_local_full_path = Application_local_folder_path + @"Software Versions\" + file_name;

@@ -15,7 +15,7 @@ namespace Server
         /// workbook and empties the queue. A later copy of a table replaces an earlier one; other
         /// sheets of the workbook stay.
         /// </summary>
-        private static void Run_complite_backup()
+        private static void Run_complete_backup()
         {
             List<GlobalVariables.LocalDatabaseBackupType> tables = Remote_sql_server_tables_to_backup.ToList();
             Remote_sql_server_tables_to_backup.Clear();

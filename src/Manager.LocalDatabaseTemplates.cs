@@ -20,13 +20,13 @@ namespace Server
         /// The folder of the templates, which is the local database folder of the edition (no
         /// trailing "\"). It also completes Local_db_template_file_full_path for that folder.
         /// </summary>
-        private static string Complete_tamplates_db_folder_path()
+        private static string Complete_templates_db_folder_path()
         {
             Local_db_template_file_full_path = AccessOleDbAPI.File_path(Local_sql_server_path.Dns_path, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME);
             return Local_sql_server_path.Dns_path;
         }
 
-        private static bool Local_db_tamplates_is_exit(string folder_path)
+        private static bool Local_db_template_file_exists(string folder_path)
         {
             return File.Exists(AccessOleDbAPI.File_path(folder_path, GlobalVariables.LOCAL_DB_TAMPLATE_FILE_NAME));
         }

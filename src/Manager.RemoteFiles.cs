@@ -16,8 +16,8 @@ namespace Server
         private static string Server_WEB_Templates_path { get { return Http_server_folder_path + "Local DB/"; } }
         private static Stopwatch Remote_files_stm_folder_download_time_use;
         private static TimeSpan Remote_files_stm_folder_download_time;
-        private static Stopwatch Remote_files_tamplates_folder_download_time_use;
-        private static TimeSpan Remote_files_tamplates_folder_download_time;
+        private static Stopwatch Remote_files_templates_folder_download_time_use;
+        private static TimeSpan Remote_files_templates_folder_download_time;
         // Byte total of a whole STM programmer folder, the one Check_for_local_files expects
         private const long STM_FILES_TOTAL_SIZE = 7352572;
 
@@ -47,7 +47,7 @@ namespace Server
         /// True when folder_path holds the whole STM programmer: its files, summed with those of
         /// its subfolders, come to STM_FILES_TOTAL_SIZE.
         /// </summary>
-        private static bool STM_files_is_exit(string folder_path)
+        private static bool Stm_folder_is_complete(string folder_path)
         {
             return Directory.Exists(folder_path + "\\") &&
                    Directory.GetFiles(folder_path + "\\", "*", SearchOption.AllDirectories).Sum(t => new FileInfo(t).Length) == STM_FILES_TOTAL_SIZE;

@@ -632,7 +632,7 @@ namespace Server
                 }
                 path = software_version_local_full_path;
             }
-            await Burn_new_software_verion(robot_type, baud_rate, path, com_port, false);
+            await Burn_new_software_version(robot_type, baud_rate, path, com_port, false);
             // Periodic communication is re-enabled and the first strings are re-read once burning
             // has finished.
             Robot_enable_periodic_communication(true);

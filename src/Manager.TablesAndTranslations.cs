@@ -53,15 +53,15 @@ namespace Server
                     // first null column ends the list. A gap therefore drops every parameter after
                     // it. A table with fewer than 150 Param columns throws on the first missing
                     // column name unless a null comes first.
-                    for (var count = 1; count <= 150; count++)
+                    for (var count = 1; count <= DEBUG_MAX_PARAM; count++)
                     {
                         if (row["Param " + count] != DBNull.Value)
                         {
                             // A name that matches an earlier parameter of the same line is still
                             // added. Only the later copies get Is_duplicated true, and the first
                             // one stays false.
-                            bool is_dublicated = debug_line.Debug_data.Find(name => name.Name == row["Param " + count].ToString()) == null ? false : true;
-                            debug_line.Debug_data.Add(new DebugInfoType.DebugParametersType() { Name = row["Param " + count].ToString(), Is_duplicated = is_dublicated });
+                            bool is_duplicated = debug_line.Debug_data.Find(name => name.Name == row["Param " + count].ToString()) == null ? false : true;
+                            debug_line.Debug_data.Add(new DebugInfoType.DebugParametersType() { Name = row["Param " + count].ToString(), Is_duplicated = is_duplicated });
                         }
                         else break;
 
@@ -201,10 +201,9 @@ namespace Server
                 settings.ContractResolver = new DictionaryAsArrayResolver();
             }
 
-            string languageValue = Server.Properties.Settings.Default.Traslation_jason;
             // An empty or missing setting makes the deserializer return null, which is replaced by
             // an empty dictionary.
-            Languages_dictionary = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<TranslationRowType, string>>(languageValue, settings);
+            Languages_dictionary = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<TranslationRowType, string>>(Server.Properties.Settings.Default.Traslation_jason, settings);
             if (Languages_dictionary == null)
                 Languages_dictionary = new Dictionary<TranslationRowType, string>();
 
@@ -237,24 +236,24 @@ namespace Server
                         // still kept.
                         var translation_value = row[selected_language.ToString()].ToString() != string.Empty ? row[selected_language.ToString()].ToString() : "";
                         var translation_key = row[LanguagesType.English.ToString()].ToString();
-                        var translation_controlller_name = row["Controller Name"].ToString();
+                        var translation_controller_name = row["Controller Name"].ToString();
                         // A null width or font size is stored as -1. A non-null value has to be a
                         // double, or the cast throws.
-                        var traslation_max_width = row["Max Width"] != DBNull.Value ? (double)row["Max Width"] : -1;
-                        var traslation_index = (int)row["Index"];
-                        var traslation_font_weight = row["Font Weight"].ToString();
-                        var traslation_font_family = row["Font Family"].ToString();
-                        var traslation_font_style = row["Font Style"].ToString();
-                        var traslation_font_stretch = row["Font Stretch"].ToString();
-                        var traslation_font_size = row["Font Size"] != DBNull.Value ? (double)row["Font Size"] : -1;
+                        var translation_max_width = row["Max Width"] != DBNull.Value ? (double)row["Max Width"] : -1;
+                        var translation_index = (int)row["Index"];
+                        var translation_font_weight = row["Font Weight"].ToString();
+                        var translation_font_family = row["Font Family"].ToString();
+                        var translation_font_style = row["Font Style"].ToString();
+                        var translation_font_stretch = row["Font Stretch"].ToString();
+                        var translation_font_size = row["Font Size"] != DBNull.Value ? (double)row["Font Size"] : -1;
                        
-                        var traslation_key = new TranslationRowType(translation_key, translation_controlller_name, traslation_max_width, traslation_font_weight, traslation_font_family, traslation_font_style, traslation_font_stretch, traslation_font_size, traslation_index);
+                        var translation_row = new TranslationRowType(translation_key, translation_controller_name, translation_max_width, translation_font_weight, translation_font_family, translation_font_style, translation_font_stretch, translation_font_size, translation_index);
                        
                         // Only the first row for each key is kept, as far as TranslationRowType
                         // equality decides.
-                        if (!Languages_dictionary.ContainsKey(traslation_key))
+                        if (!Languages_dictionary.ContainsKey(translation_row))
                         {
-                            Languages_dictionary.Add(traslation_key, translation_value);
+                            Languages_dictionary.Add(translation_row, translation_value);
                         }
                     }
 
@@ -281,7 +280,7 @@ namespace Server
 
 
 
-        private static void Insert_new_traslations(TranslationRowType new_translation_key)
+        private static void Insert_new_translations(TranslationRowType new_translation_key)
         {
             // A new key is skipped if one already has the same source text, compared without case,
             // and the same controller name. It is also skipped if the text already appears as a
@@ -312,7 +311,7 @@ namespace Server
             }
         }
 
-        private static void Update_traslation_data_base(TranslationRowType new_translation_key)
+        private static void Update_translation_database(TranslationRowType new_translation_key)
         {
             try
             {
@@ -323,12 +322,12 @@ namespace Server
                     Database_api.Database_initial_catalog = "SW_ROBOTOOLS";
                     var width_value = (!double.IsInfinity(new_translation_key.Max_witdh) && !double.IsNaN(new_translation_key.Max_witdh)) ? new_translation_key.Max_witdh.ToString() : "";
                     string[] columns_to_update = { LanguagesType.English.ToString(), "Max Width", "Controller Name", "Font Weight", "Font Family", "Font Style", "Font Stretch", "Font Size" };
-                    string[] value = { new_translation_key.Source_string, width_value, new_translation_key.Controller_name, 
+                    string[] values_to_update = { new_translation_key.Source_string, width_value, new_translation_key.Controller_name, 
                         new_translation_key.Font_weight, new_translation_key.Font_family, new_translation_key.Font_style, new_translation_key.Font_stretch, new_translation_key.Font_size.ToString() };
 
-                    List<string> where_colserc = new List<string> { LanguagesType.English.ToString(), "Controller Name" };
+                    List<string> where_columns = new List<string> { LanguagesType.English.ToString(), "Controller Name" };
                     List<string> where_key = new List<string> { new_translation_key.Source_string, new_translation_key.Controller_name };
-                    Database_api.Update_row("Translations", columns_to_update, value, where_colserc, where_key);
+                    Database_api.Update_row("Translations", columns_to_update, values_to_update, where_columns, where_key);
                     // Dictionary.Add throws if an equal key is already present. The swallowed
                     // exception then ends the call after the database update has already been
                     // made.
@@ -343,8 +342,7 @@ namespace Server
 
         public static void Get_language_table()
         {
-            var tbl = Database_api.Send_query("SELECT * FROM [SW_ROBOTOOLS].[dbo].[Translations]");
-            Publish(new LanguageTableEvent(tbl));
+            Publish(new LanguageTableEvent(Database_api.Send_query("SELECT * FROM [SW_ROBOTOOLS].[dbo].[Translations]")));
         }
 
         public static bool Export_to_excel(DataTable data_table, string sheet_name, string file_path)

@@ -1,5 +1,5 @@
 // Stand-in for the maker's STM_Software_Programmer tool (RX robots): the members
-// Manager.Burn_new_software_verion calls. Start takes the settings; Software_version_program_start
+// Manager.Burn_new_software_version calls. Start takes the settings; Software_version_program_start
 // burns the image over the serial port (Programmers.UartBootloader) and returns when done.
 using Programmers;
 

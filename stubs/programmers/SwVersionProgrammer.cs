@@ -1,5 +1,5 @@
 // Stand-in for the maker's SW_Version_Programmer tool (RMP and Handling 2.0 robots): the members
-// Manager.Burn_new_software_verion calls. It burns the image in the background over the serial
+// Manager.Burn_new_software_version calls. It burns the image in the background over the serial
 // port (Programmers.UartBootloader) while the caller polls m_result and the page counts.
 using System.Threading;
 using Programmers;
