@@ -43,7 +43,7 @@ namespace Server
         private static ManagementEventWatcher configuration_changed;
         private static ManagementEventWatcher docking;
         private const System.IO.Ports.Parity PARITY = Parity.None;
-        private const byte DATA_BYTES = (byte)8;
+        private const byte DATA_BITS = 8;
         private const System.IO.Ports.StopBits STOP_BIT = StopBits.One;
         private const System.IO.Ports.Handshake HAND_SHAKE = Handshake.None;
         private const bool DTR_ENABLE = false;
@@ -54,7 +54,7 @@ namespace Server
             Receive_buffer_cyclic_index = 0;
             Serial_port = new SerialPort();
             Serial_port.Parity = PARITY;
-            Serial_port.DataBits = DATA_BYTES;
+            Serial_port.DataBits = DATA_BITS;
             Serial_port.StopBits = STOP_BIT;
             Serial_port.Handshake = HAND_SHAKE;
             Serial_port.DtrEnable = DTR_ENABLE;
@@ -95,9 +95,9 @@ namespace Server
             new ManagementObjectSearcher("root\\CIMV2",
             "SELECT * FROM Win32_PnPEntity");
 
-                    // A caption such as "USB Serial Device (COM3)" becomes "COM3": the substring
-                    // starts at "COM" and the final ")" is removed.
-                    string caption;
+                    // port_name gets "COM3" out of a caption such as "USB Serial Device (COM3)": the
+                    // substring starts at "COM" and the final ")" is removed.
+                    string port_name;
             foreach (ManagementObject queryObj in searcher.Get())
             {
                 //Loops through each device connected to the computer
@@ -110,10 +110,10 @@ namespace Server
                     {
 
                         //The removes everything but the com port Name
-                        caption = queryObj["Caption"].ToString()
+                        port_name = queryObj["Caption"].ToString()
                             .Substring(queryObj["Caption"].ToString().IndexOf("COM"));
-                        caption = caption.Remove(caption.Length - 1);
-                        Computer_comports.Add(caption);
+                        port_name = port_name.Remove(port_name.Length - 1);
+                        Computer_comports.Add(port_name);
 
                     }
                 }
@@ -149,23 +149,22 @@ namespace Server
 
             // Only ports that can really be opened go into the list, and ports held by another
             // program are recorded as locked.
-            List<string> available_ports = Check_for_available_ports(Computer_comports);
-            return available_ports;
+            return Check_for_available_ports(Computer_comports);
 
         }
 
         /// <summary>
         /// check the availables ports to see if there are accesible for software
         /// </summary> method is called in the Get_available_ports
-        /// <param name="all_ports"></param>
+        /// <param name="ports_to_check"></param>
         /// <returns></returns>
-        private List<string> Check_for_available_ports(List<string> all_ports)
+        private List<string> Check_for_available_ports(List<string> ports_to_check)
         {
             List<string> result = new List<string>();
             // One SerialPort object is reused for each probe, and only its name changes between
             // ports.
             SerialPort sp = new SerialPort();
-            foreach (var port in all_ports)
+            foreach (var port in ports_to_check)
             {
                 try
                 {                    
@@ -200,28 +199,28 @@ namespace Server
         {            
             // Comparing the saved snapshot with a fresh driver list in both directions gives the
             // ports that disappeared and the ones that appeared.
-            List<string> lost_port = All_ports.Except(System.IO.Ports.SerialPort.GetPortNames().ToList()).ToList();
-            List<string> new_port = System.IO.Ports.SerialPort.GetPortNames().ToList().Except(All_ports).ToList();
+            List<string> lost_ports = All_ports.Except(System.IO.Ports.SerialPort.GetPortNames().ToList()).ToList();
+            List<string> new_ports = System.IO.Ports.SerialPort.GetPortNames().ToList().Except(All_ports).ToList();
             bool port_change = false;
           
             if (eventType == EventType.Insertion)
             {
                 // a port is inserted
-                if (new_port.Count != 0)
+                if (new_ports.Count != 0)
                 {
                     port_change = true;
                     // Only the first new or lost port is applied, so if two change in one event
                     // the second one is missed.
-                    ports_name.Add(new_port[0]);
+                    ports_name.Add(new_ports[0]);
                 }
             }
             else if (eventType == EventType.Removal)
             {
                 // a port is removed and must be deleted from the list
-                if (lost_port.Count != 0)
+                if (lost_ports.Count != 0)
                 {
                     port_change = true;
-                    ports_name.Remove(lost_port[0]);
+                    ports_name.Remove(lost_ports[0]);
                 }
             }
 
