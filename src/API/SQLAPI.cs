@@ -58,21 +58,21 @@ namespace Server.API
             Connect();
             sql_params.Update_command.Connection = sql_params.Connection;
 
-            string id = string.Empty;
+            string where_clause = string.Empty;
             if(column_id_name.Count == row_id.Count)
             {
                 for (int i = 0; i < column_id_name.Count; i++)
                 {
-                    id += "[" + column_id_name[i] + "] = '" + row_id[i]?.Replace("'", "''") + "' AND ";
+                    where_clause += "[" + column_id_name[i] + "] = '" + row_id[i]?.Replace("'", "''") + "' AND ";
                 }
-                id = id.Remove(id.Length - 4);
+                where_clause = where_clause.Remove(where_clause.Length - 4);
             }
             else
             {
                 return;
             }            
 
-            sql_params.Update_command.CommandText = "UPDATE " + table_name + " SET " + column_name + "=" + cell_value + " WHERE " + id + " ;  ";
+            sql_params.Update_command.CommandText = "UPDATE " + table_name + " SET " + column_name + "=" + cell_value + " WHERE " + where_clause + " ;  ";
 
             sql_params.Data_adapter.UpdateCommand = sql_params.Update_command;
             sql_params.Data_adapter.UpdateCommand.ExecuteNonQuery();
@@ -86,26 +86,26 @@ namespace Server.API
         public override void Update_row(string table_name, string[] columns_names, string[] cells_values, List<string> column_id_name, List<string> row_id)
         {
             string column_to_update = string.Empty;
-            string id = string.Empty;
+            string where_clause = string.Empty;
 
             uint index = 0;//dont change to for loop, its not faster
-            foreach (string row in columns_names)
+            foreach (string column_name in columns_names)
             {
                 cells_values[index] = cells_values[index].Replace("'", "''");
-                column_to_update += "[" + row + "] = '" + cells_values[index] + "',";
+                column_to_update += "[" + column_name + "] = '" + cells_values[index] + "',";
                 index++;
             }
             column_to_update = column_to_update.Remove(column_to_update.Length - 1);
 
-            id = string.Empty;
+            where_clause = string.Empty;
             if (column_id_name.Count == row_id.Count)
             {
                 for (int i = 0; i < column_id_name.Count; i++)
                 {
                     row_id[i] = row_id[i].Replace("'", "''");
-                    id += "[" + column_id_name[i] + "] = '" + row_id[i] + "' AND ";
+                    where_clause += "[" + column_id_name[i] + "] = '" + row_id[i] + "' AND ";
                 }
-                id = id.Remove(id.Length - 4);
+                where_clause = where_clause.Remove(where_clause.Length - 4);
             }
             else
             {
@@ -114,7 +114,7 @@ namespace Server.API
 
             Connect();
             sql_params.Update_command.Connection = sql_params.Connection;
-            sql_params.Update_command.CommandText = "UPDATE " + table_name + " SET " + column_to_update + " WHERE (" + id + " );  ";
+            sql_params.Update_command.CommandText = "UPDATE " + table_name + " SET " + column_to_update + " WHERE (" + where_clause + " );  ";
 
             sql_params.Data_adapter.UpdateCommand = sql_params.Update_command;
             sql_params.Data_adapter.UpdateCommand.ExecuteNonQuery();
@@ -320,19 +320,19 @@ namespace Server.API
                 DataSet dataSet = new DataSet();
                 DataTable data_table = new DataTable();
 
-                string statment_sort_by_columns_name = string.Empty;
+                string order_by_clause = string.Empty;
                 if(sort_by_columns_name != null)
                 {
-                    statment_sort_by_columns_name += " ORDER BY ";
+                    order_by_clause += " ORDER BY ";
                     foreach (var item in sort_by_columns_name)
                     {
-                        statment_sort_by_columns_name += "[" + item + "],";
+                        order_by_clause += "[" + item + "],";
                     }
-                    statment_sort_by_columns_name = statment_sort_by_columns_name.Remove(statment_sort_by_columns_name.Count()-1);
+                    order_by_clause = order_by_clause.Remove(order_by_clause.Count()-1);
                 }
 
                 sql_params.Select_command.Connection = sql_params.Connection;
-                sql_params.Select_command.CommandText = "SELECT * FROM " + table_name + statment_sort_by_columns_name;
+                sql_params.Select_command.CommandText = "SELECT * FROM " + table_name + order_by_clause;
                 sql_params.Data_adapter.SelectCommand = sql_params.Select_command;
 
                 //We need to pass any parameters associated with the select command object being used
@@ -473,14 +473,12 @@ namespace Server.API
             data_table.Locale = System.Globalization.CultureInfo.InvariantCulture;
             sql_params.Data_adapter.Fill(data_table);
 
-            List<object> all_tables_names = new List<object>();
             DataRowCollection my_rows = data_table.Rows;
             int i = 0;
             string[] output = new string[my_rows.Count];
             foreach (DataRow my_row in my_rows)//no best practice to insert to a data table  
             {
-                object data = my_rows[i][2];
-                output[i] = (data).ToString();
+                output[i] = my_rows[i][2].ToString();
                 i++;
             }
 
@@ -563,7 +561,7 @@ namespace Server.API
                 command.Append("' AND COLUMN_NAME = '"); 
                 command.Append(column.Replace("'", "''"));
                 command.Append("') BEGIN ALTER TABLE [");
-                command.Append(database_initial);
+                command.Append(database_initial_catalog);
                 command.Append("].[dbo].[");
                 command.Append(table_name);
                 command.Append("] ADD [");
@@ -714,7 +712,7 @@ namespace Server.API
         {
             Connect();
             table_name = table_name.Replace("[", "").Replace("]", "");
-            DateTime retVal = new DateTime();
+            DateTime latest_update = new DateTime();
 
             //get latest table modify date
             DataSet dataSet = new DataSet();
@@ -764,7 +762,7 @@ namespace Server.API
                 DateTime.TryParse(data_table.Rows[1]["last_user_update"].ToString(), out last_updated_date);
 
             //return the latest date and time from the last_updated_date and modify_date
-            retVal = new DateTime[2] { modify_date, last_updated_date}.Max();
+            latest_update = new DateTime[2] { modify_date, last_updated_date}.Max();
 
             //Clean up our objects
             sql_params.Select_command.Dispose();
@@ -772,7 +770,7 @@ namespace Server.API
             dataSet.Dispose();
             Disconnect();
 
-            return retVal;
+            return latest_update;
         }
 
 
