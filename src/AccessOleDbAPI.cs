@@ -58,7 +58,7 @@ namespace Server
 
         public override bool Connect(string timeout = "3")
         {
-            return File.Exists(Template_path) && File.Exists(Workbook_path(database_initial));
+            return File.Exists(Template_path) && File.Exists(Workbook_path(database_initial_catalog));
         }
 
         public override void Disconnect()
@@ -68,7 +68,7 @@ namespace Server
 
         public override DataTable Get_table(string table_name, List<string> sort_by_columns_name = null)
         {
-            DataTable data_table = Read_table(database_initial, table_name);
+            DataTable data_table = Read_table(database_initial_catalog, table_name);
             if (sort_by_columns_name != null && data_table.Rows.Count > 0)
             {
                 // ORDER BY: NULLs first, as SQL Server sorts them
@@ -91,9 +91,9 @@ namespace Server
                 if (!query.Success)
                     return new DataTable();
 
-                List<string> name = Regex.Matches(query.Groups["name"].Value, @"\[([^\]]*)\]|([^\s.\[\]]+)")
+                List<string> name_parts = Regex.Matches(query.Groups["name"].Value, @"\[([^\]]*)\]|([^\s.\[\]]+)")
                                          .Cast<Match>().Select(part => Bare_name(part.Value)).ToList();
-                DataTable data_table = Read_table(name.Count > 1 ? name[0] : database_initial, name.Last());
+                DataTable data_table = Read_table(name_parts.Count > 1 ? name_parts[0] : database_initial_catalog, name_parts.Last());
 
                 if (query.Groups["column"].Success)
                 {
@@ -116,7 +116,7 @@ namespace Server
         /// </summary>
         public override DateTime Get_last_updated_date_time(string table_name)
         {
-            string path = Workbook_path(database_initial);
+            string path = Workbook_path(database_initial_catalog);
             return File.Exists(path) ? File.GetLastWriteTime(path) : new DateTime();
         }
 
@@ -129,7 +129,7 @@ namespace Server
         {
             lock (file_lock)
             {
-                string path = Workbook_path(database_initial);
+                string path = Workbook_path(database_initial_catalog);
                 string table = Bare_name(table_name);
                 Dictionary<string, Type> types = Template_column_types(table);
                 using (XLWorkbook workbook = File.Exists(path) ? Open(path) : new XLWorkbook())
@@ -161,7 +161,7 @@ namespace Server
         {
             lock (file_lock)
             {
-                string path = Workbook_path(database_initial);
+                string path = Workbook_path(database_initial_catalog);
                 Dictionary<string, Dictionary<string, Type>> template = Template_tables(Template_path);
                 using (XLWorkbook workbook = File.Exists(path) ? Open(path) : new XLWorkbook())
                 {
@@ -200,7 +200,7 @@ namespace Server
 
             lock (file_lock)
             {
-                string path = Workbook_path(database_initial);
+                string path = Workbook_path(database_initial_catalog);
                 string table = Bare_name(table_name);
                 using (XLWorkbook workbook = Open(path))
                 {

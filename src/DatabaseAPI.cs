@@ -21,12 +21,12 @@ namespace Server
         protected string database_path;
         protected string database_username;
         protected string database_password;
-        protected string database_initial;
+        protected string database_initial_catalog;
 
         public string Database_path { get { return database_path; } set { database_path = value; } }
         public string Database_username { get { return database_username; } set { database_username = value; } }
         public string Database_password { get { return database_password; } set { database_password = value; } }
-        public string Database_initial_catalog { get { return database_initial; } set { database_initial = value; } }
+        public string Database_initial_catalog { get { return database_initial_catalog; } set { database_initial_catalog = value; } }
 
         public abstract bool Connect(string timeout = "3");
         public abstract void Disconnect();
@@ -109,7 +109,7 @@ namespace Server
         /// </summary>
         protected string Sql_connection_string(string timeout)
         {
-            return "Initial Catalog= " + database_initial + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";Connection Timeout = " + timeout + ";";
+            return "Initial Catalog= " + database_initial_catalog + ";Password=" + database_password + ";User ID=" + database_username + ";Data Source=" + database_path + ";Connection Timeout = " + timeout + ";";
         }
 
         // Runs a command on the SQL server this API points at, connected as SqlAPI connects.
