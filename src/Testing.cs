@@ -204,7 +204,7 @@ namespace Server
                         int bit_test_id = parameters.FirstOrDefault();
                         bit_result_received = false;
                         Manager.Bit_send(device, command.Sub_api_message_type, bit_test_id, Manager.Get_bit_test_input_params(bit_test_id, device.Robot_type).Values
-                                                                                                   .Select((input, index) => new { input, index }).ToDictionary(input => input.index, input => input.input));
+                                                                                                   .Select((input, index) => new { input, index }).ToDictionary(entry => entry.index, entry => entry.input));
                         while (Manager.Wait_for_bit_result && !Test_canceled)
                             Thread.Sleep(10);
                         answered = bit_result_received;
