@@ -20,8 +20,8 @@ namespace SqlServerStandIn
         /// <summary>SQL type of a declared column type (T-SQL spelling kept in SQLite); null for "no declared type".</summary>
         public static SqlType? FromDecl(string decl, bool unknownIfBlob = false)
         {
-            string b = (decl ?? "").Split('(')[0].Trim().ToLowerInvariant();
-            return b switch
+            string baseType = (decl ?? "").Split('(')[0].Trim().ToLowerInvariant();
+            return baseType switch
             {
                 "int" or "integer" or "mediumint" => SqlType.Int,
                 "bigint" => SqlType.BigInt,
@@ -216,19 +216,19 @@ namespace SqlServerStandIn
     /// </summary>
     public static class Rpc
     {
-        public static (string Sql, Dictionary<string, Variable> Parameters, string Error) ExecuteSql(byte[] p)
+        public static (string Sql, Dictionary<string, Variable> Parameters, string Error) ExecuteSql(byte[] payload)
         {
-            int i = BitConverter.ToInt32(p, 0); // ALL_HEADERS
-            if (BitConverter.ToUInt16(p, i) != 0xFFFF || BitConverter.ToUInt16(p, i + 2) != 10)
+            int i = BitConverter.ToInt32(payload, 0); // ALL_HEADERS
+            if (BitConverter.ToUInt16(payload, i) != 0xFFFF || BitConverter.ToUInt16(payload, i + 2) != 10)
                 return (null, null, "The stand-in runs only sp_executesql (CommandType.Text): no stored procedures.");
             i += 6; // procedure id and option flags
             var values = new List<object>();
             try
             {
-                while (i < p.Length)
+                while (i < payload.Length)
                 {
-                    i += 1 + p[i] * 2 + 1; // name (the declarations name it again) and status flags
-                    values.Add(Value(p, ref i));
+                    i += 1 + payload[i] * 2 + 1; // name (the declarations name it again) and status flags
+                    values.Add(Value(payload, ref i));
                 }
             }
             catch (NotSupportedException e) { return (null, null, e.Message); }
@@ -241,46 +241,46 @@ namespace SqlServerStandIn
         }
 
         /// <summary>TYPE_INFO and value of one parameter, as SQLite binds it (long, double, string or null).</summary>
-        static object Value(byte[] p, ref int i)
+        static object Value(byte[] payload, ref int i)
         {
-            byte type = p[i++];
+            byte type = payload[i++];
             switch (type)
             {
                 case 0x26: case 0x68: case 0x6D: case 0x6F: // INTN, BITN, FLTN, DATETIMN
                     {
-                        int len = p[++i]; i++;
+                        int len = payload[++i]; i++;
                         int at = i; i += len;
                         if (len == 0) return null;
-                        if (type == 0x6D) return len == 4 ? (double)BitConverter.ToSingle(p, at) : BitConverter.ToDouble(p, at);
+                        if (type == 0x6D) return len == 4 ? BitConverter.ToSingle(payload, at) : BitConverter.ToDouble(payload, at);
                         if (type == 0x6F)
-                            return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(p, at)).AddTicks((long)Math.Round(BitConverter.ToUInt32(p, at + 4) * (TimeSpan.TicksPerSecond / 300.0)))
+                            return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(payload, at)).AddTicks((long)Math.Round(BitConverter.ToUInt32(payload, at + 4) * (TimeSpan.TicksPerSecond / 300.0)))
                                 .ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                        return len switch { 1 => (long)p[at], 2 => BitConverter.ToInt16(p, at), 4 => BitConverter.ToInt32(p, at), _ => BitConverter.ToInt64(p, at) };
+                        return len switch { 1 => payload[at], 2 => BitConverter.ToInt16(payload, at), 4 => BitConverter.ToInt32(payload, at), _ => BitConverter.ToInt64(payload, at) };
                     }
                 case 0xE7: case 0xEF: // NVARCHAR, NCHAR
                     {
-                        int max = BitConverter.ToUInt16(p, i); i += 2 + 5;
+                        int max = BitConverter.ToUInt16(payload, i); i += 2 + 5;
                         if (max != 0xFFFF)
                         {
-                            int len = BitConverter.ToUInt16(p, i); i += 2;
+                            int len = BitConverter.ToUInt16(payload, i); i += 2;
                             if (len == 0xFFFF) return null;
                             i += len;
-                            return Encoding.Unicode.GetString(p, i - len, len);
+                            return Encoding.Unicode.GetString(payload, i - len, len);
                         }
-                        ulong total = BitConverter.ToUInt64(p, i); i += 8;
+                        ulong total = BitConverter.ToUInt64(payload, i); i += 8;
                         if (total == ulong.MaxValue) return null;
                         var text = new MemoryStream();
-                        for (int chunk; (chunk = BitConverter.ToInt32(p, i)) != 0; i += chunk) { i += 4; text.Write(p, i, chunk); }
+                        for (int chunk; (chunk = BitConverter.ToInt32(payload, i)) != 0; i += chunk) { i += 4; text.Write(payload, i, chunk); }
                         i += 4;
                         return Encoding.Unicode.GetString(text.ToArray());
                     }
                 case 0x63: // NTEXT
                     {
                         i += 4 + 5;
-                        int len = BitConverter.ToInt32(p, i); i += 4;
+                        int len = BitConverter.ToInt32(payload, i); i += 4;
                         if (len < 0) return null;
                         i += len;
-                        return Encoding.Unicode.GetString(p, i - len, len);
+                        return Encoding.Unicode.GetString(payload, i - len, len);
                     }
                 default:
                     throw new NotSupportedException($"The stand-in does not take parameters of TDS type 0x{type:X2}.");
@@ -406,11 +406,11 @@ namespace SqlServerStandIn
         }
 
         /// <summary>LOGIN7: any user and password; the database named (or master) is opened, created if missing.</summary>
-        void Login(byte[] p, TokenWriter w)
+        void Login(byte[] payload, TokenWriter w)
         {
-            int requested = BitConverter.ToInt32(p, 8);
-            int dbOffset = BitConverter.ToUInt16(p, 68), dbChars = BitConverter.ToUInt16(p, 70);
-            string db = dbChars > 0 ? Encoding.Unicode.GetString(p, dbOffset, dbChars * 2).Trim() : "";
+            int requested = BitConverter.ToInt32(payload, 8);
+            int dbOffset = BitConverter.ToUInt16(payload, 68), dbChars = BitConverter.ToUInt16(payload, 70);
+            string db = dbChars > 0 ? Encoding.Unicode.GetString(payload, dbOffset, dbChars * 2).Trim() : "";
             if (db == "") db = "master";
             try { lock (Session.Gate) session = new Session(db); }
             catch (SqlError)
