@@ -6,14 +6,14 @@ using System.Text;
 
 namespace SqlServerStandIn
 {
-    public enum K { Word, Quoted, Str, Num, Var, Op }
+    public enum TokenKind { Word, Quoted, Str, Num, Var, Op }
 
     /// <summary>One T-SQL token. Quoted holds the bare name of [x] or "x"; Str the unescaped text of 'x' or N'x'.</summary>
-    public sealed record Tok(K Kind, string Text)
+    public sealed record Tok(TokenKind Kind, string Text)
     {
-        public bool Is(string word) => Kind == K.Word && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
-        public bool IsOp(string op) => Kind == K.Op && Text == op;
-        public bool IsName => Kind == K.Word || Kind == K.Quoted;
+        public bool Is(string word) => Kind == TokenKind.Word && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
+        public bool IsOp(string op) => Kind == TokenKind.Op && Text == op;
+        public bool IsName => Kind == TokenKind.Word || Kind == TokenKind.Quoted;
         public override string ToString() => Text;
     }
 
@@ -40,23 +40,23 @@ namespace SqlServerStandIn
                         if (s[i] == close) { if (At(s, i + 1) == close) { sb.Append(close); i += 2; continue; } i++; break; }
                         sb.Append(s[i++]);
                     }
-                    list.Add(new Tok(c == '\'' ? K.Str : K.Quoted, sb.ToString()));
+                    list.Add(new Tok(c == '\'' ? TokenKind.Str : TokenKind.Quoted, sb.ToString()));
                     continue;
                 }
                 int start = i;
-                if (c == '@') { i++; while (i < s.Length && (IsWordChar(s[i]) || s[i] == '@')) i++; list.Add(new Tok(K.Var, s.Substring(start, i - start))); continue; }
+                if (c == '@') { i++; while (i < s.Length && (IsWordChar(s[i]) || s[i] == '@')) i++; list.Add(new Tok(TokenKind.Var, s.Substring(start, i - start))); continue; }
                 if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(s, i + 1))))
                 {
                     while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
                     if (i < s.Length && (s[i] == 'e' || s[i] == 'E') && (char.IsDigit(At(s, i + 1)) || ((At(s, i + 1) == '-' || At(s, i + 1) == '+') && char.IsDigit(At(s, i + 2)))))
                     { i += 2; while (i < s.Length && char.IsDigit(s[i])) i++; }
-                    list.Add(new Tok(K.Num, s.Substring(start, i - start)));
+                    list.Add(new Tok(TokenKind.Num, s.Substring(start, i - start)));
                     continue;
                 }
-                if (IsWordChar(c)) { while (i < s.Length && (IsWordChar(s[i]) || s[i] == '$')) i++; list.Add(new Tok(K.Word, s.Substring(start, i - start))); continue; }
+                if (IsWordChar(c)) { while (i < s.Length && (IsWordChar(s[i]) || s[i] == '$')) i++; list.Add(new Tok(TokenKind.Word, s.Substring(start, i - start))); continue; }
                 string two = i + 1 < s.Length ? s.Substring(i, 2) : "";
-                if (two is "<=" or ">=" or "<>" or "!=" or "!<" or "!>" or "||") { list.Add(new Tok(K.Op, two)); i += 2; continue; }
-                list.Add(new Tok(K.Op, c.ToString()));
+                if (two is "<=" or ">=" or "<>" or "!=" or "!<" or "!>" or "||") { list.Add(new Tok(TokenKind.Op, two)); i += 2; continue; }
+                list.Add(new Tok(TokenKind.Op, c.ToString()));
                 i++;
             }
             return list;
@@ -68,7 +68,7 @@ namespace SqlServerStandIn
 
     // ---- statement tree ----
     public abstract class Node { }
-    public sealed class Simple : Node { public List<Tok> T = new(); }
+    public sealed class Simple : Node { public List<Tok> Tokens = new(); }
     public sealed class Declare : Node { public List<(string Name, string Type, List<Tok> Init)> Vars = new(); }
     public sealed class SetVar : Node { public string Name; public List<Tok> Expr; }
     public sealed class IfNode : Node { public List<Tok> Cond; public Node Then, Else; }
@@ -90,26 +90,26 @@ namespace SqlServerStandIn
             "COMMIT","ROLLBACK","USE","PRINT","WHILE","RETURN","GO","TRUNCATE","EXEC","EXECUTE","MERGE","RAISERROR","THROW"
         };
 
-        readonly List<Tok> t;
-        int p;
-        Parser(List<Tok> tokens) { t = tokens; }
+        readonly List<Tok> tokens;
+        int position;
+        Parser(List<Tok> tokens) { this.tokens = tokens; }
 
         public static List<Node> Parse(string sql)
         {
             var parser = new Parser(Lexer.Tokenize(sql));
             var list = parser.ParseList(() => false);
-            if (parser.p < parser.t.Count) throw new SqlError(102, $"Incorrect syntax near '{parser.t[parser.p].Text}'.");
+            if (parser.position < parser.tokens.Count) throw new SqlError(102, $"Incorrect syntax near '{parser.tokens[parser.position].Text}'.");
             return list;
         }
 
-        bool W(string w, int ahead = 0) => p + ahead < t.Count && t[p + ahead].Is(w);
+        bool IsWordAt(string word, int ahead = 0) => position + ahead < tokens.Count && tokens[position + ahead].Is(word);
 
         List<Node> ParseList(Func<bool> stop)
         {
             var list = new List<Node>();
-            while (p < t.Count && !stop())
+            while (position < tokens.Count && !stop())
             {
-                if (W("END") || W("ELSE")) break; // belongs to an enclosing block
+                if (IsWordAt("END") || IsWordAt("ELSE")) break; // belongs to an enclosing block
                 var node = ParseStatement();
                 if (node != null) list.Add(node);
             }
@@ -118,69 +118,69 @@ namespace SqlServerStandIn
 
         void Expect(string a, string b)
         {
-            if (!W(a) || !W(b, 1)) throw new SqlError(102, $"Incorrect syntax near '{(p < t.Count ? t[p].Text : "end of batch")}', expected {a} {b}.");
-            p += 2;
+            if (!IsWordAt(a) || !IsWordAt(b, 1)) throw new SqlError(102, $"Incorrect syntax near '{(position < tokens.Count ? tokens[position].Text : "end of batch")}', expected {a} {b}.");
+            position += 2;
         }
 
         Node ParseStatement()
         {
-            if (t[p].IsOp(";")) { p++; return null; }
-            if (W("BEGIN") && W("TRY", 1))
+            if (tokens[position].IsOp(";")) { position++; return null; }
+            if (IsWordAt("BEGIN") && IsWordAt("TRY", 1))
             {
-                p += 2;
-                var body = ParseList(() => W("END") && W("TRY", 1));
+                position += 2;
+                var body = ParseList(() => IsWordAt("END") && IsWordAt("TRY", 1));
                 Expect("END", "TRY");
                 Expect("BEGIN", "CATCH");
-                var katch = ParseList(() => W("END") && W("CATCH", 1));
+                var catchBlock = ParseList(() => IsWordAt("END") && IsWordAt("CATCH", 1));
                 Expect("END", "CATCH");
-                return new TryCatch { Body = body, Catch = katch };
+                return new TryCatch { Body = body, Catch = catchBlock };
             }
-            if (W("BEGIN") && (W("TRAN", 1) || W("TRANSACTION", 1))) { p += 2; SkipTranName(); return new Tran { Op = "BEGIN" }; }
-            if (W("BEGIN"))
+            if (IsWordAt("BEGIN") && (IsWordAt("TRAN", 1) || IsWordAt("TRANSACTION", 1))) { position += 2; SkipTranName(); return new Tran { Op = "BEGIN" }; }
+            if (IsWordAt("BEGIN"))
             {
-                p++;
+                position++;
                 var items = ParseList(() => false);
-                if (!W("END")) throw new SqlError(102, "Incorrect syntax: BEGIN without END.");
-                p++;
+                if (!IsWordAt("END")) throw new SqlError(102, "Incorrect syntax: BEGIN without END.");
+                position++;
                 return new Block { Items = items };
             }
-            if (W("COMMIT") || W("ROLLBACK"))
+            if (IsWordAt("COMMIT") || IsWordAt("ROLLBACK"))
             {
-                string op = t[p++].Text.ToUpperInvariant();
-                if (W("TRAN") || W("TRANSACTION") || W("WORK")) p++;
+                string op = tokens[position++].Text.ToUpperInvariant();
+                if (IsWordAt("TRAN") || IsWordAt("TRANSACTION") || IsWordAt("WORK")) position++;
                 SkipTranName();
                 return new Tran { Op = op };
             }
-            if (W("IF"))
+            if (IsWordAt("IF"))
             {
-                p++;
+                position++;
                 var node = new IfNode { Cond = TakeUntilNextStatement("IF") };
-                if (p >= t.Count) throw new SqlError(102, "Incorrect syntax near the end of the IF statement.");
+                if (position >= tokens.Count) throw new SqlError(102, "Incorrect syntax near the end of the IF statement.");
                 node.Then = ParseStatement();
-                if (W("ELSE")) { p++; node.Else = ParseStatement(); }
+                if (IsWordAt("ELSE")) { position++; node.Else = ParseStatement(); }
                 return node;
             }
-            if (W("DECLARE")) { p++; return ParseDeclare(TakeUntilNextStatement("DECLARE")); }
-            if (W("SET") && p + 1 < t.Count && t[p + 1].Kind == K.Var)
+            if (IsWordAt("DECLARE")) { position++; return ParseDeclare(TakeUntilNextStatement("DECLARE")); }
+            if (IsWordAt("SET") && position + 1 < tokens.Count && tokens[position + 1].Kind == TokenKind.Var)
             {
-                string name = t[p + 1].Text;
-                p += 2;
-                if (p >= t.Count || !t[p].IsOp("=")) throw new SqlError(102, $"Incorrect syntax near '{name}'.");
-                p++;
+                string name = tokens[position + 1].Text;
+                position += 2;
+                if (position >= tokens.Count || !tokens[position].IsOp("=")) throw new SqlError(102, $"Incorrect syntax near '{name}'.");
+                position++;
                 return new SetVar { Name = name, Expr = TakeUntilNextStatement("SET") };
             }
-            if (W("SET") || W("GO") || W("PRINT")) { p++; TakeUntilNextStatement("SET"); return null; } // session options (NOCOUNT, IDENTITY_INSERT, ...)
-            if (W("USE")) { p++; var db = t[p++].Text; return new Use { Db = db }; }
+            if (IsWordAt("SET") || IsWordAt("GO") || IsWordAt("PRINT")) { position++; TakeUntilNextStatement("SET"); return null; } // session options (NOCOUNT, IDENTITY_INSERT, ...)
+            if (IsWordAt("USE")) { position++; var db = tokens[position++].Text; return new Use { Db = db }; }
             var simple = new Simple();
-            var head = t[p++];
-            simple.T.Add(head);
-            simple.T.AddRange(TakeUntilNextStatement(head.Text.ToUpperInvariant()));
+            var head = tokens[position++];
+            simple.Tokens.Add(head);
+            simple.Tokens.AddRange(TakeUntilNextStatement(head.Text.ToUpperInvariant()));
             return simple;
         }
 
         void SkipTranName()
         {
-            if (p < t.Count && (t[p].Kind == K.Quoted || t[p].Kind == K.Var || (t[p].Kind == K.Word && !StatementStart.Contains(t[p].Text)))) p++;
+            if (position < tokens.Count && (tokens[position].Kind == TokenKind.Quoted || tokens[position].Kind == TokenKind.Var || (tokens[position].Kind == TokenKind.Word && !StatementStart.Contains(tokens[position].Text)))) position++;
         }
 
         /// <summary>Collects tokens up to the next statement keyword at depth 0 (or ';' or an unmatched ')').</summary>
@@ -189,16 +189,16 @@ namespace SqlServerStandIn
             var list = new List<Tok>();
             int depth = 0, caseDepth = 0;
             bool sawValues = false, sawSet = false;
-            while (p < t.Count)
+            while (position < tokens.Count)
             {
-                var tok = t[p];
+                var tok = tokens[position];
                 if (tok.IsOp("(")) depth++;
                 else if (tok.IsOp(")")) { if (depth == 0) break; depth--; }
                 else if (depth == 0 && tok.IsOp(";")) break;
-                else if (depth == 0 && tok.Kind == K.Word)
+                else if (depth == 0 && tok.Kind == TokenKind.Word)
                 {
                     string u = tok.Text.ToUpperInvariant();
-                    string prev = list.Count > 0 ? (list[^1].Kind == K.Word ? list[^1].Text.ToUpperInvariant() : "") : head;
+                    string prev = list.Count > 0 ? (list[^1].Kind == TokenKind.Word ? list[^1].Text.ToUpperInvariant() : "") : head;
                     if (u == "VALUES") sawValues = true;
                     if (u == "CASE") caseDepth++;
                     else if (u == "END" && caseDepth > 0) caseDepth--;
@@ -217,7 +217,7 @@ namespace SqlServerStandIn
                     }
                 }
                 list.Add(tok);
-                p++;
+                position++;
             }
             return list;
         }
@@ -228,7 +228,7 @@ namespace SqlServerStandIn
             foreach (var part in SplitTopLevel(toks, 0, toks.Count))
             {
                 int i = 0;
-                if (part.Count == 0 || part[0].Kind != K.Var) throw new SqlError(102, "Incorrect syntax in DECLARE.");
+                if (part.Count == 0 || part[0].Kind != TokenKind.Var) throw new SqlError(102, "Incorrect syntax in DECLARE.");
                 string name = part[i++].Text;
                 if (i < part.Count && part[i].Is("AS")) i++;
                 var type = new StringBuilder();
@@ -269,7 +269,7 @@ namespace SqlServerStandIn
         /// <summary>Every token of the batch's plain statements, conditions and expressions (to find three-part names).</summary>
         public static IEnumerable<Tok> AllTokens(IEnumerable<Node> nodes) => All(nodes).SelectMany(n => n switch
         {
-            Simple s => s.T,
+            Simple s => s.Tokens,
             SetVar v => v.Expr,
             IfNode f => f.Cond,
             Declare d => d.Vars.SelectMany(v => v.Init ?? new List<Tok>()),

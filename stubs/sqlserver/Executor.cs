@@ -66,9 +66,9 @@ namespace SqlServerStandIn
         /// <summary>SQL Server compiles the whole batch first: a syntax error runs nothing. Missing tables are resolved later.</summary>
         void CompileCheck(List<Node> nodes)
         {
-            foreach (var sm in Parser.All(nodes).OfType<Simple>().Where(x => !x.T[0].Is("RAISERROR") && !x.T[0].Is("THROW")))
+            foreach (var sm in Parser.All(nodes).OfType<Simple>().Where(x => !x.Tokens[0].Is("RAISERROR") && !x.Tokens[0].Is("THROW")))
             {
-                var sql = new Rewriter(s, vars).Statement(sm.T);
+                var sql = new Rewriter(s, vars).Statement(sm.Tokens);
                 if (sql == null) continue;
                 try { using var cmd = s.Conn.CreateCommand(); cmd.CommandText = sql; cmd.Prepare(); }
                 catch (SqliteException e) when (e.Message.Contains("syntax error") || e.Message.Contains("incomplete input")) { throw Map(e); }
@@ -109,7 +109,7 @@ namespace SqlServerStandIn
                     s.Open(u.Db);
                     w.EnvChange(1, s.Db, old);
                     break;
-                case Simple sm: RunSimple(sm.T); break;
+                case Simple sm: RunSimple(sm.Tokens); break;
             }
         }
 
@@ -217,7 +217,7 @@ namespace SqlServerStandIn
             {
                 var item = items?[i];
                 // SELECT @var: the variable's declared type; SELECT [Col]: the name as written, as SQL Server names it
-                bool isVar = item is { Count: 1 or 3 } && item[0].Kind == K.Var && (item.Count == 1 || item[1].Is("AS")) && vars.ContainsKey(item[0].Text);
+                bool isVar = item is { Count: 1 or 3 } && item[0].Kind == TokenKind.Var && (item.Count == 1 || item[1].Is("AS")) && vars.ContainsKey(item[0].Text);
                 bool isName = item != null && item.Count % 2 == 1 && item.Select((x, k) => k % 2 == 0 ? x.IsName : x.IsOp(".")).All(b => b);
                 bool hasAlias = item is { Count: >= 2 } && item[^1].IsName && !item[^1].Is("END") && !item[^2].IsOp(".");
                 string name = item == null || hasAlias ? r.GetName(i) : isName ? item[^1].Text : ""; // SQL Server leaves expressions unnamed

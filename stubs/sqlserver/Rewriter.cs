@@ -70,7 +70,7 @@ namespace SqlServerStandIn
                 if (!Session.IsCatalog(view)) throw new SqlError(208, $"Invalid object name '{view}'.");
                 Catalogs.Add(view);
                 if (parts.Count >= 3) return Q(parts[1]) + "." + Q(parts[2]);
-                bool hasAlias = next < to && (t[next].Kind == K.Quoted || (t[next].Kind == K.Word && !NotAnAlias.Contains(t[next].Text)));
+                bool hasAlias = next < to && (t[next].Kind == TokenKind.Quoted || (t[next].Kind == TokenKind.Word && !NotAnAlias.Contains(t[next].Text)));
                 return Session.CatalogTable(view) + (hasAlias ? "" : " AS " + Q(parts[1]));
             }
             if (parts.Count >= 3)
@@ -100,8 +100,8 @@ namespace SqlServerStandIn
             if (head.Is("TRUNCATE")) return "DELETE FROM " + Emit(t, 2, t.Count);
             if (head.Is("RAISERROR") || head.Is("THROW"))
             {
-                var text = t.FirstOrDefault(x => x.Kind == K.Str)?.Text ?? "Error raised by the batch.";
-                var num = head.Is("THROW") && t.Count > 1 && t[1].Kind == K.Num ? int.Parse(t[1].Text) : 50000;
+                var text = t.FirstOrDefault(x => x.Kind == TokenKind.Str)?.Text ?? "Error raised by the batch.";
+                var num = head.Is("THROW") && t.Count > 1 && t[1].Kind == TokenKind.Num ? int.Parse(t[1].Text) : 50000;
                 throw new SqlError(num, text);
             }
             if (head.Is("INSERT") && t.Count > 1 && !t[1].Is("INTO")) return "INSERT INTO " + Emit(t, 1, t.Count);
@@ -135,7 +135,7 @@ namespace SqlServerStandIn
             return $"CREATE TABLE {name} ({string.Join(", ", parts)})";
         }
 
-        static bool IsTableConstraint(List<Tok> d) => d[0].Kind == K.Word && (d[0].Is("CONSTRAINT") || d[0].Is("PRIMARY") || d[0].Is("UNIQUE") || d[0].Is("FOREIGN") || d[0].Is("CHECK") || d[0].Is("INDEX"));
+        static bool IsTableConstraint(List<Tok> d) => d[0].Kind == TokenKind.Word && (d[0].Is("CONSTRAINT") || d[0].Is("PRIMARY") || d[0].Is("UNIQUE") || d[0].Is("FOREIGN") || d[0].Is("CHECK") || d[0].Is("INDEX"));
 
         static int MatchingParen(List<Tok> t, int open)
         {
@@ -235,26 +235,26 @@ namespace SqlServerStandIn
                 }
                 switch (k.Kind)
                 {
-                    case K.Quoted: Add(Q(k.Text)); break;
-                    case K.Str: Add("'" + k.Text.Replace("'", "''") + "'"); break;
-                    case K.Num: Add(k.Text); break;
-                    case K.Var: Add(Variable(k.Text)); break;
-                    case K.Op when k.Text == "(":
+                    case TokenKind.Quoted: Add(Q(k.Text)); break;
+                    case TokenKind.Str: Add("'" + k.Text.Replace("'", "''") + "'"); break;
+                    case TokenKind.Num: Add(k.Text); break;
+                    case TokenKind.Var: Add(Variable(k.Text)); break;
+                    case TokenKind.Op when k.Text == "(":
                         if (i + 2 < to && t[i + 1].Is("max") && t[i + 2].IsOp(")")) { i += 2; break; }
                         parens.Push(i > from && t[i - 1].Is("CAST"));
                         Add("(");
                         break;
-                    case K.Op when k.Text == ")":
+                    case TokenKind.Op when k.Text == ")":
                         int depth = parens.Count;
                         if (tops.Count > 0 && tops[^1].Depth == depth) { Add("LIMIT " + tops[^1].N); tops.RemoveAt(tops.Count - 1); }
                         if (parens.Count > 0) parens.Pop();
                         Add(")");
                         break;
-                    case K.Op when k.Text == "+" && ((i > from && t[i - 1].Kind == K.Str) || (i + 1 < to && t[i + 1].Kind == K.Str)):
+                    case TokenKind.Op when k.Text == "+" && ((i > from && t[i - 1].Kind == TokenKind.Str) || (i + 1 < to && t[i + 1].Kind == TokenKind.Str)):
                         Add("||");
                         break;
-                    case K.Op: Add(k.Text); break;
-                    default: // K.Word
+                    case TokenKind.Op: Add(k.Text); break;
+                    default: // TokenKind.Word
                         if (k.Is("TOP") && i > from && (t[i - 1].Is("SELECT") || t[i - 1].Is("DISTINCT")))
                         {
                             string n;
