@@ -16,13 +16,13 @@ namespace SqlServerStandIn
 
     public sealed class Executor
     {
-        readonly Session s;
-        readonly TokenWriter w;
+        readonly Session session;
+        readonly TokenWriter writer;
         readonly Dictionary<string, Variable> vars = new(StringComparer.OrdinalIgnoreCase);
 
         public Executor(Session session, TokenWriter writer, Dictionary<string, Variable> parameters = null)
         {
-            s = session; w = writer;
+            this.session = session; this.writer = writer;
             foreach (var p in parameters ?? new()) vars[p.Key] = p.Value;
         }
 
@@ -38,11 +38,11 @@ namespace SqlServerStandIn
                     nodes = Parser.Parse(sql);
                     foreach (var v in Parser.All(nodes).OfType<Declare>().SelectMany(d => d.Vars)) vars[v.Name] = new Variable { Type = v.Type };
                     foreach (var db in Rewriter.OtherDatabases(Parser.AllTokens(nodes).ToList()).Distinct(StringComparer.OrdinalIgnoreCase))
-                        if (s.SchemaOf(db) != null) s.Attach(db);
+                        if (session.SchemaOf(db) != null) session.Attach(db);
                     CompileCheck(nodes);
                 }
-                catch (SqlError e) { w.Error(e.Number, e.Message); w.Done(TokenWriter.DoneError, 0, 0); return; }
-                catch (SqliteException e) { var m = Map(e); w.Error(m.Number, m.Message); w.Done(TokenWriter.DoneError, 0, 0); return; }
+                catch (SqlError e) { writer.Error(e.Number, e.Message); writer.Done(TokenWriter.DoneError, 0, 0); return; }
+                catch (SqliteException e) { var error = Map(e); writer.Error(error.Number, error.Message); writer.Done(TokenWriter.DoneError, 0, 0); return; }
 
                 foreach (var node in nodes)
                 {
@@ -51,15 +51,15 @@ namespace SqlServerStandIn
                     {
                         var e = ex as SqlError ?? (ex is SqliteException se ? Map(se) : new SqlError(50000, "Stand-in failure: " + ex.Message));
                         failed = true;
-                        w.Error(e.Number, e.Message);
-                        w.Done(TokenWriter.DoneMore | TokenWriter.DoneError, 0, 0);
+                        writer.Error(e.Number, e.Message);
+                        writer.Done(TokenWriter.DoneMore | TokenWriter.DoneError, 0, 0);
                         if (e.AbortsBatch) break;
                     }
                 }
                 // SQL Server would leave a transaction open after an aborted batch; the stand-in rolls it
                 // back so that one failed test cannot lock the SQLite file for the others.
-                if (failed && s.TranCount > 0) { s.Exec("ROLLBACK"); s.TranCount = 0; }
-                w.Done(failed ? TokenWriter.DoneError : TokenWriter.DoneFinal, 0, 0);
+                if (failed && session.TranCount > 0) { session.Exec("ROLLBACK"); session.TranCount = 0; }
+                writer.Done(failed ? TokenWriter.DoneError : TokenWriter.DoneFinal, 0, 0);
             }
         }
 
@@ -68,9 +68,9 @@ namespace SqlServerStandIn
         {
             foreach (var sm in Parser.All(nodes).OfType<Simple>().Where(x => !x.Tokens[0].Is("RAISERROR") && !x.Tokens[0].Is("THROW")))
             {
-                var sql = new Rewriter(s, vars).Statement(sm.Tokens);
+                var sql = new Rewriter(session, vars).Statement(sm.Tokens);
                 if (sql == null) continue;
-                try { using var cmd = s.Conn.CreateCommand(); cmd.CommandText = sql; cmd.Prepare(); }
+                try { using var cmd = session.Conn.CreateCommand(); cmd.CommandText = sql; cmd.Prepare(); }
                 catch (SqliteException e) when (e.Message.Contains("syntax error") || e.Message.Contains("incomplete input")) { throw Map(e); }
                 catch (SqliteException) { }
             }
@@ -85,10 +85,10 @@ namespace SqlServerStandIn
                     try { foreach (var n in tc.Body) Run(n); }
                     catch (Exception ex) when ((ex as SqlError ?? (ex is SqliteException se ? Map(se) : null))?.CatchableByTry == true)
                     {
-                        var previous = s.CurrentError;
-                        s.CurrentError = ex as SqlError ?? Map((SqliteException)ex);
+                        var previous = session.CurrentError;
+                        session.CurrentError = ex as SqlError ?? Map((SqliteException)ex);
                         try { foreach (var n in tc.Catch) Run(n); }
-                        finally { s.CurrentError = previous; }
+                        finally { session.CurrentError = previous; }
                     }
                     break;
                 case Tran t: Transaction(t.Op); break;
@@ -104,10 +104,10 @@ namespace SqlServerStandIn
                     variable.Value = Coerce(Scalar("", sv.Expr, ""), variable.Type);
                     break;
                 case Use u:
-                    if (s.TranCount > 0) throw new SqlError(3902, "The stand-in cannot change database inside a transaction.");
-                    var old = s.Db;
-                    s.Open(u.Db);
-                    w.EnvChange(1, s.Db, old);
+                    if (session.TranCount > 0) throw new SqlError(3902, "The stand-in cannot change database inside a transaction.");
+                    var old = session.Db;
+                    session.Open(u.Db);
+                    writer.EnvChange(1, session.Db, old);
                     break;
                 case Simple sm: RunSimple(sm.Tokens); break;
             }
@@ -115,17 +115,17 @@ namespace SqlServerStandIn
 
         void Transaction(string op)
         {
-            if (op == "BEGIN") { if (s.TranCount++ == 0) s.Exec("BEGIN"); return; }
-            if (s.TranCount == 0)
+            if (op == "BEGIN") { if (session.TranCount++ == 0) session.Exec("BEGIN"); return; }
+            if (session.TranCount == 0)
                 throw new SqlError(op == "COMMIT" ? 3902 : 3903, $"The {op} TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-            if (op == "COMMIT") { if (--s.TranCount == 0) s.Exec("COMMIT"); }
-            else { s.Exec("ROLLBACK"); s.TranCount = 0; }
+            if (op == "COMMIT") { if (--session.TranCount == 0) session.Exec("COMMIT"); }
+            else { session.Exec("ROLLBACK"); session.TranCount = 0; }
         }
 
         SqliteCommand Command(Rewriter rw, string sql)
         {
-            foreach (var c in rw.Catalogs) s.RefreshCatalog(c);
-            var cmd = s.Conn.CreateCommand();
+            foreach (var c in rw.Catalogs) session.RefreshCatalog(c);
+            var cmd = session.Conn.CreateCommand();
             cmd.CommandText = sql;
             foreach (var p in rw.Params) cmd.Parameters.AddWithValue(p, vars["@" + p.Substring(1)].Value ?? DBNull.Value);
             return cmd;
@@ -133,7 +133,7 @@ namespace SqlServerStandIn
 
         object Scalar(string before, List<Tok> expr, string after)
         {
-            var rw = new Rewriter(s, vars);
+            var rw = new Rewriter(session, vars);
             using var cmd = Command(rw, "SELECT " + before + rw.Emit(expr, 0, expr.Count) + after);
             var v = cmd.ExecuteScalar();
             return v is DBNull ? null : v;
@@ -143,10 +143,9 @@ namespace SqlServerStandIn
         static object Coerce(object v, string type)
         {
             if (v == null) return null;
-            var t = SqlTypes.FromDecl(type);
             try
             {
-                switch (t)
+                switch (SqlTypes.FromDecl(type))
                 {
                     case SqlType.TinyInt: case SqlType.SmallInt: case SqlType.Int: case SqlType.BigInt:
                         return v is string str ? long.Parse(str.Trim(), CultureInfo.InvariantCulture) : (long)Math.Truncate(Convert.ToDouble(v, CultureInfo.InvariantCulture));
@@ -162,29 +161,29 @@ namespace SqlServerStandIn
 
         void RunSimple(List<Tok> t)
         {
-            var rw = new Rewriter(s, vars);
-            if (rw.AddDefault(t) is { } d) { s.SetDefault(d.Schema, d.Table, d.Column, d.Expr); w.Done(TokenWriter.DoneMore, 0, 0); return; }
+            var rw = new Rewriter(session, vars);
+            if (rw.AddDefault(t) is { } d) { session.SetDefault(d.Schema, d.Table, d.Column, d.Expr); writer.Done(TokenWriter.DoneMore, 0, 0); return; }
             string sql = rw.Statement(t);
             if (sql == null) return; // an ignored form (EXEC, other ADD CONSTRAINTs, ...)
             string head = t[0].Text.ToUpperInvariant();
             using (var cmd = Command(rw, sql))
             using (var r = cmd.ExecuteReader())
             {
-                if (r.FieldCount > 0) s.RowCount = SendResult(r, t);
+                if (r.FieldCount > 0) session.RowCount = SendResult(r, t);
                 else
                 {
                     long n = Math.Max(0, r.RecordsAffected);
-                    s.RowCount = n;
-                    if (Writes.Contains(head)) w.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, head switch { "INSERT" => 0xC3, "DELETE" => 0xC4, _ => 0xC5 }, n);
-                    else w.Done(TokenWriter.DoneMore, 0, 0);
+                    session.RowCount = n;
+                    if (Writes.Contains(head)) writer.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, head switch { "INSERT" => 0xC3, "DELETE" => 0xC4, _ => 0xC5 }, n);
+                    else writer.Done(TokenWriter.DoneMore, 0, 0);
                 }
                 while (r.NextResult()) { }
             }
-            if (head == "INSERT" && s.RowCount > 0)
+            if (head == "INSERT" && session.RowCount > 0)
             {
-                using var id = s.Conn.CreateCommand();
+                using var id = session.Conn.CreateCommand();
                 id.CommandText = "SELECT last_insert_rowid()";
-                s.Identity = (long)id.ExecuteScalar();
+                session.Identity = (long)id.ExecuteScalar();
             }
             if (Writes.Contains(head) || head is "CREATE" or "ALTER")
             {
@@ -193,7 +192,7 @@ namespace SqlServerStandIn
                 if (i < t.Count && t[i].IsName)
                 {
                     var parts = Rewriter.ReadChain(t, ref i, t.Count);
-                    Session.Touch(parts.Count >= 3 ? parts[0] : s.Db, parts[^1]);
+                    Session.Touch(parts.Count >= 3 ? parts[0] : session.Db, parts[^1]);
                 }
             }
         }
@@ -235,9 +234,9 @@ namespace SqlServerStandIn
             // A decimal column is sent with as many digits after the point as its values need
             for (int i = 0; i < n; i++)
                 if (cols[i].Type == SqlType.Decimal) cols[i] = cols[i] with { Scale = typed.Select(row => row[i] is decimal d ? SqlTypes.ScaleOf(d) : (byte)0).DefaultIfEmpty().Max() };
-            w.ColMetadata(cols);
-            foreach (var row in typed) w.Row(cols, row);
-            w.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, 0xC1, rows.Count);
+            writer.ColMetadata(cols);
+            foreach (var row in typed) writer.Row(cols, row);
+            writer.Done(TokenWriter.DoneMore | TokenWriter.DoneCount, 0xC1, rows.Count);
             return rows.Count;
         }
 
@@ -260,18 +259,18 @@ namespace SqlServerStandIn
         /// <summary>SQLite's error, told the way SQL Server tells it (number and message).</summary>
         public static SqlError Map(SqliteException e)
         {
-            var m = Regex.Match(e.Message, "'(.*)'\\.?$", RegexOptions.Singleline) is { Success: true } g ? g.Groups[1].Value : e.Message;
-            string After(string prefix) => m.Substring(m.IndexOf(prefix, StringComparison.Ordinal) + prefix.Length).Trim();
-            if (m.StartsWith("no such table:")) return new SqlError(208, $"Invalid object name '{After(":")}'.");
-            if (m.StartsWith("no such column:")) return new SqlError(207, $"Invalid column name '{After(":")}'.");
-            if (m.StartsWith("CHECK constraint failed: Conversion failed")) return new SqlError(245, After("failed: "));
-            if (m.StartsWith("NOT NULL constraint failed:"))
+            var message = Regex.Match(e.Message, "'(.*)'\\.?$", RegexOptions.Singleline) is { Success: true } g ? g.Groups[1].Value : e.Message;
+            string After(string prefix) => message.Substring(message.IndexOf(prefix, StringComparison.Ordinal) + prefix.Length).Trim();
+            if (message.StartsWith("no such table:")) return new SqlError(208, $"Invalid object name '{After(":")}'.");
+            if (message.StartsWith("no such column:")) return new SqlError(207, $"Invalid column name '{After(":")}'.");
+            if (message.StartsWith("CHECK constraint failed: Conversion failed")) return new SqlError(245, After("failed: "));
+            if (message.StartsWith("NOT NULL constraint failed:"))
                 return new SqlError(515, $"Cannot insert the value NULL into column '{After(":")}'; column does not allow nulls. INSERT fails.");
-            if (m.StartsWith("UNIQUE constraint failed:")) return new SqlError(2627, $"Violation of PRIMARY KEY or UNIQUE KEY constraint. Cannot insert duplicate key ({After(":")}).");
-            if (m.Contains("constraint failed")) return new SqlError(547, "The statement conflicted with a constraint: " + m);
-            if (m.Contains("syntax error") || m.Contains("incomplete input")) return new SqlError(102, "Incorrect syntax: " + m);
-            if (m.Contains("already exists")) return new SqlError(2714, "There is already an object with that name in the database: " + m);
-            return new SqlError(50000, m);
+            if (message.StartsWith("UNIQUE constraint failed:")) return new SqlError(2627, $"Violation of PRIMARY KEY or UNIQUE KEY constraint. Cannot insert duplicate key ({After(":")}).");
+            if (message.Contains("constraint failed")) return new SqlError(547, "The statement conflicted with a constraint: " + message);
+            if (message.Contains("syntax error") || message.Contains("incomplete input")) return new SqlError(102, "Incorrect syntax: " + message);
+            if (message.Contains("already exists")) return new SqlError(2714, "There is already an object with that name in the database: " + message);
+            return new SqlError(50000, message);
         }
     }
 }
