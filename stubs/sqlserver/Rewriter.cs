@@ -21,14 +21,14 @@ namespace SqlServerStandIn
     /// </summary>
     public sealed class Rewriter
     {
-        readonly Session s;
+        readonly Session session;
         readonly Dictionary<string, Variable> vars;
         public readonly HashSet<string> Catalogs = new(StringComparer.OrdinalIgnoreCase);
         public readonly HashSet<string> Params = new(StringComparer.OrdinalIgnoreCase);
 
-        public Rewriter(Session session, Dictionary<string, Variable> variables) { s = session; vars = variables; }
+        public Rewriter(Session session, Dictionary<string, Variable> variables) { this.session = session; vars = variables; }
 
-        public static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+        public static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
         static readonly HashSet<string> NotAnAlias = new(StringComparer.OrdinalIgnoreCase)
         { "WHERE","ORDER","GROUP","INNER","LEFT","RIGHT","FULL","CROSS","OUTER","JOIN","ON","UNION","EXCEPT","INTERSECT","HAVING","AS","WITH","LIMIT","SET","VALUES","SELECT" };
@@ -69,18 +69,18 @@ namespace SqlServerStandIn
                 string view = parts[0] + "." + parts[1];
                 if (!Session.IsCatalog(view)) throw new SqlError(208, $"Invalid object name '{view}'.");
                 Catalogs.Add(view);
-                if (parts.Count >= 3) return Q(parts[1]) + "." + Q(parts[2]);
+                if (parts.Count >= 3) return Quote(parts[1]) + "." + Quote(parts[2]);
                 bool hasAlias = next < to && (t[next].Kind == TokenKind.Quoted || (t[next].Kind == TokenKind.Word && !NotAnAlias.Contains(t[next].Text)));
-                return Session.CatalogTable(view) + (hasAlias ? "" : " AS " + Q(parts[1]));
+                return Session.CatalogTable(view) + (hasAlias ? "" : " AS " + Quote(parts[1]));
             }
             if (parts.Count >= 3)
             {
-                string schema = s.SchemaOf(parts[0]);
-                if (schema != null) s.Attach(schema);
-                return (schema != null ? Q(schema) + "." : "") + string.Join(".", parts.Skip(2).Select(Q));
+                string schema = session.SchemaOf(parts[0]);
+                if (schema != null) session.Attach(schema);
+                return (schema != null ? Quote(schema) + "." : "") + string.Join(".", parts.Skip(2).Select(Quote));
             }
-            if (p0 == "dbo") return Q(parts[1]);
-            return string.Join(".", parts.Select(Q));
+            if (p0 == "dbo") return Quote(parts[1]);
+            return string.Join(".", parts.Select(Quote));
         }
 
         /// <summary>Rewrites one plain statement; null means "nothing to run" (an ignored T-SQL form).</summary>
@@ -152,7 +152,7 @@ namespace SqlServerStandIn
         string ColumnDef(List<Tok> d)
         {
             if (d.Count < 2) throw new SqlError(102, $"Incorrect syntax near '{d[0].Text}': column type expected.");
-            string name = Q(d[0].Text), type = d[1].Text, args = "";
+            string name = Quote(d[0].Text), type = d[1].Text, args = "";
             int i = 2;
             if (i < d.Count && d[i].IsOp("("))
             {
@@ -177,7 +177,7 @@ namespace SqlServerStandIn
                 return $"{name} INTEGER PRIMARY KEY AUTOINCREMENT {Emit(rest, 0, rest.Count)}".TrimEnd();
             }
             string sql = $"{name} {type}{args} {Emit(rest, 0, rest.Count)}".TrimEnd();
-            string check(string cond) => $" CONSTRAINT {Q($"Conversion failed when converting the value given for column {d[0].Text} to data type {type.ToLowerInvariant()}.")} CHECK ({cond})";
+            string check(string cond) => $" CONSTRAINT {Quote($"Conversion failed when converting the value given for column {d[0].Text} to data type {type.ToLowerInvariant()}.")} CHECK ({cond})";
             if (CharTypes.Contains(type)) sql += " COLLATE NOCASE";
             else if (IntTypes.Contains(type)) sql += check($"typeof({name}) IN ('integer', 'null')");
             else if (type.Equals("bit", StringComparison.OrdinalIgnoreCase)) sql += check($"typeof({name}) IN ('integer', 'null') OR lower({name}) IN ('true', 'false')");
@@ -210,7 +210,7 @@ namespace SqlServerStandIn
             if (i + 1 < t.Count && t[i].Is("CONSTRAINT")) i += 2;
             int f = t.FindLastIndex(x => x.Is("FOR"));
             if (i >= t.Count || !t[i].Is("DEFAULT") || f < i || f + 1 >= t.Count) return null;
-            return (parts.Count >= 3 ? s.SchemaOf(parts[0]) : null, parts[^1], t[f + 1].Text, Emit(t, i + 1, f));
+            return (parts.Count >= 3 ? session.SchemaOf(parts[0]) : null, parts[^1], t[f + 1].Text, Emit(t, i + 1, f));
         }
 
         /// <summary>The token rules for everything else.</summary>
@@ -226,36 +226,34 @@ namespace SqlServerStandIn
             }
             for (int i = from; i < to; i++)
             {
-                var k = t[i];
-                if (k.IsName && i + 1 < to && t[i + 1].IsOp("."))
+                var tok = t[i];
+                if (tok.IsName && i + 1 < to && t[i + 1].IsOp("."))
                 {
-                    var parts = ReadChain(t, ref i, to);
-                    Add(MapChain(parts, t, i + 1, to));
+                    Add(MapChain(ReadChain(t, ref i, to), t, i + 1, to));
                     continue;
                 }
-                switch (k.Kind)
+                switch (tok.Kind)
                 {
-                    case TokenKind.Quoted: Add(Q(k.Text)); break;
-                    case TokenKind.Str: Add("'" + k.Text.Replace("'", "''") + "'"); break;
-                    case TokenKind.Num: Add(k.Text); break;
-                    case TokenKind.Var: Add(Variable(k.Text)); break;
-                    case TokenKind.Op when k.Text == "(":
+                    case TokenKind.Quoted: Add(Quote(tok.Text)); break;
+                    case TokenKind.Str: Add("'" + tok.Text.Replace("'", "''") + "'"); break;
+                    case TokenKind.Num: Add(tok.Text); break;
+                    case TokenKind.Var: Add(Variable(tok.Text)); break;
+                    case TokenKind.Op when tok.Text == "(":
                         if (i + 2 < to && t[i + 1].Is("max") && t[i + 2].IsOp(")")) { i += 2; break; }
                         parens.Push(i > from && t[i - 1].Is("CAST"));
                         Add("(");
                         break;
-                    case TokenKind.Op when k.Text == ")":
-                        int depth = parens.Count;
-                        if (tops.Count > 0 && tops[^1].Depth == depth) { Add("LIMIT " + tops[^1].N); tops.RemoveAt(tops.Count - 1); }
+                    case TokenKind.Op when tok.Text == ")":
+                        if (tops.Count > 0 && tops[^1].Depth == parens.Count) { Add("LIMIT " + tops[^1].N); tops.RemoveAt(tops.Count - 1); }
                         if (parens.Count > 0) parens.Pop();
                         Add(")");
                         break;
-                    case TokenKind.Op when k.Text == "+" && ((i > from && t[i - 1].Kind == TokenKind.Str) || (i + 1 < to && t[i + 1].Kind == TokenKind.Str)):
+                    case TokenKind.Op when tok.Text == "+" && ((i > from && t[i - 1].Kind == TokenKind.Str) || (i + 1 < to && t[i + 1].Kind == TokenKind.Str)):
                         Add("||");
                         break;
-                    case TokenKind.Op: Add(k.Text); break;
+                    case TokenKind.Op: Add(tok.Text); break;
                     default: // TokenKind.Word
-                        if (k.Is("TOP") && i > from && (t[i - 1].Is("SELECT") || t[i - 1].Is("DISTINCT")))
+                        if (tok.Is("TOP") && i > from && (t[i - 1].Is("SELECT") || t[i - 1].Is("DISTINCT")))
                         {
                             string n;
                             if (i + 1 < to && t[i + 1].IsOp("(")) { int close = MatchingParen(t, i + 1); n = Emit(t, i + 2, close); i = close; }
@@ -263,16 +261,16 @@ namespace SqlServerStandIn
                             if (i + 1 < to && t[i + 1].Is("PERCENT")) i++;
                             tops.Add((parens.Count, n));
                         }
-                        else if (k.Is("WITH") && i + 2 < to && t[i + 1].IsOp("(") && t[i + 2].Is("NOLOCK")) i = MatchingParen(t, i + 1);
-                        else if (k.Is("ISNULL")) Add("IFNULL");
-                        else if (k.Is("LEN")) Add("LENGTH");
-                        else if (k.Is("AS") && parens.Count > 0 && parens.Peek() && i + 1 < to && t[i + 1].IsName)
+                        else if (tok.Is("WITH") && i + 2 < to && t[i + 1].IsOp("(") && t[i + 2].Is("NOLOCK")) i = MatchingParen(t, i + 1);
+                        else if (tok.Is("ISNULL")) Add("IFNULL");
+                        else if (tok.Is("LEN")) Add("LENGTH");
+                        else if (tok.Is("AS") && parens.Count > 0 && parens.Peek() && i + 1 < to && t[i + 1].IsName)
                         {
                             string type = t[++i].Text.ToLowerInvariant();
                             Add("AS " + (IntTypes.Contains(type) || type == "bit" ? "INTEGER" : RealTypes.Contains(type) ? "REAL" : "TEXT"));
                             if (i + 1 < to && t[i + 1].IsOp("(")) i = MatchingParen(t, i + 1);
                         }
-                        else Add(k.Text);
+                        else Add(tok.Text);
                         break;
                 }
             }

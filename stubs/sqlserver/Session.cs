@@ -68,8 +68,7 @@ namespace SqlServerStandIn
         {
             if (string.Equals(db, Db, StringComparison.OrdinalIgnoreCase) || attached.Contains(db)) return;
             if (TranCount > 0) throw new SqlError(3902, $"The stand-in cannot reach database '{db}' inside an open transaction; name it outside the transaction first.");
-            var file = FileOf(db);
-            Exec("ATTACH DATABASE $f AS " + Rewriter.Q(db), ("$f", file));
+            Exec("ATTACH DATABASE $f AS " + Rewriter.Quote(db), ("$f", FileOf(db)));
             attached.Add(db);
         }
 
@@ -98,7 +97,7 @@ namespace SqlServerStandIn
         /// </summary>
         public void SetDefault(string schema, string table, string column, string expr)
         {
-            string prefix = (schema == null ? "main" : Rewriter.Q(schema)) + ".";
+            string prefix = (schema == null ? "main" : Rewriter.Quote(schema)) + ".";
             string sql;
             using (var cmd = Conn.CreateCommand())
             {
@@ -106,7 +105,7 @@ namespace SqlServerStandIn
                 cmd.Parameters.AddWithValue("$t", table);
                 sql = cmd.ExecuteScalar() as string ?? throw new SqlError(208, $"Invalid object name '{table}'.");
             }
-            var m = Regex.Match(sql, "[(,]\\s*" + Regex.Escape(Rewriter.Q(column)) + "\\s+\\w+(\\([^)]*\\))?", RegexOptions.IgnoreCase);
+            var m = Regex.Match(sql, "[(,]\\s*" + Regex.Escape(Rewriter.Quote(column)) + "\\s+\\w+(\\([^)]*\\))?", RegexOptions.IgnoreCase);
             if (!m.Success) throw new SqlError(207, $"Invalid column name '{column}'.");
             bool own = TranCount == 0;
             if (own) Exec("BEGIN");
@@ -176,7 +175,7 @@ namespace SqlServerStandIn
         };
 
         public static bool IsCatalog(string name) => Catalog.ContainsKey(name);
-        public static string CatalogTable(string name) => "temp." + Rewriter.Q("__" + name.Replace('.', '_').ToLowerInvariant());
+        public static string CatalogTable(string name) => "temp." + Rewriter.Quote("__" + name.Replace('.', '_').ToLowerInvariant());
 
         public void RefreshCatalog(string name)
         {
