@@ -31,11 +31,11 @@ namespace SqlServerStandIn
                     case "--data": Session.DataDir = Path.GetFullPath(Next()); break;
                     case "--template":
                     case "--seed":
-                        var s = Next();
-                        int eq = s.IndexOf('=');
+                        var value = Next();
+                        int eq = value.IndexOf('=');
                         if (eq <= 0) { Console.Error.WriteLine(Usage); return 2; }
-                        string file = s.Substring(eq + 1);
-                        foreach (var db in s.Substring(0, eq).Split(','))
+                        string file = value.Substring(eq + 1);
+                        foreach (var db in value.Substring(0, eq).Split(','))
                             starts.Add((db, file, arg == "--template" ? () => Template.Tables(file)
                                 : () => Regex.Split(File.ReadAllText(file), @"^\s*GO\s*;?\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)));
                         break;
