@@ -12,10 +12,11 @@ import os
 import sys
 
 sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "robot"))
-from robot import Device, connect, long, packet, serve  # noqa: E402
+from robot import EMPTY, ID, Device, connect, long, packet, serve  # noqa: E402
 
-TELEMETRY, ACKNOWLEDGE, EEPROM_PARAM_GET, EEPROM_PARAM_SET, MISCELLANEOUS, OWN = 2, 4, 6, 7, 22, 40
-EMPTY = 0xFFFFFFFF
+TELEMETRY, ACKNOWLEDGE, EEPROM_PARAM_GET, EEPROM_PARAM_SET, MISCELLANEOUS = (
+    ID["Telemetry"], ID["Acknowledge"], ID["Eeprom_param_get"], ID["Eeprom_param_set"], ID["Miscellaneous"])
+OWN = 40
 
 
 def values(numbers):
