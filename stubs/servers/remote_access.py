@@ -132,8 +132,8 @@ class Handler(BaseHTTPRequestHandler):
 def main():
     name, port = sys.argv[1], int(sys.argv[2])
     for argument in sys.argv[3:]:
-        station, line = argument.split("=", 1)
-        stations[station] = Station(line)
+        station, serial_port = argument.split("=", 1)
+        stations[station] = Station(serial_port)
     server = ThreadingHTTPServer((socket.gethostbyname(name), port), Handler)
     print("ready", flush=True)
     server.serve_forever()
