@@ -14,7 +14,7 @@ namespace Server.Tests
     /// <summary>
     /// Debug capture to Excel (rows queued as RobotAPI queues each debug packet), saving and
     /// releasing it, and the export and import of a table. The end-to-end check through the robot
-    /// stand-in's debug stream belongs with that stream (issue #4).
+    /// stand-in's debug stream belongs with that stream (RobotDebugTests).
     /// </summary>
     public class ExcelTests : SavedFilesTest
     {

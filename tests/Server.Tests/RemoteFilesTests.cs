@@ -63,7 +63,7 @@ namespace Server.Tests
 
         /// <summary>
         /// Check_network_connection finds the file lines, then the check that follows online (which
-        /// needs a SQL line too: #9 brings its stand-in) runs, and the background thread downloads.
+        /// needs a SQL line too) runs, and the background thread downloads.
         /// </summary>
         private static void Check_files_online()
         {

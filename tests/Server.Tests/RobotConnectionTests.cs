@@ -8,8 +8,8 @@ using Xunit;
 namespace Server.Tests
 {
     /// <summary>
-    /// Finding, connecting and keeping a robot on a serial port, the ports, and the enum helpers,
-    /// against the robot stand-in, as the start joins them.
+    /// Finding, connecting and keeping a robot on a serial port, and the ports, against the robot
+    /// stand-in, as the start joins them.
     /// </summary>
     public class RobotConnectionTests : IDisposable
     {
