@@ -528,9 +528,8 @@ namespace Server
                                 // 1) Backup all tables to xlsx files
                                 Run_complete_backup();
                                 // 2) Sync again local default tables
-                                List<GlobalVariables.XlsxTablesType> xlsx_default_tables = new List<GlobalVariables.XlsxTablesType>(
-                                                GlobalVariables.Xlsx_default_tables_file);
-                                Sync_software_version_default_tables(xlsx_default_tables);
+                                Sync_software_version_default_tables(new List<GlobalVariables.XlsxTablesType>(
+                                                GlobalVariables.Xlsx_default_tables_file));
                                 Async_background_thread_state = GlobalVariables.BackgroundThreadState.Download_stm_files;
                             }
                             else
@@ -1135,7 +1134,7 @@ namespace Server
         /// </summary>
         private static void Get_Comport_list()
         {
-            Search_robot_com_ports = new List<string>(new List<string>(Robot_api.Communication_device.Get_ports_name()).Distinct()).ToList();
+            Search_robot_com_ports = Robot_api.Communication_device.Get_ports_name().Distinct().ToList();
             Search_robot_com_ports.Sort();
 
             if (Properties.Settings.Default.Last_used_com_ports != null)
