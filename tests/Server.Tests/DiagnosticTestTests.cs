@@ -187,7 +187,7 @@ namespace Server.Tests
         [InlineData(false, "3", "1,3", TestState.Finish_Success)]
         public void A_command_goes_on_to_its_pass_or_fail_next_command(bool fails, string next_command, string commands_run, TestState state)
         {
-            TestCommandType first = Api(1, meter, (int)MultimeterAPI.ApiMessageId.Telemetry, "", Result(0, max: fails ? 0 : (double?)null));
+            TestCommandType first = Api(1, meter, (int)MultimeterAPI.ApiMessageId.Telemetry, "", Result(0, max: fails ? 0 : null));
             if (fails)
                 first.Fail_next_command = next_command;
             else

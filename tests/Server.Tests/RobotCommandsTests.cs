@@ -94,7 +94,7 @@ namespace Server.Tests
             short height = ConnectedRobot.Id("MOWING_HEIGHT");
             Assert.True(Manager.Set_robot_eeprom_param(height, 70, true));
 
-            Manager.Robot_factory_default(RobotAPI.FactoryDefaultType.Factory_default_software, true, 1000, true);
+            Manager.Robot_factory_default(RobotAPI.FactoryDefaultType.Factory_default_software, true, Manager.LONG_TIME_FOR_ROBOT_RESPONSE, true);
             Assert.True(robot.Events.Wait<FactoryDefaultEvent>().Success);
             Assert.Equal(40, ConnectedRobot.Parameter("MOWING_HEIGHT"));
 
