@@ -48,7 +48,7 @@ namespace Server
         public static byte Remote_control_safety_counter;
         public int Requested_string_id;
         public int Received_string_id = -1;
-        int fail = 0;
+        int invalid_packet_count = 0;
         public virtual string[] Language_name { get { return null; } }
         public virtual string[] Lawn_options_table_columns { get { return null; } }
         public virtual string[] Operation_events_log_table_columns { get { return null; } }
@@ -221,8 +221,8 @@ namespace Server
             byte data = 0;
             int receive_buffer_read_index = 0;
 
-            byte[] incomming_packet = new byte[255];
-            byte incomming_state_machine = 0;
+            byte[] incoming_packet = new byte[255];
+            byte incoming_state = 0;
             byte packet_length_index = 0;
 
             while (true)
@@ -234,22 +234,22 @@ namespace Server
                     {
                         data = Communication_device.Incomming_buffer[receive_buffer_read_index];
                         receive_buffer_read_index = (receive_buffer_read_index + 1) % 1024;
-                        switch (incomming_state_machine)
+                        switch (incoming_state)
                         {
                             case 0://Check if Packet start
                                 if (data == 170)
                                 {
-                                    incomming_packet[0] = data;
-                                    incomming_state_machine++;
+                                    incoming_packet[0] = data;
+                                    incoming_state++;
                                 }
                                 break;
                             case 1://Save Packet length
-                                incomming_state_machine++;
-                                incomming_packet[1] = data;
+                                incoming_state++;
+                                incoming_packet[1] = data;
                                 packet_length_index = 2;
                                 break;
                             case 2://Check if Packet destination device exist
-                                incomming_packet[2] = data;
+                                incoming_packet[2] = data;
                                 switch (data)
                                 {
                                     case 7:
@@ -259,35 +259,35 @@ namespace Server
                                     case 31:
                                     case 32:
                                         packet_length_index++;
-                                        incomming_state_machine = 3;
+                                        incoming_state = 3;
                                         break;
                                     default:
-                                        incomming_state_machine = 0;
+                                        incoming_state = 0;
                                         break;
                                 }
                                 break;
                             case 3://Packet valid - save all packet
                                 if (packet_length_index < 255)
                                 {
-                                    incomming_packet[packet_length_index] = data;
+                                    incoming_packet[packet_length_index] = data;
                                     packet_length_index++;
-                                    if (packet_length_index == incomming_packet[1])
+                                    if (packet_length_index == incoming_packet[1])
                                     {
-                                        incomming_state_machine = 0;
+                                        incoming_state = 0;
                                         packet_length_index = 0;
-                                        Analyze_incoming_communication_packet(incomming_packet);
+                                        Analyze_incoming_communication_packet(incoming_packet);
                                         Communication_device.Incoming_byte_auto_reset_event.Reset();//In order to receive new data
                                     }
                                 }
                                 else
                                 {
                                     Communication_device.Incoming_byte_auto_reset_event.Reset();//In order to receive new data
-                                    incomming_state_machine = 0;
+                                    incoming_state = 0;
                                     packet_length_index = 0;
                                 }
                                 break;
                             default:
-                                incomming_state_machine = 0;
+                                incoming_state = 0;
                                 packet_length_index = 0;
                                 break;
 
@@ -308,7 +308,7 @@ namespace Server
                 while (count > 0)
                 {
                     int index;
-                    GlobalVariables.OutgoingPacketsQueue.OutgoingPacketsQueueItem elem;
+                    GlobalVariables.OutgoingPacketsQueue.OutgoingPacketsQueueItem queue_item;
                     byte[] packet_to_send = null;
                     index = outgoing_packets_queue.Index_get_by_priority();//Get packet with higher priority
 
@@ -323,11 +323,11 @@ namespace Server
                     }
 
                     //Get the next packet to send
-                    elem = outgoing_packets_queue.Dequeue(index);
-                    if (elem != null)
+                    queue_item = outgoing_packets_queue.Dequeue(index);
+                    if (queue_item != null)
                     {
-                        packet_to_send = elem.Values;
-                        Communication_device = (CommunicationType)elem.Communication;   //Each packet has information about communication device
+                        packet_to_send = queue_item.Values;
+                        Communication_device = (CommunicationType)queue_item.Communication;   //Each packet has information about communication device
                     }
 
                     if (packet_to_send != null && (packet_to_send.Count() > 1))
@@ -375,7 +375,7 @@ namespace Server
                         {
                             case GlobalVariables.ConnectionType.Serial_port:
                                 bool port_open_status = true;
-                                bool port_paremeters_status = Communication_device.Update_port_parameters(port, GlobalVariables.DeviceType.Robot, robot_type);
+                                bool port_parameters_status = Communication_device.Update_port_parameters(port, GlobalVariables.DeviceType.Robot, robot_type);
                                 port_open_status = Communication_device.Open();
                                 stopWatch.Restart();
                                 Find_robot_auto_reset_event.Reset();
@@ -423,14 +423,14 @@ namespace Server
             {
                 if (incoming_packet[0] == 170 && incoming_packet[1] > 0 && incoming_packet[incoming_packet[1] - 1] == GlobalFunctions.Check_sum(incoming_packet, incoming_packet[1]))//If Packet is ok
                 {
-                    int command = incoming_packet[2];
+                    int message_type = incoming_packet[2];
                     int[] packet_id = new int[2];
                     if (incoming_packet[1] > 5)
                     {
                         packet_id[0] = incoming_packet[4];
                         packet_id[1] = incoming_packet[5];
                     }
-                    switch (command)
+                    switch (message_type)
                     {
                         case 9:
                         case 10:
@@ -502,7 +502,7 @@ namespace Server
                 }
                 else
                 {
-                    fail++;
+                    invalid_packet_count++;
                 }
             }
             catch (Exception error)
@@ -589,16 +589,16 @@ namespace Server
         }
         public virtual void Analyze_incoming_special_information_message(byte[] incoming_packet)
         {
-            int shor_values_num = (incoming_packet[1] - 8) / 2; //8 - staring byte, value type, status byte and Check sum.
+            int short_values_count = (incoming_packet[1] - 8) / 2; //8 - staring byte, value type, status byte and Check sum.
 
             //Shor value type
             Response_info[Manager.Get_api_message_id("special_information", GlobalVariables.DeviceType.Robot)].api_parameters[0].parameter = incoming_packet[6];
 
             //Number of available valies in message
-            Response_info[Manager.Get_api_message_id("special_information", GlobalVariables.DeviceType.Robot)].api_parameters[1].parameter = shor_values_num;
+            Response_info[Manager.Get_api_message_id("special_information", GlobalVariables.DeviceType.Robot)].api_parameters[1].parameter = short_values_count;
 
             //Actual special information values
-            for (int i = 0; i < shor_values_num; i++)
+            for (int i = 0; i < short_values_count; i++)
             {
                 Response_info[Manager.Get_api_message_id("special_information", GlobalVariables.DeviceType.Robot)].api_parameters[2 + i].parameter = GlobalFunctions.Convert_ushort_to_short(GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 7 + (i * 2)));
             }
@@ -616,7 +616,7 @@ namespace Server
         {
             GlobalVariables.RobotUserMessageType user_message;
             string robot_message = string.Empty;
-            long user_message_bitmap_index = 1;
+            long user_message_bitmap_bit = 1;
             const int bitmap_index_max_num = 3;
             int index;
             if (incoming_packet[4] == 0 || (int)Manager.Robot_info.Robot_type == 0 || Manager.Robot_info.Robot_type == GlobalVariables.RobotType.RK_robot)
@@ -625,7 +625,7 @@ namespace Server
             }
             for (index = 0; index < bitmap_index_max_num; index++)
             {
-                if (index == 0 && (incoming_packet[4] & user_message_bitmap_index) != 0)
+                if (index == 0 && (incoming_packet[4] & user_message_bitmap_bit) != 0)
                 {
                     if (Manager.Robot_info.Robot_type != GlobalVariables.RobotType.RS_robot)//RS doesn't support messages
                     {
@@ -640,7 +640,7 @@ namespace Server
 
                     }
                 }
-                else if (index == 1 && (incoming_packet[4] & user_message_bitmap_index) != 0)
+                else if (index == 1 && (incoming_packet[4] & user_message_bitmap_bit) != 0)
                 {
                     //System failure
                     user_message = GlobalVariables.Robot_user_messages.Find((GlobalVariables.RobotUserMessageType message) => (message.Message_type == GlobalVariables.RobotMessageType.System_failure
@@ -653,7 +653,7 @@ namespace Server
                     }
                     
                 }
-                else if (index == 2 && (incoming_packet[4] & user_message_bitmap_index) != 0)
+                else if (index == 2 && (incoming_packet[4] & user_message_bitmap_bit) != 0)
                 {
                     if (GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 9) == 0)//Pause reasom is 0000 = general reason
                     {
@@ -668,7 +668,7 @@ namespace Server
                     }
                 }
 
-                user_message_bitmap_index <<= 1;
+                user_message_bitmap_bit <<= 1;
             }
         }
         public void Analyze_incoming_communication_packet_debug(byte[] incoming_packet)
@@ -676,23 +676,23 @@ namespace Server
             try
             {
                 debug_raw_data = string.Empty;
-                string comma = string.Empty;
-                List<string> Debug_array = new List<string>();
+                string unfiltered_raw_data = string.Empty;
+                List<string> debug_values = new List<string>();
                 UTF8Encoding utf8 = new UTF8Encoding();
 
                 Debug_info = null;
-                string Data = null;
+                string selected_parameters = null;
                 string time_stamp = DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss.ffff");
                 ///////////////////////Analyze ASCII////////////////////////////////////////
                 if (incoming_packet[2] == 9)
                 {
-                    comma += Environment.NewLine;
-                    comma += utf8.GetString(incoming_packet, 3, incoming_packet[1] - 3 - 1);
-                    if (Debug_Raw_data_filter != string.Empty && comma.StartsWith(this.Debug_Raw_data_filter) == false)
+                    unfiltered_raw_data += Environment.NewLine;
+                    unfiltered_raw_data += utf8.GetString(incoming_packet, 3, incoming_packet[1] - 3 - 1);
+                    if (Debug_Raw_data_filter != string.Empty && unfiltered_raw_data.StartsWith(this.Debug_Raw_data_filter) == false)
                         debug_raw_data = string.Empty;
                     else
                     {
-                        debug_raw_data = comma;
+                        debug_raw_data = unfiltered_raw_data;
                         if (debug_raw_data.EndsWith(Environment.NewLine) == false)
                         {
                             debug_raw_data += Environment.NewLine;
@@ -708,47 +708,47 @@ namespace Server
                         case 0:
                             for (int i = 1; i <= incoming_packet[1] - 3 - 2; ++i)
                             {
-                                Debug_array.Add(GlobalFunctions.Convert_ubyte_to_sbyte(incoming_packet[3 + i]).ToString());
+                                debug_values.Add(GlobalFunctions.Convert_ubyte_to_sbyte(incoming_packet[3 + i]).ToString());
                             }
                             break;
                         case 1:
                             for (int i = 1; i <= incoming_packet[1] - 3 - 2; i += 2)
                             {
                                 byte[] temp = { incoming_packet[3 + i], incoming_packet[3 + i + 1] };
-                                Debug_array.Add(GlobalFunctions.Convert_ushort_to_short(GlobalFunctions.Convert_byte_array_to_ushort_value(temp, 0)).ToString());
+                                debug_values.Add(GlobalFunctions.Convert_ushort_to_short(GlobalFunctions.Convert_byte_array_to_ushort_value(temp, 0)).ToString());
                             }
                             break;
                         case 2:
                             for (int i = 1; i <= incoming_packet[1] - 3 - 2; i += 4)
                             {
                                 byte[] temp = { incoming_packet[3 + i], incoming_packet[3 + i + 1], incoming_packet[3 + i + 2], incoming_packet[3 + i + 3] };
-                                Debug_array.Add(GlobalFunctions.Convert_ulong_to_slong(GlobalFunctions.Convert_byte_array_to_ulong_value(temp, 0)).ToString());
+                                debug_values.Add(GlobalFunctions.Convert_ulong_to_slong(GlobalFunctions.Convert_byte_array_to_ulong_value(temp, 0)).ToString());
                             }
                             break;
                     }
                     // Set filter indexes in case that they are not en force
                     #region
 
-                    if (Debug_Raw_data_index_filter.Count() < Debug_array.Count())
+                    if (Debug_Raw_data_index_filter.Count() < debug_values.Count())
                     {
-                        for (int x = Debug_Raw_data_index_filter.Count; x < Debug_array.Count(); ++x)
+                        for (int x = Debug_Raw_data_index_filter.Count; x < debug_values.Count(); ++x)
                         {
                             Debug_Raw_data_index_filter.Add(true);
                         }
                     }
                     #endregion
 
-                    for (int i = 0; i < Debug_array.Count; i++)
+                    for (int i = 0; i < debug_values.Count; i++)
                     {
-                        comma += Debug_array[i] + " ";
+                        unfiltered_raw_data += debug_values[i] + " ";
                         if (Debug_Raw_data_index_filter[i] == true)//Filter index in order to know which index is shown as Raw data
                         {
-                            debug_raw_data += Debug_array[i];
-                            if (i != (Debug_array.Count - 1))
+                            debug_raw_data += debug_values[i];
+                            if (i != (debug_values.Count - 1))
                                 debug_raw_data += " ";
                         }
                     }
-                    if (Debug_Raw_data_filter != string.Empty && comma.StartsWith(this.Debug_Raw_data_filter) == false)
+                    if (Debug_Raw_data_filter != string.Empty && unfiltered_raw_data.StartsWith(this.Debug_Raw_data_filter) == false)
                         debug_raw_data = string.Empty;
                     else if (debug_raw_data != string.Empty)
                     {
@@ -759,7 +759,7 @@ namespace Server
                     #endregion
                     //////////////////Debug selection tab///////////////////////////////
 
-                    if ((Debug_selection_enable || Debug_graph_enable) && Debug_array.Count() > 1)//The first in the list is prefix and second is debug type
+                    if ((Debug_selection_enable || Debug_graph_enable) && debug_values.Count() > 1)//The first in the list is prefix and second is debug type
                     {
                         try
                         {
@@ -769,9 +769,9 @@ namespace Server
                             Debug_info = new GlobalVariables.DebugInfoType();
                             Debug_graph_parameters = new List<GlobalVariables.DebugGraphParameterType>();
 
-                            int.TryParse(Debug_array[1], out debug_type_number);
-                            int.TryParse(Debug_array[2], out debug_row);
-                            string debug_prefix = Debug_array[0];
+                            int.TryParse(debug_values[1], out debug_type_number);
+                            int.TryParse(debug_values[2], out debug_row);
+                            string debug_prefix = debug_values[0];
                             int debug_offset_value;
                             if (debug_prefix == "100")//In Sky devices - the row number is part of the prefix
                             {
@@ -793,20 +793,20 @@ namespace Server
 
                                 for (int index = 0; index < Debug_info.Debug_data.Count; index++)
                                 {
-                                    Debug_info.Debug_data[index].Value = Debug_array[index + debug_offset_value];
+                                    Debug_info.Debug_data[index].Value = debug_values[index + debug_offset_value];
                                     if (Debug_info.Debug_data[index].Show_param == true)//is it in filter of showed parameters
                                     {
-                                        Data = Data + Debug_info.Debug_data[index].Name + ": " + Debug_info.Debug_data[index].Value + Environment.NewLine;
+                                        selected_parameters = selected_parameters + Debug_info.Debug_data[index].Name + ": " + Debug_info.Debug_data[index].Value + Environment.NewLine;
                                         if (Debug_graph_enable)
                                             Debug_graph_parameters.Add(new GlobalVariables.DebugGraphParameterType(Debug_info.Debug_data[index].Name, new GlobalVariables.DebugGraphParameterType.GraphValueType(DateTime.Now, double.Parse(Debug_info.Debug_data[index].Value))));
                                     }
                                 }
-                                if (Data != null)
+                                if (selected_parameters != null)
                                 {
                                     if (Add_timestamp)
-                                        Data = Debug_info.Debug_gruop_name + " - " + Debug_info.Time_stamp + Environment.NewLine + Data + Environment.NewLine;
+                                        selected_parameters = Debug_info.Debug_gruop_name + " - " + Debug_info.Time_stamp + Environment.NewLine + selected_parameters + Environment.NewLine;
                                     else
-                                        Data = Debug_info.Debug_gruop_name + Environment.NewLine + Data + Environment.NewLine;
+                                        selected_parameters = Debug_info.Debug_gruop_name + Environment.NewLine + selected_parameters + Environment.NewLine;
                                     
                                 }
                             }
@@ -816,9 +816,9 @@ namespace Server
 
                         }
                     }
-                    Manager.Publish(new Server.Events.DebugEvent(debug_raw_data, Data, DateTime.Now, false, Debug_graph_parameters));
+                    Manager.Publish(new Server.Events.DebugEvent(debug_raw_data, selected_parameters, DateTime.Now, false, Debug_graph_parameters));
                 }
-                Manager.Add_debug_row_to_text_file(debug_raw_data, comma);
+                Manager.Add_debug_row_to_text_file(debug_raw_data, unfiltered_raw_data);
                 Manager.Add_new_debug_line_to_excel_file(Debug_info);
             }
             catch (Exception error)
@@ -874,11 +874,11 @@ namespace Server
         {
             if (packet_id1 == 0 && packet_id2 == 0 && message_id != 22 && message_id != 15)
             {
-                Random ran = new Random();
-                Byte[] temp_array = new byte[2];
-                ran.NextBytes(temp_array);
-                packet_id1 = temp_array[0];
-                packet_id2 = temp_array[1];
+                Random random = new Random();
+                Byte[] random_ids = new byte[2];
+                random.NextBytes(random_ids);
+                packet_id1 = random_ids[0];
+                packet_id2 = random_ids[1];
             }
             Packet_id_1 = packet_id1;
             Packet_id_2 = packet_id2;
@@ -887,21 +887,21 @@ namespace Server
             lock (Acknowledged_packet_ids)
                 Acknowledged_packet_ids.Remove(Awaited_acknowledge_ids);
 
-            List<Byte> Robot_packet_configuration = new List<Byte>();
-            Robot_packet_configuration.Add(170);
-            Robot_packet_configuration.Add(0);
-            Robot_packet_configuration.Add(30);
-            Robot_packet_configuration.Add((Byte)message_id);
-            Robot_packet_configuration.Add(packet_id1);
-            Robot_packet_configuration.Add(packet_id2);
+            List<Byte> packet = new List<Byte>();
+            packet.Add(170);
+            packet.Add(0);
+            packet.Add(30);
+            packet.Add((Byte)message_id);
+            packet.Add(packet_id1);
+            packet.Add(packet_id2);
 
             switch (Manager.Get_api_message_id(message_id, GlobalVariables.DeviceType.Robot))
             {
                 case "A2d":
-                    Robot_packet_configuration.Add((Byte)GlobalVariables.RobotA2dActionType.Get_all_channels);
+                    packet.Add((Byte)GlobalVariables.RobotA2dActionType.Get_all_channels);
                     break;
                 case "special_information":
-                    Robot_packet_configuration.Add((byte)parameter_id);
+                    packet.Add((byte)parameter_id);
                     break;
                 case "Telemetry":
                 case "Robot_configuration":
@@ -914,15 +914,15 @@ namespace Server
                     break;
                 case "Bit":
                 case "Factory_default":
-                    Robot_packet_configuration.AddRange(parameters);
+                    packet.AddRange(parameters);
                     break;
                 case "Eeprom_string_get":
                 case "Eeprom_param_get":
                 case "Eeprom_param_get_default":
-                    Byte[] temp_param_id = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
-                    Robot_packet_configuration.Add(temp_param_id[0]);
-                    Robot_packet_configuration.Add(temp_param_id[1]);
-                    Robot_packet_configuration.Add(bitmap);
+                    Byte[] param_id_bytes = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
+                    packet.Add(param_id_bytes[0]);
+                    packet.Add(param_id_bytes[1]);
+                    packet.Add(bitmap);
                     break;
                 case "eeprom_default_params_get":
                 case "eeprom_params_get":
@@ -938,50 +938,50 @@ namespace Server
                 case "robot_operation_information_get":
                     if(parameters != null)
                     {
-                        foreach (Byte miscellaneous_param in parameters)
+                        foreach (Byte parameter in parameters)
                         {
-                            Robot_packet_configuration.Add(miscellaneous_param);
+                            packet.Add(parameter);
                         }
                     }
                     break;
                 case "Eeprom_param_set":
                 case "eeprom_string_set":
-                    temp_param_id = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
-                    Robot_packet_configuration.Add(temp_param_id[0]);
-                    Robot_packet_configuration.Add(temp_param_id[1]);
-                    Robot_packet_configuration.Add(bitmap);
+                    param_id_bytes = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
+                    packet.Add(param_id_bytes[0]);
+                    packet.Add(param_id_bytes[1]);
+                    packet.Add(bitmap);
                     if (parameters != null)
                     {
                         foreach (Byte eeprom_param in parameters)
                         {
-                            Robot_packet_configuration.Add(eeprom_param);
+                            packet.Add(eeprom_param);
                         }
                     }
                     break;
                 case "Miscellaneous":
                 case "external_data":
                 case "eeprom_params_set":
-                    temp_param_id = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
-                    Robot_packet_configuration.Add(temp_param_id[0]);
-                    Robot_packet_configuration.Add(temp_param_id[1]);
+                    param_id_bytes = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
+                    packet.Add(param_id_bytes[0]);
+                    packet.Add(param_id_bytes[1]);
                     if (parameters != null)
                     {
                         foreach (Byte miscellaneous_param in parameters)
                         {
-                            Robot_packet_configuration.Add(miscellaneous_param);
+                            packet.Add(miscellaneous_param);
                         }
                     }
                     break;
                 case "Menu_place_set":
-                    Robot_packet_configuration.Add(bitmap);
-                    temp_param_id = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
-                    Robot_packet_configuration.Add(temp_param_id[0]);
-                    Robot_packet_configuration.Add(temp_param_id[1]);
+                    packet.Add(bitmap);
+                    param_id_bytes = GlobalFunctions.Convert_short_value_to_byte_array((short)parameter_id);
+                    packet.Add(param_id_bytes[0]);
+                    packet.Add(param_id_bytes[1]);
                     break;
             }
-            Robot_packet_configuration[1] = (byte)(Robot_packet_configuration.Count() + 1);
-            Robot_packet_configuration.Add(GlobalFunctions.Check_sum(Robot_packet_configuration.ToArray(), Robot_packet_configuration[1]));
-            return Robot_packet_configuration.ToArray();
+            packet[1] = (byte)(packet.Count() + 1);
+            packet.Add(GlobalFunctions.Check_sum(packet.ToArray(), packet[1]));
+            return packet.ToArray();
         }
         public virtual GlobalVariables.RobotType Robot_get_type(bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
@@ -1051,9 +1051,9 @@ namespace Server
 
         public virtual bool Robot_get_eeprom_string(int string_id, bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
-            Byte[] temp = GlobalFunctions.Convert_short_value_to_byte_array((short)string_id);
+            Byte[] string_id_bytes = GlobalFunctions.Convert_short_value_to_byte_array((short)string_id);
             Requested_string_id = string_id;
-            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Eeprom_string_get", GlobalVariables.DeviceType.Robot), 70, temp[1], null, string_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
+            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Eeprom_string_get", GlobalVariables.DeviceType.Robot), 70, string_id_bytes[1], null, string_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
             if (wait_for_ack)
                 return Wait_for_acknowledge(max_waiting_time);
             else
@@ -1071,9 +1071,9 @@ namespace Server
         }
         public virtual bool Robot_get_eeprom_params(int api_msg_id, short param_id_first, short param_id_last, bool get_defaults = false, bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
-            List<Byte> temp = GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_first).ToList();
-            temp.AddRange(GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_last).ToList());
-            this.Robot_packet_send(Robot_prepare_packet_to_send(api_msg_id, 0, 0, temp));
+            List<Byte> param_id_range = GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_first).ToList();
+            param_id_range.AddRange(GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_last).ToList());
+            this.Robot_packet_send(Robot_prepare_packet_to_send(api_msg_id, 0, 0, param_id_range));
             if (wait_for_ack)
                 return Wait_for_acknowledge(max_waiting_time);
             else
@@ -1086,9 +1086,9 @@ namespace Server
         }
         public virtual void Robot_get_eeprom_params_default(short param_id_first, short param_id_last)
         {
-            List<Byte>  temp = GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_first).ToList();
-            temp.AddRange(GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_last).ToList());
-            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_default_params_get", GlobalVariables.DeviceType.Robot), 0, 0, temp, 0, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
+            List<Byte>  param_id_range = GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_first).ToList();
+            param_id_range.AddRange(GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_last).ToList());
+            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_default_params_get", GlobalVariables.DeviceType.Robot), 0, 0, param_id_range, 0, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
         }
         public virtual bool Robot_send_miscellaneous(int parameter_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
@@ -1125,13 +1125,13 @@ namespace Server
         }
         public virtual bool Robot_set_eeprom_string(int param_id, string param_value)
         {
-            List<Byte> temp = new List<byte>();
-            List<Byte> physical = new List<byte>();
-            physical = Encoding.ASCII.GetBytes(param_value.ToCharArray()).ToList();
-            temp.Add((Byte)physical.Count);
-            foreach (Byte character in physical)
-                temp.Add(character);
-            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_string_set", GlobalVariables.DeviceType.Robot), 0, 0, temp.ToList(), param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
+            List<Byte> parameters = new List<byte>();
+            List<Byte> string_bytes = new List<byte>();
+            string_bytes = Encoding.ASCII.GetBytes(param_value.ToCharArray()).ToList();
+            parameters.Add((Byte)string_bytes.Count);
+            foreach (Byte character in string_bytes)
+                parameters.Add(character);
+            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_string_set", GlobalVariables.DeviceType.Robot), 0, 0, parameters.ToList(), param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
             if (Wait_for_acknowledge(GlobalVariables.MaxWaitingTime500) == false) return false;
             else
                 return true;
