@@ -442,7 +442,7 @@ namespace Server
                         case 30:
                             int api_message_id = incoming_packet[3];
                             uart_connection_type.Set();
-                            switch (Manager.Get_api_message_id((int)incoming_packet[3], GlobalVariables.DeviceType.Robot))
+                            switch (Manager.Get_api_message_id(api_message_id, GlobalVariables.DeviceType.Robot))
                             {
                                 case "A2d":
                                     Analyze_incoming_a2d_message(incoming_packet);
@@ -619,7 +619,7 @@ namespace Server
             long user_message_bitmap_bit = 1;
             const int bitmap_index_max_num = 3;
             int index;
-            if (incoming_packet[4] == 0 || (int)Manager.Robot_info.Robot_type == 0 || Manager.Robot_info.Robot_type == GlobalVariables.RobotType.RK_robot)
+            if (incoming_packet[4] == 0 || Manager.Robot_info.Robot_type == GlobalVariables.RobotType.None || Manager.Robot_info.Robot_type == GlobalVariables.RobotType.RK_robot)
             {
                 return;
             }
@@ -1071,8 +1071,8 @@ namespace Server
         }
         public virtual bool Robot_get_eeprom_params(int api_msg_id, short param_id_first, short param_id_last, bool get_defaults = false, bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
         {
-            List<Byte> param_id_range = GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_first).ToList();
-            param_id_range.AddRange(GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_last).ToList());
+            List<Byte> param_id_range = GlobalFunctions.Convert_short_value_to_byte_array(param_id_first).ToList();
+            param_id_range.AddRange(GlobalFunctions.Convert_short_value_to_byte_array(param_id_last));
             this.Robot_packet_send(Robot_prepare_packet_to_send(api_msg_id, 0, 0, param_id_range));
             if (wait_for_ack)
                 return Wait_for_acknowledge(max_waiting_time);
@@ -1086,8 +1086,8 @@ namespace Server
         }
         public virtual void Robot_get_eeprom_params_default(short param_id_first, short param_id_last)
         {
-            List<Byte>  param_id_range = GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_first).ToList();
-            param_id_range.AddRange(GlobalFunctions.Convert_short_value_to_byte_array((short)param_id_last).ToList());
+            List<Byte>  param_id_range = GlobalFunctions.Convert_short_value_to_byte_array(param_id_first).ToList();
+            param_id_range.AddRange(GlobalFunctions.Convert_short_value_to_byte_array(param_id_last));
             this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_default_params_get", GlobalVariables.DeviceType.Robot), 0, 0, param_id_range, 0, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
         }
         public virtual bool Robot_send_miscellaneous(int parameter_id, List<byte> parameters, bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
@@ -1131,7 +1131,7 @@ namespace Server
             parameters.Add((Byte)string_bytes.Count);
             foreach (Byte character in string_bytes)
                 parameters.Add(character);
-            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_string_set", GlobalVariables.DeviceType.Robot), 0, 0, parameters.ToList(), param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
+            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("eeprom_string_set", GlobalVariables.DeviceType.Robot), 0, 0, parameters, param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
             if (Wait_for_acknowledge(GlobalVariables.MaxWaitingTime500) == false) return false;
             else
                 return true;
@@ -1218,11 +1218,11 @@ namespace Server
             date_and_time[4] = (Byte)DateTime.Now.DayOfWeek;
             date_and_time[5] = (Byte)DateTime.Now.Hour;
             date_and_time[6] = (Byte)DateTime.Now.Minute;
-            if (System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.ToString() == "HH:mm")//24H format
+            if (System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern == "HH:mm")//24H format
                 date_and_time[7] = 0x00;
             else
                 date_and_time[7] = 0x01;
-            if (System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern.ToString() == "dd/MM/yyyy")
+            if (System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern == "dd/MM/yyyy")
                 date_and_time[7] = (Byte)(date_and_time[7] | 0x00);
             else
                 date_and_time[7] = (Byte)(date_and_time[7] | 0x02);
