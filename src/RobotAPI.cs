@@ -526,8 +526,7 @@ namespace Server
                 Response_info[message_id].api_parameters[0].parameter = (incoming_packet[1] - 7) / 4;
                 for (int index_incoming_packet = 6; index_incoming_packet <= (incoming_packet[1] - 5); index_incoming_packet += 4)
                 {
-                    long eeprom_parameter_value = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, index_incoming_packet);
-                    Response_info[message_id].api_parameters[index].parameter = eeprom_parameter_value;
+                    Response_info[message_id].api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, index_incoming_packet);
                     index++;
                 }
                 // The reader wakes once the count and the values are in
@@ -1009,8 +1008,7 @@ namespace Server
         }
         public virtual void Robot_connector_keep_alive(int parameter_id = 0)
         {
-            List<byte> parameters = new List<byte>() { (byte)GlobalVariables.RobotMiscellaneousParameterType.External_communication_alive };
-            this.Robot_send_miscellaneous(parameter_id, parameters);
+            this.Robot_send_miscellaneous(parameter_id, new List<byte>() { (byte)GlobalVariables.RobotMiscellaneousParameterType.External_communication_alive });
         }
         public virtual void Robot_reset_sleep_counter(int parameter_id = 0)
         {
@@ -1115,8 +1113,7 @@ namespace Server
         public virtual void Robot_start_bit(byte bit_test_type, int test_id, Dictionary<int, string> param_to_change = null, bool wait_for_ack = false, int max_waiting_time = 1000, int max_retry = 3) { }
         public virtual bool Robot_set_eeprom_param(int param_id, UInt32 param_value, bool wait_for_ack = false, int max_waiting_time = 1000)
         {
-            List<Byte> temp = GlobalFunctions.Convert_long_value_to_byte_array(param_value).ToList();
-            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Eeprom_param_set", GlobalVariables.DeviceType.Robot), 0, 0, temp, param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
+            Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Eeprom_param_set", GlobalVariables.DeviceType.Robot), 0, 0, GlobalFunctions.Convert_long_value_to_byte_array(param_value).ToList(), param_id, (byte)EepromParameterBitmap.bitmap_type_fixed_id));
             if (wait_for_ack)
                 return Wait_for_acknowledge(max_waiting_time);
             else
@@ -1147,8 +1144,7 @@ namespace Server
         }
         public virtual void Robot_fake_button_press(byte button_index)
         {
-            List<byte> temp_array = new List<byte>() { button_index, (byte)EepromParameterBitmap.bitmap_type_fixed_id };
-            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Fake_button_press", GlobalVariables.DeviceType.Robot), 0, 0, temp_array));
+            this.Robot_packet_send(Robot_prepare_packet_to_send(Manager.Get_api_message_id("Fake_button_press", GlobalVariables.DeviceType.Robot), 0, 0, new List<byte>() { button_index, (byte)EepromParameterBitmap.bitmap_type_fixed_id }));
         }
         public virtual void Final_test_enable()
         {
