@@ -233,31 +233,31 @@ namespace Server
                     while (Communication_device.Receive_buffer_cyclic_index != receive_buffer_read_index)
                     {
                         data = Communication_device.Incomming_buffer[receive_buffer_read_index];
-                        receive_buffer_read_index = (receive_buffer_read_index + 1) % 1024;
+                        receive_buffer_read_index = (receive_buffer_read_index + 1) % CommunicationType.COM_INCOMING_BUFFER_BYTES_NUMBER_MAX;
                         switch (incoming_state)
                         {
                             case 0://Check if Packet start
-                                if (data == 170)
+                                if (data == GlobalVariables.API_MSG_PREAMBLE)
                                 {
-                                    incoming_packet[0] = data;
+                                    incoming_packet[GlobalVariables.COM_PACKET_INDEX_START_BYTE] = data;
                                     incoming_state++;
                                 }
                                 break;
                             case 1://Save Packet length
                                 incoming_state++;
-                                incoming_packet[1] = data;
+                                incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] = data;
                                 packet_length_index = 2;
                                 break;
                             case 2://Check if Packet destination device exist
-                                incoming_packet[2] = data;
+                                incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_TYPE] = data;
                                 switch (data)
                                 {
-                                    case 7:
-                                    case 9://Save Robot Debug incomming packet
-                                    case 10:
-                                    case 30://Save incomming packet - From robot to PC
-                                    case 31:
-                                    case 32:
+                                    case GlobalVariables.API_MSG_TYPE_REAL_TIME_GRAPH:
+                                    case GlobalVariables.API_MSG_TYPE_DEBUG_STR://Save Robot Debug incomming packet
+                                    case GlobalVariables.API_MSG_TYPE_DEBUG_DATA:
+                                    case GlobalVariables.API_MSG_TYPE_UART://Save incomming packet - From robot to PC
+                                    case GlobalVariables.API_MSG_TYPE_MOBILE_APPLICATION:
+                                    case GlobalVariables.API_MSG_TYPE_BLUETOOTH:
                                         packet_length_index++;
                                         incoming_state = 3;
                                         break;
@@ -271,7 +271,7 @@ namespace Server
                                 {
                                     incoming_packet[packet_length_index] = data;
                                     packet_length_index++;
-                                    if (packet_length_index == incoming_packet[1])
+                                    if (packet_length_index == incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE])
                                     {
                                         incoming_state = 0;
                                         packet_length_index = 0;
@@ -421,26 +421,26 @@ namespace Server
         {
             try
             {
-                if (incoming_packet[0] == 170 && incoming_packet[1] > 0 && incoming_packet[incoming_packet[1] - 1] == GlobalFunctions.Check_sum(incoming_packet, incoming_packet[1]))//If Packet is ok
+                if (incoming_packet[GlobalVariables.COM_PACKET_INDEX_START_BYTE] == GlobalVariables.API_MSG_PREAMBLE && incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] > 0 && incoming_packet[incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 1] == GlobalFunctions.Check_sum(incoming_packet, incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE]))//If Packet is ok
                 {
-                    int message_type = incoming_packet[2];
+                    int message_type = incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_TYPE];
                     int[] packet_id = new int[2];
-                    if (incoming_packet[1] > 5)
+                    if (incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] > 5)
                     {
                         packet_id[0] = incoming_packet[4];
                         packet_id[1] = incoming_packet[5];
                     }
                     switch (message_type)
                     {
-                        case 9:
-                        case 10:
+                        case GlobalVariables.API_MSG_TYPE_DEBUG_STR:
+                        case GlobalVariables.API_MSG_TYPE_DEBUG_DATA:
                             if (Manager.Robot_info.Is_connected && Manager.Get_robot_debug_enable())
                             {
                                 Analyze_incoming_communication_packet_debug(incoming_packet);
                             }
                             break;
-                        case 30:
-                            int api_message_id = incoming_packet[3];
+                        case GlobalVariables.API_MSG_TYPE_UART:
+                            int api_message_id = incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_ID];
                             uart_connection_type.Set();
                             switch (Manager.Get_api_message_id(api_message_id, GlobalVariables.DeviceType.Robot))
                             {
@@ -495,7 +495,7 @@ namespace Server
                             Response_info[api_message_id].packet_id[0] = incoming_packet[4];
                             Response_info[api_message_id].packet_id[1] = incoming_packet[5];
                             break;
-                        case 32:
+                        case GlobalVariables.API_MSG_TYPE_BLUETOOTH:
                             ble_connection_type.Set();
                             break;
                     }
@@ -512,10 +512,10 @@ namespace Server
         }
         public virtual void Analyze_incoming_a2d_message(byte[] incoming_packet)
         {
-            int num_of_channels = incoming_packet[6];
+            int num_of_channels = incoming_packet[GlobalVariables.API_MSG_TYPE_A2D_INDEX_A2D_READING_NUMBER];
             for (int index = 0; index < num_of_channels; index++)
             {
-                Response_info[Manager.Get_api_message_id("A2d", GlobalVariables.DeviceType.Robot)].api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, 7 + (index * 2));
+                Response_info[Manager.Get_api_message_id("A2d", GlobalVariables.DeviceType.Robot)].api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_ushort_value(incoming_packet, GlobalVariables.API_MSG_TYPE_A2D_INDEX_A2D_READINGS + (index * 2));
             }
         }
         public virtual void Analyze_incoming_eeprom_params_get_message(byte[] incoming_packet, int message_id)
@@ -523,8 +523,8 @@ namespace Server
             if ((incoming_packet[4] << 8 | incoming_packet[5]) == Sent_packet_ids[message_id])
             {
                 int index = 1;//The first eeprom value is in the first of api_parameters
-                Response_info[message_id].api_parameters[0].parameter = (incoming_packet[1] - 7) / 4;
-                for (int index_incoming_packet = 6; index_incoming_packet <= (incoming_packet[1] - 5); index_incoming_packet += 4)
+                Response_info[message_id].api_parameters[0].parameter = (incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 7) / 4;
+                for (int index_incoming_packet = 6; index_incoming_packet <= (incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 5); index_incoming_packet += 4)
                 {
                     Response_info[message_id].api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, index_incoming_packet);
                     index++;
@@ -558,8 +558,8 @@ namespace Server
         }
         public virtual void Analyze_incoming_eeprom_param_get_message(byte[] incoming_packet, int message_id)
         {
-           Response_info[message_id].api_parameters[Requested_eeprom_param_index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, 6);
-           Requested_eeprom_param_value = (int)GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, 6);
+           Response_info[message_id].api_parameters[Requested_eeprom_param_index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, GlobalVariables.API_MSG_TYPE_EEPROM_PARAM_GET_INDEX_PARAM_VALUE);
+           Requested_eeprom_param_value = (int)GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, GlobalVariables.API_MSG_TYPE_EEPROM_PARAM_GET_INDEX_PARAM_VALUE);
             Eeprom_params_received.Set();
  
 
@@ -570,7 +570,7 @@ namespace Server
             {
                 // The string is stored whole, and its id told after it, so a reader never sees it half built
                 string parameter_string = string.Empty;
-                int data_length = incoming_packet[1] - 7;
+                int data_length = incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 7;
                 for (int data_index = 0; data_index < data_length; data_index++)
                 {
                     parameter_string += Convert.ToChar(incoming_packet[6 + data_index]).ToString();
@@ -588,7 +588,7 @@ namespace Server
         }
         public virtual void Analyze_incoming_special_information_message(byte[] incoming_packet)
         {
-            int short_values_count = (incoming_packet[1] - 8) / 2; //8 - staring byte, value type, status byte and Check sum.
+            int short_values_count = (incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 8) / 2; //8 - staring byte, value type, status byte and Check sum.
 
             //Shor value type
             Response_info[Manager.Get_api_message_id("special_information", GlobalVariables.DeviceType.Robot)].api_parameters[0].parameter = incoming_packet[6];
@@ -683,10 +683,10 @@ namespace Server
                 string selected_parameters = null;
                 string time_stamp = DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss.ffff");
                 ///////////////////////Analyze ASCII////////////////////////////////////////
-                if (incoming_packet[2] == 9)
+                if (incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_TYPE] == GlobalVariables.API_MSG_TYPE_DEBUG_STR)
                 {
                     unfiltered_raw_data += Environment.NewLine;
-                    unfiltered_raw_data += utf8.GetString(incoming_packet, 3, incoming_packet[1] - 3 - 1);
+                    unfiltered_raw_data += utf8.GetString(incoming_packet, 3, incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 3 - 1);
                     if (Debug_Raw_data_filter != string.Empty && unfiltered_raw_data.StartsWith(this.Debug_Raw_data_filter) == false)
                         debug_raw_data = string.Empty;
                     else
@@ -699,26 +699,26 @@ namespace Server
                     }
                     Manager.Publish(new Server.Events.DebugEvent(debug_raw_data, null, DateTime.Now, true, null));
                 }
-                else if (incoming_packet[2] == 10)
+                else if (incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_TYPE] == GlobalVariables.API_MSG_TYPE_DEBUG_DATA)
                 {
                     #region
                     switch (incoming_packet[3])
                     {
                         case 0:
-                            for (int i = 1; i <= incoming_packet[1] - 3 - 2; ++i)
+                            for (int i = 1; i <= incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 3 - 2; ++i)
                             {
                                 debug_values.Add(GlobalFunctions.Convert_ubyte_to_sbyte(incoming_packet[3 + i]).ToString());
                             }
                             break;
                         case 1:
-                            for (int i = 1; i <= incoming_packet[1] - 3 - 2; i += 2)
+                            for (int i = 1; i <= incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 3 - 2; i += 2)
                             {
                                 byte[] temp = { incoming_packet[3 + i], incoming_packet[3 + i + 1] };
                                 debug_values.Add(GlobalFunctions.Convert_ushort_to_short(GlobalFunctions.Convert_byte_array_to_ushort_value(temp, 0)).ToString());
                             }
                             break;
                         case 2:
-                            for (int i = 1; i <= incoming_packet[1] - 3 - 2; i += 4)
+                            for (int i = 1; i <= incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] - 3 - 2; i += 4)
                             {
                                 byte[] temp = { incoming_packet[3 + i], incoming_packet[3 + i + 1], incoming_packet[3 + i + 2], incoming_packet[3 + i + 3] };
                                 debug_values.Add(GlobalFunctions.Convert_ulong_to_slong(GlobalFunctions.Convert_byte_array_to_ulong_value(temp, 0)).ToString());
@@ -887,9 +887,9 @@ namespace Server
                 Acknowledged_packet_ids.Remove(Awaited_acknowledge_ids);
 
             List<Byte> packet = new List<Byte>();
-            packet.Add(170);
+            packet.Add((Byte)GlobalVariables.API_MSG_PREAMBLE);
             packet.Add(0);
-            packet.Add(30);
+            packet.Add((Byte)GlobalVariables.API_MSG_TYPE_UART);
             packet.Add((Byte)message_id);
             packet.Add(packet_id1);
             packet.Add(packet_id2);
