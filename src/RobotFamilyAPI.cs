@@ -161,7 +161,7 @@ namespace Server
         /// </summary>
         public override void Analyze_incoming_telemetry_message(byte[] incoming_packet)
         {
-            Fill_values(Response_info[incoming_packet[3]], incoming_packet, 6);
+            Fill_values(Response_info[incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_ID]], incoming_packet, 6);
         }
 
         /// <summary>
@@ -170,13 +170,13 @@ namespace Server
         /// </summary>
         public override void Analyze_incoming_miscellaneous_message(byte[] incoming_packet)
         {
-            Fill_values(Response_info[incoming_packet[3]], incoming_packet, 8);
+            Fill_values(Response_info[incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_ID]], incoming_packet, 8);
         }
 
         private static void Fill_values(GlobalVariables.ResponseInfoType response, byte[] incoming_packet, int first_value_index)
         {
             // The values end before the checksum
-            for (int index = 0; first_value_index + 4 * index + 4 < incoming_packet[1]; index++)
+            for (int index = 0; first_value_index + 4 * index + 4 < incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE]; index++)
                 response.api_parameters[index].parameter = GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, first_value_index + 4 * index);
         }
 
@@ -187,7 +187,7 @@ namespace Server
 
         private Dictionary<int, string> Names(string enum_name)
         {
-            return Enum_dictionary(enum_name).ToDictionary(name => name.Value, name => name.Key);
+            return Enum_dictionary(enum_name).ToDictionary(entry => entry.Value, entry => entry.Key);
         }
 
         /// <summary>
