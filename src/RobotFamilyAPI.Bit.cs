@@ -55,7 +55,7 @@ namespace Server
             long bit_warnings = GlobalFunctions.Convert_byte_array_to_ulong_value(incoming_packet, 11);
             Is_smart_test = incoming_packet[15] != 0;
             List<string> output_values = new List<string>();
-            for (int index = 16; index + 4 < incoming_packet[1]; index += 4)
+            for (int index = 16; index + 4 < incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE]; index += 4)
                 output_values.Add(GlobalFunctions.Convert_byte_array_to_slong_value(incoming_packet, index).ToString());
             GlobalVariables.BitTestOutputParam outputs = GlobalVariables.Bit_output_params_table?.Find(output => output.robot_type == (int)Robot_type && output.test_id == Bit_test_id);
             Manager.Test_result_handler(Bit_test_id, outputs != null ? outputs.output_param_names : new List<string>(), output_values, bit_errors, bit_warnings, Is_smart_test);
