@@ -21,8 +21,8 @@ namespace Server
 
         protected override List<string> Message_results(string name)
         {
-            string values = name == "Telemetry" ? "TelemetryIndex" : name == "Miscellaneous" ? "MiscellaneousType" : name == "Eeprom_param_get" ? "EepromParameterId" : null;
-            return values == null ? new List<string>() : Enum.GetNames(Device_enum(values)).ToList();
+            string enum_name = name == "Telemetry" ? "TelemetryIndex" : name == "Miscellaneous" ? "MiscellaneousType" : name == "Eeprom_param_get" ? "EepromParameterId" : null;
+            return enum_name == null ? new List<string>() : Enum.GetNames(Device_enum(enum_name)).ToList();
         }
 
         /// <summary>
@@ -33,10 +33,10 @@ namespace Server
         {
             try
             {
-                int length = incoming_packet[1];
-                if (length < 7 || incoming_packet[2] != 30 || incoming_packet[length - 1] != GlobalFunctions.Check_sum(incoming_packet, length))
+                int length = incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE];
+                if (length < 7 || incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_TYPE] != GlobalVariables.API_MSG_TYPE_UART || incoming_packet[length - 1] != GlobalFunctions.Check_sum(incoming_packet, length))
                     return;
-                int message_id = incoming_packet[3];
+                int message_id = incoming_packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_ID];
                 switch (Enum.GetName(Device_enum("ApiMessageId"), message_id))
                 {
                     case null:
