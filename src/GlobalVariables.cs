@@ -1242,7 +1242,7 @@ namespace Server
         // parameters_name or the indexer throws. A duplicate name makes ToDictionary throw
         // ArgumentException.
         if (parameters_name != null && parameters_value != null)
-          Values = parameters_name.Select((k, i) => new { k, v = parameters_value[i] }).ToDictionary(x => x.k, x => x.v);
+          Values = parameters_name.Select((k, i) => new { k, value = parameters_value[i] }).ToDictionary(pair => pair.k, pair => pair.value);
         Default_value = default_value;
         Min_value = min_value;
         Max_value = max_value;
@@ -1870,9 +1870,7 @@ namespace Server
           return;
         }
 
-        OutgoingPacketsQueueItem new_packet = new OutgoingPacketsQueueItem(new_value, ref communication, new_priority, timeout);
-
-        m_items.Add(new_packet);
+        m_items.Add(new OutgoingPacketsQueueItem(new_value, ref communication, new_priority, timeout));
         // The event is set while the mutex is still held, so a woken consumer that calls
         // Index_get_by_priority blocks until Enqueue has released it.
         m_outgoing_communication_auto_reset_event.Set();
@@ -1970,8 +1968,7 @@ namespace Server
         {
           for (int i = 0; i < Count; i++)
           {
-            byte[] cur_values = m_items[i].Values;
-            if (cur_values.SequenceEqual(new_value))
+            if (m_items[i].Values.SequenceEqual(new_value))
             {
               mutex.ReleaseMutex();
               return true;
@@ -1999,8 +1996,7 @@ namespace Server
 
         if (Count > index && index >= 0)
         {
-          OutgoingPacketsQueueItem outgoing_packet = m_items[index];
-          if (outgoing_packet.End_time < DateTime.Now)
+          if (m_items[index].End_time < DateTime.Now)
           {
             is_timeout = true;
           }
