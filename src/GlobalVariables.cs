@@ -1242,7 +1242,7 @@ namespace Server
         // parameters_name or the indexer throws. A duplicate name makes ToDictionary throw
         // ArgumentException.
         if (parameters_name != null && parameters_value != null)
-          Values = parameters_name.Select((k, i) => new { k, value = parameters_value[i] }).ToDictionary(pair => pair.k, pair => pair.value);
+          Values = parameters_name.Select((key, i) => new { key, value = parameters_value[i] }).ToDictionary(pair => pair.key, pair => pair.value);
         Default_value = default_value;
         Min_value = min_value;
         Max_value = max_value;

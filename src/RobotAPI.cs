@@ -887,9 +887,9 @@ namespace Server
                 Acknowledged_packet_ids.Remove(Awaited_acknowledge_ids);
 
             List<Byte> packet = new List<Byte>();
-            packet.Add((Byte)GlobalVariables.API_MSG_PREAMBLE);
+            packet.Add(GlobalVariables.API_MSG_PREAMBLE);
             packet.Add(0);
-            packet.Add((Byte)GlobalVariables.API_MSG_TYPE_UART);
+            packet.Add(GlobalVariables.API_MSG_TYPE_UART);
             packet.Add((Byte)message_id);
             packet.Add(packet_id1);
             packet.Add(packet_id2);
@@ -978,8 +978,8 @@ namespace Server
                     packet.Add(param_id_bytes[1]);
                     break;
             }
-            packet[1] = (byte)(packet.Count() + 1);
-            packet.Add(GlobalFunctions.Check_sum(packet.ToArray(), packet[1]));
+            packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE] = (byte)(packet.Count() + 1);
+            packet.Add(GlobalFunctions.Check_sum(packet.ToArray(), packet[GlobalVariables.COM_PACKET_INDEX_MESSAGE_SIZE]));
             return packet.ToArray();
         }
         public virtual GlobalVariables.RobotType Robot_get_type(bool wait_for_ack = false, int max_waiting_time = GlobalVariables.MaxWaitingTime500)
